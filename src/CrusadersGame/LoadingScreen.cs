@@ -9,10 +9,8 @@ using Engine.Data;
 using CrusadersGame.User;
 using Engine.Utilities;
 using Engine;
-using Engine.Display.PositionHelpers;
 
 using Engine.Core;
-using CrusadersGame.MiscNonGame;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Engine;
 using Engine.Core;
 using Engine.Dialogs;
-using Engine.Dialogs.Actions;
 using Engine.Network;
 using Engine.Utilities;
 using CrusadersGame.User;

@@ -222,7 +222,7 @@ namespace Engine
 		{
 			switch (action)
 			{
-				case PermissionsDialog.PermissionsDialogResult.Continue:
+				case PermissionsDialog.PermissionsDialogResult.Allow:
 				this.plugin.RequestPermissions(this.currentRequestStrings.ToArray(), RequestPermissionsCallbackNoExplanationShowRisks);
 				break;
 				case PermissionsDialog.PermissionsDialogResult.Close:
@@ -253,7 +253,7 @@ namespace Engine
 		{
 			switch (action)
 			{
-				case PermissionsDialog.PermissionsDialogResult.Continue:
+				case PermissionsDialog.PermissionsDialogResult.Allow:
 				this.plugin.RequestPermissions(this.currentRequestStrings.ToArray(), RequestPermissionsCallbackNoExplanation);
 				break;
 				case PermissionsDialog.PermissionsDialogResult.Close:
@@ -348,7 +348,7 @@ namespace Engine
 		{
 			switch (action)
 			{
-				case PermissionsDialog.PermissionsDialogResult.Continue:
+				case PermissionsDialog.PermissionsDialogResult.Allow:
 				this.plugin.RequestPermissions(this.currentRequestStrings.ToArray(), RequestPermissionsCallbackNoExplanation);
 				break;
 				case PermissionsDialog.PermissionsDialogResult.Close:

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using CrusadersGame.Utilities;
 using CrusadersGame.Dialogs.Protip;
 using Engine.Data;
 using Engine.Display;
@@ -84,6 +83,7 @@ namespace CrusadersGame.Defs {
       public Dictionary<int, CraftingMaterialDef> CraftingMaterialDefinesByID = new Dictionary<int, CraftingMaterialDef>();
       public List<CraftingCostDef>            CraftingCostDefines = new List<CraftingCostDef> ();
       public Dictionary<int, CraftingCostDef> CraftingCostDefinesByID = new Dictionary<int, CraftingCostDef> ();
+      public List<CrusadersGame.Tutorial.TutorialStateDef> TutorialStateDefines = new List<CrusadersGame.Tutorial.TutorialStateDef>();
 
 
       /// <summary>
@@ -344,6 +344,14 @@ namespace CrusadersGame.Defs {
                   AddRecordSet<CraftingCostDef> (def_data, CraftingCostDefines, CraftingCostDefinesByID);
               }
 
+              if (details.ContainsKey ("tutorial_state_defines")) {
+
+                  List<Dictionary<string, object>> def_data = SafeRead.ListDictStrObj (details, "tutorial_state_defines");
+                  AddRecordSet<CrusadersGame.Tutorial.TutorialStateDef> (def_data, TutorialStateDefines);
+                  // The tutorial runs its states in id order.
+                  TutorialStateDefines.Sort ((a, b) => a.ID.CompareTo (b.ID));
+              }
+
 
 
               // Linking runs only after every record set in this payload has been added, so
@@ -491,6 +499,10 @@ namespace CrusadersGame.Defs {
         });
 
               CraftingCostDefines.ForEach (def => {
+          def.AllDataLoaded ();
+        });
+
+              TutorialStateDefines.ForEach (def => {
           def.AllDataLoaded ();
         });
 

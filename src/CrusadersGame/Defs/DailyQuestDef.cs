@@ -5,8 +5,6 @@ using Engine.Data;
 using Engine.Utilities;
 using CrusadersGame.User;
 using CrusadersGame.Abilities;
-using CrusadersGame.Enums;
-using CrusadersGame.Idle;
 
 namespace CrusadersGame.Defs
 {

@@ -6,7 +6,6 @@ using CrusadersGame.Effects;
 using CrusadersGame.FormationAbilities;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
-using CrusadersGame.Perks;
 using Engine.Data;
 using Engine.Utilities;
 using UnityEngine;
@@ -486,7 +485,7 @@ namespace CrusadersGame.Defs
                     foreach (var heroSlotDef in ProcessTargetsFromKey(formation, s5, baseSlot))
                     {
                         var slot = formation.Slots[heroSlotDef.SlotID];
-                        if (slot.HasHero && slot.GetHero().Type == HeroType.Crusader)
+                        if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader)
                         {
                             if (slot.GetHero().ParseTagExpressionIncludingDynamicTags(tag1, false))
                             {
@@ -520,7 +519,7 @@ namespace CrusadersGame.Defs
                             slotDef =>
                             {
                                 var slot = formation.Slots[slotDef.SlotID];
-                                return slot.HasHero && slot.GetHero().Type == HeroType.Crusader &&
+                                return slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader &&
                                        slot.GetHero()
                                            .ParseTagExpressionIncludingDynamicTags(tagExpression2, false);
                             }

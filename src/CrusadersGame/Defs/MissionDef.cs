@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using Engine.Data;
 using Engine.Utilities;
-using Engine.Managers;
 using CrusadersGame.User;
 using CrusadersGame.GameScreen;
 

@@ -21,6 +21,7 @@ namespace CrusadersGame.Defs
       Chest,
       Crusader,
       RedRubies,
+      GreenRubies,
       Custom,
       Unknown
     }

@@ -2,10 +2,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Engine.Core;
 using Engine.Utilities;
-using Engine.Anims;
 using Engine.Data;
-using Engine.Tween;
-using Engine.Tween.Tweens;
 using UnityEngine;
 using CrusadersGame.User;
 namespace CrusadersGame.Defs

@@ -8,7 +8,8 @@ namespace CrusadersGame.Defs
         {
             Golden=0,
             Event=1,
-            Sale=2
+            Sale=2,
+            Promo=3
         }
 
         /// <summary>
@@ -26,7 +27,7 @@ namespace CrusadersGame.Defs
     /// Text variant: "$(nl)" markers in the description become line breaks, and TextGraphicID stays
     /// null. The Count argument is not stored.
     /// </summary>
-    public StackDisplayNotificationDef(StackDisplayNotificationType type, int backgroundGraphicID, int iconID, string desc, int Count = 0, bool duringEvents = true)
+    public StackDisplayNotificationDef(StackDisplayNotificationType type, int backgroundGraphicID, int iconID, string desc = "", int Count = 0, bool duringEvents = true)
     {
         NotificationType = type;
         BackgroundGraphicID = backgroundGraphicID;

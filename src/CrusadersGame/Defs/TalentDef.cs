@@ -210,9 +210,9 @@ namespace CrusadersGame.Defs
 			ret.TierOrder = TierOrder;
 			ret.NumLevels = NumLevels;
 			// Features are not copied. The cost object is shared with the source, not duplicated.
-			ret.Effects = Utils.CopyObject<List<Dictionary<string, object>>>(Effects);
+			ret.Effects = Utils.CopyObject(Effects);
 			ret.cost = cost;
-			ret.Requirements = Utils.CopyObject<List<Dictionary<string, object>>>(Requirements);
+			ret.Requirements = Utils.CopyObject(Requirements);
 			return ret;
 		}
 		
@@ -276,7 +276,7 @@ namespace CrusadersGame.Defs
 		/// </summary>
 		/// <param name="effect">Effect.</param>
 		/// <param name="level">Level.</param>
-		protected double EffectAmountAtLevel(Dictionary<string, object> effect, int level)
+		public double EffectAmountAtLevel(Dictionary<string, object> effect, int level)
 		{
 			double perLevel = !effect.ContainsKey("per_level") ? 0 : SafeRead.Double(effect, "per_level");
 			// Without base_amount, level 1 equals per_level. per_level 2 with no base gives 2 + 2

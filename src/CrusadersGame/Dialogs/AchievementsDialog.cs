@@ -5,7 +5,6 @@ using CrusadersGame.GameScreen;
 using Engine.Dialogs;
 using CrusadersGame.GameScreen.UIComponents;
 using Engine.Display;
-using Engine.Models;
 using Engine.Utilities;
 
 using CrusadersGame.GameScreen.UIComponents.BottomBar;

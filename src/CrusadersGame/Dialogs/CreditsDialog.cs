@@ -6,12 +6,9 @@ using UnityEngine;
 
 using Engine;
 using Engine.Core;
-using Engine.Enums;
 using Engine.Dialogs;
-using Engine.Rendering;
 using Engine.Display;
 using Engine.Utilities;
-using Engine.Input;
 
 using CrusadersGame.User;
 

@@ -5,7 +5,6 @@ using CrusadersGame.Defs;
 using Engine.Dialogs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Effects;
-using Engine.Controllers;
 
 namespace CrusadersGame.Dialogs
 {

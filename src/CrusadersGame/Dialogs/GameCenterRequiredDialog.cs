@@ -1,10 +1,7 @@
 using System;
-using Engine.Events;
 using Engine.Display;
 using Engine.Core;
-using Engine.Localization;
 using Engine.Dialogs;
-using Engine.Controllers;
 
 namespace CrusadersGame.Dialogs
 {

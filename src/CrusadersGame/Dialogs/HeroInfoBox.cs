@@ -10,7 +10,6 @@ using CrusadersGame.Dialogs.HeroDialog;
 using CrusadersGame.User;
 using Engine.Utilities;
 using UnityEngine;
-using Engine.Events;
 using System.Linq;
 
 namespace CrusadersGame.Dialogs
@@ -671,7 +670,7 @@ namespace CrusadersGame.Dialogs
             }
 
             int i = 0;
-            foreach (UpgradeDef upgradeDef in hero.GetDisplayUpgrades())
+            foreach (UpgradeDef upgradeDef in hero.GetDisplayUpgrades(true))
             {
                 if (heroUpgradeBoxes.Count < i + 1)
                     heroUpgradeBoxes.Add(new HeroUpgradeBoxLarge(controller, "UIPhone_Character_SkillContainer"));

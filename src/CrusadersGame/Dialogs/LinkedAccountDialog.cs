@@ -2,7 +2,6 @@ namespace CrusadersGame.Dialogs
 {
     using CrusadersGame.Defs;
     using CrusadersGame.GameScreen;
-    using CrusadersGame.Utilities;
     using Engine.Core;
     using Engine.Display;
     using Engine.Dialogs;

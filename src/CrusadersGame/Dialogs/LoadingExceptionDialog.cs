@@ -8,10 +8,7 @@ using Engine.Utilities;
 using Engine.Core;
 
 using CrusadersGame.User;
-using CrusadersGame.Units;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Missions;
-using CrusadersGame.Missions.MissionCounters;
 
 using CrusadersGame.Defs;
 

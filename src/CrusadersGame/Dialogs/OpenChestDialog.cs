@@ -10,9 +10,7 @@ using CrusadersGame.GameScreen.Loot;
 using CrusadersGame.Dialogs.OpenChest;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
-using CrusadersGame.CameraManagement;
 using UnityEngine;
-using CrusadersGame.Backend;
 
 namespace CrusadersGame.Dialogs {
 

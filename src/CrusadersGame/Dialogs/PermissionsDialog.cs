@@ -3,8 +3,6 @@ using UnityEngine;
 using Engine.Dialogs;
 using Engine.Display;
 using Engine.Utilities;
-using Engine.Localization;
-using Engine.Input;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
 using Engine.Core;

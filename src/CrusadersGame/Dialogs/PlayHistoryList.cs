@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Engine.Display;
 using Engine.Utilities;
-using Engine.Input;
 using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Engine.Display;
 using Engine.Utilities;
-using Engine.Input;
-using Engine.Sound;
 using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs

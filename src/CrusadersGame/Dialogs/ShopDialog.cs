@@ -10,10 +10,8 @@ using Engine.Utilities;
 using Engine.Core;
 
 using CrusadersGame;
-using CrusadersGame.Utils;
 using CrusadersGame.User;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Data;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.Defs;

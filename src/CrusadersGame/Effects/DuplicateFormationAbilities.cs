@@ -3,7 +3,6 @@ using System.Linq;
 
 using CrusadersGame.GameScreen;
 using CrusadersGame.FormationAbilities;
-using CrusadersGame.FormationAbilities.FormationAbilityDefinitions;
 
 
 namespace CrusadersGame.Effects {

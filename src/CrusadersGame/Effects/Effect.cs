@@ -6,7 +6,6 @@ using CrusadersGame.Effects;
 using CrusadersGame.FormationAbilities;
 using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Rewards;
 using CrusadersGame.SpecialEvent;
 using Engine.Utilities;
 
@@ -1248,7 +1247,7 @@ namespace CrusadersGame.Effects
                         }
                         break;
                     }
-                case EffectDef.EffectTimeStacking.TimeSet:
+                case EffectDef.EffectTimeStacking.TimeReset:
                     {
                         if (timeLimit != null)
                         {
@@ -1589,7 +1588,7 @@ namespace CrusadersGame.Effects
             string bonusString = null;
 			// Shown only when the def asks for it, an additive bonus exists, or ForceShowBonus is
 			// set; otherwise the result is null.
-			if (this.def.BonusDisplay != BonusDisplayType.None || this.AdditiveBonus > 0 || this.ForceShowBonus) {
+			if (this.def.BonusDisplay != EffectDef.BonusDisplayType.None || this.AdditiveBonus > 0 || this.ForceShowBonus) {
                 if (this.def.EffectKey == "store_dps_for_clk_dmg") {
                     bonusString = CrusadersGameDataSet.Instance.GetTextDefineByKey("stored_clk") + ": " + Engine.Utilities.Utils.FormatBigNumber(controller.ActiveCampaignData.StoredClick);
                 } else {

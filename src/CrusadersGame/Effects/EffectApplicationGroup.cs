@@ -6,7 +6,6 @@ using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using CrusadersGame.GameScreen.Heroes;
 
 namespace CrusadersGame.Effects
 {

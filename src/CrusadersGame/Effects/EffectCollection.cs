@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Engine.Localization;
 using Engine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
@@ -1455,7 +1454,7 @@ namespace CrusadersGame.Effects
         if (fSlot != null || !limitToFormationPositions)
         {
           int numTargetsFound = 0;
-          List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot != null ? fSlot.SlotDef : null);
+          List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot != null ? fSlot.SlotDef : null).ToList();
           foreach (var slotDef in slotDefs)
           {
             var slot = query.Controller.Formation.GetSlotFromDef(slotDef);
@@ -1671,7 +1670,7 @@ namespace CrusadersGame.Effects
         if (fSlot != null || !limitToFormationPositions)
         {
           int numTargetsFound = 0;
-          List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot != null ? fSlot.SlotDef : null);
+          List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot != null ? fSlot.SlotDef : null).ToList();
           foreach (FormationSlotDef slotDef in slotDefs)
           {
             FormationSlot slot = query.Controller.Formation.GetSlotFromDef(slotDef);
@@ -1747,7 +1746,7 @@ namespace CrusadersGame.Effects
         var targets = effect.Data.GetString("targets");
         var tag = effect.Data.GetString("tag");
         int numTargetsFound = 0;
-        List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot.SlotDef);
+        List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot.SlotDef).ToList();
         foreach (FormationSlotDef slotDef in slotDefs)
         {
           FormationSlot slot = query.Controller.Formation.GetSlotFromDef(slotDef);
@@ -1800,7 +1799,7 @@ namespace CrusadersGame.Effects
         int numIncreaseTargetsFound = 0;
         int numDecreaseTargetsFound = 0;
 
-        List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot.SlotDef);
+        List<FormationSlotDef> slotDefs = query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, targets, fSlot.SlotDef).ToList();
         foreach (FormationSlotDef slotDef in slotDefs)
         {
           FormationSlot slot = query.Controller.Formation.GetSlotFromDef(slotDef);
@@ -1932,7 +1931,7 @@ namespace CrusadersGame.Effects
         int numAbilities = 0;
         var parentFormation = fSlot.ParentFormation;
         var formationDef = parentFormation.Def;
-        List<FormationSlotDef> targetDefs = formationDef.ProcessTargetsFromKey(parentFormation, targets, fSlot.SlotDef);
+        List<FormationSlotDef> targetDefs = formationDef.ProcessTargetsFromKey(parentFormation, targets, fSlot.SlotDef).ToList();
         foreach (FormationSlotDef def in targetDefs)
         {
           FormationSlot slot = parentFormation.GetSlotFromDef(def);
@@ -2293,7 +2292,7 @@ namespace CrusadersGame.Effects
     {
       if (query.Controller != null)
       {
-        int numDeadCrusaders = query.Controller.Formation.Slots.Count(s => s.HasHero && s.GetHero().Type == HeroDef.HeroType.Crusader && !s.GetHero().Alive);
+        int numDeadCrusaders = query.Controller.Formation.Slots.Count(s => s.HasHero && s.GetHero().Type == Hero.HeroType.Crusader && !s.GetHero().Alive);
 
         return amount * numDeadCrusaders;
       }
@@ -2327,7 +2326,7 @@ namespace CrusadersGame.Effects
       if (thisHero != null)
       {
         int effectsCount = 0;
-        List<IEffectSourceWithBubble> sourceBubbles = thisHero.HeroEffectBubbles;
+        List<IEffectSourceWithBubble> sourceBubbles = thisHero.HeroEffectBubbles.ToList();
         foreach (var bubbleProvider in sourceBubbles)
         {
           var cotu = bubbleProvider.GetThisAs<FormationAbility>();
@@ -2406,7 +2405,7 @@ namespace CrusadersGame.Effects
 
       foreach (FormationSlot slot in controller.Formation.Slots)
       {
-        if (slot.HasHero && slot.GetHero().Type == HeroDef.HeroType.Crusader)
+        if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader)
         {
           var hero = slot.GetHero();
           foreach (var tag in hero.DynamicTags)
@@ -2548,7 +2547,7 @@ namespace CrusadersGame.Effects
         int totalDragons = 0;
         foreach (FormationSlot slot in query.Controller.Formation.Slots)
         {
-          if (slot.HasHero && slot.GetHero().Type == HeroDef.HeroType.Crusader)
+          if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader)
           {
             var heroDef = slot.GetHero().Def;
             if (slot.GetHero().ParseTagExpressionIncludingDynamicTags("dragon") || heroDef.ID == HeroNateID || heroDef.ID == HeroNatalieID)
@@ -2614,7 +2613,7 @@ namespace CrusadersGame.Effects
       {
         foreach (FormationSlot slot in query.Controller.Formation.Slots)
         {
-          if (slot.HasHero && slot.GetHero().Type == HeroDef.HeroType.Crusader)
+          if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader)
           {
             mostBuffs = Math.Max(mostBuffs, slot.GetHero().FormationAbilityBuffsCount);
           }

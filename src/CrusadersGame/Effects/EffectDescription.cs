@@ -58,7 +58,7 @@ namespace CrusadersGame.Effects
             }
         }
 
-        public EffectDescription(CrusadersGameController controller, IEffectSource source, DescriptionType type)
+        public EffectDescription(CrusadersGameController controller, IEffectSource source = null, DescriptionType type = DescriptionType.Normal)
         {
             this.controller = controller;
             this.source = source;

@@ -1,11 +1,7 @@
 namespace CrusadersGame.Effects {
     using System;
     using Actions;
-    using Complex;
-    using CrusadersGame.Controllers;
     using CrusadersGame.Defs;
-    using CrusadersGame.Effects.Attributes;
-    using Data;
     using GameScreen;
     using UnityEngine;
 

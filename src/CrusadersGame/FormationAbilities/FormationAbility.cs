@@ -1034,7 +1034,7 @@ namespace CrusadersGame.FormationAbilities
             {
                 var overrideVals = new Dictionary<string, object>(effect.Data);
                 overrideVals["amount"] = effect.GetDefaultComputedAmount();
-                effectDesc.InitFromEffectString(effect.Key, overrideVals, usingComputedAmount: true);
+                effectDesc.InitFromEffectString(effect.Key, overrideVals, dataAmountOverridesKey: true);
             }
             else
             {
@@ -1085,7 +1085,7 @@ namespace CrusadersGame.FormationAbilities
                 {
                     var overrideVals = new Dictionary<string, object>(e.Data);
                     overrideVals["amount"] = e.GetDefaultComputedAmount();
-                    effectDesc.InitFromEffectString(e.Key, overrideVals, usingComputedAmount: true);
+                    effectDesc.InitFromEffectString(e.Key, overrideVals, dataAmountOverridesKey: true);
                 }
                 else
                 {

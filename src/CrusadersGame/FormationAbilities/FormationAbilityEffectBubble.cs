@@ -4,8 +4,6 @@ using System.Linq;
 using Engine.Display;
 using Engine.Utilities;
 
-using Direction = Engine.Display.Harness.NavigationInterface.Direction;
-using EffectType = CrusadersGame.Defs.FormationEffect.EffectType;
 
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;

@@ -5,8 +5,6 @@ using System.Text;
 using Engine.Display;
 using Engine.Utilities;
 
-using Direction = Engine.Display.Harness.NavigationInterface.Direction;
-using EffectType = CrusadersGame.Defs.FormationEffect.EffectType;
 
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
@@ -163,8 +161,8 @@ namespace CrusadersGame.FormationAbilities
             {
                 var effectData = new EffectActionParser(this.EffectString);
 
-                // Any effect that isn't AddTrigger is treated as instant.
-                if (effectData.Action != EffectAction.AddTrigger)
+                // Any effect string that parses to an action is treated as instant.
+                if (effectData.Action != EffectActionParser.ActionType.None)
                 {
                     this.IsInstantAction = true;
                 }

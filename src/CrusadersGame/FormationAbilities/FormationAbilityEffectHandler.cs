@@ -535,7 +535,7 @@ namespace CrusadersGame.FormationAbilities
                                 // receive_all_formation_abilities percentage. Example: base 1.0
                                 // with 50 gives 0.5. If the hero has no such value the default of
                                 // 0 yields a zero multiplier.
-                                abilityAmountOnTarget[targetSlot] = this.parent.BaseAmountForTargets * (double)hero.Effects.GetSingleEffectValue("receive_all_formation_abilities", null, defaultValue: 0, combineMode: EffectCombineMode.Additive, query: new EffectQueryParams(parent.Controller)) / 100.0d;
+                                abilityAmountOnTarget[targetSlot] = this.parent.BaseAmountForTargets * (double)hero.Effects.GetSingleEffectValue("receive_all_formation_abilities", null, 0, EffectCombineMode.Additive, new EffectQueryParams(parent.Controller)) / 100.0d;
                             }
                         }
                     }
@@ -675,12 +675,12 @@ namespace CrusadersGame.FormationAbilities
             if (this.abilityDuration != null && this.abilityTimer != null && this.abilityTimer.Active)
             {
                 bool doRefresh = false;
-                // TimeSingle resets the remaining time to the full buffed duration, while TimeAdd
+                // TimeReset resets the remaining time to the full buffed duration, while TimeAdd
                 // extends it. Any other stacking mode skips the refresh and goes on to add effects
                 // again.
                 switch (this.AbilityTimeStack)
                 {
-                    case (EffectDef.EffectTimeStacking.TimeSingle):
+                    case (EffectDef.EffectTimeStacking.TimeReset):
                         doRefresh = true;
                         this.abilityTimer.SetTime(GetBuffedAbilityDuration());
                         break;
@@ -1115,7 +1115,7 @@ namespace CrusadersGame.FormationAbilities
                     }
                     if (splitName[0] == "near_affected_crusader") {
                         foreach (FormationSlot slot in formation.Slots) {
-                            if (slot.HasHero && slot.GetHero().Type == HeroType.Crusader) {
+                            if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader) {
                                 AddTargetSlotEffectListener(slot, target.Data.GetString("effect_key"));
                             }
                         }
@@ -1180,7 +1180,7 @@ namespace CrusadersGame.FormationAbilities
         }
         private void AddHeroTagsChangeListener(FormationSlot target)
         {
-            if (target.HasHero && target.GetHero().Type == HeroType.Crusader)
+            if (target.HasHero && target.GetHero().Type == Hero.HeroType.Crusader)
             {
                 target.GetHero().OnDynamicTagsChanged += this.RetargetEffects;
                 additionalSlotTargetListeners.Add(new Pair<SlotTargetListenerType, object>(SlotTargetListenerType.TagsChange, target.GetHero()));
@@ -1742,7 +1742,7 @@ namespace CrusadersGame.FormationAbilities
                     }
                     else
                     {
-                        string[] possibleKeys = EffectDef.GetAmountKeysForEffect(effectStringInfo.EffectDef.EffectKey);
+                        IEnumerable<string> possibleKeys = EffectDef.GetAmountKeysForEffect(effectStringInfo.EffectDef.EffectKey);
                         foreach (string key in possibleKeys)
                         {
                             if (dataOut.ContainsKey(key))

@@ -57,7 +57,7 @@ namespace CrusadersGame.GameChanges {
         private void MonsterKilled(ActiveCampaignData act, MonsterDef def, Monster.MonsterDamageType damageType) {
             foreach (FormationSlot slot in slots) {
                 // Only heroes whose Type equals the enum's default value are damaged.
-                if (slot.HasHero && slot.GetHero().Type == default(HeroDefines.HeroId))
+                if (slot.HasHero && slot.GetHero().Type == default(Hero.HeroType))
                 {
                     Hero hero = slot.GetHero();
                     double damage = hero.MaxHealth * (percent / 100);

@@ -6,6 +6,7 @@ namespace CrusadersGame.GameChanges {
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Engine.Utilities;
 
     /// <summary>
     /// Change that gives an effect that goes up (or down) by a specified percent for every few areas. Useful if an event gets harder or easier as you go on.

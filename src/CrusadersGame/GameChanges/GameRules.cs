@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System;
-using Ionic.Zip;
 using MiniJSON;
 using Engine.Utilities;
 using CrusadersGame.Defs;

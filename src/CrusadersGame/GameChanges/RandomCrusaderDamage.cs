@@ -6,15 +6,11 @@ using UnityEngine;
 using Engine.Display;
 using Engine.Utilities;
 using Engine.Core;
-using Engine.Audio;
 
 using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen;
 
 using CrusadersGame.Defs;
-using GameRules;
-using GameRules.Config;
-using CrusadersGame.View;
 using CrusadersGame.Effects;
 
 namespace CrusadersGame.GameChanges
@@ -331,7 +327,7 @@ namespace CrusadersGame.GameChanges
 
                 drop = new Drawable(option.GraphicId);
                 controller.GameScreen.CharacterLayer.addChild(drop);
-                drop.UserData = new CustomSortInfo() { SortValue = target.Y + FormationSlot.CenterOffsetY + 1 };
+                drop.SortInfo = new CustomSortInfo() { SortValue = target.Y + FormationSlot.CenterOffsetY + 1 };
 
                 drop.X = target.X + FormationSlot.CenterOffsetX;
                 drop.Y = StartY;

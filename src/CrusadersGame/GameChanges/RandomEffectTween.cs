@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Engine.Audio;
 using Engine.Core;
 using Engine.Display;
 using Engine.Utilities;
@@ -11,9 +10,6 @@ using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen;
 
 using CrusadersGame.Defs;
-using GameRules;
-using GameRules.Config;
-using CrusadersGame.View;
 using CrusadersGame.Effects;
 using UnityEngine;
 
@@ -23,7 +19,7 @@ namespace CrusadersGame.GameChanges {
     /// Keeps an effect whose amount drifts: the amount tweens to a random value inside "tween",
     /// holds for a random time, and repeats until removed.
     /// </summary>
-    public class RandomEffectTween : IManualActiveGameChange {
+    public class RandomEffectTween : IManualActiveGameChange, IEffectSource {
 
         /// <summary>
         /// The minimum milliseconds between effect refreshes during a tween, which throttles

@@ -1,4 +1,3 @@
-using Engine.Audio;
 using Engine.Core;
 using Engine.Display;
 using System;
@@ -10,8 +9,6 @@ using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen;
 
 using CrusadersGame.Defs;
-using GameRules;
-using GameRules.Config;
 using CrusadersGame.Effects;
 
 using UnityEngine;

@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Engine.Audio;
 using Engine.Core;
 using Engine.Display;
 using Engine.Utilities;
 using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
-using GameRules;
-using GameRules.Config;
 using CrusadersGame.Effects;
 using UnityEngine;
 
@@ -136,7 +133,7 @@ namespace CrusadersGame.GameChanges {
     /// Maps effects from the shared effect list onto formation slots, plus sets of global effects,
     /// from a given minimum area onward. Ordering follows MinAreaChange.
     /// </summary>
-    public class SlotEffectsSet : MinAreaChange, IComparable<SlotEffectsSet> {
+    public class SlotEffectsSet : GameRules.MinAreaChange, IComparable<SlotEffectsSet> {
 
         public Dictionary<int, List<SlotEffect>> EffectsBySlot = new Dictionary<int, List<SlotEffect>>();
 
@@ -219,5 +216,110 @@ namespace CrusadersGame.GameChanges {
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// A "slot_effects" or "slot_effects_by_area" change: effects (from the "effects" list) put on
+    /// formation slots and on the whole party, by the set of the current area ("sets" for by-area
+    /// changes, else the change itself is the one set). Each time a set is put on, one of its global
+    /// effect sets is picked at random.
+    /// </summary>
+    public class SlotEffects : IManualActiveGameChange {
+        public string SourceName;
+
+        private List<SlotEffect> effectList = new List<SlotEffect>();
+        private GameRules.ChangeByArea<SlotEffectsSet> sets = new GameRules.ChangeByArea<SlotEffectsSet>();
+        private List<Effect> activeSlotEffects = new List<Effect>();
+        private CrusadersGameController controller;
+
+        public SlotEffects(Dictionary<string, object> details, string sourceName) {
+            SourceName = sourceName;
+
+            if (details.ContainsKey("effects")) {
+                foreach (Dictionary<string, object> effectData in SafeRead.ListDictStrObj(details, "effects")) {
+                    effectList.Add(new SlotEffect(this, effectData));
+                }
+            }
+
+            if (details.ContainsKey("sets")) {
+                sets.AddChanges(SafeRead.ListDictStrObj(details, "sets").Select(data => new SlotEffectsSet(data, effectList)));
+            } else {
+                sets.AddChange(new SlotEffectsSet(details, effectList));
+            }
+            sets.ReadLoopAt(details);
+        }
+
+        public CrusadersGameController Controller {
+            get { return controller; }
+        }
+
+        /// <summary>
+        /// The effects this change has on the slots and the party right now.
+        /// </summary>
+        public List<Effect> ActiveSlotEffects {
+            get { return activeSlotEffects; }
+        }
+
+        public void ApplyEffects(CrusadersGameController controller) {
+            this.controller = controller;
+            ApplySet(sets.UpdateAndGetCurrentChange(controller.ActiveCampaignData.CurrentAreaLevel));
+        }
+
+        public void HandleAreaChanged(int areaLevel) {
+            bool changed = sets.SetNewAreaAndCheckForChange(areaLevel);
+            SlotEffectsSet current = sets.CurrentChange;
+            // A set with several global sets picks again in every area.
+            if (changed || (current != null && current.GlobalEffectSets.Count > 1)) {
+                RemoveSlotEffects();
+                ApplySet(current);
+            }
+        }
+
+        public void RemoveEffects() {
+            RemoveSlotEffects();
+        }
+
+        private void ApplySet(SlotEffectsSet set) {
+            if (set == null) {
+                return;
+            }
+
+            List<FormationSlot> slots = controller.Formation.Slots;
+            foreach (KeyValuePair<int, List<SlotEffect>> slotEffects in set.EffectsBySlot) {
+                if (slotEffects.Key < 0 || slotEffects.Key >= slots.Count) {
+                    continue;
+                }
+                foreach (SlotEffect slotEffect in slotEffects.Value) {
+                    AddEffect(slotEffect, slots[slotEffects.Key]);
+                }
+            }
+
+            if (set.GlobalEffectSets.Count > 0) {
+                List<SlotEffect> globalSet = set.GlobalEffectSets[(int)Math.Floor(Utils.RandomDouble() * set.GlobalEffectSets.Count)];
+                foreach (SlotEffect slotEffect in globalSet) {
+                    AddEffect(slotEffect, controller.ActiveCampaignData);
+                }
+            }
+
+            controller.ActiveCampaignData.DisplayValuesUpdated();
+        }
+
+        private void AddEffect(SlotEffect slotEffect, IEffectOwner target) {
+            Effect effect = new Effect(slotEffect, slotEffect.EffectString, slotEffect.AdditionalEffectData);
+            effect.BubbleSource = slotEffect;
+            controller.ActiveCampaignData.AddEffect(effect, target);
+            activeSlotEffects.Add(effect);
+        }
+
+        private void RemoveSlotEffects() {
+            if (controller == null) {
+                return;
+            }
+            foreach (Effect effect in activeSlotEffects) {
+                controller.ActiveCampaignData.RemoveEffect(effect);
+            }
+            activeSlotEffects.Clear();
+            controller.ActiveCampaignData.DisplayValuesUpdated();
+        }
     }
 }

@@ -7,9 +7,7 @@ using CrusadersGame.Defs;
 using CrusadersGame.GameUtils;
 using CrusadersGame.GameChanges;
 using CrusadersGame.User;
-using CrusadersGame.Engine;
 using CrusadersGame.Effects;
-using CrusadersGame.PrefabManagers;
 using Engine.Utilities;
 
 namespace CrusadersGame.GameScreen
@@ -526,7 +524,7 @@ namespace CrusadersGame.GameScreen
         {
             // A Sum adjustment replaces the whole gold multiplier with 1 plus the value and
             // ignores gold effects; Multiplier and Divisor scale the effect result instead.
-            if (currentRules.GoldBonusAdjustmentChange != null && currentRules.GoldBonusAdjustmentChange.Type == GameChanges.GameRules.GoldBonusAdjustment.AdjustmentType.Sum)
+            if (currentRules.GoldBonusAdjustmentChange != null && currentRules.GoldBonusAdjustmentChange.Type == GameChanges.GameRules.GoldBonusAdjustment.AdjustmentType.Set)
             {
                 return 1 + currentRules.GoldBonusAdjustmentChange.Value;
             }

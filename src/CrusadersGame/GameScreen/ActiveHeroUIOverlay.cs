@@ -3,14 +3,8 @@ using C5;
 using System;
 
 using Engine;
-using Engine.ApplicationFramework;
-using Engine.Input;
-using Engine.Transitions;
 using Engine.Display;
-using Engine.DataAccess;
 using Engine.Utilities;
-using Engine.BoardPieces;
-using Engine.KongregateAPI;
 
 using CrusadersGame.Defs;
 
@@ -99,14 +93,14 @@ namespace CrusadersGame.GameScreen
                 }
                 else
                 {
-                    if (hero.Def.HeroDamage == HeroDef.DamageType.Click)
+                    if (hero.Def.HeroDamage == HeroDamageType.Click)
                     {
                         string textTemplate = CrusadersGameDataSet.Instance.GetTextDefineByKey("hero_list_item_clk");
                         textTemplate = textTemplate.Replace("$(amount)", Utils.FormatBigNumber(hero.ClickDamage, true));
                         text = textTemplate;
                     }
 
-                    if (hero.Def.HeroDamage == HeroDef.DamageType.DPS)
+                    if (hero.Def.HeroDamage == HeroDamageType.DPS)
                     {
                         string textTemplate = CrusadersGameDataSet.Instance.GetTextDefineByKey("hero_list_item_dps");
                         textTemplate = textTemplate.Replace("$(amount)", Utils.FormatBigNumber(hero.DPS, true));

@@ -473,7 +473,7 @@ namespace CrusadersGame.GameScreen
 			// The bar fraction is remaining / total, so it shrinks from 1 toward 0 over the sprint
 			// window.
 			sprintBuffBox.SetPercent(timeRemaining / (float)seconds);
-			sprintBuffBox.UpdateFakeBuffTooltip(description.GetDescription(), timeRemaining, tipText: tipText);
+			sprintBuffBox.UpdateFakeBuffTooltip(description.GetDescription(), timeRemaining, null, tipText);
 		}
 		
 		/// <summary>
@@ -765,7 +765,7 @@ namespace CrusadersGame.GameScreen
 				// Damage popup
 				PopText p = popTextPool.GetNextObject();
 				p.PlayText(Utils.FormatBigNumber(damage), crit ? Color.red : Color.white, (int)monster.X, (int)monster.Y, () => popTextPool.ReturnObject(p), monsterLayer);
-				p.Clip.UserData = new CustomSortInfo() { SortValue = 1 + (int)monster.Y };
+				p.Clip.SortInfo = new CustomSortInfo() { SortValue = 1 + (int)monster.Y };
 				
 				double goldPerMonster = monsterDef.Gold;
 				
@@ -776,7 +776,7 @@ namespace CrusadersGame.GameScreen
 				double totalGold = goldPerMonster * goldMulti * goldAdd * monsterDamageMulti;
 				
 				// Gold drop
-				gameController.GooberManager.AddGoldGoobers(Math.Round(totalGold), (int)monster.X, (int)monster.Y, amount:1, leftOver: 70, rightOver: 70);
+				gameController.GooberManager.AddGoldGoobers(Math.Round(totalGold), (int)monster.X, (int)monster.Y, numberOfGoobers:1, maxX: 70, maxFlipHeight: 70);
 
 				gameController.ActiveCampaignData.EventDispatcher.FireMonsterClicked(monsterDef);
 
@@ -794,7 +794,7 @@ namespace CrusadersGame.GameScreen
 			// Damage popup
 			PopText p = popTextPool.GetNextObject();
 			p.PlayText(text, color, x, y, () => popTextPool.ReturnObject(p), monsterLayer);
-			p.Clip.UserData = new CustomSortInfo() { SortValue = 1 + y };
+			p.Clip.SortInfo = new CustomSortInfo() { SortValue = 1 + y };
 		}
 		#endregion
 		#region Spawning
@@ -1201,7 +1201,7 @@ namespace CrusadersGame.GameScreen
 			// Boss delay
 			float delayPerGold = monsterDef.Boss ? .05f : 0;
 			// Spawn gold goobers
-			gameController.GooberManager.AddGoldGoobers(Math.Round(baseGold), (int)monster.X, (int)monster.Y, amount: goldCoinCount, leftOver: goldLeftMin, rightOver: goldRightMin, startDelay: delayPerGold);
+			gameController.GooberManager.AddGoldGoobers(Math.Round(baseGold), (int)monster.X, (int)monster.Y, numberOfGoobers: goldCoinCount, maxX: goldLeftMin, maxFlipHeight: goldRightMin, delayPerGoober: delayPerGold);
 			if (bonusMulti > 0)
 			{
 				gameController.GooberManager.AddGoldGoobers(Math.Round(baseGold * bonusMulti), (int)monster.X, (int)monster.Y, 1, 60, 170, 0, true);

@@ -4,7 +4,6 @@ namespace CrusadersGame.GameScreen
 	using System.Collections.Generic;
 	using System.IO;
 	using System.Linq;
-	using CrusadersGame.Configuration;
 	using CrusadersGame.Defs;
 	using CrusadersGame.Effects;
 	using CrusadersGame.FormationAbilities;
@@ -88,9 +87,9 @@ namespace CrusadersGame.GameScreen
 				{
 					// The hero's own DPS: base DPS at its level run through the mult, mult-add and
 					// pooled groups.
-					mult.Add(h.Def.ID, h.Effects.GetEffectValue(new List<EffectApplicationGroup> { EffectCollection.HeroDpsMult, EffectCollection.HeroDpsMultAdd, EffectCollection.HeroDpsMultPools }, h.Def.GetBaseDPSAtLevel(h.Level), new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true)));
+					mult.Add(h.Def.ID, h.Effects.GetEffectValue(new List<EffectApplicationGroup> { EffectCollection.HeroDpsMult, EffectCollection.HeroDpsMultAdd, EffectCollection.HeroDpsMultPools }, h.Def.GetBaseDPSAtLevel(h.Level), new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false)));
 					// Added DPS starts from 0, so a hero with no add effects contributes 0.
-					add.Add(h.Def.ID, h.Effects.GetEffectValue(new List<EffectApplicationGroup> { EffectCollection.HeroDpsAdd }, 0, new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true)));
+					add.Add(h.Def.ID, h.Effects.GetEffectValue(new List<EffectApplicationGroup> { EffectCollection.HeroDpsAdd }, 0, new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false)));
 				}
 			}
 			
@@ -154,7 +153,7 @@ namespace CrusadersGame.GameScreen
 			
 			// If no effect passes AllowForQuery, no section is started, so no EndSection is owed
 			// and nothing is shown for this group.
-			if (effects.Where(effect => effect.AllowForQuery(new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true))).None())
+			if (effects.Where(effect => effect.AllowForQuery(new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false))).None())
 			{
 				// No effects of this type
 				return;
@@ -162,7 +161,7 @@ namespace CrusadersGame.GameScreen
 			
 			// The section header shows the combined value of all effects in the groups, starting
 			// from initialValue.
-			StartSection(valueDisplayerByType[groupType](title, owner.GetEffectValue(effectGroups, initialValue, new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true))));
+			StartSection(valueDisplayerByType[groupType](title, owner.GetEffectValue(effectGroups, initialValue, new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false))));
 			
 			foreach (Effect effect in effects)
 			{
@@ -178,7 +177,7 @@ namespace CrusadersGame.GameScreen
 			{				
 				// The pool total is recomputed with only this pool's effects, each starting from
 				// the same initial value.
-				double poolValue = owner.GetEffectValue(effectGroups, initialValue, new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true, effectFilter: (effect) => effect.PoolName == poolName));
+				double poolValue = owner.GetEffectValue(effectGroups, initialValue, new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false, filterFunc: (effect) => effect.PoolName == poolName));
 			
 				EffectSection section = new EffectSection
 				{
@@ -370,7 +369,7 @@ namespace CrusadersGame.GameScreen
 					// We've found all the effects that match this sub section criteria
 					
 					// Get the value off of these effects
-					double categoryValue = effectSection.Owner.GetEffectValue(effectSection.Groups, effectSection.InitialValue, new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true, effectFilter: (effect) => sectionEffects.Contains(effect)));
+					double categoryValue = effectSection.Owner.GetEffectValue(effectSection.Groups, effectSection.InitialValue, new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false, filterFunc: (effect) => sectionEffects.Contains(effect)));
 					effects.RemoveRange(sectionEffects);
 					
 					// Display each layer of sub sections. Intentionally eats up ALL of the effects, even if the lowest sections
@@ -431,11 +430,11 @@ namespace CrusadersGame.GameScreen
 		
 			foreach (Effect e in effects)
 			{
-				if (e.Source is T && e.AllowForQuery(new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true)))
+				if (e.Source is T && e.AllowForQuery(new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false)))
 				{			
 					T t = e.Source as T;
 					
-					double val = section.Owner.GetEffectValue(section.Groups, section.InitialValue, new EffectQueryParams(controller, onlyActives: false, readOnly: true, giveToError: true, effectFilter: (eff) => eff == e));
+					double val = section.Owner.GetEffectValue(section.Groups, section.InitialValue, new EffectQueryParams(controller, includeFromDeadHeroes: true, includeBenchedHeroes: true, withStatus: false, filterFunc: (eff) => eff == e));
 					
 					values.Add(new Pair<string, double>(sourceName(e, t), val));
 				}
@@ -781,7 +780,7 @@ namespace CrusadersGame.GameScreen
 			// With no free filename, the page is built but never written or opened.
 			if (filename != null)
 			{
-				html = html.Replace("$file_name", Path.GetFileName(filename));
+				html = html.Replace("$file_name", System.IO.Path.GetFileName(filename));
 				UnityEngine.Debug.Log("Breakdown: " + filename);
 				File.WriteAllText(filename, html);
 				Application.OpenURL(filename);

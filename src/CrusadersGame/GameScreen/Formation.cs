@@ -11,7 +11,7 @@ using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.GameUtils;
-using CrusadersGame.GameChanges.GameRules;
+using static CrusadersGame.GameChanges.GameRules;
 using CrusadersGame.FormationAbilities;
 using CrusadersGame.FormationAbilities.FormationAbilityArrows;
 using CrusadersGame.Dialogs;
@@ -74,7 +74,7 @@ namespace CrusadersGame.GameScreen
 			gameController.OnResize += ResizeFormation;
 			overlayTintHolder.addChild(overlayTintDrawable);
 			// The high sort value keeps the tint above the formation in custom depth sorting.
-			overlayTintHolder.UserData = new CustomSortInfo() { SortValue = 999999 };
+			overlayTintHolder.SortInfo = new CustomSortInfo() { SortValue = 999999 };
 			overlayTintHolder.MouseEnabled = false;
 			overlayTintHolder.MouseChildren = false;
 		}
@@ -810,14 +810,14 @@ namespace CrusadersGame.GameScreen
 					{
 						Hero hero = slot.GetHero();
 						slot.Init(null);
-						ActiveCampaign.DisplayValuesUpdated(recompute:true);
+						ActiveCampaign.DisplayValuesUpdated(true);
 					}
 				}
 
 				if(heroListDragSlot.GetHero() != null)
 				{
 					heroListDragSlot.Init(null);
-					ActiveCampaign.DisplayValuesUpdated(recompute:true);
+					ActiveCampaign.DisplayValuesUpdated(true);
 				}
 
 				// On mobile the arrows stay up so the fade arrow on the target slot can show.
@@ -1516,9 +1516,9 @@ namespace CrusadersGame.GameScreen
 			
 			// A CustomSortInfo value overrides the arrow depth. A FormationSlot's Sort setting
 			// then overrides both.
-			if(a.UserData is CustomSortInfo)
+			if(a.SortInfo is CustomSortInfo)
 			{
-				result = ((CustomSortInfo)a.UserData).SortValue;
+				result = ((CustomSortInfo)a.SortInfo).SortValue;
 			}
 			
 			if(a is FormationSlot)

@@ -5,12 +5,12 @@ using Engine.Display;
 using Engine.Core;
 using Engine.Dialogs;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.UI;
 using Engine.Utilities;
 using System.Linq;
 using CrusadersGame.Effects;
 using CrusadersGame.FormationAbilities;
 using CrusadersGame.Defs;
+using CrusadersGame.GameUtils;
 
 namespace CrusadersGame.GameScreen
 {
@@ -397,7 +397,7 @@ namespace CrusadersGame.GameScreen
                 foreach (FormationAbility ability in additionalFormationAbilities)
                 {
                     ability.Owner = hero;
-                    hero.AddFormationAbility(ability, parentFormation);
+                    hero.AddFormationAbility(ability, parentFormation, true);
                 }
 
                 hero.HealthChanged += this.HealthChanged;
@@ -1502,7 +1502,7 @@ namespace CrusadersGame.GameScreen
 
         public Drawable AddHeroOverlayGraphic(Hero.OverlayGraphic overlay)
         {
-            if ((overlay.ShowFlags & Hero.OverlayShowFlags.FormationSlot) > 0)
+            if ((overlay.ShowFlags & Hero.OverlayShowFlags.Hero) > 0)
             {
                 return AddOverlayGraphicInternal(overlay.Def, false, null);
             }
@@ -1574,7 +1574,7 @@ namespace CrusadersGame.GameScreen
 
         public Drawable RemoveHeroOverlayGraphic(Hero.OverlayGraphic overlay)
         {
-            if ((overlay.ShowFlags & Hero.OverlayShowFlags.FormationSlot) > 0)
+            if ((overlay.ShowFlags & Hero.OverlayShowFlags.Hero) > 0)
             {
                 return RemoveOverlayGraphic(overlay.Def);
             }
@@ -1896,6 +1896,7 @@ namespace CrusadersGame.GameScreen
         public enum FormationSlotSorting
         {
             Default,
+            None,
             Top,
             Bottom
         }

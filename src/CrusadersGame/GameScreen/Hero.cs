@@ -4,18 +4,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Engine.Utilities;
 using Engine.Display;
-using Engine.Math;
 using CrusadersGame.Effects;
 using CrusadersGame.Defs;
-using CrusadersGame.Screens;
 using CrusadersGame.GameChanges;
 using CrusadersGame.GameScreen;
 using CrusadersGame.FormationAbilities;
 using CrusadersGame.GameUtils;
 using EventDispatcher=CrusadersGame.User.UserEventDispatcher;
 using UserData=CrusadersGame.User.UserData;
-using CrusadersGame.SocialManager;
-using CrusadersGame.MissionHandling;
 using CrusadersGame.User;
 
 namespace CrusadersGame.GameScreen {
@@ -24,6 +20,11 @@ namespace CrusadersGame.GameScreen {
 			Hero = 0,
 			Escort = 1,
 			InvincibleEscort = 2,
+			/// <summary>
+			/// Other names for Hero, a crusader rather than an escort.
+			/// </summary>
+			Crusader = Hero,
+			Normal = Hero,
 		};
 		private HashSet<string> dynamicTags = new HashSet<string>();
 		private Dictionary<string, int> addedTags = new Dictionary<string, int>();
@@ -333,7 +334,7 @@ namespace CrusadersGame.GameScreen {
 			}
 		}
 		
-		public bool ParseTagExpressionIncludingDynamicTags(string tagExpression, bool defaultVal) {
+		public bool ParseTagExpressionIncludingDynamicTags(string tagExpression, bool defaultVal = false) {
 			return TagParser.Parse(tagExpression, dynamicTags, defaultVal);
 		}
 		public bool HasTagIncludingDynamicTags(string tag) {
@@ -344,7 +345,7 @@ namespace CrusadersGame.GameScreen {
 			if(effect.Def.EffectKey == "add_tags") {
 				var tags = SafeRead.ListString(effect.Data, "tags", null, true);
 				foreach(var tag in tags) {
-					if(type == EffectCollection.EventCallbackType.Add) {
+					if(type == EffectCollection.EventCallbackType.Added) {
 						AddDynamicTag(tag);
 					}
 					else {
@@ -1615,7 +1616,7 @@ namespace CrusadersGame.GameScreen {
 					activeCampaign.EventDispatcher.FireAbilityChanged(abilityDef);
 					activeCampaign.EventDispatcher.FireAbilityUnlocked(abilityDef);
 				} break;
-				case EffectActionParser.ActionType.EffectString: {
+				case EffectActionParser.ActionType.None: {
 					var effect = new Effect(upgradeDef, upgradeDef.EffectString);
 					effectsByUpgradeId[upgradeDef.ID] = effect;
 					
@@ -1662,7 +1663,7 @@ namespace CrusadersGame.GameScreen {
 					activeCampaign.EventDispatcher.FireAbilityChanged(abilityDef);
 					activeCampaign.EventDispatcher.FireAbilityUnlocked(abilityDef);
 				} break;
-				case EffectActionParser.ActionType.EffectString: {
+				case EffectActionParser.ActionType.None: {
 					if(effectsByUpgradeId.ContainsKey(upgradeDef.ID)) {
 						activeCampaign.RemoveEffect(effectsByUpgradeId[upgradeDef.ID]);
 					}

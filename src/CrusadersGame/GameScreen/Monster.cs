@@ -6,7 +6,6 @@ using CrusadersGame.Effects;
 using CrusadersGame.GameChanges;
 using CrusadersGame.GameUtils;
 using CrusadersGame.FormationAbilities;
-using CrusadersGame.MapSelect.MapGraphics;
 using Engine.Display;
 using Engine.Utilities;
 using UnityEngine;
@@ -355,7 +354,7 @@ namespace CrusadersGame.GameScreen {
         }
         private void MonsterFeezeEffectCallback(EffectCollection.EventCallbackType type, Effect effect,
                                         EffectCollection collection) {
-            if (type == EffectCollection.EventCallbackType.START) {
+            if (type == EffectCollection.EventCallbackType.Added) {
                 Pause();
             } else {
                 Resume();
@@ -1247,7 +1246,7 @@ namespace CrusadersGame.GameScreen {
             };
             // The sort value is one past y so the explosion draws in front of the monster at that
             // height.
-            explosion.UserData = new CustomSortInfo() {SortValue = y + 1};
+            explosion.SortInfo = new CustomSortInfo() {SortValue = y + 1};
             explosion.gotoAndPlay(1);
             controller.GameScreen.CharacterLayer.addChild(explosion);
         }

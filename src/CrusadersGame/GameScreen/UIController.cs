@@ -1,6 +1,5 @@
 using Engine.Display;
 using UnityEngine;
-using Engine.Display.Components;
 using Engine.Utilities;
 using CrusadersGame;
 using Engine.Core;
@@ -11,9 +10,6 @@ using CrusadersGame.GameScreen.UIComponents.TopBar;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
 using CrusadersGame.GameScreen.UIComponents.AbilityBar;
 using CrusadersGame.GameScreen.UIComponents;
-using CrusadersGame.Server;
-using CrusadersGame.GameScreen.UIComponents.ItemBoxes;
-using CrusadersGame.GameScreen.Sprites;
 
 namespace CrusadersGame.GameScreen
 {

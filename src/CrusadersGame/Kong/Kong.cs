@@ -2,7 +2,6 @@ namespace CrusadersGame.Kong
 {
     using Engine.Core;
     using Engine.Dialogs;
-    using Engine.Platform;
     using Engine.UserLogin;
     using Engine.Utilities;
     using GameScreen;

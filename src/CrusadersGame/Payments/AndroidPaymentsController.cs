@@ -8,7 +8,6 @@ using CrusadersGame.Dialogs;
 using CrusadersGame.GameScreen;
 using Engine.UserLogin;
 
-using CrusadersGame.MiscNonGame;
 
 using CrusadersGame.Kong;
 
@@ -38,17 +37,17 @@ namespace CrusadersGame.Payments
 			// do nothing with the above, except looping over them in debug mode
 			base.InitComplete(products);
 		
-			debug("Product Info Recieved:");
+			PhoneDebug("Product Info Recieved:");
 			if (products != null)
 				foreach (var product in products)
-					debug("Product: " + product.title + " - " + product.description + " - " + product.price + " - " + product.priceInMicros);
+					PhoneDebug("Product: " + product.title + " - " + product.description + " - " + product.price + " - " + product.priceInMicros);
 		
 			
 			// Purchases the store still holds from before are sent to server verification again,
 			// then claimed.
 			if (Prime31.IAP.androidPurchasedItems != null)
 			{
-				PurchaseCompleteCallback = (success) => ClaimPurchase();
+				PurchaseCompleteCallback = (success) => ClaimPurchase(null);
 				
 				foreach (GooglePurchase purchase in Prime31.IAP.androidPurchasedItems)
 				{

@@ -1,4 +1,3 @@
-using UnionAssets.FLE;
 
 using Prime31;
 
@@ -12,7 +11,6 @@ using CrusadersGame.GameScreen;
 using Engine.UserLogin;
 
 using CrusadersGame;
-using CrusadersGame.MiscNonGame;
 
 using CrusadersGame.Kong;
 

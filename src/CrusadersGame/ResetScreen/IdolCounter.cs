@@ -3,7 +3,6 @@ using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;
 using Engine.Display;
-using Engine.Managers;
 using Engine.Utilities;
 using UnityEngine;
 

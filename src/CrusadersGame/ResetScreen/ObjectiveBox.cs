@@ -2,7 +2,6 @@ using System;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.CampaignSelect;
 using Engine.Display;
-using Engine.Managers;
 using Engine.Utilities;
 using UnityEngine;
 

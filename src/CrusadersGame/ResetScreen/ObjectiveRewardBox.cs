@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Model;
 using Engine.Display;
-using Engine.Managers;
 using Engine.Utilities;
 using UnityEngine;
 

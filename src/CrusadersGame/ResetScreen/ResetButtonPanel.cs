@@ -1,10 +1,7 @@
 using System;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Graphics;
-using CrusadersGame.Model;
 using Engine.Display;
-using Engine.Managers;
 using Engine.Utilities;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Layout;
 using CrusadersGame.User;
 using Engine.Display;
 using Engine.Utilities;

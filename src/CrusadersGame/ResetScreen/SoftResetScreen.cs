@@ -3,15 +3,12 @@ using Engine.Core;
 using Engine.Dialogs;
 using Engine.Display;
 using Engine.GameScreenController;
-using CrusadersGame.BattlePrompts;
 using CrusadersGame.Defs;
-using CrusadersGame.GameElements;
-using CrusadersGame.Render;
 using CrusadersGame.User;
 
 namespace CrusadersGame.ResetScreen
 {
-    public class SoftResetScreen : GameScreen
+    public class SoftResetScreen : Engine.GameScreenController.GameScreen
     {
         private Drawable background;
         private ResetButtonPanel resetPanel;

@@ -82,7 +82,7 @@ namespace CrusadersGame.SpecialEvent
         {
             this.activeCampaign = activeCampaign;
             this.ReadFrom(details, readTime);
-            EventDispatcher dispatcher = User.UserData.Instance.EventDispatcher;
+            User.UserEventDispatcher dispatcher = User.UserData.Instance.EventDispatcher;
             dispatcher.EventDisplayTokensChanged += EventTokensChanged;
         }
 

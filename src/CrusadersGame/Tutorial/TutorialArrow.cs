@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using Engine.Display;
 using Engine.Dialogs;
-using Engine.Events;
-using Engine.Events.Events;
 using CrusadersGame.GameScreen;
 using Engine.Core;
 using Engine.Utilities;

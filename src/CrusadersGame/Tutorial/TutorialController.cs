@@ -6,7 +6,6 @@ using CrusadersGame.Dialogs.Tutorial;
 using CrusadersGame.Defs;
 using CrusadersGame.FormationAbilities.FormationAbilityArrows;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Monster;
 using CrusadersGame.GameScreen.UIComponents.TopBar;
 using CrusadersGame.GameUtils;
 using Engine.Core;
@@ -1149,7 +1148,7 @@ namespace CrusadersGame.Tutorial
             ConditionDone();
         }
 
-        private void MonsterKilled(ActiveCampaignData d, MonsterDef def, MonsterDamageType damage)
+        private void MonsterKilled(ActiveCampaignData d, MonsterDef def, Monster.MonsterDamageType damage)
         {
             ConditionDone();
         }

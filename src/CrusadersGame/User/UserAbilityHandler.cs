@@ -6,11 +6,8 @@ using CrusadersGame.Defs;
 using CrusadersGame.Effects;
 using Engine.Core;
 using Engine.Utilities;
-using CrusadersGame.Web.Kongregate;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Shops;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.GameScreen.Events;
 using CrusadersGame.Abilities;
 
 namespace CrusadersGame.User

@@ -7,10 +7,7 @@ using CrusadersGame.Effects;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using Engine.Core;
-using CrusadersGame.Web.Kongregate;
-using CrusadersGame.Assets;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.GameScreen.Events;
 
 namespace CrusadersGame.User
 {

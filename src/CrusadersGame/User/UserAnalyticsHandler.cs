@@ -248,7 +248,7 @@ namespace CrusadersGame.User
 
 		protected Dictionary<string, object> GetKongPrestigeEventData(Dictionary<string, object> prestigeData)
 		{
-			Dictionary<string, object> dictStrObj = SafeRead.DictStrObj(prestigeData, "reset_details", null);
+			Dictionary<string, object> dictStrObj = SafeRead.DictStrObj(prestigeData, "reset_details");
 			CampaignDef campaignDefByID = CrusadersGameDataSet.Instance.GetCampaignDefByID(SafeRead.Int(dictStrObj, "campaign_id"));
 			Dictionary<string, object> dictionary = new Dictionary<string, object>();
 			dictionary["type"] = "Campaign " + campaignDefByID.ID;
@@ -275,10 +275,10 @@ namespace CrusadersGame.User
 			}
 			if (dictStrObj.ContainsKey("objective_details"))
 			{
-				Dictionary<string, object> dictStrObj2 = SafeRead.DictStrObj(dictStrObj, "objective_details", null);
+				Dictionary<string, object> dictStrObj2 = SafeRead.DictStrObj(dictStrObj, "objective_details");
 				if (dictStrObj2.ContainsKey("objective_rewards"))
 				{
-					Dictionary<string, object> dictStrObj3 = SafeRead.DictStrObj(dictStrObj2, "objective_rewards", null);
+					Dictionary<string, object> dictStrObj3 = SafeRead.DictStrObj(dictStrObj2, "objective_rewards");
 					// The ruby change stays 0 unless objective_details, objective_rewards and
 					// red_rubies are all present.
 					if (dictStrObj3.ContainsKey("red_rubies"))
@@ -287,7 +287,7 @@ namespace CrusadersGame.User
 					}
 				}
 			}
-			Dictionary<string, object> dictStrObj4 = SafeRead.DictStrObj(dictStrObj, "rewards", null);
+			Dictionary<string, object> dictStrObj4 = SafeRead.DictStrObj(dictStrObj, "rewards");
 			// If the reset rewards hold no idols, the change is reported as 0.
 			dictionary["soft_currency_3_change"] = ((!dictStrObj4.ContainsKey("idols")) ? 0 : SafeRead.Int(dictStrObj4, "idols"));
 			return dictionary;

@@ -280,7 +280,7 @@ namespace CrusadersGame.User
 
                     // A buff whose effect string parses to an action fires that action once and is
                     // not placed on a timer.
-                    if (parser.Action != GameActionType.None)
+                    if (parser.Action != EffectActionParser.ActionType.None)
                     {
                         GameAction action = parser.GetAction(parentUser.ActiveCampaignData);
                         action.Execute(controller);
@@ -350,7 +350,7 @@ namespace CrusadersGame.User
         {
             EffectActionParser parser = new EffectActionParser(def.CurrentEffectString);
 
-            if (parser.Action != GameActionType.None)
+            if (parser.Action != EffectActionParser.ActionType.None)
             {
                 if (def.CanUse)
                 {

@@ -7,7 +7,6 @@ using CrusadersGame.Effects;
 using Engine;
 using Engine.Core;
 using Engine.Network;
-using Engine.Platform;
 
 namespace CrusadersGame.User
 {

@@ -5,6 +5,7 @@ using CrusadersGame.SpecialEvent;
 using Engine;
 using Engine.Core;
 using Engine.Data;
+using Engine.Network;
 using Engine.Utilities;
 using MiniJSON;
 using System;
@@ -1149,8 +1150,9 @@ namespace CrusadersGame.User
 
 		}
 
-		public void SetLastChangelogSeen(int lastChangelogId, RequestResponse callback)
+		public void SetLastChangelogSeen(int lastChangelogId, RequestResponse callback = null)
 		{
+			this.LastChangelogSeen = lastChangelogId;
 			ServerRequests.Instance.SetLastChangelogSeen(lastChangelogId, callback);
 
 		}

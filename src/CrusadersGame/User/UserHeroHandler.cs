@@ -11,7 +11,6 @@ using CrusadersGame.Effects;
 using CrusadersGame.Defs;
 using System.Diagnostics.CodeAnalysis;
 using CrusadersGame.FormationAbilities;
-using Screen = CrusadersGame.GameScreen.Screen;
 
 // ReSharper disable once CheckNamespace
 namespace CrusadersGame.User

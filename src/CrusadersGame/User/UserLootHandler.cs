@@ -7,6 +7,7 @@ namespace CrusadersGame.User
     using CrusadersGame.FormationAbilities;
     using CrusadersGame.GameScreen;
     using Engine;
+    using Engine.Network;
     using Engine.Utilities;
     using CGDS = CrusadersGame.Defs.CrusadersGameDataSet;
     using DE = Engine.Data.DataDef;
@@ -308,7 +309,7 @@ namespace CrusadersGame.User
 
                 // Entries whose action is not a plain Effect, such as formation-ability unlocks,
                 // are left to AddFormationAbilityLootEffects.
-                if (parser.Action != EffectActionParser.ActionType.Effect)
+                if (parser.Action != EffectActionParser.ActionType.None)
                 {
                     continue;
                 }

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Engine.Utilities;
-using Engine.Drawing;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Effects;
 using CrusadersGame.Defs;
-using CrusadersGame.Managers;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace CrusadersGame.User
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Data;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
@@ -54,11 +53,11 @@ namespace CrusadersGame.User
 					int notify = !sale.Properties.ContainsKey("mobile_notification") ? SafeRead.Int(sale.Properties, "notification") : SafeRead.Int(sale.Properties, "mobile_notification");
 					StackDisplayNotification<Sale> notification = new StackDisplayNotification<Sale>();
 					StackDisplayNotificationDef.StackDisplayNotificationType type = StackDisplayNotificationDef.StackDisplayNotificationType.Sale;
-					StackDisplayNotificationDef def = new StackDisplayNotificationDef(type,notify);
+					StackDisplayNotificationDef def = new StackDisplayNotificationDef(type, 0, notify, string.Empty);
 					notification.Init(def, sale);
 					Action<StackDisplayNotification<Sale>> clicked = (StackDisplayNotification<Sale> s) =>
 					{
-						GameDialogs.Instance.ShowShopDialog(controller.ActiveCampaignData, controller);
+						CrusadersGame.Dialogs.GameDialogs.Instance.ShowShopDialog(controller.ActiveCampaignData, controller);
 					};
 					notification.OnClick = clicked;
 					controller.GameScreen.UIController.RightNotificationStack.AddNotification(notification);

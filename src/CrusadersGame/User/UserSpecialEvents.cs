@@ -3,25 +3,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.GameScreen;
-using CrusadersGame.DataManagers;
-using CrusadersGame.GameScreen.Map;
-using Engine.UIControls.GameControls.GameMessages.Handlers;
-using CrusadersGame.GameScreen.StageElements;
 using CrusadersGame;
 using CrusadersGame.Defs;
 using Engine.Utilities;
 using CrusadersGame.GameScreen.UIComponents;
-using Engine.Audio;
-using CrusadersGame.SpecialOffers;
-using CrusadersGame.SpecialOffers.Handlers;
-using Engine.UIControls.GameControls.Notifications;
-using CrusadersGame.Notifications;
-using Crusaders.Framework;
-using Engine.UIControls.DialogControls;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Rewards;
 using CrusadersGame.SpecialEvent;
-using CrusadersGame.Data;
 
 namespace CrusadersGame.User
 {

@@ -1,10 +1,7 @@
 using Engine.Core;
 using Engine.Display;
-using Engine.Sound;
-using Engine.Transitions;
 using Engine.Utilities;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Engine.Dialogs
 {

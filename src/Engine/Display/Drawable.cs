@@ -90,7 +90,12 @@ namespace Engine.Display
 		private bool mouseEnabled = true;
 		private bool mouseChildren = true;
 
-		public object UserData;
+		/// <summary>
+		/// Free data a user of the drawable hangs on it (a CustomSortInfo for depth sorting). Not
+		/// named UserData, which inside every Drawable would hide the CrusadersGame.User.UserData
+		/// class.
+		/// </summary>
+		public object SortInfo;
 
         public float AdditionalSort = 0.0f;
 
@@ -774,7 +779,9 @@ namespace Engine.Display
         {
             List<Rect> ret = new List<Rect>();
             Rect mine = sprite.GetRect();
-            Vector2 accumulated = new Vector2(parentXY.x + x,parentXY.y + y);
+            // The top node's own offset is left out of its own rect too, so getRect is in this
+            // node's frame like its children's rects and ScreenRect maps it through this node.
+            Vector2 accumulated = first ? parentXY : new Vector2(parentXY.x + x,parentXY.y + y);
             mine.x += accumulated.x;
             mine.y += accumulated.y; 
             // Zero-width rects, such as a sprite with no graphic, are left out.
@@ -1201,6 +1208,9 @@ namespace Engine.Display
         public List<Drawable> GetAllDrawablesUnderCoord(int x, int y)
         {
             List<Drawable> list = new List<Drawable>();
+            // A hidden subtree is off screen, extra mouse rects included.
+            if (!sprite.gameObject.activeInHierarchy)
+                return list;
 
             if (mouseChildren)
             {

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 
 namespace Engine.Display
 {
+	public delegate void GUIUpdate();
+
 	/// <summary>
 	/// Calls each object's GUI callback once per GUIEvent. Adds and removes are queued and applied
 	/// only at the start of GUIEvent, so d never changes while it is enumerated.

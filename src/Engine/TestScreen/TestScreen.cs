@@ -4,49 +4,26 @@ using System.Collections.Generic;
 using Engine;
 
 using Engine.Core;
-using Engine.Serialization;
-using Engine.Geom;
-using Engine.Loaders;
 using Engine.GameScreenController;
 using Engine.Display;
-using Engine.Display.Icons;
 using Engine.Display.Filters;
-using Engine.Display.Particles;
-using Engine.Display.Shaders;
 using Engine.Dialogs;
 using Engine.UserLogin;
 using Engine.Utilities;
-using Engine.Command;
 using Engine.Dialogs.EngineStats;
 
 using UnityEngine;
 
 using CrusadersGame;
-using CrusadersGame.Commands;
-using CrusadersGame.GameMessages;
-using CrusadersGame.NetworkCommands.GameNet;
-using CrusadersGame.PetBattle;
-using CrusadersGame.Battle;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
 using CrusadersGame.GameScreen.UIComponents.TopBar;
-using CrusadersGame.HeroBattle;
-using CrusadersGame.HeroBattle.Island;
-using CrusadersGame.HeroBattle.Sword;
-using CrusadersGame.SmartFoxMessages;
-using CrusadersGame.AssetDatabases.UserSettings;
-using CrusadersGame.UserNet.UserConnection.UserCommands;
-using CrusadersGame.UserNet.UserConnection.UserMessages;
 using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.OpenChest;
-using CrusadersGame.AssetDatabases.HeroDatabase;
 using CrusadersGame.Defs;
 
 
 
-using Engine.Aspects.PopUps;
-using Engine.SmartFoxUtility;
 
-using CommandExtensions = Engine.Command.CommandExtensions;
 
 namespace Engine.TestScreen
 {

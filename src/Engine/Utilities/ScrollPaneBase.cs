@@ -1,5 +1,4 @@
 using Engine.Display;
-using Engine.Input;
 using UnityEngine;
 
 namespace Engine.Utilities

@@ -40,6 +40,8 @@ namespace Engine.Utilities
 		}
 	}
 
+	public delegate void SimpleTimerTick();
+
 	/// <summary>
 	/// A frame-driven countdown in seconds with nested pauses, optional looping and a callback when
 	/// the whole-second count changes.

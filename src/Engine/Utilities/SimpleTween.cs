@@ -6,6 +6,9 @@ using UnityEngine;
 
 namespace Engine.Utilities
 {
+	public delegate void SimpleTweenUpdate(float value);
+	public delegate void SimpleTweenFinish();
+
 	/// <summary>
 	/// Animates a float from start to end over a time in seconds using an easing function (t
 	/// elapsed, b start, c change, d duration).

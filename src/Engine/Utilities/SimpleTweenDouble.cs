@@ -3,6 +3,8 @@ using System;
 
 namespace Engine.Utilities
 {
+	public delegate void SimpleTweenDoubleUpdate(double value);
+
 	/// <summary>
 	/// The same as SimpleTween, but with double values, for ranges that float cannot hold
 	/// precisely. Time is still measured in float seconds.

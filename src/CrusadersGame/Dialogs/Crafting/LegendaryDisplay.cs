@@ -10,7 +10,6 @@ using Engine.Utilities;
 
 using CrusadersGame.GameScreen;
 
-using Engine.Rendering;
 using CrusadersGame.GameScreen.Loot;
 
 namespace CrusadersGame.Dialogs.Crafting

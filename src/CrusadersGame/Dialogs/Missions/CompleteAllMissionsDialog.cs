@@ -8,14 +8,10 @@ using Engine.Dialogs;
 using Engine.Utilities;
 using Engine.Core;
 
-using CrusadersGame.Units;
-using CrusadersGame.Missions;
 using CrusadersGame.User;
-using CrusadersGame.Missions.MissionCounters;
 using CrusadersGame.GameScreen;
 
 using CrusadersGame.Defs;
-using CrusadersGame.Dialogs.Dailies;
 
 namespace CrusadersGame.Dialogs.Missions
 {

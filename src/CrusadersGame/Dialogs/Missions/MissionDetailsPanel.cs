@@ -44,7 +44,7 @@ namespace CrusadersGame.Dialogs.Missions
         protected int numHeroes;
 
         protected ColoredGameToolTip tooltip = new ColoredGameToolTip();
-        protected ToolTipData tooltipData = new ToolTipData();
+        protected ToolTipData tooltipData = new ToolTipData(null);
 
         protected Drawable messageBg = new Drawable("UIPhone_NotENoughBG");
         protected Drawable messageText = new Drawable();

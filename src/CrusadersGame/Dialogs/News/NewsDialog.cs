@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
-using CrusadersGame.Localization;
-using CrusadersGame.Screens.MetagameScreen;
 using CrusadersGame.User;
 using Engine.Display;
 using Engine.Dialogs;

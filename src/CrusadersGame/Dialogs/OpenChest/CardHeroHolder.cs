@@ -1,9 +1,7 @@
 using Engine.Display;
 using UnityEngine;
 using Engine.Utilities;
-using CrusadersGame.Game;
 using CrusadersGame.Defs;
-using Engine.Managers;
 
 namespace CrusadersGame.Dialogs.OpenChest
 {

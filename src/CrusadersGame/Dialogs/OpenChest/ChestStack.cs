@@ -2,7 +2,6 @@ using CrusadersGame.Defs;
 using Engine.Display;
 using Engine.Utilities;
 using System;
-using TeamUtility.IO;
 using UnityEngine;
 
 namespace CrusadersGame.Dialogs.OpenChest

@@ -6,7 +6,6 @@ using Engine.Core;
 using Engine.Display;
 using Engine.Display.Filters;
 using Engine.Dialogs;
-using Engine.Sound;
 using Engine.Utilities;
 using UnityEngine;
 

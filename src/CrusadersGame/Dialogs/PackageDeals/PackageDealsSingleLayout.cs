@@ -3,19 +3,11 @@ using System.Collections.Generic;
 using Engine.Dialogs;
 using Engine.Display;
 using Engine.Utilities;
-using Engine.Localization;
-using Engine.Input;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
 using Engine.Core;
-using CrusadersGame.UserData;
-using CrusadersGame.Defs.Store;
-using Ionic.Zip;
 using CrusadersGame.User;
-using CrusadersGame.Types;
-using CrusadersGame.GameScreen.Engine_UO;
 using System;
-using CrusadersGame.Dialogs.Modals;
 
 namespace CrusadersGame.Dialogs.PackageDeals
 {

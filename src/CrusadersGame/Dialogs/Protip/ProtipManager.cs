@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Engine.Dialogs;
 using CrusadersGame.GameScreen;
-using Engine.Tween;
 using Engine.Utilities;
 using Engine.Core;
 using CrusadersGame.Defs;

@@ -3,8 +3,6 @@ using Engine.Core;
 using Engine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using Kongregate;
-using Engine.Events;
 using CrusadersGame.GameScreen.UIComponents;
 using UnityEngine;
 using Engine.Dialogs;

@@ -2,8 +2,6 @@ using Engine.Core;
 using Engine.Display;
 using Engine.Dialogs;
 using Engine.Utilities;
-using Engine.Events;
-using Engine.Input;
 
 using CrusadersGame.Defs;
 using CrusadersGame.User;

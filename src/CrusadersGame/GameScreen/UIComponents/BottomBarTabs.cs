@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CrusadersGame.Data;
 using CrusadersGame.Defs;
 using Engine.Utilities;
 using Engine.Display;

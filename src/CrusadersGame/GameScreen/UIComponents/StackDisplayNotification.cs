@@ -2,19 +2,15 @@ using CrusadersGame.Defs;
 namespace CrusadersGame.GameScreen.UIComponents
 {
     using System;
-    using Controllers;
     using Defs;
     using Engine.Display;
-    using Engine.Events;
-    using Engine.Util;
-    using Engine.Utility;
     using UnityEngine;
 
     /// <summary>
     /// A notification card whose parts depend on its type: Golden shows icon, text and close
     /// button, Event shows a count with a drop shadow.
     /// </summary>
-    public class StackDisplayNotification : Drawable
+    public class StackDisplayNotificationBase : Drawable
     {
         private NotificationStackDisplay parentStack;
         private Engine.Display.DrawableButton closeButton = new Engine.Display.DrawableButton("UI_CloseButton", string.Empty);
@@ -27,15 +23,15 @@ namespace CrusadersGame.GameScreen.UIComponents
         private StackDisplayNotificationDef.StackDisplayNotificationType type;
         protected StackDisplayNotificationDef def;
 
-        public Action<StackDisplayNotification> OnClose;
+        public Action<StackDisplayNotificationBase> OnClose;
 
-        public Action<StackDisplayNotification> OnClick;
+        public Action<StackDisplayNotificationBase> OnClick;
 
-        public Action<StackDisplayNotification> OnClosed;
+        public Action<StackDisplayNotificationBase> OnClosed;
 
-        public Action<StackDisplayNotification> GraphicChanged;
+        public Action<StackDisplayNotificationBase> GraphicChanged;
 
-        public StackDisplayNotification()
+        public StackDisplayNotificationBase()
         {
             // Child offsets are negative, so the card is laid out to the left of its own origin.
             this.icon.X = -169;

@@ -3,7 +3,6 @@ using Engine.Core;
 using Engine.Display;
 using Engine.Utilities;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace CrusadersGame.Tutorial.Blockers
 {

@@ -1,8 +1,6 @@
-using CrusadersGame.Display;
 using Engine.Core;
 using Engine.Display;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace CrusadersGame.Tutorial.Blockers
 {

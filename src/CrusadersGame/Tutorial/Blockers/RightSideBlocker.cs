@@ -1,11 +1,7 @@
-using CrusadersGame.Controllers;
-using CrusadersGame.Display;
-using CrusadersGame.StoryPath;
 using Engine.Core;
 using Engine.Display;
 using Engine.Utilities;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace CrusadersGame.Tutorial.Blockers
 {

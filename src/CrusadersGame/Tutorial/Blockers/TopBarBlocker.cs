@@ -3,7 +3,6 @@ using CrusadersGame.GameScreen.UIComponents;
 using Engine.Core;
 using Engine.Display;
 using Engine.Utilities;
-using UnityEngine.EventSystems;
 using UnityEngine;
 
 namespace CrusadersGame.Tutorial.Blockers

@@ -84,7 +84,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       // Passing no hero builds the tooltip from the ability alone.
       this.toolTipData.BuildFrom(this.abilityDef, (Hero) null);
       this.coloredGameToolTip.Init(this.toolTipData);
-      this.coloredGameToolTip.Show(Engine.Dialogs.DialogManager.Instance.GetUILayer(), (float) this.ScreenX, (float) this.ScreenY);
+      this.coloredGameToolTip.Show(Engine.Dialogs.DialogManager.Instance.GetUILayer(), this.ScreenX, this.ScreenY);
     }
 
     private void HideToolTip(global::Engine.Display.Drawable e)

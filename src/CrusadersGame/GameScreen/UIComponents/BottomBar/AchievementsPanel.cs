@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Engine.Utilities;
 using CrusadersGame.Defs;
-using CrusadersGame.Animations;
-using CrusadersGame.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

@@ -1,5 +1,4 @@
 using Engine.Display;
-using Engine.UIComponents;
 using Engine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

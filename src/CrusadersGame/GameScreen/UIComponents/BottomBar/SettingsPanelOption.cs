@@ -18,7 +18,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		#region Variables
 		public Action OnClick;
 		private DrawableButton button;
-		private Drawable icon = new UniformScaledGraphic(50,50);
+		private UniformScaledGraphic icon = new UniformScaledGraphic(50,50);
 		private Drawable title = new Drawable();
 		private bool isToggle;
 		/// <summary>

@@ -1,7 +1,6 @@
 using Engine.Display;
 using Engine.Utilities;
 using CrusadersGame.Defs;
-using Data;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

@@ -3,7 +3,6 @@ using Engine.Core;
 using Engine.Display;
 using Engine.Utilities;
 using CrusadersGame.Defs;
-using Data;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

@@ -1,7 +1,6 @@
 using System;
 using CrusadersGame.Defs;
 using Engine.Display;
-using Engine.Dialogs.View;
 using UnityEngine;
 using Engine.Dialogs;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Engine.Display;
 using CrusadersGame.Defs;
-using CrusadersGame.UIComponents;
 using CrusadersGame.GameScreen.UIComponents;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using Engine.Animations;
 using Engine.Display;
 using Engine.Dialogs;
 using Engine.Utilities;

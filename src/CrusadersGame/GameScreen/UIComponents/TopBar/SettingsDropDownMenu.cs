@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using Engine.Display;
 using Engine.Utilities;
 using System;
-using SimpleJSON;
 using Engine.Core;
-using CrusadersGame.GameScreen.UIComponents.Backgrounds;
 using CrusadersGame;
-using CrusadersGame.Utilities;
-using CrusadersGame.GameScreen.UIComponents.ItemBoxes;
 using CrusadersGame.Dialogs;
 
 namespace CrusadersGame.GameScreen.UIComponents.TopBar

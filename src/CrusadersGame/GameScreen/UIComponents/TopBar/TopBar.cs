@@ -1,18 +1,14 @@
 using System;
 using System.Timers;
 using UnityEngine;
-using Engine.Events;
 using Engine.Display;
 using Engine.Utilities;
 using Engine.Dialogs;
 using CrusadersGame.Dialogs;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
-using Engine.Sounds;
 using Engine.Core;
-using Belvemex.Quests;
 using Engine;
-using CrusadersGame.Data;
 
 
 namespace CrusadersGame.GameScreen.UIComponents.TopBar

@@ -1,0 +1,104 @@
+using System;
+using CrusadersGame.User;
+using Engine.Display;
+using Engine.Utilities;
+using UnityEngine;
+
+namespace CrusadersGame.Dialogs.Shop
+{
+	/// <summary>
+	/// One item of the shop's list: its name, how many chests it gives and its price, as a
+	/// radio button (only the selected one is lit). A click calls OnClick.
+	/// </summary>
+	public class ShopItemRadioButton : Drawable
+	{
+		public Action OnClick;
+
+		protected Drawable background = new Drawable("UI_RoundedBrownAlphaBox");
+		protected Drawable radio = new Drawable("UI_RadioButton");
+		protected Drawable nameText = new Drawable();
+		protected Drawable costText = new Drawable();
+
+		private UserChestHandler.ChestData details;
+		private bool selected;
+
+		public ShopItemRadioButton()
+		{
+			background.NineRect = Drawable.DefaultNineRect;
+			background.Width = 300;
+			background.Height = 50;
+			addChild(background);
+
+			radio.X = 10;
+			radio.Y = 12;
+			addChild(radio);
+
+			nameText.X = 40;
+			nameText.Y = 5;
+			addChild(nameText);
+
+			costText.X = 40;
+			costText.Y = 27;
+			addChild(costText);
+
+			MouseChildren = false;
+			Events.MouseClick += Clicked;
+			Selected = false;
+		}
+
+		public UserChestHandler.ChestData Details
+		{
+			get { return details; }
+		}
+
+		public bool Selected
+		{
+			get { return selected; }
+			set
+			{
+				selected = value;
+				radio.gotoAndStop(selected ? 1 : 0);
+				background.Tint = selected ? Color.yellow : Color.white;
+			}
+		}
+
+		/// <summary>
+		/// rareChestCount includes a sale's bonus chests; hasSale shows the count in green.
+		/// </summary>
+		public virtual void Init(UserChestHandler.ChestData details, int rareChestCount, bool hasSale)
+		{
+			this.details = details;
+
+			string name = details.Name;
+			if (rareChestCount > 0)
+			{
+				name += " (" + rareChestCount + " chests)";
+			}
+			nameText.Tint = hasSale ? Color.green : Color.white;
+			nameText.SetText(name, "Grobold16", "left", 1f);
+
+			string cost;
+			if (details.Rubies)
+			{
+				cost = Utils.FormatNumber(details.Cost) + " rubies";
+			}
+			else if (details.Tokens)
+			{
+				cost = Utils.FormatNumber(details.Cost) + " tokens";
+			}
+			else
+			{
+				cost = details.Description;
+			}
+			costText.SetText(cost, "Verdana14", "left", 1f);
+		}
+
+		private void Clicked(Drawable d)
+		{
+			if (OnClick != null)
+			{
+				OnClick();
+			}
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CrusadersGame.GameScreen
+{
+	/// <summary>
+	/// Put in a Drawable's UserData to give it a fixed depth in the formation's custom sorting.
+	/// </summary>
+	public class CustomSortInfo
+	{
+		public double SortValue;
+	}
+}

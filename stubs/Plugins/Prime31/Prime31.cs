@@ -1,0 +1,221 @@
+// Stand-in for the Prime31 app-store billing plug-in (IAP, GoogleIAB, GoogleIABManager,
+// GooglePurchase, IAPProduct). There is no store: product data is the configured list
+// (IAP.ConfiguredProducts, empty unless the host or a test fills it) and no purchase ever
+// completes: on Android a purchase raises GoogleIABManager.purchaseFailedEvent on the next frame,
+// and the completion handler, if any, is told it failed.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Internal;
+
+namespace Prime31
+{
+    public class IAPProduct
+    {
+        public string productId;
+        public string title;
+        public string price;
+        public string description;
+        public string currencySymbol;
+        public string currencyCode;
+        public long priceInMicros;
+
+        public IAPProduct()
+        {
+        }
+
+        public IAPProduct(string productId, string title, string description, string price, string currencyCode, long priceInMicros)
+        {
+            this.productId = productId;
+            this.title = title;
+            this.description = description;
+            this.price = price;
+            this.currencyCode = currencyCode;
+            this.priceInMicros = priceInMicros;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("<IAPProduct> ID: {0}, title: {1}, description: {2}, price: {3}, currencyCode: {4}", productId, title, description, price, currencyCode);
+        }
+    }
+
+    public class GooglePurchase
+    {
+        public enum GooglePurchaseState
+        {
+            Purchased = 0,
+            Canceled = 1,
+            Refunded = 2
+        }
+
+        public string packageName;
+        public string orderId;
+        public string productId;
+        public string developerPayload;
+        public string type;
+        public long purchaseTime;
+        public GooglePurchaseState purchaseState;
+        public string purchaseToken;
+        public string signature;
+        public string originalJson;
+    }
+
+    public static class GoogleIAB
+    {
+        private static bool logging;
+
+        public static void enableLogging(bool shouldEnable)
+        {
+            logging = shouldEnable;
+        }
+
+        public static void init(string publicKey)
+        {
+            Log("GoogleIAB.init");
+        }
+
+        public static void queryInventory(string[] skus)
+        {
+            Log("GoogleIAB.queryInventory: " + string.Join(",", skus ?? new string[0]));
+        }
+
+        public static void purchaseProduct(string sku)
+        {
+            purchaseProduct(sku, string.Empty);
+        }
+
+        public static void purchaseProduct(string sku, string developerPayload)
+        {
+            Debug.Log("GoogleIAB: purchase of " + sku + " cannot complete (no store on this device)");
+            HostLoop.Post(() => GoogleIABManager.RaisePurchaseFailed("Purchase of " + sku + " failed: billing is not available on this device", GoogleIABManager.BILLING_RESPONSE_RESULT_BILLING_UNAVAILABLE));
+        }
+
+        public static void consumeProduct(string sku)
+        {
+            Debug.Log("GoogleIAB: consume " + sku + ": nothing owned");
+            HostLoop.Post(() => GoogleIABManager.RaiseConsumeFailed("Item not owned: " + sku));
+        }
+
+        private static void Log(string message)
+        {
+            if (logging)
+            {
+                Debug.Log(message);
+            }
+        }
+    }
+
+    public class GoogleIABManager : MonoBehaviour
+    {
+        public const int BILLING_RESPONSE_RESULT_USER_CANCELED = 1;
+        public const int BILLING_RESPONSE_RESULT_BILLING_UNAVAILABLE = 3;
+
+        public static event Action billingSupportedEvent;
+        public static event Action<string> billingNotSupportedEvent;
+        public static event Action<List<GooglePurchase>, List<IAPProduct>> queryInventorySucceededEvent;
+        public static event Action<string> queryInventoryFailedEvent;
+        public static event Action<string, string> purchaseCompleteAwaitingVerificationEvent;
+        public static event Action<GooglePurchase> purchaseSucceededEvent;
+        public static event Action<string, int> purchaseFailedEvent;
+        public static event Action<GooglePurchase> consumePurchaseSucceededEvent;
+        public static event Action<string> consumePurchaseFailedEvent;
+
+        internal static void RaisePurchaseFailed(string message, int response)
+        {
+            Action<string, int> handler = purchaseFailedEvent;
+            if (handler != null)
+            {
+                handler(message, response);
+            }
+        }
+
+        internal static void RaiseConsumeFailed(string message)
+        {
+            Action<string> handler = consumePurchaseFailedEvent;
+            if (handler != null)
+            {
+                handler(message);
+            }
+        }
+
+        internal static void RaiseBillingNotSupported(string message)
+        {
+            Action<string> handler = billingNotSupportedEvent;
+            if (handler != null)
+            {
+                handler(message);
+            }
+        }
+    }
+
+    /// <summary>Prime31's cross-platform billing front (Google Play on Android, StoreKit on iOS).</summary>
+    public static class IAP
+    {
+        /// <summary>Host/test setting: the store's product data that requestProductData answers with.</summary>
+        public static List<IAPProduct> ConfiguredProducts { get; set; } = new List<IAPProduct>();
+
+        /// <summary>Purchases the Android store still holds; none here.</summary>
+        public static List<GooglePurchase> androidPurchasedItems;
+
+        public static void init(string androidPublicKey)
+        {
+            Debug.Log("IAP.init");
+            if (Application.platform == RuntimePlatform.Android)
+            {
+                GoogleIAB.init(androidPublicKey);
+            }
+        }
+
+        /// <summary>Answers on the next frame with the configured products whose id was asked for.</summary>
+        public static void requestProductData(string[] iosProductIdentifiers, string[] androidSkus, Action<List<IAPProduct>> completionHandler)
+        {
+            string[] asked = Application.platform == RuntimePlatform.IPhonePlayer ? iosProductIdentifiers : androidSkus;
+            HashSet<string> wanted = new HashSet<string>(asked ?? new string[0]);
+            List<IAPProduct> products = new List<IAPProduct>();
+            foreach (IAPProduct product in ConfiguredProducts ?? new List<IAPProduct>())
+            {
+                if (wanted.Contains(product.productId))
+                {
+                    products.Add(product);
+                }
+            }
+            Debug.Log("IAP.requestProductData: " + products.Count + " product(s)");
+            if (completionHandler != null)
+            {
+                HostLoop.Post(() => completionHandler(products));
+            }
+        }
+
+        /// <summary>No purchase completes: the store reports failure on the next frame.</summary>
+        public static void purchaseConsumableProduct(string productId, Action<bool, string> completionHandler)
+        {
+            string error = "Purchase of " + productId + " failed: billing is not available on this device";
+            Debug.Log("IAP.purchaseConsumableProduct: " + productId + " cannot complete (no store on this device)");
+            HostLoop.Post(() =>
+            {
+                if (Application.platform == RuntimePlatform.Android)
+                {
+                    GoogleIABManager.RaisePurchaseFailed(error, GoogleIABManager.BILLING_RESPONSE_RESULT_BILLING_UNAVAILABLE);
+                }
+                if (completionHandler != null)
+                {
+                    completionHandler(false, error);
+                }
+            });
+        }
+
+        public static void purchaseNonconsumableProduct(string productId, Action<bool, string> completionHandler)
+        {
+            purchaseConsumableProduct(productId, completionHandler);
+        }
+
+        public static void restoreCompletedTransactions(Action<string> completionHandler)
+        {
+            if (completionHandler != null)
+            {
+                HostLoop.Post(() => completionHandler(null));
+            }
+        }
+    }
+}
