@@ -190,6 +190,7 @@ namespace CrusadersGame.GameScreen
 
 			userData.InitActive(this);
 			CurrentRules.InitActive(this);
+			activeCampaignData.EventDispatcher.HeroPurchased += HeroPurchased;
 
 			if (activeCampaignData.CurrentArea != null)
 			{
@@ -214,6 +215,7 @@ namespace CrusadersGame.GameScreen
 				tutorialBlocker.Deactivate();
 			}
 			tutorialDoneActions.Clear();
+			activeCampaignData.EventDispatcher.HeroPurchased -= HeroPurchased;
 
 			pauseTimer.Stop();
 			tutorialPauses = 0;
@@ -237,6 +239,17 @@ namespace CrusadersGame.GameScreen
 			area.Update(timeElapsed);
 			gooberManager.Update(timeElapsed);
 			UpdateDepths();
+		}
+
+		/// <summary>
+		/// A crusader hired for the first time takes a free place in the formation.
+		/// </summary>
+		private void HeroPurchased(ActiveCampaignData e, Hero hero)
+		{
+			if (hero.Benched)
+			{
+				formation.PlaceInAvailableSlot(hero);
+			}
 		}
 
 		private void Resize(int width, int height)

@@ -183,7 +183,7 @@ namespace Engine.Core
 		public void DisplayCannotLoadDataMessage()
 		{
 			DialogManager.Instance.ShowMessageBox("Unable to load your game from the server. Check your internet connection and try again.",
-				"Reload", string.Empty, (reload) => { ClearAndReload(); }, 400, 200);
+				string.Empty, "Reload", (notUsed) => { ClearAndReload(); }, 400, 200);
 		}
 
 		public void OpenSupportURL()

@@ -72,7 +72,7 @@ namespace Engine.Data
               tryLoadingLocal = true;
               // The reply goes to ConfirmChecksum, which falls back to a full download if the
               // checksum fails.
-              ServerRequestsEngine.Instance.GetDefinitionsCall(ConfirmChecksum, string.Empty + SafeRead.Long(cachedDefinitions, "checksum"));
+              ServerRequestsEngine.Instance.GetDefinitionsCall(ConfirmChecksum, "&definitions_checksum=" + SafeRead.Long(cachedDefinitions, "checksum"));
             }
           }
         }

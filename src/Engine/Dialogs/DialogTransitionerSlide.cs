@@ -5,8 +5,9 @@ using Engine.Utilities;
 namespace Engine.Dialogs
 {
 	/// <summary>
-	/// The default transition: the dialog is centred on the screen by its DialogWidth and
-	/// DialogHeight, slides down into place from above the top edge and slides back up to leave.
+	/// The default transition: the dialog is centred on the screen, slides down into place from
+	/// above the top edge and slides back up to leave. Its size is DialogWidth and DialogHeight,
+	/// or what it holds where those are not set.
 	/// </summary>
 	public class DialogTransitionerSlide : DialogTransitioner
 	{
@@ -16,16 +17,21 @@ namespace Engine.Dialogs
 
 		public override void TransitionIn(Action onDone = null)
 		{
-			dialog.X = (GameSettings.ScreenWidth - dialog.DialogWidth) / 2;
-			float endY = (GameSettings.ScreenHeight - dialog.DialogHeight) / 2;
-			dialog.Y = -dialog.DialogHeight;
+			float width = dialog.DialogWidth > 0 ? dialog.DialogWidth : dialog.Width;
+			float height = dialog.DialogHeight > 0 ? dialog.DialogHeight : dialog.Height;
 
-			Run((v) => { dialog.Y = v; }, SimpleTween.TweenType.QuadEaseOut, -dialog.DialogHeight, endY, onDone);
+			dialog.X = (int)((GameSettings.ScreenWidth - width) / 2);
+			float endY = (int)((GameSettings.ScreenHeight - height) / 2);
+			dialog.Y = -height;
+
+			Run((v) => { dialog.Y = v; }, SimpleTween.TweenType.QuadEaseOut, -height, endY, onDone);
 		}
 
 		public override void TransitionOut(Action onDone = null)
 		{
-			Run((v) => { dialog.Y = v; }, SimpleTween.TweenType.QuadEaseIn, dialog.Y, -dialog.DialogHeight, onDone);
+			float height = dialog.DialogHeight > 0 ? dialog.DialogHeight : dialog.Height;
+
+			Run((v) => { dialog.Y = v; }, SimpleTween.TweenType.QuadEaseIn, dialog.Y, -height, onDone);
 		}
 	}
 }
