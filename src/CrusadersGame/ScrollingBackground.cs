@@ -99,9 +99,13 @@ namespace CrusadersGame
 			}
 		}
 
+		/// <summary>
+		/// Scrolls on while the formation walks; it stands still while paused here or while the
+		/// game is paused.
+		/// </summary>
 		public void Update(float timeElapsed)
 		{
-			if (paused || timeElapsed <= 0)
+			if (paused || timeElapsed <= 0 || (controller != null && controller.Paused))
 			{
 				return;
 			}

@@ -45,6 +45,11 @@ namespace Player
 			cameraObject.AddComponent<UnityEngine.Camera>();
 			Camera = cameraObject.AddComponent<OrthoCamera>();
 
+			// The scene's plug-in object that the permissions manager finds; the device has granted
+			// the phone-state permission before, so loading does not stop to ask.
+			new GameObject("PermissionsPlugin").AddComponent<PermissionsPluginInterface>();
+			PermissionsPluginInterface.GrantedPermissions.Add(PermissionsPluginInterface.Permission_READ_PHONE_STATE);
+
 			GameObject gameObject = new GameObject("Game");
 			Main = gameObject.AddComponent<GameMain>();
 			Main.ServerURL = serverUrl;

@@ -1,9 +1,10 @@
-// Stand-in for UnityEngine.Color32 (Unity's RGBA byte colour value type); computes for real.
+// Stand-in for UnityEngine.Color32 (Unity's RGBA byte colour value type); converts to and from
+// Color for real.
 using System;
 
 namespace UnityEngine
 {
-    public struct Color32 : IEquatable<Color32>
+    public struct Color32
     {
         public byte r;
         public byte g;
@@ -31,21 +32,6 @@ namespace UnityEngine
         private static byte ToByte(float f)
         {
             return (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-        }
-
-        public static Color32 Lerp(Color32 a, Color32 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
-        }
-
-        public bool Equals(Color32 other) { return r == other.r && g == other.g && b == other.b && a == other.a; }
-        public override bool Equals(object other) { return other is Color32 && Equals((Color32)other); }
-        public override int GetHashCode() { return (r << 24) | (g << 16) | (b << 8) | a; }
-
-        public override string ToString()
-        {
-            return string.Format("RGBA({0}, {1}, {2}, {3})", r, g, b, a);
         }
     }
 }

@@ -1,9 +1,6 @@
-// Stand-in for UnityEngine.Component and UnityEngine.Behaviour (parts of a GameObject). Component
-// reaches its gameObject, transform and sibling components; Behaviour adds enabled, which raises
-// OnEnable/OnDisable through the host loop as in Unity.
-using System;
-using System.Collections.Generic;
-
+// Stand-in for UnityEngine.Component and UnityEngine.Behaviour (parts of a GameObject). A
+// Component reaches its gameObject, transform and sibling components; Behaviour adds enabled,
+// which raises OnEnable/OnDisable through the host loop as in Unity.
 namespace UnityEngine
 {
     public class Component : Object
@@ -13,12 +10,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return gameObjectRef; } }
 
         public Transform transform { get { return gameObjectRef == null ? null : gameObjectRef.transform; } }
-
-        public string tag
-        {
-            get { return gameObjectRef.tag; }
-            set { gameObjectRef.tag = value; }
-        }
 
         internal override string GetObjectName()
         {
@@ -37,29 +28,9 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag) { return gameObjectRef.CompareTag(tag); }
-
-        public T GetComponent<T>() { return gameObjectRef.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObjectRef.GetComponent(type); }
-        public Component GetComponent(string type) { return gameObjectRef.GetComponent(type); }
-        public T[] GetComponents<T>() { return gameObjectRef.GetComponents<T>(); }
-        public Component[] GetComponents(Type type) { return gameObjectRef.GetComponents(type); }
-        public void GetComponents<T>(List<T> results) { gameObjectRef.GetComponents(results); }
-        public T GetComponentInChildren<T>() { return gameObjectRef.GetComponentInChildren<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return gameObjectRef.GetComponentInChildren<T>(includeInactive); }
-        public Component GetComponentInChildren(Type type) { return gameObjectRef.GetComponentInChildren(type); }
-        public T[] GetComponentsInChildren<T>() { return gameObjectRef.GetComponentsInChildren<T>(); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObjectRef.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() { return gameObjectRef.GetComponentInParent<T>(); }
-
-        public void SendMessage(string methodName) { gameObjectRef.SendMessage(methodName); }
-        public void SendMessage(string methodName, object value) { gameObjectRef.SendMessage(methodName, value); }
-        public void SendMessage(string methodName, object value, SendMessageOptions options) { gameObjectRef.SendMessage(methodName, value, options); }
-
-        internal void MarkDestroyed()
+        public T GetComponent<T>()
         {
-            destroyed = true;
-            destroyPending = false;
+            return gameObjectRef.GetComponent<T>();
         }
 
         internal override void DestroyNow()
@@ -73,7 +44,7 @@ namespace UnityEngine
                 Internal.HostLoop.ComponentDestroyed(this, gameObjectRef.activeInHierarchy);
                 gameObjectRef.components.Remove(this);
             }
-            MarkDestroyed();
+            destroyed = true;
         }
     }
 
@@ -86,12 +57,11 @@ namespace UnityEngine
             get { return enabledValue; }
             set
             {
-                if (value == enabledValue)
+                if (value != enabledValue)
                 {
-                    return;
+                    enabledValue = value;
+                    Internal.HostLoop.BehaviourEnabledChanged(this, value);
                 }
-                enabledValue = value;
-                Internal.HostLoop.BehaviourEnabledChanged(this, value);
             }
         }
 

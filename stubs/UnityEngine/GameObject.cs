@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine.GameObject (a scene object holding components). Kept in an in-memory
-// scene: AddComponent (runs Awake/OnEnable at once when active, as Unity does), GetComponent*,
-// Find, SetActive/activeSelf/activeInHierarchy, tag and layer. Nothing is drawn.
+// Stand-in for UnityEngine.GameObject (a scene object holding components), kept in an in-memory
+// scene: AddComponent (Awake/OnEnable run at once when the object is active, as in Unity),
+// GetComponent, Find, SetActive/activeSelf/activeInHierarchy. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -8,22 +8,11 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
-    }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         private readonly Transform transformComponent;
         private bool activeSelfValue = true;
-
-        public GameObject()
-            : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -33,24 +22,10 @@ namespace UnityEngine
             Internal.Scene.Register(this);
         }
 
-        public GameObject(string name, params Type[] components)
-            : this(name)
-        {
-            foreach (Type type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         public Transform transform { get { return transformComponent; } }
 
-        public GameObject gameObject { get { return this; } }
-
-        public string tag { get; set; } = "Untagged";
-
+        /// <summary>The Unity layer (which cameras see it); only kept here.</summary>
         public int layer { get; set; }
-
-        public bool isStatic { get; set; }
 
         public bool activeSelf { get { return activeSelfValue; } }
 
@@ -67,13 +42,6 @@ namespace UnityEngine
             }
         }
 
-        [Obsolete("GameObject.active is obsolete. Use GameObject.SetActive(), GameObject.activeSelf or GameObject.activeInHierarchy.")]
-        public bool active
-        {
-            get { return activeInHierarchy; }
-            set { SetActive(value); }
-        }
-
         public void SetActive(bool value)
         {
             if (value == activeSelfValue)
@@ -82,49 +50,22 @@ namespace UnityEngine
             }
             bool wasActive = activeInHierarchy;
             activeSelfValue = value;
-            bool isActive = activeInHierarchy;
-            if (wasActive != isActive)
+            if (wasActive != activeInHierarchy)
             {
-                Internal.HostLoop.HierarchyActivationChanged(this, isActive);
+                Internal.HostLoop.HierarchyActivationChanged(this, !wasActive);
             }
-        }
-
-        [Obsolete("gameObject.SetActiveRecursively() is obsolete. Use GameObject.SetActive(), which is now inherited by children.")]
-        public void SetActiveRecursively(bool state)
-        {
-            SetActive(state);
-        }
-
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
         }
 
         public T AddComponent<T>() where T : Component
         {
-            return (T)AddComponent(typeof(T));
-        }
-
-        public Component AddComponent(Type componentType)
-        {
-            if (componentType == typeof(Transform))
-            {
-                Debug.LogWarning("Can't add component 'Transform' to " + name + " because such a component is already added to the game object!");
-                return null;
-            }
-            if (componentType.IsAbstract || !typeof(Component).IsAssignableFrom(componentType))
-            {
-                Debug.LogError("AddComponent: '" + componentType.Name + "' is not a concrete Component type.");
-                return null;
-            }
-            Component component = CreateComponent(componentType);
+            Component component = CreateComponent(typeof(T));
             components.Add(component);
             Internal.HostLoop.ComponentAdded(component);
-            return component;
+            return (T)component;
         }
 
         /// <summary>
-        /// Creates the component with gameObject already set, so field initialisers and the
+        /// Makes the component with gameObject already set, so that field initialisers and the
         /// constructor can reach gameObject and transform as in Unity.
         /// </summary>
         private Component CreateComponent(Type componentType)
@@ -132,10 +73,6 @@ namespace UnityEngine
             Component component = (Component)RuntimeHelpers.GetUninitializedObject(componentType);
             component.gameObjectRef = this;
             ConstructorInfo ctor = componentType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (ctor == null)
-            {
-                throw new MissingMethodException(componentType.FullName + " has no parameterless constructor.");
-            }
             try
             {
                 ctor.Invoke(component, null);
@@ -144,139 +81,14 @@ namespace UnityEngine
             {
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
             }
-            component.gameObjectRef = this;
             return component;
         }
 
         public T GetComponent<T>()
         {
-            return (T)(object)GetComponent(typeof(T));
-        }
-
-        public Component GetComponent(Type type)
-        {
-            for (int i = 0; i < components.Count; i++)
+            foreach (Component c in components)
             {
-                Component c = components[i];
-                if (!c.destroyed && type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
-        public Component GetComponent(string type)
-        {
-            for (int i = 0; i < components.Count; i++)
-            {
-                Component c = components[i];
-                if (!c.destroyed && (c.GetType().Name == type || c.GetType().FullName == type))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            List<T> result = new List<T>();
-            CollectComponents(typeof(T), result);
-            return result.ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> result = new List<Component>();
-            CollectComponents(type, result);
-            return result.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            CollectComponents(typeof(T), results);
-        }
-
-        private void CollectComponents<T>(Type type, List<T> result)
-        {
-            for (int i = 0; i < components.Count; i++)
-            {
-                Component c = components[i];
-                if (!c.destroyed && type.IsInstanceOfType(c))
-                {
-                    result.Add((T)(object)c);
-                }
-            }
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        }
-
-        public Component GetComponentInChildren(Type type)
-        {
-            return GetComponentInChildren(type, false);
-        }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            if (includeInactive || activeInHierarchy)
-            {
-                Component own = GetComponent(type);
-                if (own != null)
-                {
-                    return own;
-                }
-            }
-            foreach (Transform child in transformComponent.children)
-            {
-                Component found = child.gameObject.GetComponentInChildren(type, includeInactive);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            List<T> result = new List<T>();
-            CollectInChildren(typeof(T), includeInactive, result);
-            return result.ToArray();
-        }
-
-        private void CollectInChildren<T>(Type type, bool includeInactive, List<T> result)
-        {
-            if (includeInactive || activeInHierarchy)
-            {
-                CollectComponents(type, result);
-            }
-            foreach (Transform child in transformComponent.children)
-            {
-                child.gameObject.CollectInChildren(type, includeInactive, result);
-            }
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transformComponent; t != null; t = t.parent)
-            {
-                Component c = t.gameObject.GetComponent(typeof(T));
-                if (c != null)
+                if (!c.destroyed && c is T)
                 {
                     return (T)(object)c;
                 }
@@ -284,76 +96,10 @@ namespace UnityEngine
             return default(T);
         }
 
-        public void SendMessage(string methodName)
-        {
-            SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            SendMessage(methodName, null, options);
-        }
-
-        /// <summary>Calls the named method on every MonoBehaviour of this object, as Unity does.</summary>
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool received = false;
-            foreach (Component c in components.ToArray())
-            {
-                MonoBehaviour b = c as MonoBehaviour;
-                if (b == null || c.destroyed)
-                {
-                    continue;
-                }
-                if (Internal.HostLoop.InvokeByName(b, methodName, value))
-                {
-                    received = true;
-                }
-            }
-            if (!received && options == SendMessageOptions.RequireReceiver)
-            {
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-            }
-        }
-
+        /// <summary>The first active GameObject with this name, in creation order.</summary>
         public static GameObject Find(string name)
         {
             return Internal.Scene.FindGameObject(name);
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            return FindGameObjectWithTag(tag);
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Internal.Scene.GameObjects)
-            {
-                if (go.activeInHierarchy && go.tag == tag)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> result = new List<GameObject>();
-            foreach (GameObject go in Internal.Scene.GameObjects)
-            {
-                if (go.activeInHierarchy && go.tag == tag)
-                {
-                    result.Add(go);
-                }
-            }
-            return result.ToArray();
         }
 
         internal override void DestroyNow()
@@ -362,7 +108,7 @@ namespace UnityEngine
             {
                 return;
             }
-            foreach (Transform child in new List<Transform>(transformComponent.children))
+            foreach (Transform child in transformComponent.children.ToArray())
             {
                 child.gameObject.DestroyNow();
             }
@@ -370,10 +116,10 @@ namespace UnityEngine
             foreach (Component c in components.ToArray())
             {
                 Internal.HostLoop.ComponentDestroyed(c, wasActive);
-                c.MarkDestroyed();
+                c.destroyed = true;
             }
             transformComponent.DetachFromParent();
-            base.DestroyNow();
+            destroyed = true;
             Internal.Scene.NoteDestroyed();
         }
     }

@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Matrix4x4 (Unity's 4x4 transform matrix, column vectors,
 // [row, column] indexing); computes for real.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00;
         public float m10;
@@ -24,21 +23,13 @@ namespace UnityEngine
         public float m23;
         public float m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
-            m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
-            m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
-            m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
-        }
-
         public float this[int row, int column]
         {
             get { return this[row + column * 4]; }
             set { this[row + column * 4] = value; }
         }
 
-        public float this[int index]
+        private float this[int index]
         {
             get
             {
@@ -88,8 +79,6 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 zero { get { return new Matrix4x4(); } }
-
         public static Matrix4x4 identity
         {
             get
@@ -103,56 +92,12 @@ namespace UnityEngine
             }
         }
 
-        public bool isIdentity { get { return this == identity; } }
-
-        public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
-        public Vector4 GetRow(int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            Vector3 r;
-            r.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            r.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            r.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            w = 1f / w;
-            r.x *= w;
-            r.y *= w;
-            r.z *= w;
-            return r;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 point)
         {
             Vector3 r;
             r.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
             r.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
             r.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            return r;
-        }
-
-        public Vector3 MultiplyVector(Vector3 vector)
-        {
-            Vector3 r;
-            r.x = m00 * vector.x + m01 * vector.y + m02 * vector.z;
-            r.y = m10 * vector.x + m11 * vector.y + m12 * vector.z;
-            r.z = m20 * vector.x + m21 * vector.y + m22 * vector.z;
             return r;
         }
 
@@ -173,26 +118,7 @@ namespace UnityEngine
             return m;
         }
 
-        public static Matrix4x4 Translate(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = vector.x;
-            m.m13 = vector.y;
-            m.m23 = vector.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 vector)
-        {
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = vector.x;
-            m.m11 = vector.y;
-            m.m22 = vector.z;
-            m.m33 = 1f;
-            return m;
-        }
-
-        public static Matrix4x4 Rotate(Quaternion q)
+        private static Matrix4x4 Rotate(Quaternion q)
         {
             float x = q.x * 2f;
             float y = q.y * 2f;
@@ -215,64 +141,16 @@ namespace UnityEngine
             return m;
         }
 
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = 2f / (right - left);
-            m.m11 = 2f / (top - bottom);
-            m.m22 = -2f / (zFar - zNear);
-            m.m03 = -(right + left) / (right - left);
-            m.m13 = -(top + bottom) / (top - bottom);
-            m.m23 = -(zFar + zNear) / (zFar - zNear);
-            return m;
-        }
-
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = f / aspect;
-            m.m11 = f;
-            m.m22 = (zFar + zNear) / (zNear - zFar);
-            m.m23 = 2f * zFar * zNear / (zNear - zFar);
-            m.m32 = -1f;
-            return m;
-        }
-
-        public Matrix4x4 transpose { get { return Transpose(this); } }
-
-        public static Matrix4x4 Transpose(Matrix4x4 m)
-        {
-            Matrix4x4 r = new Matrix4x4();
-            for (int row = 0; row < 4; row++)
-            {
-                for (int col = 0; col < 4; col++)
-                {
-                    r[row, col] = m[col, row];
-                }
-            }
-            return r;
-        }
-
-        public float determinant { get { return Determinant(this); } }
-
-        public static float Determinant(Matrix4x4 m)
-        {
-            double[] a = ToArray(m);
-            double[] inv = Cofactors(a);
-            return (float)(a[0] * inv[0] + a[1] * inv[4] + a[2] * inv[8] + a[3] * inv[12]);
-        }
-
         public Matrix4x4 inverse { get { return Inverse(this); } }
 
-        public static Matrix4x4 Inverse(Matrix4x4 m)
+        private static Matrix4x4 Inverse(Matrix4x4 m)
         {
             double[] a = ToArray(m);
             double[] inv = Cofactors(a);
             double det = a[0] * inv[0] + a[1] * inv[4] + a[2] * inv[8] + a[3] * inv[12];
             if (det == 0)
             {
-                return zero;
+                return new Matrix4x4();
             }
             det = 1.0 / det;
             Matrix4x4 r = new Matrix4x4();
@@ -337,45 +215,6 @@ namespace UnityEngine
             r.m32 = lhs.m30 * rhs.m02 + lhs.m31 * rhs.m12 + lhs.m32 * rhs.m22 + lhs.m33 * rhs.m32;
             r.m33 = lhs.m30 * rhs.m03 + lhs.m31 * rhs.m13 + lhs.m32 * rhs.m23 + lhs.m33 * rhs.m33;
             return r;
-        }
-
-        public static Vector4 operator *(Matrix4x4 lhs, Vector4 v)
-        {
-            Vector4 r;
-            r.x = lhs.m00 * v.x + lhs.m01 * v.y + lhs.m02 * v.z + lhs.m03 * v.w;
-            r.y = lhs.m10 * v.x + lhs.m11 * v.y + lhs.m12 * v.z + lhs.m13 * v.w;
-            r.z = lhs.m20 * v.x + lhs.m21 * v.y + lhs.m22 * v.z + lhs.m23 * v.w;
-            r.w = lhs.m30 * v.x + lhs.m31 * v.y + lhs.m32 * v.z + lhs.m33 * v.w;
-            return r;
-        }
-
-        public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
-        {
-            for (int i = 0; i < 16; i++)
-            {
-                if (lhs[i] != rhs[i])
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) { return !(lhs == rhs); }
-
-        public bool Equals(Matrix4x4 other) { return this == other; }
-        public override bool Equals(object other) { return other is Matrix4x4 && Equals((Matrix4x4)other); }
-
-        public override int GetHashCode()
-        {
-            return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture,
-                "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n{4:F5}\t{5:F5}\t{6:F5}\t{7:F5}\n{8:F5}\t{9:F5}\t{10:F5}\t{11:F5}\n{12:F5}\t{13:F5}\t{14:F5}\t{15:F5}\n",
-                m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
         }
     }
 }

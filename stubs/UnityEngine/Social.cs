@@ -1,13 +1,17 @@
-// Stand-in for UnityEngine.Social (the device's game centre). Answers "not signed in" unless the
-// host sets Social.AllowSignIn; the signed-in user is Social.SignedInUserId / SignedInUserName.
+// Stand-in for UnityEngine.Social (the device's game centre). Sign-in fails unless the host sets
+// Social.AllowSignIn; the signed-in player is Social.SignedInUserId. While signed in, reported
+// achievements are kept in memory (LoadAchievements returns them); otherwise every report
+// answers false and LoadAchievements returns none.
 using System;
+using System.Collections.Generic;
 using UnityEngine.SocialPlatforms;
 
 namespace UnityEngine
 {
     public static class Social
     {
-        private static ISocialPlatform active;
+        private static readonly LocalUser user = new LocalUser();
+        private static readonly Dictionary<string, Achievement> achievements = new Dictionary<string, Achievement>();
 
         /// <summary>Host setting: whether the device's game-centre sign-in succeeds (default false).</summary>
         public static bool AllowSignIn { get; set; }
@@ -15,32 +19,41 @@ namespace UnityEngine
         /// <summary>Host setting: the signed-in player's id.</summary>
         public static string SignedInUserId { get; set; } = "G:1000000001";
 
-        /// <summary>Host setting: the signed-in player's name.</summary>
-        public static string SignedInUserName { get; set; } = "Player";
+        public static ILocalUser localUser { get { return user; } }
 
-        public static ISocialPlatform Active
+        public static void LoadAchievements(Action<IAchievement[]> callback)
         {
-            get
+            List<IAchievement> result = new List<IAchievement>();
+            if (user.authenticated)
             {
-                if (active == null)
-                {
-                    active = new Local();
-                }
-                return active;
+                result.AddRange(achievements.Values);
             }
-            set { active = value; }
+            callback(result.ToArray());
         }
 
-        public static ILocalUser localUser { get { return Active.localUser; } }
+        public static void ReportProgress(string achievementID, double progress, Action<bool> callback)
+        {
+            if (user.authenticated)
+            {
+                Achievement a;
+                if (!achievements.TryGetValue(achievementID, out a))
+                {
+                    a = new Achievement(achievementID);
+                    achievements[achievementID] = a;
+                }
+                a.percentCompleted = Math.Max(a.percentCompleted, progress);
+                Debug.Log("Social: achievement " + achievementID + " at " + progress + "%");
+            }
+            callback(user.authenticated);
+        }
 
-        public static void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback) { Active.LoadUsers(userIDs, callback); }
-        public static void ReportProgress(string achievementID, double progress, Action<bool> callback) { Active.ReportProgress(achievementID, progress, callback); }
-        public static void LoadAchievementDescriptions(Action<IAchievementDescription[]> callback) { Active.LoadAchievementDescriptions(callback); }
-        public static void LoadAchievements(Action<IAchievement[]> callback) { Active.LoadAchievements(callback); }
-        public static void ReportScore(long score, string board, Action<bool> callback) { Active.ReportScore(score, board, callback); }
-        public static void LoadScores(string leaderboardID, Action<IScore[]> callback) { Active.LoadScores(leaderboardID, callback); }
-        public static IAchievement CreateAchievement() { return Active.CreateAchievement(); }
-        public static void ShowAchievementsUI() { Active.ShowAchievementsUI(); }
-        public static void ShowLeaderboardUI() { Active.ShowLeaderboardUI(); }
+        public static void ReportScore(long score, string board, Action<bool> callback)
+        {
+            if (user.authenticated)
+            {
+                Debug.Log("Social: score " + score + " on " + board);
+            }
+            callback(user.authenticated);
+        }
     }
 }

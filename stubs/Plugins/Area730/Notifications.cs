@@ -129,15 +129,6 @@ namespace Area730.Notifications
             Debug.Log("AndroidNotifications: scheduled " + notification);
         }
 
-        public static void cancelNotification(int id)
-        {
-            lock (scheduled)
-            {
-                scheduled.RemoveAll(n => n.ID == id);
-            }
-            Debug.Log("AndroidNotifications: cancelled #" + id);
-        }
-
         public static void cancelAll()
         {
             lock (scheduled)
@@ -148,19 +139,9 @@ namespace Area730.Notifications
         }
 
         /// <summary>Removes shown notifications from the bar; none are ever shown here.</summary>
-        public static void clear(int id)
-        {
-            Debug.Log("AndroidNotifications: cleared #" + id);
-        }
-
         public static void clearAll()
         {
             Debug.Log("AndroidNotifications: cleared all shown notifications");
-        }
-
-        public static void showToast(string text)
-        {
-            Debug.Log("AndroidNotifications: toast: " + text);
         }
     }
 }

@@ -41,22 +41,10 @@ public class KongregateAnalytics
         commonPropsCallback = callback;
     }
 
+    /// <summary>The common properties the game supplies (empty until it sets the callback).</summary>
     public Dictionary<string, object> GetCommonProps()
     {
         return commonPropsCallback == null ? new Dictionary<string, object>() : commonPropsCallback();
-    }
-
-    public void AddEvent(string collection, Dictionary<string, object> fields)
-    {
-        Debug.Log("KongregateAnalytics: event " + collection);
-    }
-
-    public void StartPurchase(string productId)
-    {
-    }
-
-    public void FinishPurchase(string resultCode, string transactionId, Dictionary<string, object> gameFields)
-    {
     }
 }
 
@@ -67,15 +55,6 @@ public class KongregateAPI
     private readonly KongregateAnalytics analytics = new KongregateAnalytics();
     private GameObject sdkObject;
 
-    private KongregateAPI(long gameId, string apiKey)
-    {
-        GameId = gameId;
-        ApiKey = apiKey;
-    }
-
-    public long GameId { get; private set; }
-    public string ApiKey { get; private set; }
-
     public KongregateAnalytics Analytics { get { return analytics; } }
 
     /// <summary>Starts the SDK: makes its "KongregateGameObject" scene object.</summary>
@@ -83,7 +62,7 @@ public class KongregateAPI
     {
         if (instance == null)
         {
-            instance = new KongregateAPI(gameId, apiKey);
+            instance = new KongregateAPI();
         }
         instance.EnsureSceneObject();
         return instance;
@@ -113,7 +92,6 @@ public class KongregateAPI
         }
         sdkObject = new GameObject("KongregateGameObject");
         sdkObject.AddComponent<KongregateGameObject>();
-        UnityEngine.Object.DontDestroyOnLoad(sdkObject);
     }
 }
 
@@ -159,7 +137,6 @@ public class KongregateGameObject : MonoBehaviour
         get { return portalUser != null ? KongLoginState.User : KongLoginState.Failed; }
     }
 
-    public bool IsLoggedIn { get { return portalUser != null; } }
     public long UserID { get { return portalUser != null ? portalUser.UserID : 0L; } }
     public string Username { get { return portalUser != null ? portalUser.Username : string.Empty; } }
     public string AuthToken { get { return portalUser != null ? portalUser.AuthToken : string.Empty; } }

@@ -42,21 +42,7 @@ namespace Prime31
 
     public class GooglePurchase
     {
-        public enum GooglePurchaseState
-        {
-            Purchased = 0,
-            Canceled = 1,
-            Refunded = 2
-        }
-
-        public string packageName;
-        public string orderId;
         public string productId;
-        public string developerPayload;
-        public string type;
-        public long purchaseTime;
-        public GooglePurchaseState purchaseState;
-        public string purchaseToken;
         public string signature;
         public string originalJson;
     }
@@ -70,31 +56,9 @@ namespace Prime31
             logging = shouldEnable;
         }
 
-        public static void init(string publicKey)
-        {
-            Log("GoogleIAB.init");
-        }
-
-        public static void queryInventory(string[] skus)
-        {
-            Log("GoogleIAB.queryInventory: " + string.Join(",", skus ?? new string[0]));
-        }
-
-        public static void purchaseProduct(string sku)
-        {
-            purchaseProduct(sku, string.Empty);
-        }
-
-        public static void purchaseProduct(string sku, string developerPayload)
-        {
-            Debug.Log("GoogleIAB: purchase of " + sku + " cannot complete (no store on this device)");
-            HostLoop.Post(() => GoogleIABManager.RaisePurchaseFailed("Purchase of " + sku + " failed: billing is not available on this device", GoogleIABManager.BILLING_RESPONSE_RESULT_BILLING_UNAVAILABLE));
-        }
-
         public static void consumeProduct(string sku)
         {
-            Debug.Log("GoogleIAB: consume " + sku + ": nothing owned");
-            HostLoop.Post(() => GoogleIABManager.RaiseConsumeFailed("Item not owned: " + sku));
+            Log("GoogleIAB: consume " + sku + ": nothing is owned");
         }
 
         private static void Log(string message)
@@ -108,18 +72,13 @@ namespace Prime31
 
     public class GoogleIABManager : MonoBehaviour
     {
-        public const int BILLING_RESPONSE_RESULT_USER_CANCELED = 1;
         public const int BILLING_RESPONSE_RESULT_BILLING_UNAVAILABLE = 3;
 
-        public static event Action billingSupportedEvent;
-        public static event Action<string> billingNotSupportedEvent;
-        public static event Action<List<GooglePurchase>, List<IAPProduct>> queryInventorySucceededEvent;
-        public static event Action<string> queryInventoryFailedEvent;
+        // Never raised: no purchase completes on this device.
+#pragma warning disable CS0067
         public static event Action<string, string> purchaseCompleteAwaitingVerificationEvent;
-        public static event Action<GooglePurchase> purchaseSucceededEvent;
+#pragma warning restore CS0067
         public static event Action<string, int> purchaseFailedEvent;
-        public static event Action<GooglePurchase> consumePurchaseSucceededEvent;
-        public static event Action<string> consumePurchaseFailedEvent;
 
         internal static void RaisePurchaseFailed(string message, int response)
         {
@@ -127,24 +86,6 @@ namespace Prime31
             if (handler != null)
             {
                 handler(message, response);
-            }
-        }
-
-        internal static void RaiseConsumeFailed(string message)
-        {
-            Action<string> handler = consumePurchaseFailedEvent;
-            if (handler != null)
-            {
-                handler(message);
-            }
-        }
-
-        internal static void RaiseBillingNotSupported(string message)
-        {
-            Action<string> handler = billingNotSupportedEvent;
-            if (handler != null)
-            {
-                handler(message);
             }
         }
     }
@@ -161,10 +102,6 @@ namespace Prime31
         public static void init(string androidPublicKey)
         {
             Debug.Log("IAP.init");
-            if (Application.platform == RuntimePlatform.Android)
-            {
-                GoogleIAB.init(androidPublicKey);
-            }
         }
 
         /// <summary>Answers on the next frame with the configured products whose id was asked for.</summary>
@@ -205,17 +142,5 @@ namespace Prime31
             });
         }
 
-        public static void purchaseNonconsumableProduct(string productId, Action<bool, string> completionHandler)
-        {
-            purchaseConsumableProduct(productId, completionHandler);
-        }
-
-        public static void restoreCompletedTransactions(Action<string> completionHandler)
-        {
-            if (completionHandler != null)
-            {
-                HostLoop.Post(() => completionHandler(null));
-            }
-        }
     }
 }

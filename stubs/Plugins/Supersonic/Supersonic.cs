@@ -18,7 +18,6 @@ public class SupersonicError
         description = errorDescription;
     }
 
-    public int getErrorCode() { return code; }
     public int getCode() { return code; }
     public string getDescription() { return description; }
 
@@ -117,35 +116,17 @@ public class SupersonicEvents : MonoBehaviour
 /// <summary>The agent behind Supersonic.Agent (the SDK's SupersonicIAgent).</summary>
 public class SupersonicAgent
 {
-    private bool started;
     private bool rewardedVideoInitialised;
 
     internal bool Initialised { get { return rewardedVideoInitialised; } }
 
     public void start()
     {
-        started = true;
-    }
-
-    public void onResume()
-    {
-    }
-
-    public void onPause()
-    {
     }
 
     public void validateIntegration()
     {
         Debug.Log("Supersonic: integration checked (host stand-in)");
-    }
-
-    public void setAge(int age)
-    {
-    }
-
-    public void setGender(string gender)
-    {
     }
 
     /// <summary>Reports init success and the current availability on the next frame.</summary>
@@ -164,18 +145,9 @@ public class SupersonicAgent
         return rewardedVideoInitialised && Supersonic.RewardedVideoAvailable;
     }
 
-    public bool isRewardedVideoPlacementCapped(string placementName)
-    {
-        return false;
-    }
-
     public void showRewardedVideo()
     {
-        showRewardedVideo(Supersonic.PlacementName);
-    }
-
-    public void showRewardedVideo(string placementName)
-    {
+        string placementName = Supersonic.PlacementName;
         if (!isRewardedVideoAvailable())
         {
             Debug.Log("Supersonic: no rewarded video available");
@@ -195,11 +167,6 @@ public class SupersonicAgent
                 SupersonicEvents.RaiseAdClosed();
             });
         });
-    }
-
-    public SupersonicPlacement getPlacementInfo(string placementName)
-    {
-        return new SupersonicPlacement(placementName, Supersonic.RewardName, Supersonic.RewardAmount);
     }
 }
 

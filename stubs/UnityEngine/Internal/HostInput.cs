@@ -1,11 +1,13 @@
 // Host-side feed for the UnityEngine.Input stand-in (no Unity counterpart): the player and tests
 // set the mouse, buttons, keys and typed text here before calling HostLoop.Tick.
+using System.Collections.Generic;
+
 namespace UnityEngine.Internal
 {
     public static class HostInput
     {
-        private static readonly bool[] releaseMouseAfterFrame = new bool[7];
-        private static readonly System.Collections.Generic.HashSet<KeyCode> releaseKeysAfterFrame = new System.Collections.Generic.HashSet<KeyCode>();
+        private static readonly bool[] releaseMouseAfterFrame = new bool[3];
+        private static readonly HashSet<KeyCode> releaseKeysAfterFrame = new HashSet<KeyCode>();
 
         /// <summary>Mouse position in Unity screen pixels, origin at the bottom-left corner.</summary>
         public static void SetMousePosition(float x, float y)
@@ -20,18 +22,12 @@ namespace UnityEngine.Internal
             releaseMouseAfterFrame[button] = false;
         }
 
-        /// <summary>Moves the mouse and presses button 0 for one frame; it is released after the next Tick.</summary>
+        /// <summary>Moves the mouse and holds button 0 for the next frame; it is released after that Tick.</summary>
         public static void Click(float x, float y)
         {
             SetMousePosition(x, y);
-            ClickButton(0);
-        }
-
-        /// <summary>Presses a mouse button for one frame; it is released after the next Tick.</summary>
-        public static void ClickButton(int button)
-        {
-            Input.mouseHeld[button] = true;
-            releaseMouseAfterFrame[button] = true;
+            Input.mouseHeld[0] = true;
+            releaseMouseAfterFrame[0] = true;
         }
 
         /// <summary>Holds or releases a key until changed again.</summary>
@@ -48,7 +44,7 @@ namespace UnityEngine.Internal
             releaseKeysAfterFrame.Remove(key);
         }
 
-        /// <summary>Presses a key for one frame; it is released after the next Tick.</summary>
+        /// <summary>Holds a key for the next frame; it is released after that Tick.</summary>
         public static void PressKey(KeyCode key)
         {
             Input.keysHeld.Add(key);
@@ -61,25 +57,18 @@ namespace UnityEngine.Internal
             Input.typed += text ?? string.Empty;
         }
 
-        public static void Scroll(float x, float y)
-        {
-            Input.scroll = new Vector2(x, y);
-        }
-
         /// <summary>Releases everything and forgets the previous frame.</summary>
         public static void Reset()
         {
             for (int i = 0; i < Input.mouseHeld.Length; i++)
             {
                 Input.mouseHeld[i] = false;
-                Input.mouseHeldLastFrame[i] = false;
                 releaseMouseAfterFrame[i] = false;
             }
             Input.keysHeld.Clear();
             Input.keysHeldLastFrame.Clear();
             releaseKeysAfterFrame.Clear();
             Input.typed = string.Empty;
-            Input.scroll = Vector2.zero;
             Input.mousePos = Vector3.zero;
         }
 
@@ -88,7 +77,6 @@ namespace UnityEngine.Internal
         {
             for (int i = 0; i < Input.mouseHeld.Length; i++)
             {
-                Input.mouseHeldLastFrame[i] = Input.mouseHeld[i];
                 if (releaseMouseAfterFrame[i])
                 {
                     Input.mouseHeld[i] = false;
@@ -103,7 +91,6 @@ namespace UnityEngine.Internal
             }
             releaseKeysAfterFrame.Clear();
             Input.typed = string.Empty;
-            Input.scroll = Vector2.zero;
         }
     }
 }

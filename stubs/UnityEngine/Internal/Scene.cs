@@ -1,6 +1,5 @@
 // The in-memory scene behind the UnityEngine stand-in (no Unity counterpart): every live
-// GameObject in creation order, for Find and FindObjectOfType.
-using System;
+// GameObject in creation order, for GameObject.Find and Object.FindObjectOfType.
 using System.Collections.Generic;
 
 namespace UnityEngine.Internal
@@ -30,88 +29,27 @@ namespace UnityEngine.Internal
             }
         }
 
-        /// <summary>Every live GameObject, active or not, in creation order (a copy).</summary>
-        public static IEnumerable<GameObject> GameObjects
-        {
-            get
-            {
-                foreach (GameObject go in gameObjects.ToArray())
-                {
-                    if (!go.destroyed)
-                    {
-                        yield return go;
-                    }
-                }
-            }
-        }
-
-        /// <summary>Number of live GameObjects.</summary>
-        public static int Count
-        {
-            get
-            {
-                int n = 0;
-                foreach (GameObject go in gameObjects)
-                {
-                    if (!go.destroyed)
-                    {
-                        n++;
-                    }
-                }
-                return n;
-            }
-        }
-
-        internal static IEnumerable<Object> FindObjects(Type type, bool includeInactive)
+        internal static T FindComponent<T>() where T : Object
         {
             foreach (GameObject go in gameObjects.ToArray())
             {
-                if (go.destroyed || (!includeInactive && !go.activeInHierarchy))
+                if (go.activeInHierarchy)
                 {
-                    continue;
-                }
-                if (type.IsInstanceOfType(go))
-                {
-                    yield return go;
-                    continue;
-                }
-                foreach (Component c in go.components.ToArray())
-                {
-                    if (!c.destroyed && type.IsInstanceOfType(c))
+                    T found = go.GetComponent<T>();
+                    if (found != null)
                     {
-                        yield return c;
+                        return found;
                     }
                 }
             }
+            return null;
         }
 
         internal static GameObject FindGameObject(string name)
         {
-            if (name == null)
-            {
-                return null;
-            }
-            string path = name.TrimStart('/');
-            bool rootOnly = name.StartsWith("/");
-            string[] parts = path.Split('/');
             foreach (GameObject go in gameObjects.ToArray())
             {
-                if (go.destroyed || !go.activeInHierarchy || go.name != parts[parts.Length - 1])
-                {
-                    continue;
-                }
-                Transform t = go.transform;
-                bool match = true;
-                for (int i = parts.Length - 2; i >= 0; i--)
-                {
-                    t = t.parent;
-                    if (t == null || t.name != parts[i])
-                    {
-                        match = false;
-                        break;
-                    }
-                }
-                if (match && (!rootOnly || t.parent == null))
+                if (go.activeInHierarchy && go.name == name)
                 {
                     return go;
                 }
@@ -124,17 +62,7 @@ namespace UnityEngine.Internal
         {
             foreach (GameObject go in gameObjects.ToArray())
             {
-                if (!go.destroyed && go.transform.parent == null)
-                {
-                    Object.DestroyImmediate(go);
-                }
-            }
-            foreach (GameObject go in gameObjects.ToArray())
-            {
-                if (!go.destroyed)
-                {
-                    Object.DestroyImmediate(go);
-                }
+                Object.DestroyImmediate(go);
             }
             gameObjects.Clear();
             destroyedSinceCompact = 0;
