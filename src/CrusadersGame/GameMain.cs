@@ -27,6 +27,7 @@ namespace CrusadersGame
 		{
 			GameSettings.WebRoot = ServerURL;
 			GameSettings.ADMIN = Admin;
+			GameScreen.UISettings.SetForWeb();
 
 			game = new Game(FindObjectOfType<OrthoCamera>());
 		}

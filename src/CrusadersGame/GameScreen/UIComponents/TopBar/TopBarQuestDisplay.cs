@@ -83,7 +83,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 				return;
 			}
 			questIcon.SetGraphicByID(areaLevel.AreaDef.QuestItemGraphic);
-			questText.SetText(areaLevel.AreaDef.BaseQuestDesc, questTextFont, "left", 1f);
+			questText.SetText(areaLevel.AreaDef.BaseQuestDesc.Replace("$(amount)", areaLevel.QuestAmount.ToString()), questTextFont, "left", 1f);
 			UpdateDisplay(areaLevel);
 		}
 

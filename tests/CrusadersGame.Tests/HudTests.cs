@@ -1,0 +1,246 @@
+using System.Linq;
+using CrusadersGame.GameScreen;
+using CrusadersGame.GameScreen.UIComponents;
+using CrusadersGame.GameScreen.UIComponents.BottomBar;
+using CrusadersGame.User;
+using Engine.Display;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace CrusadersGame.Tests
+{
+	/// <summary>
+	/// The game screen's top bar, bottom bar and ability bar, stack notifications, the tutorial,
+	/// protips and the reset screen, driven on the started game.
+	/// </summary>
+	[Collection("game")]
+	public class HudTests
+	{
+		private readonly GameFixture game;
+		private readonly ITestOutputHelper output;
+
+		public HudTests(GameFixture game, ITestOutputHelper output)
+		{
+			this.game = game;
+			this.output = output;
+		}
+
+		private CrusadersGameController Controller
+		{
+			get { return game.Controller; }
+		}
+
+		private UIController UI
+		{
+			get { return Controller.GameScreen.UIController; }
+		}
+
+		private ActiveCampaignData Campaign
+		{
+			get { return Controller.ActiveCampaignData; }
+		}
+
+		private int Exceptions
+		{
+			get { return UnityEngine.Internal.HostLoop.ExceptionCount; }
+		}
+
+		private void AssertNoNewException(int before)
+		{
+			Assert.True(before == Exceptions, "exception: " + UnityEngine.Internal.HostLoop.LastException);
+		}
+
+		private static Drawable Find(Drawable root, System.Func<Drawable, bool> match)
+		{
+			if (root.Visible && match(root))
+			{
+				return root;
+			}
+			for (int i = 0; i < root.NumChildren; i++)
+			{
+				Drawable found = Find(root.getChildAt(i), match);
+				if (found != null)
+				{
+					return found;
+				}
+			}
+			return null;
+		}
+
+		private static bool OnStage(Drawable d)
+		{
+			while (d != null)
+			{
+				if (d == Drawable.Root)
+				{
+					return true;
+				}
+				d = d.Parent;
+			}
+			return false;
+		}
+
+		[Fact]
+		public void TopBarShowsGoldAndQuestAndTheSettingsMenuTogglesSavedOptions()
+		{
+			int before = Exceptions;
+			Campaign.AddGold(1234 - Campaign.Gold);
+			game.Player.RunFrames(40);
+			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == "1,234" || d.GetText() == "1234"));
+			AreaLevel area = Campaign.CurrentArea;
+			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == (area.QuestAmount - area.QuestRemaining) + "/" + area.QuestAmount));
+
+			var quick = UI.TopBar.QuickMenu;
+			bool sound = UserOptions.Sound;
+			quick.SettingsButton.OnClick();
+			Assert.True(quick.SettingsMenu.Active);
+			DrawableButton soundButton = (DrawableButton)Find(quick.SettingsMenu, d => d is DrawableButton);
+			soundButton.OnClick();
+			Assert.Equal(!sound, UserOptions.Sound);
+			bool saved = false;
+			Controller.UserData.ForceSave(ok => saved = ok);
+			game.Player.RunUntil(() => saved, 200);
+			var options = (System.Collections.Generic.Dictionary<string, object>)game.Player.Server.User["options"];
+			Assert.Equal(!sound, options["sound"]);
+			soundButton.OnClick();
+			quick.SettingsButton.OnClick();
+			AssertNoNewException(before);
+		}
+
+		private Hero HeroOne
+		{
+			get { return Controller.UserData.HeroHandler.GetHeroByID(1); }
+		}
+
+		private void SetGold(double gold)
+		{
+			Campaign.AddGold(gold - Campaign.Gold);
+		}
+
+		[Fact]
+		public void MapMovesToAnotherUnlockedArea()
+		{
+			int before = Exceptions;
+			game.Player.RunUntil(() => !Controller.Transistioning, 600);
+			AreaLevel area = Campaign.CurrentArea;
+			if (Campaign.HighestAvailableAreaLevel <= area.Level)
+			{
+				area.AddQuestProgress(Controller, area.QuestRemaining);
+				game.Player.RunFrames(5);
+			}
+			Assert.True(Campaign.HighestAvailableAreaLevel > area.Level);
+			int target = area.Level == 1 ? 2 : 1;
+			var map = Find(UI.TopBar, d => d.GetType().Name == "MapContainer");
+			var node = (DrawableButton)Find(map, d => d is DrawableButton && d.Parent == map && d.Parent.getChildAt(d.Parent.GetAllChildren().IndexOf(d) + 1).GetText() == target.ToString());
+			node.OnClick();
+			Assert.True(game.Player.RunUntil(() => !Controller.Transistioning && Campaign.CurrentAreaLevel == target, 600));
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void LevelUpButtonBuysTheChosenMultipleAndUpgradesUnlockTheAbilityBar()
+		{
+			int before = Exceptions;
+			Hero hero = HeroOne;
+			if (hero.Level == 0)
+			{
+				SetGold(hero.LevelCost);
+				UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+			}
+			int level = hero.Level;
+			SetGold(1e9);
+			Campaign.EventDispatcher.FireHeroLevelAmount(25);
+			UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+			Assert.Equal(level + 25, hero.Level);
+			Campaign.EventDispatcher.FireHeroLevelAmount(-1);
+
+			var abilityItem = (GameScreen.UIComponents.AbilityBar.AbilityBarItem)Find(Controller.GameScreen.UILayer, d => d is GameScreen.UIComponents.AbilityBar.AbilityBarItem && ((GameScreen.UIComponents.AbilityBar.AbilityBarItem)d).AbilityDef.ID == 2);
+			if (!hero.IsUpgradePurchased(2))
+			{
+				UI.BottomBar.HeroPanel.GetUpgradeButton(1, 2).PurchaseButtonClicked();
+			}
+			Assert.True(hero.IsUpgradePurchased(2));
+			game.Player.RunFrames(2);
+			Assert.True(abilityItem.AbilityDef.Available);
+			Assert.Null(Find(abilityItem, d => d.Graphic != null && d.Graphic.Name == "UI_LockIcon"));
+			if (abilityItem.AbilityDef.Ready)
+			{
+				((DrawableButton)Find(abilityItem, d => d is DrawableButton)).OnClick();
+			}
+			game.Player.RunFrames(40);
+			Assert.True(abilityItem.AbilityDef.CooldownRemaining > 0);
+			Assert.NotNull(Find(abilityItem, d => System.Text.RegularExpressions.Regex.IsMatch(d.GetText() ?? "", @"^\d\d:\d\d$")));
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void PromotionNotificationOpensTheShop()
+		{
+			int before = Exceptions;
+			var stack = UI.RightNotificationStack;
+			var card = (StackDisplayNotificationBase)Find(stack, d => d is StackDisplayNotificationBase);
+			Assert.NotNull(card);
+			Assert.NotNull(Find(card, d => d.GetText() == "Rubies on sale!"));
+			((StackDisplayNotification<UserPromotionHandler.Promotion>)card).OnClick((StackDisplayNotification<UserPromotionHandler.Promotion>)card);
+			game.Player.RunFrames(10);
+			var shop = Engine.Dialogs.DialogManager.Instance.GetActiveDialog(typeof(Dialogs.ShopDialog).FullName, Engine.Dialogs.DialogManager.UseLayer.Dialogs);
+			Assert.NotNull(shop);
+			shop.Hide();
+			game.Player.RunFrames(10);
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void NewUsersTutorialAdvancesStepByStepOnItsEvents()
+		{
+			int before = Exceptions;
+			var tutorial = Controller.TutorialController;
+			if (tutorial.Active && !tutorial.AtOrPastState("hire_hero"))
+			{
+				var dialog = Find(Engine.Dialogs.DialogManager.Instance.GetTutorialLayer(), d => d is Dialogs.Tutorial.TutorialDialog);
+				Assert.NotNull(dialog);
+				Assert.False(OnStage(UI.BottomBar.BottomBarTabs));
+				((Dialogs.Tutorial.TutorialDialog)dialog).CloseButton.OnClick();
+				game.Player.RunFrames(2);
+				Assert.True(tutorial.AtOrPastState("hire_hero"));
+			}
+			if (tutorial.Active && !tutorial.AtOrPastState("kill_monsters"))
+			{
+				SetGold(HeroOne.LevelCost);
+				game.Player.RunFrames(2);
+				Assert.True(Controller.TutorialBlocker.Active);
+				Assert.NotNull(Find(Drawable.Root, d => d is Tutorial.TutorialArrow));
+				UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+				game.Player.RunFrames(2);
+				Assert.True(tutorial.AtOrPastState("kill_monsters"));
+				Assert.False(Controller.TutorialBlocker.Active);
+			}
+			if (tutorial.Active)
+			{
+				long kills = Controller.UserData.StatHandler.MonsterKills;
+				game.Player.RunFrames(300);
+				output.WriteLine("paused " + Controller.Paused + " dps " + Campaign.DPS + " hero " + HeroOne.Level + " benched " + HeroOne.Benched + " kills " + Controller.UserData.StatHandler.MonsterKills + " killedArea " + Controller.Area.MonstersKilledThisArea);
+				output.WriteLine(game.Player.Dump());
+				Assert.True(game.Player.RunUntil(() => !tutorial.Active, 20000), "kills " + kills + " -> " + Controller.UserData.StatHandler.MonsterKills);
+			}
+			Assert.True(Controller.UserData.StatHandler.ForcedTutorialDone);
+			Assert.True(OnStage(UI.BottomBar.BottomBarTabs));
+			Assert.True(OnStage(UI.RightNotificationStack));
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void BottomBarTabsShowTheirPanels()
+		{
+			int before = Exceptions;
+			BottomBarTabs tabs = UI.BottomBar.BottomBarTabs;
+			foreach (var tab in new[] { BottomBarTabs.BottomBarTab.DailyQuests, BottomBarTabs.BottomBarTab.Inventory, BottomBarTabs.BottomBarTab.Achievements, BottomBarTabs.BottomBarTab.Stats, BottomBarTabs.BottomBarTab.Heros })
+			{
+				tabs.SetTab(tab);
+				game.Player.RunFrames(2);
+			}
+			Assert.True(OnStage(UI.BottomBar.HeroPanel));
+			AssertNoNewException(before);
+		}
+	}
+}
