@@ -86,7 +86,7 @@ namespace CrusadersGame.Tests
 			int before = Exceptions;
 			Campaign.AddGold(1234 - Campaign.Gold);
 			game.Player.RunFrames(40);
-			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == "1,234" || d.GetText() == "1234"));
+			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == Engine.Utilities.Utils.FormatBigNumber(1234)));
 			AreaLevel area = Campaign.CurrentArea;
 			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == (area.QuestAmount - area.QuestRemaining) + "/" + area.QuestAmount));
 
@@ -218,10 +218,17 @@ namespace CrusadersGame.Tests
 			if (tutorial.Active)
 			{
 				long kills = Controller.UserData.StatHandler.MonsterKills;
-				game.Player.RunFrames(300);
-				output.WriteLine("paused " + Controller.Paused + " dps " + Campaign.DPS + " hero " + HeroOne.Level + " benched " + HeroOne.Benched + " kills " + Controller.UserData.StatHandler.MonsterKills + " killedArea " + Controller.Area.MonstersKilledThisArea);
-				output.WriteLine(game.Player.Dump());
-				Assert.True(game.Player.RunUntil(() => !tutorial.Active, 20000), "kills " + kills + " -> " + Controller.UserData.StatHandler.MonsterKills);
+				for (int i = 0; i < 3000 && tutorial.Active; i++)
+				{
+					var monster = Find(Controller.GameScreen.CharacterLayer, d => d is Monster);
+					if (monster != null && i % 3 == 0)
+					{
+						UnityEngine.Rect r = monster.ScreenRect;
+						game.Player.Click(r.center.x, r.center.y);
+					}
+					game.Player.RunFrames(1);
+				}
+				Assert.False(tutorial.Active, "clicks " + Controller.UserData.StatHandler.GetStatValue("Clicks") + " kills " + kills + " -> " + Controller.UserData.StatHandler.MonsterKills);
 			}
 			Assert.True(Controller.UserData.StatHandler.ForcedTutorialDone);
 			Assert.True(OnStage(UI.BottomBar.BottomBarTabs));

@@ -34,6 +34,10 @@ namespace CrusadersGame.GameScreen
 		}
 
 		private AbilityBar abilityBar;
+		public AbilityBar AbilityBar
+		{
+			get {return abilityBar;}
+		}
 		
 		protected CrusadersGameController gameController;
 		public CrusadersGameController GameController

@@ -587,7 +587,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		}
 
 		/// <summary>
-		/// Gives the centre top of the abilities panel, or the centre of the Abilities tab; if both
+		/// Gives the centre top of the ability bar, or the centre of the Abilities tab; if both
 		/// settings are off it gives the bar's own origin in global coordinates.
 		/// </summary>
 		public Vector2 GetAbilityBarPosition()
@@ -595,8 +595,9 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			VectorD top = new VectorD();
 			if (UISettings.ShowAbilityBar)
 			{
-				top.x = abilitiesPanel.X + (abilitiesPanel.Width / 2.0f);
-				top.y = abilitiesPanel.Y;
+				// The ability bar is the bottom bar's sibling on the UI layer.
+				top.x = parentUIController.AbilityBar.X - X + (parentUIController.AbilityBar.Width / 2.0f);
+				top.y = parentUIController.AbilityBar.Y - Y;
 			}
 			else if (UISettings.ShowAbilityTab)
 			{
