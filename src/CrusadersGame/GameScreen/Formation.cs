@@ -181,7 +181,6 @@ namespace CrusadersGame.GameScreen
 				gameController.ActiveCampaignData.EventDispatcher.ClickDamageChanged += UpdateSlotsDPSDisplay;
 				gameController.ActiveCampaignData.EventDispatcher.HeroChanged += HeroChangedEvent;
 				gameController.ActiveCampaignData.EventDispatcher.FormationHeroClicked += ClickedSlotOnce;
-				gameController.ActiveCampaignData.EventDispatcher.HeroPurchased += (e, hero) => PlaceInAvailableSlot(hero);
 			}
 			
 			formationDef = formation;
