@@ -79,6 +79,7 @@ namespace CrusadersGame.GameScreen
 			area = new Area(this);
 			gooberManager = new GooberManager(this, gameScreen.CharacterLayer, gameScreen.UILayer);
 			paymentsController = PaymentsController.GetPaymentController(this);
+			paymentsController.Init();
 
 			tutorialEvents.OnTutorialFinished += TutorialFinished;
 		}

@@ -65,7 +65,7 @@ namespace CrusadersGame.Payments
 
 		protected void PhoneDebug(string message)
 		{
-			CrusadersGame.Dialogs.GameDialogs.Instance.ShowPrettyMessageBox(message, "aww", "shucks");
+			UnityEngine.Debug.Log(message);
 		}		
 		
 		/// <summary>

@@ -91,6 +91,7 @@ namespace CrusadersGame.Dialogs.Crafting
 			card.X = (float)center.x;
 			card.Y = (float)center.y;
 			emptyText.TextAreaWidth = CardWidth * cardScale;
+			AdditionalMouseRect = GetCardLocation();
 			emptyText.X = 0;
 			emptyText.Y = (CardHeight * cardScale - emptyText.TextHeight) / 2f;
 		}

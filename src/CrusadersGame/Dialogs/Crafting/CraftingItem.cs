@@ -72,6 +72,7 @@ namespace CrusadersGame.Dialogs.Crafting
 			float costsHeight = costIcons.Count > 0 ? CraftingCurrency.IconSize : 0;
 			float scale = Math.Min(1f, Math.Min((width - 10) / CardSlot.CardWidth, (height - costsHeight - 10) / CardSlot.CardHeight));
 			card.ScaleX = card.ScaleY = scale;
+			AdditionalMouseRect = new UnityEngine.Rect(0, 0, width, height);
 			card.X = width / 2f;
 			card.Y = 5 + CardSlot.CardHeight * scale / 2f;
 

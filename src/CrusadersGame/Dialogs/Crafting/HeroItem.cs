@@ -40,6 +40,7 @@ namespace CrusadersGame.Dialogs.Crafting
 			addChild(nameText);
 
 			MouseChildren = false;
+			AdditionalMouseRect = new Rect(0, 0, ItemWidth, ItemHeight);
 			Events.MouseClick += Clicked;
 		}
 

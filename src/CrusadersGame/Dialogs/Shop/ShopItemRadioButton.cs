@@ -25,7 +25,7 @@ namespace CrusadersGame.Dialogs.Shop
 		public ShopItemRadioButton()
 		{
 			background.NineRect = Drawable.DefaultNineRect;
-			background.Width = 300;
+			background.Width = 125;
 			background.Height = 50;
 			addChild(background);
 
@@ -42,6 +42,8 @@ namespace CrusadersGame.Dialogs.Shop
 			addChild(costText);
 
 			MouseChildren = false;
+			// The button draws nothing itself; its box is where it takes clicks.
+			AdditionalMouseRect = new Rect(0, 0, background.Width, background.Height);
 			Events.MouseClick += Clicked;
 			Selected = false;
 		}

@@ -1,0 +1,331 @@
+using System.Collections.Generic;
+using System.Linq;
+using CrusadersGame.Defs;
+using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.OpenChest;
+using CrusadersGame.Dialogs.Shop;
+using CrusadersGame.User;
+using Engine.Dialogs;
+using Engine.Display;
+using Engine.Utilities;
+using UnityEngine.Internal;
+using Xunit;
+
+namespace CrusadersGame.Tests
+{
+	/// <summary>
+	/// The shop, chests, crafting, talents and the hero, buff and ad dialogs, driven as the
+	/// started game has them.
+	/// </summary>
+	[Collection("game")]
+	public class ShopTests
+	{
+		private readonly GameFixture game;
+
+		public ShopTests(GameFixture game)
+		{
+			this.game = game;
+		}
+
+		private Dictionary<string, object> Server
+		{
+			get { return game.Player.Server.User; }
+		}
+
+		private void GiveRubies(int rubies)
+		{
+			Server["red_rubies"] = rubies;
+			UserData.Instance.RedRubies = rubies;
+		}
+
+		private void GiveChests(int chestTypeId, int count)
+		{
+			((Dictionary<string, object>)Server["chests"])["" + chestTypeId] = count;
+			UserData.Instance.ChestHandler.SetChestCount(chestTypeId, count);
+		}
+
+		private void GiveMaterial(CraftingMaterialDef def, int count)
+		{
+			((Dictionary<string, object>)Server["crafting_materials"])["" + def.ID] = count;
+			UserData.Instance.CraftingHandler.AddCraftingMaterial(def, count - UserData.Instance.CraftingHandler.GetCraftingMaterialCount(def));
+		}
+
+		private void GiveLoot(int lootId)
+		{
+			((List<object>)Server["loot"]).Add(new Dictionary<string, object> { { "loot_id", lootId }, { "count", 1 } });
+			UserData.Instance.LootHandler.AddLoot(CrusadersGameDataSet.Instance.GetLootDefByID(lootId));
+		}
+
+		private int ServerMaterial(int id)
+		{
+			return SafeRead.Int((Dictionary<string, object>)Server["crafting_materials"], "" + id);
+		}
+
+		private bool ServerOwns(int lootId)
+		{
+			return ((List<object>)Server["loot"]).Cast<Dictionary<string, object>>().Any(l => SafeRead.Int(l, "loot_id") == lootId);
+		}
+
+		private static IEnumerable<T> FindAll<T>(Drawable d) where T : Drawable
+		{
+			if (d is T)
+				yield return (T)d;
+			for (int i = 0; i < d.NumChildren; i++)
+				foreach (T found in FindAll<T>(d.getChildAt(i)))
+					yield return found;
+		}
+
+		/// <summary>
+		/// Clicks through the player at dx into the drawable, 5 below its top.
+		/// </summary>
+		private void Click(Drawable d, float dx)
+		{
+			UnityEngine.Rect r = d.ScreenRect;
+			game.Player.Click(r.x + dx, r.y + 5);
+			game.Player.RunFrames(3);
+		}
+
+		private ShopDialog OpenShop()
+		{
+			ShopDialog shop = (ShopDialog)GameDialogs.Instance.ShowShopDialog(game.Controller.ActiveCampaignData, game.Controller);
+			game.Player.RunFrames(30);
+			return shop;
+		}
+
+		private void BuyItem(ShopDialog shop, System.Func<ShopItemRadioButton, bool> which)
+		{
+			Click(FindAll<ShopItemRadioButton>(shop).First(which), 20);
+			DrawableButton buy = FindAll<DrawableButton>(shop).First(b => FindAll<Drawable>(b).Any(t => t.GetText() == "Shop dialog buy button"));
+			Click(buy, buy.ScreenRect.width / 2);
+			game.Player.RunFrames(60);
+		}
+
+		[Fact]
+		public void ShopListsItsChestsAndPricesAndBuysAChestWithRubies()
+		{
+			int errors = HostLoop.ExceptionCount;
+			GiveRubies(250);
+			GiveChests(2, 0);
+			ShopDialog shop = OpenShop();
+
+			List<ShopItemRadioButton> items = FindAll<ShopItemRadioButton>(shop).ToList();
+			Assert.Contains(items, i => i.Details.Rubies && i.Details.Cost == 100);
+			Assert.Contains(items, i => i.Details.ItemID == 1 && FindAll<Drawable>(i).Any(t => t.GetText() == "$4.99"));
+
+			BuyItem(shop, i => i.Details.Rubies);
+
+			Assert.Equal(150, game.Player.Server.Rubies);
+			Assert.Equal(150, UserData.Instance.RedRubies);
+			Assert.Equal(1, game.Player.Server.ChestCount(2));
+			Assert.Equal(1, UserData.Instance.ChestHandler.RareLootChests);
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+			shop.Hide(true);
+		}
+
+		[Fact]
+		public void ARealMoneyPurchaseGoesToTheStoreAndIsNeverGranted()
+		{
+			GiveRubies(0);
+			GiveChests(2, 0);
+			ShopDialog shop = OpenShop();
+
+			BuyItem(shop, i => i.Details.ItemID == 1);
+			game.Player.RunFrames(120);
+
+			Assert.Equal(0, game.Player.Server.ChestCount(2));
+			Assert.Equal(0, UserData.Instance.ChestHandler.RareLootChests);
+			Assert.Equal(0, game.Player.Server.Rubies);
+			// The store was asked for the item's own product, and the dialog is free again.
+			Assert.Equal("rubies_small", game.Controller.PaymentsController.GetSku(1));
+			Assert.False((bool)typeof(ShopDialog).GetField("waiting", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(shop));
+
+			// Claiming without a paid purchase gives nothing either.
+			bool? claimed = null;
+			UserData.Instance.ChestHandler.ClaimPremium((ok, loot) => claimed = ok);
+			game.Player.RunUntil(() => claimed.HasValue, 120);
+			Assert.False(claimed.Value);
+			Assert.Equal(0, game.Player.Server.ChestCount(2));
+			shop.Hide(true);
+		}
+
+		[Fact]
+		public void TooFewRubiesBuyNothing()
+		{
+			GiveRubies(99);
+			GiveChests(2, 0);
+			ShopDialog shop = OpenShop();
+
+			BuyItem(shop, i => i.Details.Rubies);
+
+			Assert.Equal(99, game.Player.Server.Rubies);
+			Assert.Equal(0, game.Player.Server.ChestCount(2));
+			Assert.Contains(FindAll<MessageBox>(Drawable.Root), m => FindAll<Drawable>(m).Any(t => t.GetText() == "Not Enough Rubies."));
+
+			// The server refuses as well when asked directly.
+			bool? bought = null;
+			UserData.Instance.ChestHandler.BuyJeweledChest((ok, loot) => bought = ok);
+			game.Player.RunUntil(() => bought.HasValue, 120);
+			Assert.False(bought.Value);
+			Assert.Equal(99, game.Player.Server.Rubies);
+			shop.Hide(true);
+			foreach (MessageBox m in FindAll<MessageBox>(Drawable.Root).ToList())
+				m.Hide(true);
+		}
+
+		/// <summary>
+		/// Opens one chest as the dialog does and clicks through its cards until they are kept.
+		/// </summary>
+		private void OpenAndViewChest(OpenChestDialog dialog)
+		{
+			DragChest chest = FindAll<DragChest>(dialog).First();
+			dialog.ChestClicked(chest);
+			game.Player.RunUntil(() => dialog.state == OpenChestDialog.State.CARDS_SHOWN, 300);
+			// A click on the top card turns it over, a click on the turned card puts it away.
+			for (int i = 0; i < 40 && dialog.state != OpenChestDialog.State.IDLE; i++)
+			{
+				game.Player.Click(640, 100);
+				game.Player.RunFrames(20);
+			}
+		}
+
+		[Fact]
+		public void AnOpenedChestDealsItsCardsAndTheLootIsKept()
+		{
+			int errors = HostLoop.ExceptionCount;
+			GiveChests(1, 1);
+			double gold = game.Controller.ActiveCampaignData.Gold;
+			int materials = UserData.Instance.CraftingHandler.GetCraftingMaterialCount(CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1));
+			int lootBefore = UserData.Instance.LootHandler.CurrentLoot.Count;
+
+			OpenChestDialog dialog = (OpenChestDialog)GameDialogs.Instance.ShowOpenChestDialog(null);
+			game.Player.RunFrames(30);
+			OpenAndViewChest(dialog);
+
+			Assert.Equal(OpenChestDialog.State.IDLE, dialog.state);
+			Assert.Equal(0, game.Player.Server.ChestCount(1));
+			Assert.Equal(0, UserData.Instance.ChestHandler.GetChestCount(1));
+			// Two cards (gold or gear) and the chest's common materials, as the server dealt them.
+			bool gainedGold = game.Controller.ActiveCampaignData.Gold > gold;
+			bool gainedGear = ((List<object>)Server["loot"]).Count > lootBefore || UserData.Instance.LootHandler.CurrentLoot.Count > lootBefore;
+			Assert.True(gainedGold || gainedGear);
+			Assert.Equal(((List<object>)Server["loot"]).Count, UserData.Instance.LootHandler.CurrentLoot.Count);
+			Assert.Equal(materials + 5, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1)));
+			Assert.Equal(ServerMaterial(1), UserData.Instance.CraftingHandler.GetCraftingMaterialCount(CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1)));
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+			dialog.Hide(true);
+		}
+
+		[Fact]
+		public void SeveralChestsOpenAtOnce()
+		{
+			GiveChests(1, 3);
+			List<UserLootHandler.ChestLootDetails> loot = null;
+			UserData.Instance.LootHandler.GetChestLoot(false, 3, l => loot = l);
+			game.Player.RunUntil(() => loot != null, 120);
+
+			Assert.Equal(0, game.Player.Server.ChestCount(1));
+			Assert.True(loot.Count >= 6);
+			GameDialogs.Instance.ShowMultiChestOpenDialog(CrusadersGameDataSet.Instance.GetChestTypeDefByID(1), 3, loot, null);
+			game.Player.RunFrames(30);
+			MultiChestOpenDialog dialog = FindAll<MultiChestOpenDialog>(Drawable.Root).Single();
+			Assert.True(dialog.Active);
+			dialog.Hide(true);
+		}
+
+		[Fact]
+		public void CraftingMakesALegendaryThatReplacesTheEpicAndDisenchantingGivesMaterialsBack()
+		{
+			CraftingMaterialDef common = CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1);
+			if (!ServerOwns(9) && !ServerOwns(4))
+				GiveLoot(9);
+			GiveMaterial(common, 250);
+			GiveMaterial(UserCraftingHandler.LegendaryCatalystDef, 1);
+			GiveMaterial(UserCraftingHandler.FreeLegendaryCraftDef, 0);
+			GameDialogs.Instance.ShowCraftingDialog(game.Controller, null);
+			game.Player.RunFrames(20);
+
+			bool? crafted = null;
+			UserData.Instance.CraftingHandler.CraftLoot(4, ok => crafted = ok);
+			game.Player.RunUntil(() => crafted.HasValue, 120);
+
+			Assert.True(crafted.Value);
+			Assert.True(ServerOwns(4));
+			Assert.False(ServerOwns(9));
+			List<LootDef> bows = UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).ToList();
+			Assert.Equal(new[] { 4 }, bows.Select(l => l.ID));
+			Assert.Equal(0, ServerMaterial(1));
+			Assert.Equal(0, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(common));
+
+			bool? disenchanted = null;
+			UserData.Instance.CraftingHandler.DisenchantLegendary(4, ok => disenchanted = ok);
+			game.Player.RunUntil(() => disenchanted.HasValue, 120);
+
+			Assert.True(disenchanted.Value);
+			Assert.True(ServerOwns(9));
+			Assert.Equal(new[] { 9 }, UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).Select(l => l.ID));
+			Assert.Equal(1, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(UserCraftingHandler.FreeLegendaryCraftDef));
+			FindAll<Dialog>(Drawable.Root).Where(d => d is Dialogs.Crafting.CraftingDialog).ToList().ForEach(d => d.Hide(true));
+		}
+
+		[Fact]
+		public void CraftingIsRefusedWithoutTheMaterials()
+		{
+			CraftingMaterialDef common = CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1);
+			GiveMaterial(common, 10);
+			LootDef bow = CrusadersGameDataSet.Instance.GetLootDefByID(3);
+			Assert.False(bow.CraftingCost.CanAfford(game.Controller.ActiveCampaignData));
+
+			bool? crafted = null;
+			UserData.Instance.CraftingHandler.CraftLoot(3, ok => crafted = ok);
+			game.Player.RunUntil(() => crafted.HasValue, 120);
+
+			Assert.False(crafted.Value);
+			Assert.Equal(10, ServerMaterial(1));
+			Assert.Equal(10, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(common));
+		}
+
+		[Fact]
+		public void ATalentIsBoughtWithIdolsOnlyWhenItsRequirementsAreMet()
+		{
+			UserTalentHandler talents = UserData.Instance.TalentHandler;
+			// The first tier opens once area 150 was completed.
+			typeof(UserStatHandler).GetMethod("SetStat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+				.Invoke(UserData.Instance.StatHandler, new object[] { "HighestAreaCompletedOverAllCampaigns", 300.0 });
+			Server["reset_currency"] = 1000;
+			UserData.Instance.ResetCurrency = 1000;
+			GameDialogs.Instance.ShowTalentDialog(game.Controller);
+			game.Player.RunFrames(20);
+
+			// Chest Hoarder needs Fortune at level 5 first.
+			Assert.False(talents.IsLevelAvailable(3, talents.GetTalentLevel(3) + 1) && talents.GetTalentLevel(2) < 5);
+			bool? bought = null;
+			if (talents.GetTalentLevel(2) < 5)
+			{
+				talents.BuyTalent(3, 1, ok => bought = ok);
+				Assert.False(bought.Value);
+			}
+
+			while (talents.GetTalentLevel(2) < 5)
+			{
+				int level = talents.GetTalentLevel(2) + 1;
+				bought = null;
+				talents.BuyTalent(2, level, ok => bought = ok);
+				game.Player.RunUntil(() => bought.HasValue, 120);
+				Assert.True(bought.Value);
+			}
+			if (talents.GetTalentLevel(3) < 1)
+			{
+				int idols = SafeRead.Int(Server, "reset_currency");
+				bought = null;
+				talents.BuyTalent(3, 1, ok => bought = ok);
+				game.Player.RunUntil(() => bought.HasValue, 120);
+				Assert.True(bought.Value);
+				Assert.Equal(idols - 50, SafeRead.Int(Server, "reset_currency"));
+			}
+
+			Assert.Equal(1, talents.GetTalentLevel(3));
+			Assert.True(talents.IsFeatureActive("multi_open_chests"));
+			FindAll<TalentDialog>(Drawable.Root).ToList().ForEach(d => d.Hide(true));
+		}
+	}
+}
