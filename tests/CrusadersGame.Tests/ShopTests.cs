@@ -327,5 +327,74 @@ namespace CrusadersGame.Tests
 			Assert.True(talents.IsFeatureActive("multi_open_chests"));
 			FindAll<TalentDialog>(Drawable.Root).ToList().ForEach(d => d.Hide(true));
 		}
+
+		[Fact]
+		public void AHerosInfoShowsItsUpgradesGearAndFormationBuffs()
+		{
+			int errors = HostLoop.ExceptionCount;
+			GameScreen.Hero hero = game.Controller.ActiveCampaignData.HeroHandler.HeroesByID[1];
+			Dialog info = GameDialogs.Instance.ShowHeroInfoPanelDialog(hero, game.Controller, 640, 360, 1);
+			game.Player.RunFrames(20);
+
+			Assert.True(info.Active);
+			Assert.NotEmpty(FindAll<HeroInfoBox>(info));
+			Assert.Contains(FindAll<Drawable>(info), d => d.GetText() == hero.Def.Name);
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+			info.Hide(true);
+
+			GameDialogs.Instance.ShowHeroSwapPopup(hero, game.Controller, 640, 600, 1);
+			game.Player.RunFrames(10);
+			GameDialogs.Instance.HideHeroSwapPopup();
+			game.Player.RunFrames(10);
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+		}
+
+		[Fact]
+		public void TheAbilitiesDialogAndAnAbilitysInfoOpen()
+		{
+			int errors = HostLoop.ExceptionCount;
+			Dialog abilities = GameDialogs.Instance.ShowAbilitiesDialog(game.Controller);
+			game.Player.RunFrames(20);
+			Assert.True(abilities.Active);
+			abilities.Hide(true);
+
+			AbilityDef ability = CrusadersGameDataSet.Instance.AbilityDefines.First();
+			Dialog info = GameDialogs.Instance.ShowAbilityInfoDialog(game.Controller, ability);
+			game.Player.RunFrames(20);
+			Assert.True(info.Active);
+			Assert.Contains(FindAll<Drawable>(info), d => d.GetText() == ability.Name);
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+			info.Hide(true);
+		}
+
+		[Fact]
+		public void TheBuffDialogOffersAnAdOnlyWhenOneIsAvailable()
+		{
+			int errors = HostLoop.ExceptionCount;
+			Supersonic.RewardedVideoAvailable = false;
+			BuffDialog dialog = (BuffDialog)GameDialogs.Instance.ShowBuffDialog(game.Controller);
+			game.Player.RunFrames(10);
+			DrawableButton adButton = (DrawableButton)typeof(BuffDialog).GetField("adButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dialog);
+			Assert.Null(adButton.Parent);
+			dialog.Hide(true);
+			game.Player.RunFrames(10);
+
+			Supersonic.RewardedVideoAvailable = true;
+			try
+			{
+				dialog = (BuffDialog)GameDialogs.Instance.ShowBuffDialog(game.Controller);
+				game.Player.RunFrames(10);
+				Assert.Same(dialog, adButton.Parent);
+				dialog.OpenAdIconDropDown();
+				game.Player.RunFrames(10);
+				Assert.NotEmpty(FindAll<AdBuffDetails>(dialog));
+				Assert.Equal(errors, HostLoop.ExceptionCount);
+			}
+			finally
+			{
+				Supersonic.RewardedVideoAvailable = false;
+				dialog.Hide(true);
+			}
+		}
 	}
 }

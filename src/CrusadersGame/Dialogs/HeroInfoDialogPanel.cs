@@ -97,7 +97,11 @@ namespace CrusadersGame.Dialogs
 		{
 			showAnimationDone = false;
 			infoBox.Hide();
-			swapPanel.Hide();
+			// The swap panel is only taken down when it was put up.
+			if (swapPanel.Parent != null)
+			{
+				swapPanel.Hide();
+			}
 			base.Hide(instant);
 		}
 
