@@ -37,10 +37,10 @@ namespace CrusadersGame.Payments
 			// do nothing with the above, except looping over them in debug mode
 			base.InitComplete(products);
 		
-			PhoneDebug("Product Info Recieved:");
+			UnityEngine.Debug.Log("Product Info Recieved:");
 			if (products != null)
 				foreach (var product in products)
-					PhoneDebug("Product: " + product.title + " - " + product.description + " - " + product.price + " - " + product.priceInMicros);
+					UnityEngine.Debug.Log("Product: " + product.title + " - " + product.description + " - " + product.price + " - " + product.priceInMicros);
 		
 			
 			// Purchases the store still holds from before are sent to server verification again,

@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
+using CrusadersGame.Layout;
 using CrusadersGame.SpecialEvent;
 using Engine.Dialogs;
 using Engine.Display;
+using Engine.Managers;
 using Engine.Utilities;
 using Prime31;
+using Logger = Engine.Managers.Logger;
 
 namespace CrusadersGame.Payments
 {
@@ -65,7 +68,7 @@ namespace CrusadersGame.Payments
 
 		protected void PhoneDebug(string message)
 		{
-			UnityEngine.Debug.Log(message);
+			CrusadersGame.Dialogs.GameDialogs.Instance.ShowPrettyMessageBox(message, "aww", "shucks");
 		}		
 		
 		/// <summary>
