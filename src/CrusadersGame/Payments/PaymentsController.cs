@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Layout;
 using CrusadersGame.SpecialEvent;
 using Engine.Dialogs;
 using Engine.Display;
-using Engine.Managers;
 using Engine.Utilities;
 using Prime31;
-using Logger = Engine.Managers.Logger;
 
 namespace CrusadersGame.Payments
 {
