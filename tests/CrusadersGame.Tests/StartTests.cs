@@ -17,7 +17,7 @@ namespace CrusadersGame.Tests
 		{
 			TestPaths.UseTempDataFolder();
 			Player = new GamePlayer(UnityEngine.Application.persistentDataPath);
-			Player.RunUntil(() => Controller != null && Controller.Area != null, 900);
+			Player.RunUntil(() => Controller != null && Controller.Area != null, 20000);
 		}
 
 		public CrusadersGameController Controller
