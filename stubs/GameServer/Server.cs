@@ -31,6 +31,11 @@ namespace GameServer
 			"getkongaccountformobile", "reportanalytics", "reportException",
 		};
 
+		private readonly List<string> callLog = new List<string>();
+		private readonly bool logCalls = Environment.GetEnvironmentVariable("GAMESERVER_LOG") == "1";
+		private readonly Dictionary<string, Dictionary<string, object>> nextReplies =
+			new Dictionary<string, Dictionary<string, object>>(StringComparer.OrdinalIgnoreCase);
+
 		private Definitions defs;
 		private Dictionary<string, object> newUserDetails;
 		private Dictionary<string, object> newUserExtras;
@@ -127,6 +132,24 @@ namespace GameServer
 		public int UserId
 		{
 			get { lock (stateLock) { return current == null ? 0 : accounts.Effective(current).Id; } }
+		}
+
+		/// <summary>
+		/// The name of every call answered so far, in order (each is also printed when the
+		/// environment has GAMESERVER_LOG=1).
+		/// </summary>
+		public List<string> CallLog
+		{
+			get { lock (stateLock) { return new List<string>(callLog); } }
+		}
+
+		/// <summary>
+		/// The next time the named call comes, it is answered with this reply instead of its
+		/// handler's (once).
+		/// </summary>
+		public void ReplyOnce(string call, Dictionary<string, object> reply)
+		{
+			lock (stateLock) { nextReplies[call] = reply; }
 		}
 
 		public int Rubies
@@ -289,6 +312,14 @@ namespace GameServer
 
 			lock (stateLock)
 			{
+				callLog.Add(name);
+				if (logCalls) Console.WriteLine("GameServer: call " + name);
+				Dictionary<string, object> once;
+				if (nextReplies.TryGetValue(name, out once))
+				{
+					nextReplies.Remove(name);
+					return once;
+				}
 				Call call = new Call(fields);
 				if (!openCalls.Contains(name))
 				{

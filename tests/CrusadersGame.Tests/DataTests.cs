@@ -9,8 +9,16 @@ using Xunit;
 
 namespace CrusadersGame.Tests
 {
+	[Collection("game")]
 	public class DataTests
 	{
+		private readonly GameFixture game;
+
+		public DataTests(GameFixture game)
+		{
+			this.game = game;
+		}
+
 		private class RecordingDataSet : GameDataSet
 		{
 			public Dictionary<string, object> Read;
@@ -39,7 +47,7 @@ namespace CrusadersGame.Tests
 			RecordingDataSet set = new RecordingDataSet();
 			GameData.Instance.CurrentDataSet = set;
 			int loaded = 0;
-			// Sets the callback that a load runs; the server request it sends is never answered here.
+			// Sets the callback that a load runs; the running game's server answers its request below.
 			GameData.Instance.LoadServerData(() => loaded++);
 
 			var source = new Dictionary<string, object>
@@ -58,6 +66,10 @@ namespace CrusadersGame.Tests
 			Assert.Null(hero["extra"]);
 			string cached = File.ReadAllText(Path.Combine(UnityEngine.Application.persistentDataPath, "downloaded_files", "cached_definitions.json"));
 			Assert.Equal(42L, SafeRead.Long((Dictionary<string, object>)MiniJSON.Json.Deserialize(cached), "checksum"));
+
+			// The request's answer loads the server's definitions again and puts them back in the cache.
+			Assert.True(game.Player.RunUntil(() => loaded == 2, 900));
+			GameData.Instance.CurrentDataSet = CrusadersGame.Defs.CrusadersGameDataSet.Instance;
 		}
 
 		[Fact]
