@@ -88,7 +88,9 @@ namespace CrusadersGame.Tests
 			game.Player.RunFrames(40);
 			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == Engine.Utilities.Utils.FormatBigNumber(1234)));
 			AreaLevel area = Campaign.CurrentArea;
-			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == (area.QuestAmount - area.QuestRemaining) + "/" + area.QuestAmount));
+			string progress = area.IsComplete ? Defs.CrusadersGameDataSet.Instance.GetTextDefineByKey("campaign_select_dialog_info_box_complete")
+				: (area.QuestAmount - area.QuestRemaining) + "/" + area.QuestAmount;
+			Assert.NotNull(Find(UI.TopBar, d => d.GetText() == progress));
 
 			var quick = UI.TopBar.QuickMenu;
 			bool sound = UserOptions.Sound;
