@@ -242,7 +242,7 @@ namespace GameServer
 			{
 				if (defs.Mission(id) != null && !user.Missions.ContainsKey(id))
 				{
-					available.Add(new Dictionary<string, object> { { "mission_id", id }, { "expires_in", DailyQuestSeconds } });
+					available.Add(new Dictionary<string, object> { { "mission_id", id }, { "expires_in", DailyQuestSeconds }, { "crusaders", new List<object>() } });
 				}
 			}
 			return new Dictionary<string, object>

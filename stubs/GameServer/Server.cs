@@ -314,9 +314,14 @@ namespace GameServer
 			return new Dictionary<string, object> { { "success", true } };
 		}
 
+		/// <summary>
+		/// Seconds added to the server's clock (a host/test setting), so timed things can finish.
+		/// </summary>
+		public static long ClockOffset;
+
 		private static long Now()
 		{
-			return DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+			return DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ClockOffset;
 		}
 
 		/// <summary>

@@ -568,6 +568,7 @@ namespace CrusadersGame.Dialogs.Missions
             tooltipData = new ToolTipData(controller);
 
             missionsQueue = allMissionsToComplete;
+            index = missionsQueue == null ? 0 : missionsQueue.IndexOf(def);
             completed = false;
             this.def = def;
             this.controller = controller;

@@ -163,8 +163,8 @@ namespace CrusadersGame.Dialogs.Missions
 				detailsPanel.Y = 80;
 				addChild(detailsPanel);
 				SetFreeHeroes();
-				detailsPanel.Layout(PanelWidth, PanelHeight);
 				detailsPanel.SetMission(selectedMission);
+				detailsPanel.Layout(PanelWidth, PanelHeight);
 			}
 			else
 			{

@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using CrusadersGame.Defs;
+using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.Missions;
+using CrusadersGame.GameScreen;
+using CrusadersGame.User;
+using Engine.Dialogs;
+using Engine.Display;
+using Engine.Utilities;
+using Xunit;
+
+namespace CrusadersGame.Tests
+{
+	/// <summary>
+	/// Issue 9: missions, campaigns, achievements, history and the other dialogs; portal,
+	/// notifications, permissions.
+	/// </summary>
+	[Collection("game")]
+	public class MissionsTests
+	{
+		private readonly GameFixture game;
+
+		public MissionsTests(GameFixture game)
+		{
+			this.game = game;
+			DialogManager.Instance.HideAllActiveDialogs();
+			game.Player.RunFrames(2);
+		}
+
+		private CrusadersGameController C { get { return game.Controller; } }
+		private UserData User { get { return game.Controller.UserData; } }
+
+		private static T Get<T>(object o, string field)
+		{
+			for (Type t = o.GetType(); t != null; t = t.BaseType)
+			{
+				FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				if (f != null)
+				{
+					return (T)f.GetValue(o);
+				}
+			}
+			throw new MissingFieldException(o.GetType().Name, field);
+		}
+
+		private static void Click(object o, string buttonField)
+		{
+			Get<DrawableButton>(o, buttonField).OnClick();
+		}
+
+		private bool Wait(Func<bool> condition, int frames = 200)
+		{
+			return game.Player.RunUntil(condition, frames);
+		}
+
+		private static T Shown<T>(string typeName) where T : Dialog
+		{
+			var dialog = (T)DialogManager.Instance.GetActiveDialog(typeName, DialogManager.UseLayer.Dialogs);
+			Assert.NotNull(dialog);
+			return dialog;
+		}
+
+		private void NoErrors(int exceptionsBefore)
+		{
+			Assert.Equal(exceptionsBefore, UnityEngine.Internal.HostLoop.ExceptionCount);
+		}
+
+		// ---- missions ----
+
+		/// <summary>
+		/// Opens the missions screen, picks the mission, puts free heroes in its slots by clicking
+		/// their boxes and presses start; returns the dialog.
+		/// </summary>
+		private MissionDialog StartMission(MissionDef mission)
+		{
+			var dialog = (MissionDialog)GameDialogs.Instance.ShowMissionDialog(C, C.ActiveCampaignData);
+			var buttons = Get<List<DrawableButton>>(dialog, "missionButtons");
+			var panel = Get<MissionDetailsPanel>(dialog, "detailsPanel");
+			buttons.First(b => b.Parent != null && b.Text.GetText().StartsWith(mission.Name)).OnClick();
+			for (int i = 0; i < mission.Slots; i++)
+			{
+				MissionHeroBox box = Get<List<MissionHeroBox>>(dialog, "heroBoxes").First(b => b.Parent != null);
+				box.OnClick(box);
+			}
+			Assert.True(Get<DrawableButton>(panel, "startButton").Enabled);
+			Click(panel, "startButton");
+			Assert.True(Wait(() => mission.Active));
+			return dialog;
+		}
+
+		private void FinishMissionsOnTheServer()
+		{
+			GameServer.Server.ClockOffset += 24 * 3600;
+			bool updated = false;
+			User.MissionHandler.GetMissionsUpdate(() => updated = true);
+			Assert.True(Wait(() => updated));
+		}
+
+		private MissionDef AvailableMission(int slots)
+		{
+			MissionDef m = User.MissionHandler.AvailableMissions.FirstOrDefault(d => d.Slots == slots);
+			Assert.NotNull(m);
+			return m;
+		}
+
+		[Fact]
+		public void MissionStartedWithHeroesIsCompletedForItsReward()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			MissionDef mission = AvailableMission(1);
+			MissionDialog dialog = StartMission(mission);
+			int hero = mission.CrusadersOnMission.Single();
+			Assert.True(User.MissionHandler.isCrusaderOnMission(hero));
+			Assert.DoesNotContain(Get<List<Hero>>(dialog, "freeHeroes"), h => h.Def.ID == hero);
+
+			FinishMissionsOnTheServer();
+			Assert.True(mission.ReadyToComplete);
+			int chests = User.ChestHandler.GetChestCount(1);
+			var panel = Get<MissionDetailsPanel>(dialog, "detailsPanel");
+			Click(panel, "startButton");
+			var complete = Shown<CompleteMissionDialog>("CrusadersGame.Dialogs.Missions.CompleteMissionDialog");
+			Assert.Same(mission, Get<MissionDef>(complete, "def"));
+			Click(complete, "completeButton");
+			Assert.True(Wait(() => Get<bool>(complete, "completed")));
+			Assert.False(mission.Active);
+			Assert.False(User.MissionHandler.isCrusaderOnMission(hero));
+			Assert.Equal(chests + (mission.Successful ? 1 : 0), User.ChestHandler.GetChestCount(1));
+			Assert.Equal(chests + (mission.Successful ? 1 : 0), game.Player.Server.ChestCount(1));
+			Click(complete, "completeButton");
+			Assert.True(Wait(() => !complete.Active));
+			NoErrors(errors);
+		}
+	
+		[Fact]
+		public void CompleteAllCompletesEveryReadyMissionInTurn()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			MissionDef one = AvailableMission(1);
+			StartMission(one);
+			MissionDef two = AvailableMission(2);
+			MissionDialog dialog = StartMission(two);
+			FinishMissionsOnTheServer();
+
+			Assert.NotNull(Get<DrawableButton>(dialog, "completeAllButton").Parent);
+			Click(dialog, "completeAllButton");
+			var all = Shown<CompleteAllMissionsDialog>("CrusadersGame.Dialogs.Missions.CompleteAllMissionsDialog");
+			Click(all, "nowButton");
+			var complete = Shown<CompleteMissionDialog>("CrusadersGame.Dialogs.Missions.CompleteMissionDialog");
+			var done = new List<MissionDef>();
+			for (int i = 0; i < 2; i++)
+			{
+				MissionDef current = Get<MissionDef>(complete, "def");
+				Click(complete, "completeButton");
+				Assert.True(Wait(() => Get<bool>(complete, "completed")));
+				done.Add(current);
+				Click(complete, "completeButton");
+			}
+			Assert.Equal(new[] { one.ID, two.ID }.OrderBy(id => id), done.Select(d => d.ID).OrderBy(id => id));
+			Assert.True(Wait(() => !complete.Active));
+			Assert.Empty(User.MissionHandler.ActiveMissions);
+			NoErrors(errors);
+		}
+	}
+}
