@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.Dialogs.Missions;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;
@@ -161,6 +162,39 @@ namespace CrusadersGame.Tests
 			Assert.Equal(new[] { one.ID, two.ID }.OrderBy(id => id), done.Select(d => d.ID).OrderBy(id => id));
 			Assert.True(Wait(() => !complete.Active));
 			Assert.Empty(User.MissionHandler.ActiveMissions);
+			NoErrors(errors);
+		}
+	
+		// ---- campaigns and objectives ----
+
+		private CampaignSelectDialog OpenCampaignSelect()
+		{
+			var topBar = UserData.Instance.GameRef.GetGameScreen().UIController.TopBar;
+			var display = Get<object>(topBar, "objectiveDisplay");
+			display.GetType().GetMethod("SeeAllClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(display, null);
+			var dialog = GameDialogs.Instance.campaignSelectDialog;
+			Assert.True(dialog.Active);
+			return dialog;
+		}
+
+		[Fact]
+		public void AnotherObjectiveIsChosenByAbandoningTheCurrentCampaign()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			ObjectiveDef current = User.ObjectiveHandler.CurrentObjective;
+			Assert.NotNull(current);
+			ObjectiveDef other = CrusadersGameDataSet.Instance.ObjectiveDefines.First(o => o.CampaignID == current.CampaignID && o.ID != current.ID);
+			CrusadersGameController before = C;
+
+			CampaignSelectDialog select = OpenCampaignSelect();
+			select.ShowObjective(other);
+			select.StartObjectiveClicked();
+			var abandon = Shown<AbandonCampaignDialog>("CrusadersGame.Dialogs.AbandonCampaignDialog");
+			abandon.ClickedOK();
+
+			Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+			Assert.Equal(other.ID, User.ObjectiveHandler.CurrentObjective.ID);
+			Assert.Equal(other.ID, SafeRead.Int(game.Player.Server.User, "current_objective_id"));
 			NoErrors(errors);
 		}
 	}
