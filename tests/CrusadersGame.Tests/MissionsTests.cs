@@ -197,5 +197,27 @@ namespace CrusadersGame.Tests
 			Assert.Equal(other.ID, SafeRead.Int(game.Player.Server.User, "current_objective_id"));
 			NoErrors(errors);
 		}
+	
+		// ---- achievements ----
+
+		[Fact]
+		public void AchievementsAreListedWithProgressAndOneIsEarned()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			AchievementDef hunter = CrusadersGameDataSet.Instance.AchievementDefines.Values.First(a => a.AchievementStatName == "MonsterKills" && a.RequiredAchievementValue == 100);
+			User.StatHandler.UpdateStatByStatKey("MonsterKills", 40);
+			var dialog = (AchievementsDialog)GameDialogs.Instance.ShowAchievementsDialog(C);
+			game.Player.RunFrames(40);
+			string shown = game.Player.Dump();
+			Assert.Contains("text=\"" + hunter.Name + "\"", shown);
+			Assert.Contains("text=\"40/100\"", shown);
+			Assert.InRange(dialog.ScreenRect.xMax, 0, UnityEngine.Screen.width);
+			Assert.False(User.AchievementHandler.IsAchievementUnlocked(hunter.ID));
+
+			User.StatHandler.UpdateStatByStatKey("MonsterKills", 100);
+			Assert.True(User.AchievementHandler.IsAchievementUnlocked(hunter.ID));
+			Assert.Contains(hunter, dialog.RecentlyUnlockedAchievements);
+			NoErrors(errors);
+		}
 	}
 }
