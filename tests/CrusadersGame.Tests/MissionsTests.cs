@@ -7,6 +7,7 @@ using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.Dialogs.Missions;
 using CrusadersGame.GameScreen;
+using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.User;
 using Engine.Dialogs;
 using Engine.Display;
@@ -217,6 +218,51 @@ namespace CrusadersGame.Tests
 			User.StatHandler.UpdateStatByStatKey("MonsterKills", 100);
 			Assert.True(User.AchievementHandler.IsAchievementUnlocked(hunter.ID));
 			Assert.Contains(hunter, dialog.RecentlyUnlockedAchievements);
+			NoErrors(errors);
+		}
+	
+		// ---- daily quests ----
+
+		/// <summary>
+		/// Lets the day's timer run out (as if its seconds had passed) so the handler fetches the
+		/// day's quest, and returns the quest with that goal.
+		/// </summary>
+		private DailyQuestDef DailyQuest(string goal)
+		{
+			var quests = User.DailyQuestHandler;
+			if (!quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == goal)))
+			{
+				GameServer.Server.ClockOffset += 2 * 24 * 3600;
+				typeof(UserDailyQuestHandler).GetField("nextQuestTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(quests, (long)Utils.NowTime());
+				Assert.True(Wait(() => quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == goal))));
+			}
+			return quests.ActiveQuests.First(q => q.UserGoals.Any(g => g.Goal == goal));
+		}
+
+		[Fact]
+		public void DailyQuestIsListedProgressedAndClaimed()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			DailyQuestDef quest = DailyQuest("kill_monster");
+			var bar = UserData.Instance.GameRef.GetGameScreen().UIController.BottomBar;
+			bar.TabChanged(BottomBarTabs.BottomBarTab.DailyQuests);
+			game.Player.RunFrames(2);
+			Assert.Contains("text=\"" + quest.Name + "\"", game.Player.Dump());
+
+			var goal = quest.UserGoals.First(g => g.Goal == "kill_monster");
+			MonsterDef monster = CrusadersGameDataSet.Instance.MonsterDefines.First();
+			while (goal.Progress < goal.Amount)
+			{
+				C.ActiveCampaignData.EventDispatcher.FireMonsterKilled(monster, Monster.MonsterDamageType.DPS);
+			}
+			Assert.True(quest.Complete);
+			var panel = Get<object>(bar, "dailyQuestPanel");
+			var box = Get<List<DailyQuestNotificationBox>>(panel, "questBoxes")[User.DailyQuestHandler.ActiveQuests.IndexOf(quest)];
+			int chests = game.Player.Server.ChestCount(1);
+			Click(box, "redeemButton");
+			Assert.True(Wait(() => !User.DailyQuestHandler.ActiveQuests.Contains(quest)));
+			Assert.Equal(chests + 1, game.Player.Server.ChestCount(1));
+			Assert.Equal(chests + 1, User.ChestHandler.GetChestCount(1));
 			NoErrors(errors);
 		}
 	}

@@ -326,6 +326,7 @@ namespace CrusadersGame.User
                     // read before the local count is updated.
                     parentUser.AnalyticsHandler.SendDailyQuestCompleted(SafeRead.Int(rewards, "total_red_rubies") - parentUser.RedRubies, "Daily quest UI panel");
                 }
+                parentUser.ReadActions(details);
 
 
                 dataChanged = true;
