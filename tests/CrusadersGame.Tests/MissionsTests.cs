@@ -8,6 +8,7 @@ using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.Dialogs.Missions;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
+using CrusadersGame.GameScreen.UIComponents.BottomBar;
 using CrusadersGame.User;
 using Engine.Dialogs;
 using Engine.Display;
@@ -263,6 +264,62 @@ namespace CrusadersGame.Tests
 			Assert.True(Wait(() => !User.DailyQuestHandler.ActiveQuests.Contains(quest)));
 			Assert.Equal(chests + 1, game.Player.Server.ChestCount(1));
 			Assert.Equal(chests + 1, User.ChestHandler.GetChestCount(1));
+			NoErrors(errors);
+		}
+	
+		// ---- redeem code and newsletter ----
+
+		[Fact]
+		public void CodeIsRedeemedForItsChestsAndAWrongCodeIsRefusedWithTheServersMessage()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			int chests = User.ChestHandler.GetChestCount(1);
+			List<UserLootHandler.ChestLootDetails> loot = null;
+			User.ChestHandler.RedeemCode("welcome", l => loot = l);
+			Assert.True(Wait(() => loot != null));
+			Assert.Equal(chests + 2, User.ChestHandler.GetChestCount(1));
+			Assert.Equal(chests + 2, game.Player.Server.ChestCount(1));
+
+			bool answered = false;
+			User.ChestHandler.RedeemCode("welcome", l => answered = true);
+			Assert.True(Wait(() => DialogManager.Instance.GetActiveDialog("Engine.Dialogs.ErrorBox", DialogManager.UseLayer.Dialogs) != null));
+			Click(Shown<ErrorBox>("Engine.Dialogs.ErrorBox"), "icon");
+			game.Player.RunFrames(2);
+			Assert.Contains("text=\"That code has already been redeemed\"", game.Player.Dump());
+			Assert.False(answered);
+			Assert.Equal(chests + 2, User.ChestHandler.GetChestCount(1));
+			NoErrors(errors);
+		}
+
+		private SettingsPanelOption SettingsOption(SettingsDialog settings, string buttonText)
+		{
+			return Get<List<SettingsPanelOption>>(settings, "options").First(o => Get<DrawableButton>(o, "button").Text.GetText() == buttonText);
+		}
+
+		private SingleLineInputBox Type(string text)
+		{
+			var box = Shown<SingleLineInputBox>("CrusadersGame.Dialogs.SingleLineInputBox");
+			UnityEngine.Internal.HostInput.TypeText(text);
+			game.Player.RunFrames(2);
+			return box;
+		}
+
+		[Fact]
+		public void NewsletterTakesAnEmailFromTheSettingsAndRefusesAnEmptyField()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			var settings = (SettingsDialog)GameDialogs.Instance.ShowSettingsDialog(C);
+			SettingsOption(settings, "Sign Up").OnClick();
+			var box = Type(string.Empty);
+			Click(box, "okButton");
+			game.Player.RunFrames(20);
+			Assert.False(SafeRead.Bool(game.Player.Server.User, "signed_up_for_newsletter"));
+
+			SettingsOption(settings, "Sign Up").OnClick();
+			box = Type("crusader@example.com");
+			Click(box, "okButton");
+			Assert.True(Wait(() => User.SignedUpForNewsLetter));
+			Assert.True(SafeRead.Bool(game.Player.Server.User, "signed_up_for_newsletter"));
 			NoErrors(errors);
 		}
 	}

@@ -125,7 +125,7 @@ namespace CrusadersGame.Dialogs
 			{
 				return;
 			}
-			UserData.Instance.SubmitNewsletterEmail(email, null);
+			UserData.Instance.SubmitNewsletterEmail(email, details => { });
 		}
 
 		private void ClickedClose()
