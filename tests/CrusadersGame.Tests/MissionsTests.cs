@@ -322,5 +322,35 @@ namespace CrusadersGame.Tests
 			Assert.True(SafeRead.Bool(game.Player.Server.User, "signed_up_for_newsletter"));
 			NoErrors(errors);
 		}
+	
+		// ---- portal account linking ----
+
+		[Fact]
+		public void PortalUserSignedInIsLinkedToTheDeviceAccountAndTheLinksShowBoth()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			try
+			{
+				CrusadersGameController before = C;
+				KongregateGameObject.SetPortalUser(7001, "PortalCrusader", "portal-token");
+				// A portal user new to the game gets the device account linked to it on the reload.
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				DialogManager.Instance.HideAllActiveDialogs();
+				game.Player.RunFrames(20);
+				GameDialogs.Instance.ShowLinkedAccountDialog(C);
+				var links = Shown<LinkedAccountDialog>("CrusadersGame.Dialogs.LinkedAccountDialog");
+				Click(links, "seeLinksButton");
+				Assert.True(Wait(() => game.Player.Dump().Contains("Portal player 7001")));
+				string shown = game.Player.Dump();
+				Assert.Contains("Device player ", shown);
+				Assert.Contains("Portal player 7001", shown);
+				NoErrors(errors);
+			}
+			finally
+			{
+				KongregateGameObject.ClearPortalUser();
+				game.Player.RunUntil(() => C != null && C.Area != null, 900);
+			}
+		}
 	}
 }
