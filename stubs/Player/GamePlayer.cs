@@ -1,6 +1,6 @@
 // The host's part of what Unity's player does (no rendering, no sound): starts the game's server
 // stand-in on loopback unless a server URL is given, builds the scene's objects (the camera with
-// Camera and OrthoCamera, the game's entry component), runs frames through the UnityEngine
+// Camera and OrthoCamera, the permissions plug-in's object, the game's entry component), runs frames through the UnityEngine
 // stand-in's HostLoop and feeds Input. Dump stands in for the renderer and lists every visible
 // Drawable. The same class is what tests drive.
 using System;
@@ -44,6 +44,8 @@ namespace Player
 			GameObject cameraObject = new GameObject("Main Camera");
 			cameraObject.AddComponent<UnityEngine.Camera>();
 			Camera = cameraObject.AddComponent<OrthoCamera>();
+
+			new GameObject("PermissionsPlugin").AddComponent<PermissionsPluginInterface>();
 
 			GameObject gameObject = new GameObject("Game");
 			Main = gameObject.AddComponent<GameMain>();

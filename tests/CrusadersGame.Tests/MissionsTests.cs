@@ -352,5 +352,34 @@ namespace CrusadersGame.Tests
 				game.Player.RunUntil(() => C != null && C.Area != null, 900);
 			}
 		}
+	
+		// ---- permissions ----
+
+		[Fact]
+		public void PermissionsAreAskedAtLoadingAndARefusalShowsTheRisks()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			try
+			{
+				PermissionsPluginInterface.RuntimePermissionsRequired = true;
+				PermissionsPluginInterface.GrantedPermissions.Clear();
+				PermissionsPluginInterface.GrantWhenAsked = true;
+				CrusadersGameController before = C;
+				// A reload runs the loading chain again, permissions first.
+				UserData.Instance.GameRef.ClearAndReload();
+				Assert.True(Wait(() => DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.PermissionsDialog", DialogManager.UseLayer.Dialogs) != null));
+				Click(Shown<PermissionsDialog>("CrusadersGame.Dialogs.PermissionsDialog"), "closeButton");
+				Assert.True(Wait(() => DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.PermissionsRisksDialog", DialogManager.UseLayer.Dialogs) != null));
+				Assert.Null(C);
+				Click(Shown<PermissionsRisksDialog>("CrusadersGame.Dialogs.PermissionsRisksDialog"), "allowButton");
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				Assert.Contains(PermissionsPluginInterface.Permission_READ_PHONE_STATE, PermissionsPluginInterface.GrantedPermissions);
+				NoErrors(errors);
+			}
+			finally
+			{
+				PermissionsPluginInterface.RuntimePermissionsRequired = false;
+			}
+		}
 	}
 }

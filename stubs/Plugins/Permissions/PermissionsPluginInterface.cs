@@ -1,8 +1,8 @@
 // Stand-in for the Android runtime-permissions plug-in (PermissionsPluginInterface, a scene
 // component the game finds with FindObjectOfType). The device's answers are host settings:
-// RuntimePermissionsRequired (Android 6+ style prompts, default true; only on the Android
-// platform), GrantedPermissions (already granted, default none), GrantWhenAsked (the player's
-// answer to the system prompt, default true), ExplanationWanted (ShouldShowExplanation, default
+// RuntimePermissionsRequired (Android 6+ style prompts, default false: granted at install;
+// only on the Android platform), GrantedPermissions (already granted, default none),
+// GrantWhenAsked (the player's answer to the system prompt, default true), ExplanationWanted (ShouldShowExplanation, default
 // false) and AndroidUniqueId (default: SystemInfo.deviceUniqueIdentifier).
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ public class PermissionsPluginInterface : MonoBehaviour
 
     private static readonly HashSet<string> granted = new HashSet<string>();
 
-    public static bool RuntimePermissionsRequired { get; set; } = true;
+    public static bool RuntimePermissionsRequired { get; set; }
 
     /// <summary>Permissions the device has already granted (a live set the host may change).</summary>
     public static ISet<string> GrantedPermissions { get { return granted; } }
