@@ -10,6 +10,7 @@ using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
 using CrusadersGame.User;
+using Engine.Core;
 using Engine.Dialogs;
 using Engine.Display;
 using Engine.Utilities;
@@ -379,6 +380,45 @@ namespace CrusadersGame.Tests
 			finally
 			{
 				PermissionsPluginInterface.RuntimePermissionsRequired = false;
+			}
+		}
+	
+		// ---- device notifications ----
+
+		[Fact]
+		public void GoldNotificationIsScheduledOnPauseAndClearedOnResume()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			{
+				// A recruited crusader earns gold while the player is away (the hero box's level button).
+				Hero hero = C.ActiveCampaignData.HeroHandler.Heroes.First(h => h.Owned);
+				if (hero.Level == 0)
+				{
+					hero.BulkLevelUp(1, true);
+				}
+				if (hero.Benched)
+				{
+					C.Formation.Slots.First(slot => slot.GetHero() == null).Init(hero);
+				}
+				Area730.Notifications.AndroidNotifications.cancelAll();
+				UnityEngine.Internal.HostLoop.SendApplicationPause(true);
+				game.Player.RunFrames(2);
+				var scheduled = Area730.Notifications.AndroidNotifications.ScheduledNotifications.Single();
+				Assert.Contains("gold while away", scheduled.Body);
+				Assert.Equal(8 * 3600 * 1000L, scheduled.Delay);
+
+				// Coming back restarts the game on the user fetched again; a second pause replaces
+				// the pending notification rather than adding one.
+				CrusadersGameController before = C;
+				UnityEngine.Internal.HostLoop.SendApplicationPause(false);
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				before = C;
+				UnityEngine.Internal.HostLoop.SendApplicationPause(true);
+				game.Player.RunFrames(2);
+				UnityEngine.Internal.HostLoop.SendApplicationPause(false);
+				Assert.Single(Area730.Notifications.AndroidNotifications.ScheduledNotifications);
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				NoErrors(errors);
 			}
 		}
 	}
