@@ -421,5 +421,34 @@ namespace CrusadersGame.Tests
 				NoErrors(errors);
 			}
 		}
+	
+		// ---- the simple dialogs ----
+
+		[Fact]
+		public void SimpleDialogsOpenThroughGameDialogsAndShow()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			var opened = new List<Func<Dialog>>
+			{
+				() => GameDialogs.Instance.ShowCreditsDialog(),
+				() => GameDialogs.Instance.ShowGuidebookDialog(),
+				() => GameDialogs.Instance.ShowPlayHistoryDialog(User),
+				() => GameDialogs.Instance.ShowSettingsDialog(C),
+				() => { GameDialogs.Instance.ShowSelectLanguageDialog(); return DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.SelectLanguageDialog", DialogManager.UseLayer.Dialogs); },
+				() => GameDialogs.Instance.ShowNewsDialog(User),
+				() => GameDialogs.Instance.ShowChangelogDialog(User),
+			};
+			foreach (Func<Dialog> open in opened)
+			{
+				Dialog dialog = open();
+				game.Player.RunFrames(30);
+				Assert.True(dialog.Active, dialog.GetType().Name);
+				Assert.Contains(dialog.GetType().Name, game.Player.Dump());
+				NoErrors(errors);
+				dialog.Hide();
+				game.Player.RunFrames(30);
+			}
+			Assert.True(Wait(() => SafeRead.Int(game.Player.Server.User, "last_news_seen") == 1 && SafeRead.Int(game.Player.Server.User, "last_changelog_seen") == 1));
+		}
 	}
 }
