@@ -8,12 +8,17 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Internal
 {
-    internal sealed class HttpJob
+    public sealed class HttpJob
     {
         private static readonly HttpClient client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         private static readonly HttpClient loopbackClient = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
+        private static int pending;
+
         private volatile bool done;
+
+        /// <summary>Requests sent and not yet answered; the host may wait for them between frames.</summary>
+        public static int Pending { get { return pending; } }
 
         public byte[] Data = new byte[0];
         public int StatusCode;
@@ -25,6 +30,7 @@ namespace UnityEngine.Internal
 
         public void Start(string method, string url, byte[] body, string contentType)
         {
+            System.Threading.Interlocked.Increment(ref pending);
             Task.Run(() => Run(method, url, body, contentType));
         }
 
@@ -69,6 +75,7 @@ namespace UnityEngine.Internal
             }
             DownloadProgress = 1f;
             done = true;
+            System.Threading.Interlocked.Decrement(ref pending);
         }
     }
 }

@@ -1,0 +1,454 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using CrusadersGame.Defs;
+using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.CampaignSelect;
+using CrusadersGame.Dialogs.Missions;
+using CrusadersGame.GameScreen;
+using CrusadersGame.GameScreen.UIComponents;
+using CrusadersGame.GameScreen.UIComponents.BottomBar;
+using CrusadersGame.User;
+using Engine.Core;
+using Engine.Dialogs;
+using Engine.Display;
+using Engine.Utilities;
+using Xunit;
+
+namespace CrusadersGame.Tests
+{
+	/// <summary>
+	/// Issue 9: missions, campaigns, achievements, history and the other dialogs; portal,
+	/// notifications, permissions.
+	/// </summary>
+	[Collection("game")]
+	public class MissionsTests
+	{
+		private readonly GameFixture game;
+
+		public MissionsTests(GameFixture game)
+		{
+			this.game = game;
+			DialogManager.Instance.HideAllActiveDialogs();
+			game.Player.RunFrames(2);
+		}
+
+		private CrusadersGameController C { get { return game.Controller; } }
+		private UserData User { get { return game.Controller.UserData; } }
+
+		private static T Get<T>(object o, string field)
+		{
+			for (Type t = o.GetType(); t != null; t = t.BaseType)
+			{
+				FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				if (f != null)
+				{
+					return (T)f.GetValue(o);
+				}
+			}
+			throw new MissingFieldException(o.GetType().Name, field);
+		}
+
+		private static void Click(object o, string buttonField)
+		{
+			Get<DrawableButton>(o, buttonField).OnClick();
+		}
+
+		private bool Wait(Func<bool> condition, int frames = 200)
+		{
+			return game.Player.RunUntil(condition, frames);
+		}
+
+		private static T Shown<T>(string typeName) where T : Dialog
+		{
+			var dialog = (T)DialogManager.Instance.GetActiveDialog(typeName, DialogManager.UseLayer.Dialogs);
+			Assert.NotNull(dialog);
+			return dialog;
+		}
+
+		private void NoErrors(int exceptionsBefore)
+		{
+			Assert.Equal(exceptionsBefore, UnityEngine.Internal.HostLoop.ExceptionCount);
+		}
+
+		// ---- missions ----
+
+		/// <summary>
+		/// Opens the missions screen, picks the mission, puts free heroes in its slots by clicking
+		/// their boxes and presses start; returns the dialog.
+		/// </summary>
+		private MissionDialog StartMission(MissionDef mission)
+		{
+			var dialog = (MissionDialog)GameDialogs.Instance.ShowMissionDialog(C, C.ActiveCampaignData);
+			var buttons = Get<List<DrawableButton>>(dialog, "missionButtons");
+			var panel = Get<MissionDetailsPanel>(dialog, "detailsPanel");
+			buttons.First(b => b.Parent != null && b.Text.GetText().StartsWith(mission.Name)).OnClick();
+			for (int i = 0; i < mission.Slots; i++)
+			{
+				MissionHeroBox box = Get<List<MissionHeroBox>>(dialog, "heroBoxes").First(b => b.Parent != null);
+				box.OnClick(box);
+			}
+			Assert.True(Get<DrawableButton>(panel, "startButton").Enabled);
+			Click(panel, "startButton");
+			Assert.True(Wait(() => mission.Active));
+			return dialog;
+		}
+
+		private void FinishMissionsOnTheServer()
+		{
+			GameServer.Server.ClockOffset += 24 * 3600;
+			bool updated = false;
+			User.MissionHandler.GetMissionsUpdate(() => updated = true);
+			Assert.True(Wait(() => updated));
+		}
+
+		private MissionDef AvailableMission(int slots)
+		{
+			MissionDef m = User.MissionHandler.AvailableMissions.FirstOrDefault(d => d.Slots == slots);
+			Assert.NotNull(m);
+			return m;
+		}
+
+		[Fact]
+		public void MissionStartedWithHeroesIsCompletedForItsReward()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			MissionDef mission = AvailableMission(1);
+			MissionDialog dialog = StartMission(mission);
+			int hero = mission.CrusadersOnMission.Single();
+			Assert.True(User.MissionHandler.isCrusaderOnMission(hero));
+			Assert.DoesNotContain(Get<List<Hero>>(dialog, "freeHeroes"), h => h.Def.ID == hero);
+
+			FinishMissionsOnTheServer();
+			Assert.True(mission.ReadyToComplete);
+			int chests = User.ChestHandler.GetChestCount(1);
+			var panel = Get<MissionDetailsPanel>(dialog, "detailsPanel");
+			Click(panel, "startButton");
+			var complete = Shown<CompleteMissionDialog>("CrusadersGame.Dialogs.Missions.CompleteMissionDialog");
+			Assert.Same(mission, Get<MissionDef>(complete, "def"));
+			Click(complete, "completeButton");
+			Assert.True(Wait(() => Get<bool>(complete, "completed")));
+			Assert.False(mission.Active);
+			Assert.False(User.MissionHandler.isCrusaderOnMission(hero));
+			Assert.Equal(chests + (mission.Successful ? 1 : 0), User.ChestHandler.GetChestCount(1));
+			Assert.Equal(chests + (mission.Successful ? 1 : 0), game.Player.Server.ChestCount(1));
+			Click(complete, "completeButton");
+			Assert.True(Wait(() => !complete.Active));
+			NoErrors(errors);
+		}
+	
+		[Fact]
+		public void CompleteAllCompletesEveryReadyMissionInTurn()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			MissionDef one = AvailableMission(1);
+			StartMission(one);
+			MissionDef two = AvailableMission(2);
+			MissionDialog dialog = StartMission(two);
+			FinishMissionsOnTheServer();
+
+			Assert.NotNull(Get<DrawableButton>(dialog, "completeAllButton").Parent);
+			Click(dialog, "completeAllButton");
+			var all = Shown<CompleteAllMissionsDialog>("CrusadersGame.Dialogs.Missions.CompleteAllMissionsDialog");
+			Click(all, "nowButton");
+			var complete = Shown<CompleteMissionDialog>("CrusadersGame.Dialogs.Missions.CompleteMissionDialog");
+			var done = new List<MissionDef>();
+			for (int i = 0; i < 2; i++)
+			{
+				MissionDef current = Get<MissionDef>(complete, "def");
+				Click(complete, "completeButton");
+				Assert.True(Wait(() => Get<bool>(complete, "completed")));
+				done.Add(current);
+				Click(complete, "completeButton");
+			}
+			Assert.Equal(new[] { one.ID, two.ID }.OrderBy(id => id), done.Select(d => d.ID).OrderBy(id => id));
+			Assert.True(Wait(() => !complete.Active));
+			Assert.Empty(User.MissionHandler.ActiveMissions);
+			NoErrors(errors);
+		}
+	
+		// ---- campaigns and objectives ----
+
+		private CampaignSelectDialog OpenCampaignSelect()
+		{
+			var topBar = UserData.Instance.GameRef.GetGameScreen().UIController.TopBar;
+			var display = Get<object>(topBar, "objectiveDisplay");
+			display.GetType().GetMethod("SeeAllClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(display, null);
+			var dialog = GameDialogs.Instance.campaignSelectDialog;
+			Assert.True(dialog.Active);
+			return dialog;
+		}
+
+		[Fact]
+		public void AnotherObjectiveIsChosenByAbandoningTheCurrentCampaign()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			ObjectiveDef current = User.ObjectiveHandler.CurrentObjective;
+			Assert.NotNull(current);
+			ObjectiveDef other = CrusadersGameDataSet.Instance.ObjectiveDefines.First(o => o.CampaignID == current.CampaignID && o.ID != current.ID);
+			CrusadersGameController before = C;
+
+			CampaignSelectDialog select = OpenCampaignSelect();
+			select.ShowObjective(other);
+			select.StartObjectiveClicked();
+			var abandon = Shown<AbandonCampaignDialog>("CrusadersGame.Dialogs.AbandonCampaignDialog");
+			abandon.ClickedOK();
+
+			Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+			Assert.Equal(other.ID, User.ObjectiveHandler.CurrentObjective.ID);
+			Assert.Equal(other.ID, SafeRead.Int(game.Player.Server.User, "current_objective_id"));
+			NoErrors(errors);
+		}
+	
+		// ---- achievements ----
+
+		[Fact]
+		public void AchievementsAreListedWithProgressAndOneIsEarned()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			AchievementDef hunter = CrusadersGameDataSet.Instance.AchievementDefines.Values.First(a => a.AchievementStatName == "MonsterKills" && a.RequiredAchievementValue == 100);
+			User.StatHandler.UpdateStatByStatKey("MonsterKills", 40);
+			var dialog = (AchievementsDialog)GameDialogs.Instance.ShowAchievementsDialog(C);
+			game.Player.RunFrames(40);
+			string shown = game.Player.Dump();
+			Assert.Contains("text=\"" + hunter.Name + "\"", shown);
+			Assert.Contains("text=\"40/100\"", shown);
+			Assert.InRange(dialog.ScreenRect.xMax, 0, UnityEngine.Screen.width);
+			Assert.False(User.AchievementHandler.IsAchievementUnlocked(hunter.ID));
+
+			User.StatHandler.UpdateStatByStatKey("MonsterKills", 100);
+			Assert.True(User.AchievementHandler.IsAchievementUnlocked(hunter.ID));
+			Assert.Contains(hunter, dialog.RecentlyUnlockedAchievements);
+			NoErrors(errors);
+		}
+	
+		// ---- daily quests ----
+
+		/// <summary>
+		/// Lets the day's timer run out (as if its seconds had passed) so the handler fetches the
+		/// day's quest, and returns the quest with that goal.
+		/// </summary>
+		private DailyQuestDef DailyQuest(string goal)
+		{
+			var quests = User.DailyQuestHandler;
+			if (!quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == goal)))
+			{
+				GameServer.Server.ClockOffset += 2 * 24 * 3600;
+				typeof(UserDailyQuestHandler).GetField("nextQuestTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(quests, (long)Utils.NowTime());
+				Assert.True(Wait(() => quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == goal))));
+			}
+			return quests.ActiveQuests.First(q => q.UserGoals.Any(g => g.Goal == goal));
+		}
+
+		[Fact]
+		public void DailyQuestIsListedProgressedAndClaimed()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			DailyQuestDef quest = DailyQuest("kill_monster");
+			var bar = UserData.Instance.GameRef.GetGameScreen().UIController.BottomBar;
+			bar.TabChanged(BottomBarTabs.BottomBarTab.DailyQuests);
+			game.Player.RunFrames(2);
+			Assert.Contains("text=\"" + quest.Name + "\"", game.Player.Dump());
+
+			var goal = quest.UserGoals.First(g => g.Goal == "kill_monster");
+			MonsterDef monster = CrusadersGameDataSet.Instance.MonsterDefines.First();
+			while (goal.Progress < goal.Amount)
+			{
+				C.ActiveCampaignData.EventDispatcher.FireMonsterKilled(monster, Monster.MonsterDamageType.DPS);
+			}
+			Assert.True(quest.Complete);
+			var panel = Get<object>(bar, "dailyQuestPanel");
+			var box = Get<List<DailyQuestNotificationBox>>(panel, "questBoxes")[User.DailyQuestHandler.ActiveQuests.IndexOf(quest)];
+			int chests = game.Player.Server.ChestCount(1);
+			Click(box, "redeemButton");
+			Assert.True(Wait(() => !User.DailyQuestHandler.ActiveQuests.Contains(quest)));
+			Assert.Equal(chests + 1, game.Player.Server.ChestCount(1));
+			Assert.Equal(chests + 1, User.ChestHandler.GetChestCount(1));
+			NoErrors(errors);
+		}
+	
+		// ---- redeem code and newsletter ----
+
+		[Fact]
+		public void CodeIsRedeemedForItsChestsAndAWrongCodeIsRefusedWithTheServersMessage()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			int chests = User.ChestHandler.GetChestCount(1);
+			List<UserLootHandler.ChestLootDetails> loot = null;
+			User.ChestHandler.RedeemCode("welcome", l => loot = l);
+			Assert.True(Wait(() => loot != null));
+			Assert.Equal(chests + 2, User.ChestHandler.GetChestCount(1));
+			Assert.Equal(chests + 2, game.Player.Server.ChestCount(1));
+
+			bool answered = false;
+			User.ChestHandler.RedeemCode("welcome", l => answered = true);
+			Assert.True(Wait(() => DialogManager.Instance.GetActiveDialog("Engine.Dialogs.ErrorBox", DialogManager.UseLayer.Dialogs) != null));
+			Click(Shown<ErrorBox>("Engine.Dialogs.ErrorBox"), "icon");
+			game.Player.RunFrames(2);
+			Assert.Contains("text=\"That code has already been redeemed\"", game.Player.Dump());
+			Assert.False(answered);
+			Assert.Equal(chests + 2, User.ChestHandler.GetChestCount(1));
+			NoErrors(errors);
+		}
+
+		private SettingsPanelOption SettingsOption(SettingsDialog settings, string buttonText)
+		{
+			return Get<List<SettingsPanelOption>>(settings, "options").First(o => Get<DrawableButton>(o, "button").Text.GetText() == buttonText);
+		}
+
+		private SingleLineInputBox Type(string text)
+		{
+			var box = Shown<SingleLineInputBox>("CrusadersGame.Dialogs.SingleLineInputBox");
+			UnityEngine.Internal.HostInput.TypeText(text);
+			game.Player.RunFrames(2);
+			return box;
+		}
+
+		[Fact]
+		public void NewsletterTakesAnEmailFromTheSettingsAndRefusesAnEmptyField()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			var settings = (SettingsDialog)GameDialogs.Instance.ShowSettingsDialog(C);
+			SettingsOption(settings, "Sign Up").OnClick();
+			var box = Type(string.Empty);
+			Click(box, "okButton");
+			game.Player.RunFrames(20);
+			Assert.False(SafeRead.Bool(game.Player.Server.User, "signed_up_for_newsletter"));
+
+			SettingsOption(settings, "Sign Up").OnClick();
+			box = Type("crusader@example.com");
+			Click(box, "okButton");
+			Assert.True(Wait(() => User.SignedUpForNewsLetter));
+			Assert.True(SafeRead.Bool(game.Player.Server.User, "signed_up_for_newsletter"));
+			NoErrors(errors);
+		}
+	
+		// ---- portal account linking ----
+
+		[Fact]
+		public void PortalUserSignedInIsLinkedToTheDeviceAccountAndTheLinksShowBoth()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			try
+			{
+				CrusadersGameController before = C;
+				KongregateGameObject.SetPortalUser(7001, "PortalCrusader", "portal-token");
+				// A portal user new to the game gets the device account linked to it on the reload.
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				DialogManager.Instance.HideAllActiveDialogs();
+				game.Player.RunFrames(20);
+				GameDialogs.Instance.ShowLinkedAccountDialog(C);
+				var links = Shown<LinkedAccountDialog>("CrusadersGame.Dialogs.LinkedAccountDialog");
+				Click(links, "seeLinksButton");
+				Assert.True(Wait(() => game.Player.Dump().Contains("Portal player 7001")));
+				string shown = game.Player.Dump();
+				Assert.Contains("Device player ", shown);
+				Assert.Contains("Portal player 7001", shown);
+				NoErrors(errors);
+			}
+			finally
+			{
+				KongregateGameObject.ClearPortalUser();
+				game.Player.RunUntil(() => C != null && C.Area != null, 900);
+			}
+		}
+	
+		// ---- permissions ----
+
+		[Fact]
+		public void PermissionsAreAskedAtLoadingAndARefusalShowsTheRisks()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			try
+			{
+				PermissionsPluginInterface.RuntimePermissionsRequired = true;
+				PermissionsPluginInterface.GrantedPermissions.Clear();
+				PermissionsPluginInterface.GrantWhenAsked = true;
+				CrusadersGameController before = C;
+				// A reload runs the loading chain again, permissions first.
+				UserData.Instance.GameRef.ClearAndReload();
+				Assert.True(Wait(() => DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.PermissionsDialog", DialogManager.UseLayer.Dialogs) != null));
+				Click(Shown<PermissionsDialog>("CrusadersGame.Dialogs.PermissionsDialog"), "closeButton");
+				Assert.True(Wait(() => DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.PermissionsRisksDialog", DialogManager.UseLayer.Dialogs) != null));
+				Assert.Null(C);
+				Click(Shown<PermissionsRisksDialog>("CrusadersGame.Dialogs.PermissionsRisksDialog"), "allowButton");
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				Assert.Contains(PermissionsPluginInterface.Permission_READ_PHONE_STATE, PermissionsPluginInterface.GrantedPermissions);
+				NoErrors(errors);
+			}
+			finally
+			{
+				PermissionsPluginInterface.RuntimePermissionsRequired = false;
+			}
+		}
+	
+		// ---- device notifications ----
+
+		[Fact]
+		public void GoldNotificationIsScheduledOnPauseAndClearedOnResume()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			{
+				// A recruited crusader earns gold while the player is away (the hero box's level button).
+				Hero hero = C.ActiveCampaignData.HeroHandler.Heroes.First(h => h.Owned);
+				if (hero.Level == 0)
+				{
+					hero.BulkLevelUp(1, true);
+				}
+				if (hero.Benched)
+				{
+					C.Formation.Slots.First(slot => slot.GetHero() == null).Init(hero);
+				}
+				Area730.Notifications.AndroidNotifications.cancelAll();
+				UnityEngine.Internal.HostLoop.SendApplicationPause(true);
+				game.Player.RunFrames(2);
+				var scheduled = Area730.Notifications.AndroidNotifications.ScheduledNotifications.Single();
+				Assert.Contains("gold while away", scheduled.Body);
+				Assert.Equal(8 * 3600 * 1000L, scheduled.Delay);
+
+				// Coming back restarts the game on the user fetched again; a second pause replaces
+				// the pending notification rather than adding one.
+				CrusadersGameController before = C;
+				UnityEngine.Internal.HostLoop.SendApplicationPause(false);
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				before = C;
+				UnityEngine.Internal.HostLoop.SendApplicationPause(true);
+				game.Player.RunFrames(2);
+				UnityEngine.Internal.HostLoop.SendApplicationPause(false);
+				Assert.Single(Area730.Notifications.AndroidNotifications.ScheduledNotifications);
+				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
+				NoErrors(errors);
+			}
+		}
+	
+		// ---- the simple dialogs ----
+
+		[Fact]
+		public void SimpleDialogsOpenThroughGameDialogsAndShow()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			var opened = new List<Func<Dialog>>
+			{
+				() => GameDialogs.Instance.ShowCreditsDialog(),
+				() => GameDialogs.Instance.ShowGuidebookDialog(),
+				() => GameDialogs.Instance.ShowPlayHistoryDialog(User),
+				() => GameDialogs.Instance.ShowSettingsDialog(C),
+				() => { GameDialogs.Instance.ShowSelectLanguageDialog(); return DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.SelectLanguageDialog", DialogManager.UseLayer.Dialogs); },
+				() => GameDialogs.Instance.ShowNewsDialog(User),
+				() => GameDialogs.Instance.ShowChangelogDialog(User),
+			};
+			foreach (Func<Dialog> open in opened)
+			{
+				Dialog dialog = open();
+				game.Player.RunFrames(30);
+				Assert.True(dialog.Active, dialog.GetType().Name);
+				Assert.Contains(dialog.GetType().Name, game.Player.Dump());
+				NoErrors(errors);
+				dialog.Hide();
+				game.Player.RunFrames(30);
+			}
+			Assert.True(Wait(() => SafeRead.Int(game.Player.Server.User, "last_news_seen") == 1 && SafeRead.Int(game.Player.Server.User, "last_changelog_seen") == 1));
+		}
+	}
+}
