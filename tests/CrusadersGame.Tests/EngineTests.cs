@@ -100,6 +100,22 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
+		public void ASwitchPlayServerReplySendsTheCallAgainToTheNewServerWithRequestIdsStartedAgain()
+		{
+			using (Loopback second = new Loopback(200, "{\"success\":true,\"value\":2}"))
+			using (Loopback first = new Loopback(200, "{\"success\":true,\"switch_play_server\":\"" + second.Url + "\"}"))
+			{
+				Dictionary<string, object> reply = null;
+				first.Send(game.Player, new JSONRequest { Variables = { ["call"] = "engineTest" } },
+					(j) => ServerRequestsEngine.Instance.ParseAndCallBack(j, (r) => reply = r), true);
+				Assert.True(game.Player.RunUntil(() => reply != null, 300));
+
+				Assert.Equal(2L, reply["value"]);
+				Assert.Contains("request_id=1&", second.Bodies[0] + "&");
+			}
+		}
+
+		[Fact]
 		public void AFailedCallIsRetriedThenAnsweredAsInternetErrorWithAMessageAndANullReply()
 		{
 			CloseBoxes();
