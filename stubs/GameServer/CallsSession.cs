@@ -241,6 +241,17 @@ namespace GameServer
 						break;
 					case "achievements":
 						break;
+					case "quests":
+						// The server deals and removes the quests; a save carries their progress.
+						foreach (Dictionary<string, object> saved in V.Dicts(kv.Value))
+						{
+							Dictionary<string, object> quest = V.Find(V.ListAt(details, "quests"), "quest_id", V.Long(V.Get(saved, "quest_id")));
+							if (quest != null)
+							{
+								quest["progress"] = Json.Copy(V.Get(saved, "progress"));
+							}
+						}
+						break;
 					default:
 						details[kv.Key] = Json.Copy(kv.Value);
 						break;
