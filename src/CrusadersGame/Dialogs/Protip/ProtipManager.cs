@@ -103,7 +103,7 @@ namespace CrusadersGame.Dialogs.Protip
         public void PopupDismissed(ProtipDialog popup)
         {
             controller.Resume(false);
-            removeChild(popup);
+            controller.GameScreen.UILayer.removeChild(popup);
             activeProtips.Remove(popup);
             protipPool.ReturnObject(popup);
 

@@ -587,16 +587,17 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		}
 
 		/// <summary>
-		/// Gives the centre top of the abilities panel, or the centre of the Abilities tab; if both
-		/// settings are off it gives the bar's own origin in global coordinates.
+		/// Gives the centre top of the ability bar (the UI controller's, centred 40 above this bar),
+		/// or the centre of the Abilities tab; if both settings are off it gives the bar's own
+		/// origin in global coordinates.
 		/// </summary>
 		public Vector2 GetAbilityBarPosition()
 		{
 			VectorD top = new VectorD();
 			if (UISettings.ShowAbilityBar)
 			{
-				top.x = abilitiesPanel.X + (abilitiesPanel.Width / 2.0f);
-				top.y = abilitiesPanel.Y;
+				top.x = GameSettings.ScreenWidth / 2.0f;
+				top.y = -40;
 			}
 			else if (UISettings.ShowAbilityTab)
 			{

@@ -604,8 +604,8 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
         private void BuffExpiredEvent( UserData e )
         {
             // Only restarts the glow when it is not already running, so a second tween chain is
-            // not started.
-            if ( !glowing )
+            // not started; the glow exists only with the buff select button.
+            if ( !glowing && UISettings.ShowBuffSelectButton )
             {
                 BuffDef dpsAd = activeCampaignData.UserData.BuffHandler.GetDPSAdBuff();
                 if (dpsAd == null || (dpsAd != null && dpsAd.RemainingTime == 0))

@@ -1,0 +1,357 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CrusadersGame.Dialogs.Tutorial;
+using CrusadersGame.GameScreen;
+using CrusadersGame.GameScreen.UIComponents.BottomBar;
+using CrusadersGame.User;
+using CrusadersGame.Defs;
+using CrusadersGame.GameScreen.Goobers;
+using CrusadersGame.GameScreen.UIComponents.AbilityBar;
+using Engine.Display;
+using Engine.Utilities;
+using UnityEngine.Internal;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace CrusadersGame.Tests
+{
+	[Collection("game")]
+	public class PlayTests
+	{
+		private readonly GameFixture game;
+		private readonly ITestOutputHelper output;
+
+		public PlayTests(GameFixture game, ITestOutputHelper output)
+		{
+			this.game = game;
+			this.output = output;
+			exceptions = HostLoop.ExceptionCount;
+		}
+
+		private readonly int exceptions;
+
+		private CrusadersGameController C { get { return game.Controller; } }
+
+		private static IEnumerable<T> Find<T>(Drawable d) where T : Drawable
+		{
+			if (d is T t) yield return t;
+			for (int i = 0; i < d.NumChildren; i++)
+				foreach (T c in Find<T>(d.getChildAt(i))) yield return c;
+		}
+
+		/// <summary>Moves the mouse onto a drawable, rests there (so the press is no flick) and clicks it.</summary>
+		private void ClickDrawable(Drawable d)
+		{
+			UnityEngine.Rect r = d.ScreenRect;
+			OrthoCamera cam = game.Player.Camera;
+			HostInput.SetMousePosition(r.center.x * cam.scale, (cam.resolution.y - r.center.y) * cam.scale);
+			game.Player.RunFrames(3);
+			game.Player.Click(r.center.x, r.center.y);
+			game.Player.RunFrames(2);
+		}
+
+		private HeroBoxBase HeroBox(int heroId)
+		{
+			return Find<HeroBoxBase>(Drawable.Root).First(b => b.Hero != null && b.Hero.Def.ID == heroId);
+		}
+
+		/// <summary>Plays the tutorial through as a player does: closes its dialog, hires the first hero, kills monsters.</summary>
+		private void FinishTutorial()
+		{
+			for (int i = 0; i < 300 && C.TutorialActive; i++)
+			{
+				TutorialDialog dialog = Find<TutorialDialog>(Drawable.Root).FirstOrDefault();
+				if (dialog != null && dialog.CloseButton.Parent != null)
+				{
+					ClickDrawable(dialog.CloseButton);
+				}
+				Hero bramble = C.UserData.HeroHandler.GetHeroByID(1);
+				if (bramble.Level == 0)
+				{
+					HeroBox(1).LevelUpButton.OnClick();
+				}
+				foreach (Monster m in C.Area.ActiveMonsters.ToList()) m.MonsterClicked(null);
+				game.Player.RunFrames(10);
+			}
+			Assert.False(C.TutorialActive);
+		}
+
+		private Hero H(int id) { return C.UserData.HeroHandler.GetHeroByID(id); }
+
+		/// <summary>Gives gold through the campaign and levels a hero through its box's level-up button.</summary>
+		private Hero Hire(int id, int levels)
+		{
+			Hero hero = H(id);
+			C.ActiveCampaignData.SetGold(C.ActiveCampaignData.Gold + hero.FutureLevelCost(levels));
+			for (int i = 0; i < levels; i++)
+			{
+				HeroBox(id).LevelUpButton.OnClick();
+			}
+			game.Player.RunFrames(2);
+			return hero;
+		}
+
+		/// <summary>Presses at one point, moves in steps and releases at another, in the game's units (y down).</summary>
+		private void Drag(UnityEngine.Vector2 from, UnityEngine.Vector2 to)
+		{
+			OrthoCamera cam = game.Player.Camera;
+			Action<UnityEngine.Vector2> move = p => HostInput.SetMousePosition(p.x * cam.scale, (cam.resolution.y - p.y) * cam.scale);
+			move(from);
+			game.Player.RunFrames(1);
+			HostInput.SetMouseButton(0, true);
+			game.Player.RunFrames(1);
+			for (int i = 1; i <= 8; i++)
+			{
+				move(UnityEngine.Vector2.Lerp(from, to, i / 8f));
+				game.Player.RunFrames(1);
+			}
+			HostInput.SetMouseButton(0, false);
+			game.Player.RunFrames(3);
+		}
+
+		private static UnityEngine.Vector2 Spot(FormationSlot slot)
+		{
+			VectorD p = slot.LocalToGlobal(new VectorD(FormationSlot.CenterOffsetX, FormationSlot.CenterOffsetY));
+			return new UnityEngine.Vector2((float)p.x, (float)p.y);
+		}
+
+		private FormationSlot SlotOf(Hero hero)
+		{
+			return C.Formation.Slots.FirstOrDefault(s => s.GetHero() == hero);
+		}
+
+		/// <summary>Closes the protips on the screen as a click on one does (its CloseClicked), and waits for play to go on.</summary>
+		private void WaitForPlay()
+		{
+			foreach (CrusadersGame.Dialogs.Protip.ProtipDialog tip in Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root).ToList())
+			{
+				tip.CloseClicked();
+			}
+			Assert.Empty(Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root));
+			Assert.True(game.Player.RunUntil(() => !C.Transistioning && C.Area.Active && !C.Paused && !C.Area.WaitingForEarnedChestDialog, 900));
+		}
+
+		// ---- the jobs, through the started game ----
+
+		[Fact]
+		public void AreaPlaysHeroesKillMonstersGoldIsCollectedAndTheNextAreaOpens()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			Hire(1, 40);
+			Hire(2, 40);
+			ActiveCampaignData acd = C.ActiveCampaignData;
+			AreaLevel area = acd.CurrentArea;
+			long kills = C.UserData.StatHandler.MonsterKills;
+			int questLeft = area.QuestRemaining;
+			double gold = acd.Gold;
+
+			Assert.True(game.Player.RunUntil(() => C.UserData.StatHandler.MonsterKills >= kills + 3, 900));
+			Assert.True(area.QuestRemaining < questLeft);
+			Assert.True(game.Player.RunUntil(() => acd.Gold > gold, 900));
+
+			Assert.True(game.Player.RunUntil(() => acd.CurrentArea != area && !C.Transistioning, 3000));
+			Assert.Equal(area.Level + 1, acd.CurrentAreaLevel);
+			Assert.True(acd.HighestAvailableAreaLevel > area.Level);
+			Assert.Equal(0, area.QuestRemaining);
+			Assert.Equal(exceptions, HostLoop.ExceptionCount);
+		}
+
+		[Fact]
+		public void BossAreaSpawnsItsBossAndItsChestGooberOpensOnClick()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			ActiveCampaignData acd = C.ActiveCampaignData;
+			// The quest of each area before the boss is finished as a kill finishes it.
+			while (!acd.CurrentArea.AreaDef.IsBossArea)
+			{
+				AreaLevel area = acd.CurrentArea;
+				area.AddQuestProgress(C, area.QuestRemaining);
+				Assert.True(game.Player.RunUntil(() => acd.CurrentArea != area && !C.Transistioning, 600));
+			}
+			Assert.True(game.Player.RunUntil(() => C.Area.ActiveMonsters.Any(m => m.MonsterDef.Boss), 600));
+			Assert.Contains(C.Area.ActiveMonsters, m => m.MonsterDef.Boss && m.MonsterDef.Name == "Goblin King");
+
+			Hire(1, 100);
+			Hire(2, 100);
+			Goober chest = null;
+			Assert.True(game.Player.RunUntil(() => (chest = Find<Goober>(Drawable.Root).FirstOrDefault(g => g.GooberDataObj.GooberType == "chest")) != null, 1500));
+			// Clicked once it has landed and the loading box of the chest check has gone.
+			Assert.True(game.Player.RunUntil(() => chest.OnGround && Engine.Dialogs.DialogManager.Instance.GetNumActiveDialogs() == 0, 90));
+			int level = acd.CurrentAreaLevel;
+			ClickDrawable(chest);
+			Assert.True(C.Area.WaitingForEarnedChestDialog);
+			Assert.NotNull(Find<CrusadersGame.Dialogs.EarnChest.EarnedChestDialog>(Drawable.Root).FirstOrDefault());
+			Assert.Equal(exceptions, HostLoop.ExceptionCount);
+		}
+
+		[Fact]
+		public void ClickingAMonsterDoesClickDamage()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			Assert.True(game.Player.RunUntil(() => C.Area.ActiveMonsters.Any(m => m.ClickRect.x > 0 && m.ClickRect.xMax < 1280), 600));
+			Monster monster = C.Area.ActiveMonsters.First(m => m.ClickRect.x > 0 && m.ClickRect.xMax < 1280);
+			double health = monster.Health;
+			double damage = C.ActiveCampaignData.ClickDamage;
+			UnityEngine.Rect r = monster.ClickRect;
+			game.Player.Click(r.center.x, r.center.y);
+			game.Player.RunFrames(1);
+			Assert.True(health - monster.Health >= Math.Min(health, damage));
+		}
+
+		[Fact]
+		public void BuyingAHeroLevelSpendsGoldAndRaisesLevelAndDamage()
+		{
+			FinishTutorial();
+			Hero hero = Hire(1, 1);
+			int level = hero.Level;
+			double dps = hero.DPS;
+			double cost = hero.LevelCost;
+			C.ActiveCampaignData.SetGold(cost + 1);
+			HeroBox(1).LevelUpButton.OnClick();
+			Assert.Equal(level + 1, hero.Level);
+			Assert.Equal(1, C.ActiveCampaignData.Gold, 6);
+			Assert.True(hero.DPS > dps);
+			// Without the gold, the button buys nothing.
+			HeroBox(1).LevelUpButton.OnClick();
+			Assert.Equal(level + 1, hero.Level);
+		}
+
+		[Fact]
+		public void AnUpgradeBoughtAppliesItsEffect()
+		{
+			FinishTutorial();
+			Hero hero = H(1);
+			if (hero.Level < 10) Hire(1, 10 - hero.Level);
+			Assert.False(hero.IsUpgradePurchased(1));
+			double dps = hero.DPS;
+			C.ActiveCampaignData.SetGold(50);
+			Assert.True(hero.PurchaseUpgrade(1, C));
+			Assert.Equal(0, C.ActiveCampaignData.Gold, 6);
+			Assert.Equal(dps * 2, hero.DPS, 6);
+		}
+
+		[Fact]
+		public void DraggingHeroesInAndOutOfTheFormationChangesWhoAttacksAndWhomTheFormationAbilityReaches()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			Hero bramble = H(1), gilda = H(2);
+			if (bramble.Level < 50) Hire(1, 50 - bramble.Level);
+			if (gilda.Level == 0) Hire(2, 1);
+			if (!bramble.IsUpgradePurchased(3))
+			{
+				C.ActiveCampaignData.SetGold(1000);
+				Assert.True(bramble.PurchaseUpgrade(3, C));
+			}
+			FormationSlot brambleSlot = SlotOf(bramble);
+			Assert.NotNull(brambleSlot);
+			List<int> adjacent = brambleSlot.SlotDef.Adjacent;
+			FormationSlot near = C.Formation.Slots.First(s => adjacent.Contains(s.SlotDef.SlotID) && s.GetHero() != gilda);
+			FormationSlot far = C.Formation.Slots.First(s => s != brambleSlot && !adjacent.Contains(s.SlotDef.SlotID) && !s.HasHero);
+
+			// Gilda dragged next to Sir Bramble: his formation ability raises her damage by 15%.
+			Drag(Spot(SlotOf(gilda)), Spot(near));
+			Assert.Same(gilda, near.GetHero());
+			double nearDps = gilda.DPS;
+			Drag(Spot(near), Spot(far));
+			Assert.Same(gilda, far.GetHero());
+			Assert.Equal(nearDps / 1.15, gilda.DPS, 6);
+
+			// Dragged down onto the bottom bar she leaves the formation and no longer attacks.
+			Drag(Spot(far), new UnityEngine.Vector2(Spot(far).x, 700));
+			Assert.Null(SlotOf(gilda));
+			Assert.True(gilda.Benched);
+			Assert.Equal(exceptions, HostLoop.ExceptionCount);
+		}
+
+		[Fact]
+		public void AnAbilityUsedFromTheBarTakesEffectAndGoesOnCooldown()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			Hero bramble = H(1);
+			if (bramble.Level < 25) Hire(1, 25 - bramble.Level);
+			if (!bramble.IsUpgradePurchased(2))
+			{
+				C.ActiveCampaignData.SetGold(500);
+				Assert.True(bramble.PurchaseUpgrade(2, C));
+			}
+			game.Player.RunFrames(2);
+			AbilityBarItem item = Find<AbilityBarItem>(Drawable.Root).First(i => i.AbilityDef != null && i.AbilityDef.ID == 2);
+			AbilityDef def = item.AbilityDef;
+			Assert.True(def.Available);
+			Assert.True(def.Ready);
+			double dps = bramble.DPS;
+
+			ClickDrawable(item);
+			Assert.True(def.Active);
+			Assert.True(def.CooldownRemaining > 0);
+			Assert.Equal(dps * 2, bramble.DPS, 6);
+
+			// Battle Cry lasts 30 seconds.
+			game.Player.RunFrames(31 * 30);
+			Assert.False(def.Active);
+			Assert.Equal(dps, bramble.DPS, 6);
+			Assert.False(def.Ready);
+		}
+
+		[Fact]
+		public void ABuffUsedTakesEffectForItsTime()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			Hero hero = H(1);
+			if (hero.Level == 0) Hire(1, 1);
+			UserBuffHandler buffs = C.UserData.BuffHandler;
+			buffs.AddBuffInventory(1);
+			double dps = hero.DPS;
+			buffs.UserActivateBuff(C, 1);
+			Assert.Equal(dps * 1.5, hero.DPS, 6);
+			BuffDef active = buffs.GetActiveBuff(1);
+			Assert.True(active.RemainingTime > 0);
+
+			// Its time runs with the game; two seconds before the end it still acts, then it expires.
+			active.RemainingTime = 2;
+			game.Player.RunFrames(30);
+			Assert.Equal(dps * 1.5, hero.DPS, 6);
+			game.Player.RunFrames(45);
+			Assert.Equal(dps, hero.DPS, 6);
+		}
+
+		[Fact]
+		public void TheSavedStateReachesTheServerAndAReloadResumesIt()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			Hero hero = H(2);
+			Hire(2, 3);
+			ActiveCampaignData acd = C.ActiveCampaignData;
+			acd.SetGold(12345);
+			int area = acd.CurrentAreaLevel;
+			int level = hero.Level;
+			bool? saved = null;
+			C.UserData.ForceSave(ok => saved = ok);
+			Assert.True(game.Player.RunUntil(() => saved != null, 300));
+			Assert.True(saved.Value);
+
+			Dictionary<string, object> user = game.Player.Server.User;
+			Assert.Equal(area, SafeRead.Int(user, "current_area"));
+			Assert.Equal(12345, SafeRead.Double(user, "gold"), 0);
+			Dictionary<string, object> savedHero = SafeRead.ListDictStrObj(user, "heroes").First(h => SafeRead.Int(h, "hero_id") == 2);
+			Assert.Equal(level, SafeRead.Int(savedHero, "level"));
+
+			// The game's own reload signs in again and reads the user from the server.
+			CrusadersGameController old = C;
+			C.Game.ClearAndReload(true);
+			Assert.True(game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900));
+			Assert.Equal(area, C.ActiveCampaignData.CurrentAreaLevel);
+			Assert.Equal(12345, C.ActiveCampaignData.Gold, 0);
+			Assert.Equal(level, H(2).Level);
+			Assert.Equal(exceptions, HostLoop.ExceptionCount);
+		}
+	}
+}
