@@ -6,13 +6,13 @@ using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
+using CrusadersGame.Effects;
 using CrusadersGame.GameScreen.Goobers;
 using CrusadersGame.GameScreen.UIComponents.AbilityBar;
 using Engine.Display;
 using Engine.Utilities;
 using UnityEngine.Internal;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace CrusadersGame.Tests
 {
@@ -20,12 +20,10 @@ namespace CrusadersGame.Tests
 	public class PlayTests
 	{
 		private readonly GameFixture game;
-		private readonly ITestOutputHelper output;
 
-		public PlayTests(GameFixture game, ITestOutputHelper output)
+		public PlayTests(GameFixture game)
 		{
 			this.game = game;
-			this.output = output;
 			exceptions = HostLoop.ExceptionCount;
 		}
 
@@ -180,10 +178,16 @@ namespace CrusadersGame.Tests
 			Assert.True(game.Player.RunUntil(() => (chest = Find<Goober>(Drawable.Root).FirstOrDefault(g => g.GooberDataObj.GooberType == "chest")) != null, 1500));
 			// Clicked once it has landed and the loading box of the chest check has gone.
 			Assert.True(game.Player.RunUntil(() => chest.OnGround && Engine.Dialogs.DialogManager.Instance.GetNumActiveDialogs() == 0, 90));
-			int level = acd.CurrentAreaLevel;
-			ClickDrawable(chest);
+			ClickDrawable(Find<Drawable>(chest).First(d => d != chest && d.Graphic != null));
 			Assert.True(C.Area.WaitingForEarnedChestDialog);
-			Assert.NotNull(Find<CrusadersGame.Dialogs.EarnChest.EarnedChestDialog>(Drawable.Root).FirstOrDefault());
+			var dialog = Find<CrusadersGame.Dialogs.EarnChest.EarnedChestDialog>(Drawable.Root).FirstOrDefault();
+			Assert.NotNull(dialog);
+
+			// Its OK closes it and the game moves on past the boss.
+			int bossLevel = acd.CurrentAreaLevel;
+			game.Player.RunFrames(30);
+			Find<DrawableButton>(dialog).Single(b => b.OnClick != null).OnClick();
+			Assert.True(game.Player.RunUntil(() => !C.Area.WaitingForEarnedChestDialog && acd.CurrentAreaLevel == bossLevel + 1 && !C.Transistioning, 600));
 			Assert.Equal(exceptions, HostLoop.ExceptionCount);
 		}
 
@@ -196,10 +200,19 @@ namespace CrusadersGame.Tests
 			Monster monster = C.Area.ActiveMonsters.First(m => m.ClickRect.x > 0 && m.ClickRect.xMax < 1280);
 			double health = monster.Health;
 			double damage = C.ActiveCampaignData.ClickDamage;
+			long kills = C.UserData.StatHandler.MonsterKills;
 			UnityEngine.Rect r = monster.ClickRect;
 			game.Player.Click(r.center.x, r.center.y);
 			game.Player.RunFrames(1);
-			Assert.True(health - monster.Health >= Math.Min(health, damage));
+			if (damage < health)
+			{
+				Assert.True(health - monster.Health >= damage);
+			}
+			else
+			{
+				// The click kills it (and its object goes back to the pool).
+				Assert.True(C.UserData.StatHandler.MonsterKills > kills);
+			}
 		}
 
 		[Fact]
@@ -352,6 +365,118 @@ namespace CrusadersGame.Tests
 			Assert.Equal(12345, C.ActiveCampaignData.Gold, 0);
 			Assert.Equal(level, H(2).Level);
 			Assert.Equal(exceptions, HostLoop.ExceptionCount);
+		}
+
+		// ---- the rules the jobs rest on ----
+
+		[Fact]
+		public void EffectCopiesStackByTheirCombineMode()
+		{
+			Effect effect = new Effect(new SimpleEffectSource("test"), "global_dps_multiplier_mult,50");
+			effect.SetController(C);
+			Assert.Equal(15, effect.GetEffectValue(10, null, EffectCombineMode.Multiplicative, null), 6);
+			effect.Count = 2;
+			// Each copy multiplies: 10 x 1.5 x 1.5.
+			Assert.Equal(22.5, effect.GetEffectValue(10, null, EffectCombineMode.Multiplicative, null), 6);
+			// In a pool the copies add up first: 10 x (1 + 0.5 + 0.5).
+			Assert.Equal(20, effect.GetEffectValue(10, null, EffectCombineMode.MultiplicativeAddPools, null), 6);
+			Assert.Equal(110, effect.GetEffectValue(10, null, EffectCombineMode.Additive, null), 6);
+		}
+
+		[Fact]
+		public void EffectsInACampaignCombineIntoTheHerosDamage()
+		{
+			FinishTutorial();
+			Hero hero = H(1);
+			if (hero.Level == 0) Hire(1, 1);
+			double dps = hero.DPS;
+			Effect a = new Effect(new SimpleEffectSource("a"), "global_dps_multiplier_mult,100");
+			Effect b = new Effect(new SimpleEffectSource("b"), "global_dps_multiplier_mult,50");
+			C.ActiveCampaignData.AddEffect(a, C.ActiveCampaignData);
+			C.ActiveCampaignData.AddEffect(b, C.ActiveCampaignData);
+			Assert.Equal(dps * 2 * 1.5, hero.DPS, 6);
+			C.ActiveCampaignData.RemoveEffect(a);
+			Assert.Equal(dps * 1.5, hero.DPS, 6);
+			C.ActiveCampaignData.RemoveEffect(b);
+			Assert.Equal(dps, hero.DPS, 6);
+		}
+
+		[Fact]
+		public void AMonsterDiesOnlyWhenItsHealthIsGoneAndItsKillIsCounted()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			Assert.True(game.Player.RunUntil(() => C.Area.ActiveMonsters.Any(m => m.Health > 1), 600));
+			Monster monster = C.Area.ActiveMonsters.First(m => m.Health > 1);
+			long kills = C.UserData.StatHandler.MonsterKills;
+			double health = monster.Health;
+
+			Assert.False(monster.DamageMonster(health - 0.5, Monster.MonsterDamageType.Click));
+			Assert.Equal(0.5, monster.Health, 6);
+			Assert.True(monster.DamageMonster(1, Monster.MonsterDamageType.Click));
+			// A dead monster takes no more damage and dies only once.
+			Assert.False(monster.DamageMonster(1, Monster.MonsterDamageType.Click));
+			Assert.Equal(kills + 1, C.UserData.StatHandler.MonsterKills);
+		}
+
+		[Fact]
+		public void AHeroTakesDamageScaledByItsModifierAndDiesAtNoHealth()
+		{
+			FinishTutorial();
+			Hero hero = H(1);
+			if (hero.Level == 0) Hire(1, 1);
+			hero.RestoreHealth();
+			double max = hero.MaxHealth;
+			Assert.Equal(max / 4, hero.TakeDamage(max / 4), 6);
+			Assert.Equal(max * 3 / 4, hero.Health, 6);
+			Assert.True(hero.Alive);
+			hero.TakeDamage(max);
+			Assert.False(hero.Alive);
+			hero.RestoreHealth();
+			Assert.True(hero.Alive);
+		}
+
+		[Fact]
+		public void AQuestCountsUpToItsAmountAndCompletesOnce()
+		{
+			FinishTutorial();
+			AreaLevel area = C.ActiveCampaignData.CampaignDef.GetAreaByLevel(C.ActiveCampaignData, 42);
+			int amount = area.QuestAmount;
+			Assert.True(area.AddQuestProgress(C, amount - 1, true));
+			Assert.Equal(1, area.QuestRemaining);
+			Assert.False(area.IsComplete);
+			// More than is left only fills the quest.
+			Assert.True(area.AddQuestProgress(C, 5, true));
+			Assert.Equal(0, area.QuestRemaining);
+			Assert.True(area.IsComplete);
+			Assert.False(area.AddQuestProgress(C, 1, true));
+		}
+
+		[Fact]
+		public void AnUpgradeNeedsItsHerosLevelAndItsGoldAndIsBoughtOnce()
+		{
+			FinishTutorial();
+			if (H(2).Level == 0) Hire(2, 1);
+			Hero bard = H(3);
+			UpgradeDef sadStory = CrusadersGameDataSet.Instance.GetUpgradeDefByID(54);
+			if (bard.Level < sadStory.RequiredLevel - 1) Hire(3, sadStory.RequiredLevel - 1 - bard.Level);
+			Assert.Equal(sadStory.RequiredLevel - 1, bard.Level);
+			C.ActiveCampaignData.SetGold(1e9);
+			Assert.False(bard.CanPurchaseUpgrade(54));
+			Assert.False(bard.PurchaseUpgrade(54, C));
+			Assert.Equal(1e9, C.ActiveCampaignData.Gold, 0);
+
+			Hire(3, 1);
+			C.ActiveCampaignData.SetGold(sadStory.BaseCost - 1);
+			Assert.False(bard.CanPurchaseUpgrade(54));
+			Assert.False(bard.PurchaseUpgrade(54, C));
+
+			C.ActiveCampaignData.SetGold(sadStory.BaseCost);
+			Assert.True(bard.CanPurchaseUpgrade(54));
+			Assert.True(bard.PurchaseUpgrade(54, C));
+			Assert.True(bard.IsUpgradePurchased(54));
+			C.ActiveCampaignData.SetGold(1e9);
+			Assert.False(bard.CanPurchaseUpgrade(54));
 		}
 	}
 }
