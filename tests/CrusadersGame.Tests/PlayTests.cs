@@ -41,6 +41,7 @@ namespace CrusadersGame.Tests
 		/// <summary>Moves the mouse onto a drawable, rests there (so the press is no flick) and clicks it.</summary>
 		private void ClickDrawable(Drawable d)
 		{
+			CloseProtips();
 			UnityEngine.Rect r = d.ScreenRect;
 			OrthoCamera cam = game.Player.Camera;
 			HostInput.SetMousePosition(r.center.x * cam.scale, (cam.resolution.y - r.center.y) * cam.scale);
@@ -93,6 +94,7 @@ namespace CrusadersGame.Tests
 		/// <summary>Presses at one point, moves in steps and releases at another, in the game's units (y down).</summary>
 		private void Drag(UnityEngine.Vector2 from, UnityEngine.Vector2 to)
 		{
+			CloseProtips();
 			OrthoCamera cam = game.Player.Camera;
 			Action<UnityEngine.Vector2> move = p => HostInput.SetMousePosition(p.x * cam.scale, (cam.resolution.y - p.y) * cam.scale);
 			move(from);
@@ -119,14 +121,20 @@ namespace CrusadersGame.Tests
 			return C.Formation.Slots.FirstOrDefault(s => s.GetHero() == hero);
 		}
 
-		/// <summary>Closes the protips on the screen as a click on one does (its CloseClicked), and waits for play to go on.</summary>
-		private void WaitForPlay()
+		/// <summary>Closes the protips on the screen as a click on one does (its CloseClicked).</summary>
+		private void CloseProtips()
 		{
 			foreach (CrusadersGame.Dialogs.Protip.ProtipDialog tip in Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root).ToList())
 			{
 				tip.CloseClicked();
 			}
 			Assert.Empty(Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root));
+		}
+
+		/// <summary>Closes the protips and waits for play to go on.</summary>
+		private void WaitForPlay()
+		{
+			CloseProtips();
 			Assert.True(game.Player.RunUntil(() => !C.Transistioning && C.Area.Active && !C.Paused && !C.Area.WaitingForEarnedChestDialog, 900));
 		}
 
@@ -202,6 +210,7 @@ namespace CrusadersGame.Tests
 			double damage = C.ActiveCampaignData.ClickDamage;
 			long kills = C.UserData.StatHandler.MonsterKills;
 			UnityEngine.Rect r = monster.ClickRect;
+			CloseProtips();
 			game.Player.Click(r.center.x, r.center.y);
 			game.Player.RunFrames(1);
 			if (damage < health)
@@ -362,7 +371,8 @@ namespace CrusadersGame.Tests
 			C.Game.ClearAndReload(true);
 			Assert.True(game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900));
 			Assert.Equal(area, C.ActiveCampaignData.CurrentAreaLevel);
-			Assert.Equal(12345, C.ActiveCampaignData.Gold, 0);
+			// Gold found while away may be added on top.
+			Assert.True(C.ActiveCampaignData.Gold >= 12345);
 			Assert.Equal(level, H(2).Level);
 			Assert.Equal(exceptions, HostLoop.ExceptionCount);
 		}
