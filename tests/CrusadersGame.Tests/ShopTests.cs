@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.Crafting;
 using CrusadersGame.Dialogs.OpenChest;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.User;
@@ -76,12 +77,12 @@ namespace CrusadersGame.Tests
 		}
 
 		/// <summary>
-		/// Clicks through the player at dx into the drawable, 5 below its top.
+		/// Clicks through the player at dx into the drawable, dy (or 5) below its top.
 		/// </summary>
-		private void Click(Drawable d, float dx)
+		private void Click(Drawable d, float dx, float dy = 5)
 		{
 			UnityEngine.Rect r = d.ScreenRect;
-			game.Player.Click(r.x + dx, r.y + 5);
+			game.Player.Click(r.x + dx, r.y + dy);
 			game.Player.RunFrames(3);
 		}
 
@@ -232,39 +233,87 @@ namespace CrusadersGame.Tests
 			dialog.Hide(true);
 		}
 
-		[Fact]
-		public void CraftingMakesALegendaryThatReplacesTheEpicAndDisenchantingGivesMaterialsBack()
+		/// <summary>
+		/// Makes lootId the hero's only item in its slot, on the server and in the game.
+		/// </summary>
+		private void PutInSlot(int lootId)
 		{
+			LootDef def = CrusadersGameDataSet.Instance.GetLootDefByID(lootId);
+			foreach (LootDef old in UserData.Instance.LootHandler.GetLootByHeroID(def.HeroID).Where(l => l.SlotID == def.SlotID).ToList())
+			{
+				((List<object>)Server["loot"]).RemoveAll(l => SafeRead.Int((Dictionary<string, object>)l, "loot_id") == old.ID);
+				UserData.Instance.LootHandler.RemoveLoot(old);
+			}
+			GiveLoot(lootId);
+		}
+
+		private void ClickButton(Drawable holder, string text)
+		{
+			DrawableButton button = FindAll<DrawableButton>(holder).First(b => b.Parent != null && FindAll<Drawable>(b).Any(t => t.GetText() == text));
+			Click(button, button.ScreenRect.width / 2);
+		}
+
+		private void ClickSlot(CraftingDialog dialog)
+		{
+			CardSlot slot = FindAll<CardSlot>(dialog).Single(c => c.Parent != null);
+			Click(slot, slot.ScreenRect.width / 2, slot.ScreenRect.height / 2);
+			game.Player.RunFrames(60);
+		}
+
+		[Fact]
+		public void CraftingMakesALegendaryThatReplacesTheEpicAndTheLegendaryPanelDisenchantsAndRemakesIt()
+		{
+			int errors = HostLoop.ExceptionCount;
 			CraftingMaterialDef common = CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1);
-			if (!ServerOwns(9) && !ServerOwns(4))
-				GiveLoot(9);
+			PutInSlot(9);
 			GiveMaterial(common, 250);
 			GiveMaterial(UserCraftingHandler.LegendaryCatalystDef, 1);
 			GiveMaterial(UserCraftingHandler.FreeLegendaryCraftDef, 0);
 			GameDialogs.Instance.ShowCraftingDialog(game.Controller, null);
-			game.Player.RunFrames(20);
+			game.Player.RunFrames(30);
+			CraftingDialog dialog = (CraftingDialog)DialogManager.Instance.GetActiveDialog(typeof(CraftingDialog).FullName, DialogManager.UseLayer.Dialogs);
 
-			bool? crafted = null;
-			UserData.Instance.CraftingHandler.CraftLoot(4, ok => crafted = ok);
-			game.Player.RunUntil(() => crafted.HasValue, 120);
+			// The hero's epic bow lists the legendary recipe above it; crafting it replaces the epic.
+			Click(FindAll<HeroItem>(dialog).First(h => h.Hero.Def.ID == 2), 20);
+			ClickSlot(dialog);
+			CraftingItem recipe = FindAll<CraftingItem>(dialog).Single(i => i.Parent != null);
+			Assert.Equal(4, recipe.Loot.ID);
+			Click(recipe, recipe.ScreenRect.width / 2, recipe.ScreenRect.height / 2);
+			game.Player.RunFrames(60);
+			ClickButton(dialog, "Craft");
+			game.Player.RunUntil(() => ServerOwns(4) && !dialog.InputBlocked, 600);
 
-			Assert.True(crafted.Value);
-			Assert.True(ServerOwns(4));
 			Assert.False(ServerOwns(9));
-			List<LootDef> bows = UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).ToList();
-			Assert.Equal(new[] { 4 }, bows.Select(l => l.ID));
+			Assert.Equal(new[] { 4 }, UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).Select(l => l.ID));
 			Assert.Equal(0, ServerMaterial(1));
 			Assert.Equal(0, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(common));
+			Assert.Equal(0, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(UserCraftingHandler.LegendaryCatalystDef));
 
-			bool? disenchanted = null;
-			UserData.Instance.CraftingHandler.DisenchantLegendary(4, ok => disenchanted = ok);
-			game.Player.RunUntil(() => disenchanted.HasValue, 120);
+			// The legendary opens the legendary panel: disenchanting, confirmed in its dialog, turns it
+			// back into the epic and gives a free craft, which the panel then offers to remake it.
+			ClickSlot(dialog);
+			LegendaryDisplay panel = FindAll<LegendaryDisplay>(dialog).Single();
+			Assert.Equal(4, panel.OldLoot.ID);
+			ClickButton(panel, "Disenchant");
+			game.Player.RunFrames(30);
+			ClickButton(FindAll<DisenchantDialog>(Drawable.Root).Single(), "Disenchant");
+			game.Player.RunUntil(() => panel.OldLoot.ID == 9 && !dialog.InputBlocked, 600);
 
-			Assert.True(disenchanted.Value);
 			Assert.True(ServerOwns(9));
+			Assert.False(ServerOwns(4));
 			Assert.Equal(new[] { 9 }, UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).Select(l => l.ID));
 			Assert.Equal(1, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(UserCraftingHandler.FreeLegendaryCraftDef));
-			FindAll<Dialog>(Drawable.Root).Where(d => d is Dialogs.Crafting.CraftingDialog).ToList().ForEach(d => d.Hide(true));
+			Assert.Equal(4, panel.NewLoot.ID);
+
+			ClickButton(panel, "Free Craft");
+			game.Player.RunUntil(() => panel.OldLoot.ID == 4 && !dialog.InputBlocked, 600);
+
+			Assert.True(ServerOwns(4));
+			Assert.False(ServerOwns(9));
+			Assert.Equal(new[] { 4 }, UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).Select(l => l.ID));
+			Assert.Equal(0, ServerMaterial(UserCraftingHandler.FreeLegendaryCraftID));
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+			dialog.Hide(true);
 		}
 
 		[Fact]
