@@ -3,6 +3,8 @@ using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.Crafting;
+using CrusadersGame.Dialogs.HeroDialog;
+using CrusadersGame.GameScreen;
 using CrusadersGame.Dialogs.OpenChest;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.User;
@@ -377,25 +379,112 @@ namespace CrusadersGame.Tests
 			FindAll<TalentDialog>(Drawable.Root).ToList().ForEach(d => d.Hide(true));
 		}
 
+		private Hero Hire(int heroId, int level)
+		{
+			Hero hero = game.Controller.ActiveCampaignData.HeroHandler.GetHeroByID(heroId);
+			if (hero.Level < level)
+			{
+				game.Controller.ActiveCampaignData.SetGold(hero.FutureLevelCost(level - hero.Level));
+				hero.BulkLevelUp(level - hero.Level);
+			}
+			game.Player.RunFrames(5);
+			return hero;
+		}
+
 		[Fact]
 		public void AHerosInfoShowsItsUpgradesGearAndFormationBuffs()
 		{
 			int errors = HostLoop.ExceptionCount;
-			GameScreen.Hero hero = game.Controller.ActiveCampaignData.HeroHandler.HeroesByID[1];
-			Dialog info = GameDialogs.Instance.ShowHeroInfoPanelDialog(hero, game.Controller, 640, 360, 1);
+			Hero bramble = Hire(1, 50), gilda = Hire(2, 1);
+			PutInSlot(1);
+			game.Controller.ActiveCampaignData.SetGold(1e6);
+			HeroInfoDialogPanel info = (HeroInfoDialogPanel)GameDialogs.Instance.ShowHeroInfoPanelDialog(bramble, game.Controller, 640, 360, 1);
 			game.Player.RunFrames(20);
 
-			Assert.True(info.Active);
-			Assert.NotEmpty(FindAll<HeroInfoBox>(info));
-			Assert.Contains(FindAll<Drawable>(info), d => d.GetText() == hero.Def.Name);
+			// His upgrades up to his level, his sword and an empty box for each other slot.
+			List<HeroUpgradeBoxLarge> upgrades = FindAll<HeroUpgradeBoxLarge>(info).Where(b => b.Parent != null).ToList();
+			Assert.Equal(new[] { 1, 2, 3 }, upgrades.Select(b => b.UpgradeDef.ID));
+			List<GameScreen.UIComponents.BottomBar.HeroEquipmentBox> gear = FindAll<GameScreen.UIComponents.BottomBar.HeroEquipmentBox>(info).Where(b => b.Parent != null).ToList();
+			Assert.Equal(new int?[] { 1, null, null }, gear.Select(b => b.Loot == null ? (int?)null : b.Loot.ID));
+
+			// Buying the formation ability through its box and the details' buy button.
+			HeroUpgradeBoxLarge guard = upgrades.Single(b => b.UpgradeDef.ID == 3);
+			Click(guard, guard.ScreenRect.width / 2, guard.ScreenRect.height / 2);
+			Assert.Same(guard.UpgradeDef, info.UpgradeDetails.UpgradeDef);
+			DrawableButton buy = info.UpgradeDetails.BuyButton;
+			// Its price and coin lie over the middle of the button.
+			Click(buy, buy.ScreenRect.width - 10, buy.ScreenRect.height / 2);
+			Assert.True(bramble.IsUpgradePurchased(3));
 			Assert.Equal(errors, HostLoop.ExceptionCount);
 			info.Hide(true);
+			game.Player.RunFrames(20);
 
-			GameDialogs.Instance.ShowHeroSwapPopup(hero, game.Controller, 640, 600, 1);
-			game.Player.RunFrames(10);
-			GameDialogs.Instance.HideHeroSwapPopup();
-			game.Player.RunFrames(10);
+			// Gilda, next to him, shows his ability among the formation buffs she gets.
+			List<FormationSlot> slots = game.Controller.Formation.Slots;
+			if (bramble.SlotID < 0)
+				game.Controller.Formation.PlaceInAvailableSlot(bramble);
+			if (!slots[bramble.SlotID].SlotDef.Adjacent.Contains(gilda.SlotID))
+			{
+				if (gilda.SlotID >= 0)
+					slots[gilda.SlotID].Init(null);
+				slots.First(sl => !sl.HasHero && slots[bramble.SlotID].SlotDef.Adjacent.Contains(sl.SlotDef.SlotID)).Init(gilda);
+				game.Player.RunFrames(5);
+			}
+			info = (HeroInfoDialogPanel)GameDialogs.Instance.ShowHeroInfoPanelDialog(gilda, game.Controller, 640, 360, 1);
+			game.Player.RunFrames(20);
+			Assert.Contains(FindAll<Drawable>(info), d => d.GetText() == "Formation Buffs: 1");
+			List<string> buffs = FindAll<FormationDescription>(info).Where(d => d.Parent != null).SelectMany(d => FindAll<Drawable>(d)).Select(d => d.GetText()).ToList();
+			Assert.Contains("Stalwart Guard", buffs);
+			Assert.Contains("from Sir Bramble", buffs);
 			Assert.Equal(errors, HostLoop.ExceptionCount);
+			info.Hide(true);
+			game.Player.RunFrames(20);
+		}
+
+		private void SwapSeatThroughTheInfo(Hero seated, Hero other)
+		{
+			HeroInfoDialogPanel info = (HeroInfoDialogPanel)GameDialogs.Instance.ShowHeroInfoPanelDialog(seated, game.Controller, 640, 360, 1);
+			game.Player.RunFrames(20);
+			DrawableButton swap = FindAll<DrawableButton>(info).Single(b => FindAll<Drawable>(b).Any(d => d.GraphicName == "UIPhone_SwapText"));
+			Assert.True(swap.Enabled);
+			Click(swap, swap.ScreenRect.width / 2, swap.ScreenRect.height / 2);
+			HeroDialogSwapSeatPanelBox box = FindAll<HeroDialogSwapSeatPanelBox>(info).Single(b => b.Parent != null);
+			Assert.Same(other, box.Hero);
+			DrawableButton take = box.SeatSwapButton;
+			Click(take, take.ScreenRect.width / 2, take.ScreenRect.height / 2);
+
+			Assert.True(other.InSeat);
+			Assert.False(seated.InSeat);
+			Assert.Same(other, game.Controller.ActiveCampaignData.HeroHandler.GetHeroInSeat(seated.Def.SeatID));
+			// The box now shows the hero who took the seat.
+			Assert.Same(other, info.Hero);
+			Assert.Empty(FindAll<HeroDialogSwapSeatPanelBox>(info).Where(b => b.Parent != null));
+			info.Hide(true);
+			game.Player.RunFrames(20);
+		}
+
+		[Fact]
+		public void AHerosSeatIsSwappedThroughItsInfo()
+		{
+			int errors = HostLoop.ExceptionCount;
+			Hero bramble = Hire(1, 1);
+			Hero thistle = game.Controller.ActiveCampaignData.HeroHandler.GetHeroByID(6);
+			// His info looked at before the seat's second hero is owned.
+			GameDialogs.Instance.ShowHeroInfoPanelDialog(bramble, game.Controller, 640, 360, 1).Hide(true);
+			thistle.Owned = true;
+			try
+			{
+				SwapSeatThroughTheInfo(bramble, thistle);
+				Assert.Null(game.Controller.Formation.Slots.FirstOrDefault(s => s.GetHero() == bramble));
+				SwapSeatThroughTheInfo(thistle, bramble);
+				Assert.Equal(errors, HostLoop.ExceptionCount);
+			}
+			finally
+			{
+				thistle.Owned = false;
+				if (bramble.Benched)
+					game.Controller.Formation.PlaceInAvailableSlot(bramble);
+			}
 		}
 
 		[Fact]

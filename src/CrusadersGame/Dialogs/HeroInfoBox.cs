@@ -382,7 +382,7 @@ namespace CrusadersGame.Dialogs
             hero.OnHeroGraphicChanged += SetHeroGraphic;
             GameDialogs.Instance.HideColoredToolTip();
 
-            var swappableHeros = controller.ActiveCampaignData.HeroHandler.GetHeroesBySeatID(hero.Def.SeatID);
+            var swappableHeros = new List<Hero>(controller.ActiveCampaignData.HeroHandler.GetHeroesBySeatID(hero.Def.SeatID));
             // Only owned heroes count. The shown hero is one of them, so swapping needs at least
             // two.
             swappableHeros.RemoveAll(h => !h.Owned);
