@@ -5,6 +5,7 @@ using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.Crafting;
 using CrusadersGame.Dialogs.HeroDialog;
 using CrusadersGame.GameScreen;
+using CrusadersGame.GameScreen.UIComponents.TopBar;
 using CrusadersGame.Dialogs.OpenChest;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.User;
@@ -532,6 +533,60 @@ namespace CrusadersGame.Tests
 			{
 				Supersonic.RewardedVideoAvailable = false;
 				dialog.Hide(true);
+			}
+		}
+
+		[Fact]
+		public void AnAdBuffWatchedTakesEffectAndTheBuffDetailsShowIt()
+		{
+			int errors = HostLoop.ExceptionCount;
+			Hero bramble = Hire(1, 1);
+			UserBuffHandler buffs = UserData.Instance.BuffHandler;
+			Assert.True(buffs.GetDPSAdBuff() == null || buffs.GetDPSAdBuff().RemainingTime == 0);
+			double dps = bramble.DPS;
+			// The ad buff box under the top bar offers an ad only when one can be watched.
+			GameScreen.UIComponents.AdBuffDisplay offerBox = game.Controller.GameScreen.UIController.AdBuffDisplay;
+			Supersonic.RewardedVideoAvailable = false;
+			game.Player.RunFrames(40);
+			Assert.False(offerBox.Showing);
+			Supersonic.RewardedVideoAvailable = true;
+			try
+			{
+				game.Player.RunUntil(() => offerBox.Showing, 120);
+				Assert.Contains(FindAll<Drawable>(offerBox), d => d.GetText() == "Buff me up title");
+
+				// The buff dialog's ad offers: the DPS buff's get button plays a video, whose reward starts the buff.
+				BuffDialog dialog = (BuffDialog)GameDialogs.Instance.ShowBuffDialog(game.Controller);
+				game.Player.RunFrames(10);
+				dialog.OpenAdIconDropDown();
+				game.Player.RunFrames(10);
+				BuffsItemBoxLargeAd offer = FindAll<BuffsItemBoxLargeAd>(dialog).Single(b => b.Parent != null && b.Def.ID == UserBuffHandler.OPTINADBUFFID);
+				DrawableButton get = FindAll<DrawableButton>(offer).Single(b => b.Parent != null);
+				// The offer's texts lie over the left of the button.
+				Click(get, get.ScreenRect.width - 10, get.ScreenRect.height / 2);
+				game.Player.RunUntil(() => buffs.GetDPSAdBuff() != null && buffs.GetDPSAdBuff().RemainingTime > 0, 120);
+				game.Player.RunFrames(5);
+
+				BuffDef buff = buffs.GetDPSAdBuff();
+				Assert.True(buff.RemainingTime > 0);
+				Assert.Equal(dps * 2, bramble.DPS, 6);
+				Assert.False(dialog.Active);
+				Assert.Contains(FindAll<Drawable>(offerBox), d => d.GetText() != null && d.GetText().StartsWith(buff.Name + "\n"));
+
+				// Its box in the active buffs bar opens the details, which list it (mobile layout).
+				ActiveBuffBox box = FindAll<ActiveBuffBox>(game.Controller.GameScreen.UIController.TopBar.ActiveBuffBar).Single(b => b.Def == buff);
+				UISettings.LargeBuffDialog = true;
+				box.buffBoxClicked(box.ScreenX, box.ScreenY);
+				game.Player.RunFrames(20);
+				Dialog details = DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ActiveBuffsDetailsDialog", DialogManager.UseLayer.Dialogs);
+				Assert.Contains(FindAll<Drawable>(details), d => d.GetText() == buff.Name);
+				Assert.Equal(errors, HostLoop.ExceptionCount);
+				details.Hide(true);
+			}
+			finally
+			{
+				UISettings.LargeBuffDialog = false;
+				Supersonic.RewardedVideoAvailable = false;
 			}
 		}
 	}
