@@ -2,6 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.Crafting;
+using CrusadersGame.Dialogs.HeroDialog;
+using CrusadersGame.GameScreen;
+using CrusadersGame.GameScreen.UIComponents.TopBar;
 using CrusadersGame.Dialogs.OpenChest;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.User;
@@ -76,12 +80,12 @@ namespace CrusadersGame.Tests
 		}
 
 		/// <summary>
-		/// Clicks through the player at dx into the drawable, 5 below its top.
+		/// Clicks through the player at dx into the drawable, dy (or 5) below its top.
 		/// </summary>
-		private void Click(Drawable d, float dx)
+		private void Click(Drawable d, float dx, float dy = 5)
 		{
 			UnityEngine.Rect r = d.ScreenRect;
-			game.Player.Click(r.x + dx, r.y + 5);
+			game.Player.Click(r.x + dx, r.y + dy);
 			game.Player.RunFrames(3);
 		}
 
@@ -232,39 +236,87 @@ namespace CrusadersGame.Tests
 			dialog.Hide(true);
 		}
 
-		[Fact]
-		public void CraftingMakesALegendaryThatReplacesTheEpicAndDisenchantingGivesMaterialsBack()
+		/// <summary>
+		/// Makes lootId the hero's only item in its slot, on the server and in the game.
+		/// </summary>
+		private void PutInSlot(int lootId)
 		{
+			LootDef def = CrusadersGameDataSet.Instance.GetLootDefByID(lootId);
+			foreach (LootDef old in UserData.Instance.LootHandler.GetLootByHeroID(def.HeroID).Where(l => l.SlotID == def.SlotID).ToList())
+			{
+				((List<object>)Server["loot"]).RemoveAll(l => SafeRead.Int((Dictionary<string, object>)l, "loot_id") == old.ID);
+				UserData.Instance.LootHandler.RemoveLoot(old);
+			}
+			GiveLoot(lootId);
+		}
+
+		private void ClickButton(Drawable holder, string text)
+		{
+			DrawableButton button = FindAll<DrawableButton>(holder).First(b => b.Parent != null && FindAll<Drawable>(b).Any(t => t.GetText() == text));
+			Click(button, button.ScreenRect.width / 2);
+		}
+
+		private void ClickSlot(CraftingDialog dialog)
+		{
+			CardSlot slot = FindAll<CardSlot>(dialog).Single(c => c.Parent != null);
+			Click(slot, slot.ScreenRect.width / 2, slot.ScreenRect.height / 2);
+			game.Player.RunFrames(60);
+		}
+
+		[Fact]
+		public void CraftingMakesALegendaryThatReplacesTheEpicAndTheLegendaryPanelDisenchantsAndRemakesIt()
+		{
+			int errors = HostLoop.ExceptionCount;
 			CraftingMaterialDef common = CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1);
-			if (!ServerOwns(9) && !ServerOwns(4))
-				GiveLoot(9);
+			PutInSlot(9);
 			GiveMaterial(common, 250);
 			GiveMaterial(UserCraftingHandler.LegendaryCatalystDef, 1);
 			GiveMaterial(UserCraftingHandler.FreeLegendaryCraftDef, 0);
 			GameDialogs.Instance.ShowCraftingDialog(game.Controller, null);
-			game.Player.RunFrames(20);
+			game.Player.RunFrames(30);
+			CraftingDialog dialog = (CraftingDialog)DialogManager.Instance.GetActiveDialog(typeof(CraftingDialog).FullName, DialogManager.UseLayer.Dialogs);
 
-			bool? crafted = null;
-			UserData.Instance.CraftingHandler.CraftLoot(4, ok => crafted = ok);
-			game.Player.RunUntil(() => crafted.HasValue, 120);
+			// The hero's epic bow lists the legendary recipe above it; crafting it replaces the epic.
+			Click(FindAll<HeroItem>(dialog).First(h => h.Hero.Def.ID == 2), 20);
+			ClickSlot(dialog);
+			CraftingItem recipe = FindAll<CraftingItem>(dialog).Single(i => i.Parent != null);
+			Assert.Equal(4, recipe.Loot.ID);
+			Click(recipe, recipe.ScreenRect.width / 2, recipe.ScreenRect.height / 2);
+			game.Player.RunFrames(60);
+			ClickButton(dialog, "Craft");
+			game.Player.RunUntil(() => ServerOwns(4) && !dialog.InputBlocked, 600);
 
-			Assert.True(crafted.Value);
-			Assert.True(ServerOwns(4));
 			Assert.False(ServerOwns(9));
-			List<LootDef> bows = UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).ToList();
-			Assert.Equal(new[] { 4 }, bows.Select(l => l.ID));
+			Assert.Equal(new[] { 4 }, UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).Select(l => l.ID));
 			Assert.Equal(0, ServerMaterial(1));
 			Assert.Equal(0, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(common));
+			Assert.Equal(0, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(UserCraftingHandler.LegendaryCatalystDef));
 
-			bool? disenchanted = null;
-			UserData.Instance.CraftingHandler.DisenchantLegendary(4, ok => disenchanted = ok);
-			game.Player.RunUntil(() => disenchanted.HasValue, 120);
+			// The legendary opens the legendary panel: disenchanting, confirmed in its dialog, turns it
+			// back into the epic and gives a free craft, which the panel then offers to remake it.
+			ClickSlot(dialog);
+			LegendaryDisplay panel = FindAll<LegendaryDisplay>(dialog).Single();
+			Assert.Equal(4, panel.OldLoot.ID);
+			ClickButton(panel, "Disenchant");
+			game.Player.RunFrames(30);
+			ClickButton(FindAll<DisenchantDialog>(Drawable.Root).Single(), "Disenchant");
+			game.Player.RunUntil(() => panel.OldLoot.ID == 9 && !dialog.InputBlocked, 600);
 
-			Assert.True(disenchanted.Value);
 			Assert.True(ServerOwns(9));
+			Assert.False(ServerOwns(4));
 			Assert.Equal(new[] { 9 }, UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).Select(l => l.ID));
 			Assert.Equal(1, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(UserCraftingHandler.FreeLegendaryCraftDef));
-			FindAll<Dialog>(Drawable.Root).Where(d => d is Dialogs.Crafting.CraftingDialog).ToList().ForEach(d => d.Hide(true));
+			Assert.Equal(4, panel.NewLoot.ID);
+
+			ClickButton(panel, "Free Craft");
+			game.Player.RunUntil(() => panel.OldLoot.ID == 4 && !dialog.InputBlocked, 600);
+
+			Assert.True(ServerOwns(4));
+			Assert.False(ServerOwns(9));
+			Assert.Equal(new[] { 4 }, UserData.Instance.LootHandler.GetLootByHeroID(2).Where(l => l.SlotID == 1).Select(l => l.ID));
+			Assert.Equal(0, ServerMaterial(UserCraftingHandler.FreeLegendaryCraftID));
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+			dialog.Hide(true);
 		}
 
 		[Fact]
@@ -328,25 +380,112 @@ namespace CrusadersGame.Tests
 			FindAll<TalentDialog>(Drawable.Root).ToList().ForEach(d => d.Hide(true));
 		}
 
+		private Hero Hire(int heroId, int level)
+		{
+			Hero hero = game.Controller.ActiveCampaignData.HeroHandler.GetHeroByID(heroId);
+			if (hero.Level < level)
+			{
+				game.Controller.ActiveCampaignData.SetGold(hero.FutureLevelCost(level - hero.Level));
+				hero.BulkLevelUp(level - hero.Level);
+			}
+			game.Player.RunFrames(5);
+			return hero;
+		}
+
 		[Fact]
 		public void AHerosInfoShowsItsUpgradesGearAndFormationBuffs()
 		{
 			int errors = HostLoop.ExceptionCount;
-			GameScreen.Hero hero = game.Controller.ActiveCampaignData.HeroHandler.HeroesByID[1];
-			Dialog info = GameDialogs.Instance.ShowHeroInfoPanelDialog(hero, game.Controller, 640, 360, 1);
+			Hero bramble = Hire(1, 50), gilda = Hire(2, 1);
+			PutInSlot(1);
+			game.Controller.ActiveCampaignData.SetGold(1e6);
+			HeroInfoDialogPanel info = (HeroInfoDialogPanel)GameDialogs.Instance.ShowHeroInfoPanelDialog(bramble, game.Controller, 640, 360, 1);
 			game.Player.RunFrames(20);
 
-			Assert.True(info.Active);
-			Assert.NotEmpty(FindAll<HeroInfoBox>(info));
-			Assert.Contains(FindAll<Drawable>(info), d => d.GetText() == hero.Def.Name);
+			// His upgrades up to his level, his sword and an empty box for each other slot.
+			List<HeroUpgradeBoxLarge> upgrades = FindAll<HeroUpgradeBoxLarge>(info).Where(b => b.Parent != null).ToList();
+			Assert.Equal(new[] { 1, 2, 3 }, upgrades.Select(b => b.UpgradeDef.ID));
+			List<GameScreen.UIComponents.BottomBar.HeroEquipmentBox> gear = FindAll<GameScreen.UIComponents.BottomBar.HeroEquipmentBox>(info).Where(b => b.Parent != null).ToList();
+			Assert.Equal(new int?[] { 1, null, null }, gear.Select(b => b.Loot == null ? (int?)null : b.Loot.ID));
+
+			// Buying the formation ability through its box and the details' buy button.
+			HeroUpgradeBoxLarge guard = upgrades.Single(b => b.UpgradeDef.ID == 3);
+			Click(guard, guard.ScreenRect.width / 2, guard.ScreenRect.height / 2);
+			Assert.Same(guard.UpgradeDef, info.UpgradeDetails.UpgradeDef);
+			DrawableButton buy = info.UpgradeDetails.BuyButton;
+			// Its price and coin lie over the middle of the button.
+			Click(buy, buy.ScreenRect.width - 10, buy.ScreenRect.height / 2);
+			Assert.True(bramble.IsUpgradePurchased(3));
 			Assert.Equal(errors, HostLoop.ExceptionCount);
 			info.Hide(true);
+			game.Player.RunFrames(20);
 
-			GameDialogs.Instance.ShowHeroSwapPopup(hero, game.Controller, 640, 600, 1);
-			game.Player.RunFrames(10);
-			GameDialogs.Instance.HideHeroSwapPopup();
-			game.Player.RunFrames(10);
+			// Gilda, next to him, shows his ability among the formation buffs she gets.
+			List<FormationSlot> slots = game.Controller.Formation.Slots;
+			if (bramble.SlotID < 0)
+				game.Controller.Formation.PlaceInAvailableSlot(bramble);
+			if (!slots[bramble.SlotID].SlotDef.Adjacent.Contains(gilda.SlotID))
+			{
+				if (gilda.SlotID >= 0)
+					slots[gilda.SlotID].Init(null);
+				slots.First(sl => !sl.HasHero && slots[bramble.SlotID].SlotDef.Adjacent.Contains(sl.SlotDef.SlotID)).Init(gilda);
+				game.Player.RunFrames(5);
+			}
+			info = (HeroInfoDialogPanel)GameDialogs.Instance.ShowHeroInfoPanelDialog(gilda, game.Controller, 640, 360, 1);
+			game.Player.RunFrames(20);
+			Assert.Contains(FindAll<Drawable>(info), d => d.GetText() == "Formation Buffs: 1");
+			List<string> buffs = FindAll<FormationDescription>(info).Where(d => d.Parent != null).SelectMany(d => FindAll<Drawable>(d)).Select(d => d.GetText()).ToList();
+			Assert.Contains("Stalwart Guard", buffs);
+			Assert.Contains("from Sir Bramble", buffs);
 			Assert.Equal(errors, HostLoop.ExceptionCount);
+			info.Hide(true);
+			game.Player.RunFrames(20);
+		}
+
+		private void SwapSeatThroughTheInfo(Hero seated, Hero other)
+		{
+			HeroInfoDialogPanel info = (HeroInfoDialogPanel)GameDialogs.Instance.ShowHeroInfoPanelDialog(seated, game.Controller, 640, 360, 1);
+			game.Player.RunFrames(20);
+			DrawableButton swap = FindAll<DrawableButton>(info).Single(b => FindAll<Drawable>(b).Any(d => d.GraphicName == "UIPhone_SwapText"));
+			Assert.True(swap.Enabled);
+			Click(swap, swap.ScreenRect.width / 2, swap.ScreenRect.height / 2);
+			HeroDialogSwapSeatPanelBox box = FindAll<HeroDialogSwapSeatPanelBox>(info).Single(b => b.Parent != null);
+			Assert.Same(other, box.Hero);
+			DrawableButton take = box.SeatSwapButton;
+			Click(take, take.ScreenRect.width / 2, take.ScreenRect.height / 2);
+
+			Assert.True(other.InSeat);
+			Assert.False(seated.InSeat);
+			Assert.Same(other, game.Controller.ActiveCampaignData.HeroHandler.GetHeroInSeat(seated.Def.SeatID));
+			// The box now shows the hero who took the seat.
+			Assert.Same(other, info.Hero);
+			Assert.Empty(FindAll<HeroDialogSwapSeatPanelBox>(info).Where(b => b.Parent != null));
+			info.Hide(true);
+			game.Player.RunFrames(20);
+		}
+
+		[Fact]
+		public void AHerosSeatIsSwappedThroughItsInfo()
+		{
+			int errors = HostLoop.ExceptionCount;
+			Hero bramble = Hire(1, 1);
+			Hero thistle = game.Controller.ActiveCampaignData.HeroHandler.GetHeroByID(6);
+			// His info looked at before the seat's second hero is owned.
+			GameDialogs.Instance.ShowHeroInfoPanelDialog(bramble, game.Controller, 640, 360, 1).Hide(true);
+			thistle.Owned = true;
+			try
+			{
+				SwapSeatThroughTheInfo(bramble, thistle);
+				Assert.Null(game.Controller.Formation.Slots.FirstOrDefault(s => s.GetHero() == bramble));
+				SwapSeatThroughTheInfo(thistle, bramble);
+				Assert.Equal(errors, HostLoop.ExceptionCount);
+			}
+			finally
+			{
+				thistle.Owned = false;
+				if (bramble.Benched)
+					game.Controller.Formation.PlaceInAvailableSlot(bramble);
+			}
 		}
 
 		[Fact]
@@ -394,6 +533,60 @@ namespace CrusadersGame.Tests
 			{
 				Supersonic.RewardedVideoAvailable = false;
 				dialog.Hide(true);
+			}
+		}
+
+		[Fact]
+		public void AnAdBuffWatchedTakesEffectAndTheBuffDetailsShowIt()
+		{
+			int errors = HostLoop.ExceptionCount;
+			Hero bramble = Hire(1, 1);
+			UserBuffHandler buffs = UserData.Instance.BuffHandler;
+			Assert.True(buffs.GetDPSAdBuff() == null || buffs.GetDPSAdBuff().RemainingTime == 0);
+			double dps = bramble.DPS;
+			// The ad buff box under the top bar offers an ad only when one can be watched.
+			GameScreen.UIComponents.AdBuffDisplay offerBox = game.Controller.GameScreen.UIController.AdBuffDisplay;
+			Supersonic.RewardedVideoAvailable = false;
+			game.Player.RunFrames(40);
+			Assert.False(offerBox.Showing);
+			Supersonic.RewardedVideoAvailable = true;
+			try
+			{
+				game.Player.RunUntil(() => offerBox.Showing, 120);
+				Assert.Contains(FindAll<Drawable>(offerBox), d => d.GetText() == "Buff me up title");
+
+				// The buff dialog's ad offers: the DPS buff's get button plays a video, whose reward starts the buff.
+				BuffDialog dialog = (BuffDialog)GameDialogs.Instance.ShowBuffDialog(game.Controller);
+				game.Player.RunFrames(10);
+				dialog.OpenAdIconDropDown();
+				game.Player.RunFrames(10);
+				BuffsItemBoxLargeAd offer = FindAll<BuffsItemBoxLargeAd>(dialog).Single(b => b.Parent != null && b.Def.ID == UserBuffHandler.OPTINADBUFFID);
+				DrawableButton get = FindAll<DrawableButton>(offer).Single(b => b.Parent != null);
+				// The offer's texts lie over the left of the button.
+				Click(get, get.ScreenRect.width - 10, get.ScreenRect.height / 2);
+				game.Player.RunUntil(() => buffs.GetDPSAdBuff() != null && buffs.GetDPSAdBuff().RemainingTime > 0, 120);
+				game.Player.RunFrames(5);
+
+				BuffDef buff = buffs.GetDPSAdBuff();
+				Assert.True(buff.RemainingTime > 0);
+				Assert.Equal(dps * 2, bramble.DPS, 6);
+				Assert.False(dialog.Active);
+				Assert.Contains(FindAll<Drawable>(offerBox), d => d.GetText() != null && d.GetText().StartsWith(buff.Name + "\n"));
+
+				// Its box in the active buffs bar opens the details, which list it (mobile layout).
+				ActiveBuffBox box = FindAll<ActiveBuffBox>(game.Controller.GameScreen.UIController.TopBar.ActiveBuffBar).Single(b => b.Def == buff);
+				UISettings.LargeBuffDialog = true;
+				box.buffBoxClicked(box.ScreenX, box.ScreenY);
+				game.Player.RunFrames(20);
+				Dialog details = DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ActiveBuffsDetailsDialog", DialogManager.UseLayer.Dialogs);
+				Assert.Contains(FindAll<Drawable>(details), d => d.GetText() == buff.Name);
+				Assert.Equal(errors, HostLoop.ExceptionCount);
+				details.Hide(true);
+			}
+			finally
+			{
+				UISettings.LargeBuffDialog = false;
+				Supersonic.RewardedVideoAvailable = false;
 			}
 		}
 	}
