@@ -355,6 +355,10 @@ namespace GameServer
 				historyInfo["objective_awards"] = awards;
 			}
 			AddHistory(user, 1, historyInfo);
+			// The run's campaign, objective and progress, as the client's prestige report reads them.
+			resetDetails["campaign_id"] = historyInfo["campaign_id"];
+			resetDetails["objective_id"] = historyInfo["objective_id"];
+			resetDetails["highest_area_unlocked"] = V.Int(V.Get(details, "highest_area"), 1);
 
 			foreach (string key in new[] { "gold", "current_area", "highest_area", "formation", "abilities" })
 			{

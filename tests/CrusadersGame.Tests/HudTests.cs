@@ -194,6 +194,18 @@ namespace CrusadersGame.Tests
 		public void NewUsersTutorialAdvancesStepByStepOnItsEvents()
 		{
 			int before = Exceptions;
+			FinishTheTutorial();
+			Assert.True(Controller.UserData.StatHandler.ForcedTutorialDone);
+			Assert.True(OnStage(UI.BottomBar.BottomBarTabs));
+			Assert.True(OnStage(UI.RightNotificationStack));
+			AssertNoNewException(before);
+		}
+
+		/// <summary>
+		/// Plays the forced tutorial from wherever it is to its end, checking each step on the way.
+		/// </summary>
+		private void FinishTheTutorial()
+		{
 			var tutorial = Controller.TutorialController;
 			if (tutorial.Active && !tutorial.AtOrPastState("hire_hero"))
 			{
@@ -230,9 +242,78 @@ namespace CrusadersGame.Tests
 				}
 				Assert.False(tutorial.Active, "clicks " + Controller.UserData.StatHandler.GetStatValue("Clicks") + " kills " + kills + " -> " + Controller.UserData.StatHandler.MonsterKills);
 			}
-			Assert.True(Controller.UserData.StatHandler.ForcedTutorialDone);
+		}
+
+		private T FindOnStage<T>(System.Func<T, bool> match = null) where T : Drawable
+		{
+			return (T)Find(Drawable.Root, d => d is T && (match == null || match((T)d)));
+		}
+
+		private static bool HasText(Drawable root, string text)
+		{
+			return Find(root, d => d.GetText() == text) != null;
+		}
+
+		[Fact]
+		public void ResetUpgradeShowsTheResetScreenWithIdolsAndRewardsAndStartsTheCampaignAgain()
+		{
+			int before = Exceptions;
+			FinishTheTutorial();
+			game.Player.RunUntil(() => !Controller.Transistioning, 600);
+			var user = Controller.UserData;
+			Hero hero = HeroOne;
+			while (hero.Level < 100)
+			{
+				SetGold(1e15);
+				Campaign.EventDispatcher.FireHeroLevelAmount(100);
+				UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+			}
+			Campaign.EventDispatcher.FireHeroLevelAmount(-1);
+			// The run reaches the objective's area: the campaign unlocks it as a completed area does.
+			Campaign.EventDispatcher.FireAreaCompleted(Campaign.CampaignDef.GetAreaByLevel(Campaign, 24), 1);
+			Assert.True(user.ObjectiveHandler.ObjectiveCompletedLocal);
+			Defs.ObjectiveDef objective = user.ObjectiveHandler.CurrentObjective;
+			int levels = user.StatHandler.CountHeroLevels();
+			int idols = levels / user.ResetHandler.LevelsPerResetCurrency;
+			int idolsBefore = Engine.Utilities.SafeRead.Int(game.Player.Server.User, "reset_currency");
+			int rubiesBefore = game.Player.Server.Rubies;
+			game.Player.RunFrames(2);
+
+			UI.BottomBar.HeroPanel.GetUpgradeButton(1, 96).PurchaseButtonClicked();
+			game.Player.RunFrames(2);
+			var warning = FindOnStage<Dialogs.SoftReset.SoftResetWarningDialog>();
+			Assert.NotNull(warning);
+			Assert.True(HasText(warning, "Hero levels: " + Engine.Utilities.Utils.FormatBigNumber(levels) + "\nIdols earned: " + idols + "\n\n" + objective.Name), "warning");
+			((DrawableButton)Find(warning, d => d is DrawableButton && ((DrawableButton)d).Text.GetText() == "Reset")).OnClick();
+			Assert.True(game.Player.RunUntil(() => FindOnStage<ResetScreen.SoftResetScreen>() != null, 300), "reset screen");
+			game.Player.RunFrames(30);
+			Assert.Null(FindOnStage<Dialogs.SoftReset.SoftResetWarningDialog>());
+
+			var screen = FindOnStage<ResetScreen.SoftResetScreen>();
+			((DrawableButton)Find(screen, d => d is DrawableButton && d.Parent is ResetScreen.ResetButtonPanel)).OnClick();
+			DrawableButton close = null;
+			Assert.True(game.Player.RunUntil(() => (close = (DrawableButton)Find(screen, d => d is DrawableButton && d.Parent is ResetScreen.ResetRewardsPanel)) != null, 600), "close button");
+			Assert.True(HasText(screen, "+" + idols + " Idols"), "idols");
+			Assert.True(HasText(screen, objective.Name) && HasText(screen, "Complete") && HasText(screen, "x10"), "objective and its rewards");
+			Assert.Equal(idolsBefore + idols, Engine.Utilities.SafeRead.Int(game.Player.Server.User, "reset_currency"));
+			Assert.Equal(rubiesBefore + 10, game.Player.Server.Rubies);
+			Assert.Equal(rubiesBefore + 10, user.RedRubies);
+
+			var oldController = Controller;
+			close.OnClick();
+			var select = FindOnStage<Dialogs.CampaignSelect.CampaignSelectDialog>();
+			Assert.NotNull(select);
+			select.ShowObjective(objective);
+			select.StartObjectiveClicked();
+			Assert.True(game.Player.RunUntil(() => Controller != null && Controller != oldController && Controller.Area != null, 2000), "game screen");
+			game.Player.RunFrames(10);
+			Assert.Null(FindOnStage<ResetScreen.SoftResetScreen>());
+			Assert.Same(Controller.GameScreen, FindOnStage<CrusadersGameScreen>());
+			Assert.Equal(1, Campaign.CurrentAreaLevel);
+			Assert.Equal(0, HeroOne.Level);
+			Assert.Equal(idolsBefore + idols, Controller.UserData.ResetCurrency);
+			Assert.False(Controller.TutorialActive);
 			Assert.True(OnStage(UI.BottomBar.BottomBarTabs));
-			Assert.True(OnStage(UI.RightNotificationStack));
 			AssertNoNewException(before);
 		}
 

@@ -177,7 +177,8 @@ namespace CrusadersGame.GameScreen
 
 		/// <summary>
 		/// Builds the play on the loaded user: the formation and its heroes, the area the user is
-		/// in, and the tutorial from where the user left it. Needs the game screen's UIController.
+		/// in, and the tutorial from where the user left it unless it was finished once (a reset
+		/// starts the run again, not the tutorial). Needs the game screen's UIController.
 		/// </summary>
 		public void Init()
 		{
@@ -199,7 +200,10 @@ namespace CrusadersGame.GameScreen
 			}
 
 			tutorialController.Init(CrusadersGameDataSet.Instance.TutorialStateDefines);
-			tutorialController.Start();
+			if (!userData.StatHandler.ForcedTutorialDone)
+			{
+				tutorialController.Start();
+			}
 		}
 
 		/// <summary>
@@ -231,6 +235,7 @@ namespace CrusadersGame.GameScreen
 			area.Remove();
 			formation.Clear();
 			gooberManager.Clear();
+			activeCampaignData.Clear();
 		}
 
 		public void Update(float timeElapsed)
