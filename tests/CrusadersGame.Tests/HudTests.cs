@@ -317,6 +317,40 @@ namespace CrusadersGame.Tests
 			AssertNoNewException(before);
 		}
 
+		private void MoveTo(int level)
+		{
+			game.Player.RunUntil(() => !Controller.Transistioning, 600);
+			Controller.SetActiveAreaByID(level);
+			Assert.True(game.Player.RunUntil(() => !Controller.Transistioning && Campaign.CurrentAreaLevel == level, 600));
+		}
+
+		[Fact]
+		public void AProtipHeldBackDuringAnAreaMoveShowsWhenTheFormationArrives()
+		{
+			int before = Exceptions;
+			var stats = Controller.UserData.StatHandler;
+			if (Campaign.HighestAvailableAreaLevel < 7)
+			{
+				Campaign.EventDispatcher.FireAreaCompleted(Campaign.CampaignDef.GetAreaByLevel(Campaign, 6), 1);
+			}
+			MoveTo(Campaign.CurrentAreaLevel == 1 ? 2 : 1);
+			// The ad bonus protip comes up on reaching area 7 once the buff inventory was shown.
+			stats.AdBonusProtipSeen = false;
+			stats.BuffInventoryShown = true;
+			Controller.SetActiveAreaByID(7);
+			Assert.True(game.Player.RunUntil(() => Controller.TransitionReachedNewArea, 600));
+			Assert.True(stats.AdBonusProtipSeen);
+			System.Func<Drawable> adTip = () => Find(Controller.GameScreen.UILayer, d => d is Dialogs.Protip.ProtipDialog && HasText(d, "Protip ads title"));
+			Assert.Null(adTip());
+			Assert.True(game.Player.RunUntil(() => !Controller.Transistioning, 600));
+			var tip = adTip();
+			Assert.NotNull(tip);
+			((Dialogs.Protip.ProtipDialog)tip).CloseClicked();
+			Assert.False(OnStage(tip));
+			MoveTo(1);
+			AssertNoNewException(before);
+		}
+
 		[Fact]
 		public void BottomBarTabsShowTheirPanels()
 		{

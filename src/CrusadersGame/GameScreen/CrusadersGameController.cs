@@ -358,6 +358,8 @@ namespace CrusadersGame.GameScreen
 			transitionTarget = null;
 
 			ActivateArea();
+			// Protips that came up during the move were held back until the formation arrived.
+			gameScreen.UIController.ProtipManager.PushQueuedProTips();
 
 			if (gameScreen.OnTransitionComplete != null)
 			{

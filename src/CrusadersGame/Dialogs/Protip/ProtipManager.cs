@@ -132,7 +132,7 @@ namespace CrusadersGame.Dialogs.Protip
         private void ShowProtip(ProtipDialog protipDialog)
         {
             activeProtips.Add(protipDialog);
-            controller.GameScreen.UILayer.addChild(protipDialog);
+            addChild(protipDialog);
             protipDialog.Start();
 
             if (protipDialog.RegisterClickDrawable != null)
