@@ -212,6 +212,11 @@ namespace CrusadersGame.Tests
 				var dialog = Find(Engine.Dialogs.DialogManager.Instance.GetTutorialLayer(), d => d is Dialogs.Tutorial.TutorialDialog);
 				Assert.NotNull(dialog);
 				Assert.False(OnStage(UI.BottomBar.BottomBarTabs));
+				// The steps go in order: the hire step waits for the welcome to close even when a
+				// hire is affordable.
+				SetGold(HeroOne.LevelCost);
+				game.Player.RunFrames(2);
+				Assert.False(tutorial.AtOrPastState("hire_hero"));
 				((Dialogs.Tutorial.TutorialDialog)dialog).CloseButton.OnClick();
 				game.Player.RunFrames(2);
 				Assert.True(tutorial.AtOrPastState("hire_hero"));
@@ -348,6 +353,194 @@ namespace CrusadersGame.Tests
 			((Dialogs.Protip.ProtipDialog)tip).CloseClicked();
 			Assert.False(OnStage(tip));
 			MoveTo(1);
+			AssertNoNewException(before);
+		}
+
+		private Hero HeroByID(int id)
+		{
+			return Controller.UserData.HeroHandler.GetHeroByID(id);
+		}
+
+		/// <summary>
+		/// Hires the crusader and those in the seats before it, which reveal it.
+		/// </summary>
+		private void Hire(int heroId)
+		{
+			for (int id = 1; id <= heroId; id++)
+			{
+				if (HeroByID(id).Level == 0)
+				{
+					SetGold(HeroByID(id).LevelCost);
+					UI.BottomBar.HeroPanel.GetLevelUpButton(id).OnClick();
+					game.Player.RunFrames(1);
+				}
+				Assert.True(HeroByID(id).Level > 0);
+			}
+		}
+
+		private static void Hold(UnityEngine.KeyCode key, bool held)
+		{
+			UnityEngine.Internal.HostInput.SetKey(key, held);
+		}
+
+		[Fact]
+		public void HeldModifierKeysSetHowManyLevelsAPressBuysUpToWhatTheGoldAllows()
+		{
+			int before = Exceptions;
+			Hire(2);
+			Hero hero = HeroByID(2);
+			DrawableButton levelUp = UI.BottomBar.HeroPanel.GetLevelUpButton(2);
+			// Shift buys 10, Ctrl 100, both 25; with neither, one level.
+			var cases = new[]
+			{
+				new { Keys = new[] { UnityEngine.KeyCode.LeftShift }, Amount = 10 },
+				new { Keys = new[] { UnityEngine.KeyCode.LeftControl }, Amount = 100 },
+				new { Keys = new[] { UnityEngine.KeyCode.LeftControl, UnityEngine.KeyCode.LeftShift }, Amount = 25 },
+				new { Keys = new UnityEngine.KeyCode[0], Amount = 1 },
+			};
+			foreach (var c in cases)
+			{
+				foreach (var key in c.Keys)
+				{
+					Hold(key, true);
+				}
+				game.Player.RunFrames(2);
+				int level = hero.Level;
+				SetGold(hero.FutureLevelCost(c.Amount));
+				levelUp.OnClick();
+				foreach (var key in c.Keys)
+				{
+					Hold(key, false);
+				}
+				game.Player.RunFrames(2);
+				Assert.Equal(level + c.Amount, hero.Level);
+			}
+
+			// Shift with gold for 3 levels and a bit buys the 3 levels; too little for one buys none.
+			Hold(UnityEngine.KeyCode.LeftShift, true);
+			game.Player.RunFrames(2);
+			int start = hero.Level;
+			SetGold(hero.FutureLevelCost(4) - 1);
+			levelUp.OnClick();
+			Assert.Equal(start + 3, hero.Level);
+			SetGold(hero.LevelCost - 1);
+			levelUp.OnClick();
+			Hold(UnityEngine.KeyCode.LeftShift, false);
+			game.Player.RunFrames(2);
+			Assert.Equal(start + 3, hero.Level);
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void TheLevelMultiplierSelectorOffersItsAmountsAndMirrorsAnotherWithoutReporting()
+		{
+			var selector = new BuyLevelMultiplySelector(BuyLevelMultiplySelector.ExpandDirection.UP);
+			selector.Init(Controller);
+			selector.InitBuyMaxButtons();
+			var picked = new System.Collections.Generic.List<int>();
+			selector.OnMultiplierSelected = picked.Add;
+			foreach (var option in new[] { "x10", "x25", "x100", "x1" })
+			{
+				selector.Button.OnClick();
+				((DrawableButton)Find(selector, d => d is DrawableButton && d != selector.Button && ((DrawableButton)d).Text.GetText() == option)).OnClick();
+				Assert.Equal(option, selector.Button.Text.GetText());
+				Assert.Null(Find(selector, d => d is DrawableButton && d != selector.Button));
+			}
+			Assert.Equal(new[] { 10, 25, 100, 1 }, picked);
+			// Max is offered only with the talent that allows it.
+			selector.Button.OnClick();
+			Assert.Null(Find(selector, d => d is DrawableButton && ((DrawableButton)d).Text.GetText() == "Max"));
+			selector.MultiplierSelected(25);
+			Assert.Equal("x25", selector.Button.Text.GetText());
+			Assert.Equal(4, picked.Count);
+		}
+
+		[Fact]
+		public void MaxLevelBuyingSpendsTheGoldOnTheCheapestNextLevelsUntilNoneIsAffordable()
+		{
+			int before = Exceptions;
+			int[] ids = { 1, 2, 3, 4 };
+			Hire(4);
+			int[] levels = ids.Select(id => HeroByID(id).Level).ToArray();
+			double gold = 1e6;
+			SetGold(gold);
+			new MaxHeroLevelBuyer().Start(Campaign);
+
+			double spent = 0;
+			for (int i = 0; i < ids.Length; i++)
+			{
+				Hero hero = HeroByID(ids[i]);
+				Assert.True(hero.LevelCost > Campaign.Gold, "hero " + ids[i] + " could still level");
+				for (int level = levels[i]; level < hero.Level; level++)
+				{
+					spent += hero.GetCostOfLevelUpAtLevel(level);
+				}
+			}
+			Assert.True(ids.Count(id => HeroByID(id).Level > levels[System.Array.IndexOf(ids, id)]) > 1);
+			Assert.Equal(gold - spent, Campaign.Gold, 3);
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void ResetIdolsCountOnePerWholeBlockOfHeroLevels()
+		{
+			int before = Exceptions;
+			var reset = Controller.UserData.ResetHandler;
+			Hire(2);
+			Hero hero = HeroByID(2);
+			int per = reset.LevelsPerResetCurrency;
+			SetGold(1e15);
+			// Up to one level short of the next whole block: the leftover levels earn nothing yet.
+			int levels = Controller.UserData.StatHandler.CountHeroLevels();
+			int shortOfBlock = per - 1 - levels % per;
+			if (shortOfBlock > 0)
+			{
+				hero.BulkLevelUp(shortOfBlock);
+			}
+			levels = Controller.UserData.StatHandler.CountHeroLevels();
+			Assert.Equal(per - 1, levels % per);
+			var info = reset.GenerateCurrentResetInfo();
+			Assert.Equal(levels, info.HeroLevels);
+			Assert.Equal(levels / per, info.Idols);
+			// Without reset fatigue nothing is taken off.
+			Assert.Equal(info.Idols, info.OriginalIdols);
+			Assert.Equal(1.0, info.IdolDebuffMultiplier);
+
+			hero.BulkLevelUp(1);
+			Assert.Equal(levels / per + 1, reset.GenerateCurrentResetInfo().Idols);
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void InventoryTabShowsChestsRubiesAndIdolsAndUsesABuffThatTheTopBarThenShows()
+		{
+			int before = Exceptions;
+			var user = Controller.UserData;
+			var buffs = user.BuffHandler;
+			Defs.BuffDef potion = Defs.CrusadersGameDataSet.Instance.GetBuffDefByID(1);
+			buffs.AddBuffInventory(potion.ID, 1);
+			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Inventory);
+			game.Player.RunFrames(2);
+			var panel = Find(UI.BottomBar, d => d is InventoryPanel);
+			Assert.NotNull(panel);
+			int chests = user.ChestHandler.ChestCounts.Values.Sum();
+			Assert.True(HasText(panel, "Total Chests x" + chests), "chests");
+			Assert.True(HasText(panel, "Red Rubies x" + user.RedRubies), "rubies");
+			Assert.NotNull(Find(panel, d => (d.GetText() ?? "").StartsWith("Idols x" + user.TotalResetCurrency)));
+
+			// The first buff kind button drops down the DPS buffs; Use starts the potion.
+			var menu = Find(panel, d => d is GameScreen.UIComponents.TopBar.BuffsQuickMenu);
+			((DrawableButton)Find(menu, d => d is DrawableButton)).OnClick();
+			var item = (GameScreen.UIComponents.TopBar.BuffsItemBox)Find(panel, d => d is GameScreen.UIComponents.TopBar.BuffsItemBox && ((GameScreen.UIComponents.TopBar.BuffsItemBox)d).Def != null && ((GameScreen.UIComponents.TopBar.BuffsItemBox)d).Def.ID == potion.ID);
+			Assert.NotNull(item);
+			int held = buffs.GetBuffsByType("global_dps_multiplier_mult").First(b => b.ID == potion.ID).InventoryAmount;
+			((DrawableButton)Find(item, d => d is DrawableButton)).OnClick();
+			game.Player.RunFrames(5);
+			Assert.Equal(held - 1, buffs.GetBuffsByType("global_dps_multiplier_mult").First(b => b.ID == potion.ID).InventoryAmount);
+			Assert.NotNull(buffs.GetActiveBuff(potion.ID));
+			var box = (GameScreen.UIComponents.TopBar.ActiveBuffBox)Find(UI.TopBar.ActiveBuffBar, d => d is GameScreen.UIComponents.TopBar.ActiveBuffBox && ((GameScreen.UIComponents.TopBar.ActiveBuffBox)d).Def != null && ((GameScreen.UIComponents.TopBar.ActiveBuffBox)d).Def.ID == potion.ID);
+			Assert.NotNull(box);
+			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Heros);
 			AssertNoNewException(before);
 		}
 
