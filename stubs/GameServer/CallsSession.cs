@@ -42,14 +42,14 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// The whole definitions with their checksum; when the client's cached checksum (sent as
-		/// definitions_checksum, alone or inside the checksum field) matches, only
+		/// The whole definitions with their checksum; when the client's cached checksum (sent in
+		/// the checksum field, or as definitions_checksum alone or inside it) matches, only
 		/// passed_checksum.
 		/// </summary>
 		private Dictionary<string, object> GetDefinitions(Call call)
 		{
-			string given = call.Has("definitions_checksum") ? call.Str("definitions_checksum") : null;
 			string checksumField = call.Str("checksum");
+			string given = call.Has("definitions_checksum") ? call.Str("definitions_checksum") : (checksumField != string.Empty ? checksumField : null);
 			int at = checksumField.IndexOf("definitions_checksum=", StringComparison.Ordinal);
 			if (at >= 0)
 			{
@@ -241,6 +241,17 @@ namespace GameServer
 						break;
 					case "achievements":
 						break;
+					case "quests":
+						// The server deals and removes the quests; a save carries their progress.
+						foreach (Dictionary<string, object> saved in V.Dicts(kv.Value))
+						{
+							Dictionary<string, object> quest = V.Find(V.ListAt(details, "quests"), "quest_id", V.Long(V.Get(saved, "quest_id")));
+							if (quest != null)
+							{
+								quest["progress"] = Json.Copy(V.Get(saved, "progress"));
+							}
+						}
+						break;
 					default:
 						details[kv.Key] = Json.Copy(kv.Value);
 						break;
@@ -355,10 +366,10 @@ namespace GameServer
 				historyInfo["objective_awards"] = awards;
 			}
 			AddHistory(user, 1, historyInfo);
-			// The run's campaign, objective and progress, as the client's prestige report reads them.
 			resetDetails["campaign_id"] = historyInfo["campaign_id"];
 			resetDetails["objective_id"] = historyInfo["objective_id"];
 			resetDetails["highest_area_unlocked"] = V.Int(V.Get(details, "highest_area"), 1);
+			resetDetails["objective_completed"] = completed;
 
 			foreach (string key in new[] { "gold", "current_area", "highest_area", "formation", "abilities" })
 			{

@@ -1,6 +1,6 @@
 // The host's part of what Unity's player does (no rendering, no sound): starts the game's server
 // stand-in on loopback unless a server URL is given, builds the scene's objects (the camera with
-// Camera and OrthoCamera, the game's entry component), runs frames through the UnityEngine
+// Camera and OrthoCamera, the permissions plug-in's object, the game's entry component), runs frames through the UnityEngine
 // stand-in's HostLoop and feeds Input. Dump stands in for the renderer and lists every visible
 // Drawable. The same class is what tests drive.
 using System;
@@ -45,10 +45,8 @@ namespace Player
 			cameraObject.AddComponent<UnityEngine.Camera>();
 			Camera = cameraObject.AddComponent<OrthoCamera>();
 
-			// The scene's plug-in object that the permissions manager finds; the device has granted
-			// the phone-state permission before, so loading does not stop to ask.
+			// The scene's plug-in object that the permissions manager finds.
 			new GameObject("PermissionsPlugin").AddComponent<PermissionsPluginInterface>();
-			PermissionsPluginInterface.GrantedPermissions.Add(PermissionsPluginInterface.Permission_READ_PHONE_STATE);
 
 			GameObject gameObject = new GameObject("Game");
 			Main = gameObject.AddComponent<GameMain>();
@@ -80,8 +78,14 @@ namespace Player
 				}
 				else
 				{
-					// Lets the server's replies arrive between frames, as they would in real time.
-					Thread.Sleep(1);
+					// The server's replies arrive by the next frame, as on a fast network, so a run
+					// does not hang on how fast this machine answers.
+					Stopwatch wait = Stopwatch.StartNew();
+					do
+					{
+						Thread.Sleep(1);
+					}
+					while (HttpJob.Pending > 0 && wait.ElapsedMilliseconds < 2000);
 				}
 			}
 		}
