@@ -266,6 +266,20 @@ namespace CrusadersGame.Tests
 		{
 			int before = Exceptions;
 			FinishTheTutorial();
+			// The run needs an objective with a goal: a free play one is swapped for the first
+			// goal of its campaign, by abandoning it as the player would.
+			Defs.ObjectiveDef objective = Controller.UserData.ObjectiveHandler.CurrentObjective;
+			if (objective.GetCompleteCondition("reach_area") == null)
+			{
+				var goal = objective.CampaignDef.Objectives.First(o => o.GetCompleteCondition("reach_area") != null);
+				var playing = Controller;
+				var campaigns = (Dialogs.CampaignSelect.CampaignSelectDialog)Dialogs.GameDialogs.Instance.ShowCampaignSelectDialog(Controller.UserData.ObjectiveHandler.ObjectiveStatus, null, true);
+				campaigns.ShowObjective(goal);
+				campaigns.StartObjectiveClicked();
+				FindOnStage<Dialogs.AbandonCampaignDialog>().ClickedOK();
+				Assert.True(game.Player.RunUntil(() => Controller != null && Controller != playing && Controller.Area != null, 2000), "objective chosen");
+				objective = goal;
+			}
 			game.Player.RunUntil(() => !Controller.Transistioning, 600);
 			var user = Controller.UserData;
 			Hero hero = HeroOne;
@@ -277,13 +291,17 @@ namespace CrusadersGame.Tests
 			}
 			Campaign.EventDispatcher.FireHeroLevelAmount(-1);
 			// The run reaches the objective's area: the campaign unlocks it as a completed area does.
-			Campaign.EventDispatcher.FireAreaCompleted(Campaign.CampaignDef.GetAreaByLevel(Campaign, 24), 1);
+			int goalArea = Engine.Utilities.SafeRead.Int(objective.GetCompleteCondition("reach_area"), "area");
+			if (Campaign.HighestAvailableAreaLevel < goalArea)
+			{
+				Campaign.EventDispatcher.FireAreaCompleted(Campaign.CampaignDef.GetAreaByLevel(Campaign, goalArea - 1), 1);
+			}
 			Assert.True(user.ObjectiveHandler.ObjectiveCompletedLocal);
-			Defs.ObjectiveDef objective = user.ObjectiveHandler.CurrentObjective;
 			int levels = user.StatHandler.CountHeroLevels();
 			int idols = levels / user.ResetHandler.LevelsPerResetCurrency;
 			int idolsBefore = Engine.Utilities.SafeRead.Int(game.Player.Server.User, "reset_currency");
 			int rubiesBefore = game.Player.Server.Rubies;
+			int rubyReward = objective.Rewards.Where(r => r.RewardType == Defs.ObjectiveDef.RewardType.RedRubies).Sum(r => r.Amount);
 			game.Player.RunFrames(2);
 
 			UI.BottomBar.HeroPanel.GetUpgradeButton(1, 96).PurchaseButtonClicked();
@@ -301,10 +319,11 @@ namespace CrusadersGame.Tests
 			DrawableButton close = null;
 			Assert.True(game.Player.RunUntil(() => (close = (DrawableButton)Find(screen, d => d is DrawableButton && d.Parent is ResetScreen.ResetRewardsPanel)) != null, 600), "close button");
 			Assert.True(HasText(screen, "+" + idols + " Idols"), "idols");
-			Assert.True(HasText(screen, objective.Name) && HasText(screen, "Complete") && HasText(screen, "x10"), "objective and its rewards");
+			Assert.True(HasText(screen, objective.Name) && HasText(screen, "Complete"), "objective");
+			Assert.NotNull(Find(screen, d => d is Dialogs.CampaignSelect.ObjectiveRewardItem));
 			Assert.Equal(idolsBefore + idols, Engine.Utilities.SafeRead.Int(game.Player.Server.User, "reset_currency"));
-			Assert.Equal(rubiesBefore + 10, game.Player.Server.Rubies);
-			Assert.Equal(rubiesBefore + 10, user.RedRubies);
+			Assert.Equal(rubiesBefore + rubyReward, game.Player.Server.Rubies);
+			Assert.Equal(rubiesBefore + rubyReward, user.RedRubies);
 
 			var oldController = Controller;
 			close.OnClick();
@@ -335,6 +354,12 @@ namespace CrusadersGame.Tests
 		public void AProtipHeldBackDuringAnAreaMoveShowsWhenTheFormationArrives()
 		{
 			int before = Exceptions;
+			// Protips show one at a time: the player first clicks away any that is up.
+			Drawable shown;
+			while ((shown = Find(UI.ProtipManager, d => d is Dialogs.Protip.ProtipDialog)) != null)
+			{
+				((Dialogs.Protip.ProtipDialog)shown).CloseClicked();
+			}
 			var stats = Controller.UserData.StatHandler;
 			if (Campaign.HighestAvailableAreaLevel < 7)
 			{
