@@ -356,7 +356,7 @@ namespace CrusadersGame.Tests
 			int before = Exceptions;
 			// Protips show one at a time: the player first clicks away any that is up.
 			Drawable shown;
-			while ((shown = Find(UI.ProtipManager, d => d is Dialogs.Protip.ProtipDialog)) != null)
+			while ((shown = Find(Controller.GameScreen.UILayer, d => d is Dialogs.Protip.ProtipDialog)) != null)
 			{
 				((Dialogs.Protip.ProtipDialog)shown).CloseClicked();
 			}

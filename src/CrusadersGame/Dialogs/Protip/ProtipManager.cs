@@ -103,7 +103,7 @@ namespace CrusadersGame.Dialogs.Protip
         public void PopupDismissed(ProtipDialog popup)
         {
             controller.Resume(false);
-            removeChild(popup);
+            controller.GameScreen.UILayer.removeChild(popup);
             activeProtips.Remove(popup);
             protipPool.ReturnObject(popup);
 
@@ -132,7 +132,7 @@ namespace CrusadersGame.Dialogs.Protip
         private void ShowProtip(ProtipDialog protipDialog)
         {
             activeProtips.Add(protipDialog);
-            addChild(protipDialog);
+            controller.GameScreen.UILayer.addChild(protipDialog);
             protipDialog.Start();
 
             if (protipDialog.RegisterClickDrawable != null)
