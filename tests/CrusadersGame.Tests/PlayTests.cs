@@ -58,6 +58,7 @@ namespace CrusadersGame.Tests
 		/// <summary>Plays the tutorial through as a player does: closes its dialog, hires the first hero, kills monsters.</summary>
 		private void FinishTutorial()
 		{
+			Ready();
 			for (int i = 0; i < 300 && C.TutorialActive; i++)
 			{
 				TutorialDialog dialog = Find<TutorialDialog>(Drawable.Root).FirstOrDefault();
@@ -138,13 +139,63 @@ namespace CrusadersGame.Tests
 			Assert.True(game.Player.RunUntil(() => !C.Transistioning && C.Area.Active && !C.Paused && !C.Area.WaitingForEarnedChestDialog, 900));
 		}
 
+		/// <summary>
+		/// Waits for the game screen (another test may have reloaded the game) and closes the
+		/// dialogs and menus another test left open.
+		/// </summary>
+		private void Ready()
+		{
+			Assert.True(game.Player.RunUntil(() => C != null && C.Area != null, 900));
+			if (!C.TutorialActive)
+			{
+				Engine.Dialogs.DialogManager.Instance.HideAllActiveDialogs();
+			}
+			C.GameScreen.UIController.TopBar.QuickMenu.Clear();
+			game.Player.RunFrames(2);
+		}
+
+		/// <summary>
+		/// Plays on an area whose quest is still open: auto progress is turned on in the top bar's
+		/// settings menu, which moves play from a finished area to the highest open one.
+		/// </summary>
+		private void PlayNewestArea()
+		{
+			WaitForPlay();
+			var quick = C.GameScreen.UIController.TopBar.QuickMenu;
+			quick.SettingsButton.OnClick();
+			DrawableButton toggle = Find<DrawableButton>(quick.SettingsMenu).First(b => b.background.GraphicName == "QuickButton_Dropdown_AutoProgress");
+			if (UserOptions.AutoProgress && C.ActiveCampaignData.CurrentArea.IsComplete)
+			{
+				toggle.OnClick();
+			}
+			if (!UserOptions.AutoProgress)
+			{
+				toggle.OnClick();
+			}
+			quick.SettingsButton.OnClick();
+			Assert.True(UserOptions.AutoProgress);
+			game.Player.RunFrames(2);
+			WaitForPlay();
+			Assert.False(C.ActiveCampaignData.CurrentArea.IsComplete);
+		}
+
+		/// <summary>Puts a benched hero in a free slot as a player does: dragged up from its box.</summary>
+		private void PlaceInFormation(Hero hero)
+		{
+			if (SlotOf(hero) != null) return;
+			FormationSlot free = C.Formation.Slots.First(s => !s.HasHero);
+			UnityEngine.Rect box = HeroBox(hero.Def.ID).HeroPortrait.ScreenRect;
+			Drag(box.center, Spot(free));
+			Assert.Same(hero, free.GetHero());
+		}
+
 		// ---- the jobs, through the started game ----
 
 		[Fact]
 		public void AreaPlaysHeroesKillMonstersGoldIsCollectedAndTheNextAreaOpens()
 		{
 			FinishTutorial();
-			WaitForPlay();
+			PlayNewestArea();
 			Hire(1, 40);
 			Hire(2, 40);
 			ActiveCampaignData acd = C.ActiveCampaignData;
@@ -154,7 +205,8 @@ namespace CrusadersGame.Tests
 			double gold = acd.Gold;
 
 			Assert.True(game.Player.RunUntil(() => C.UserData.StatHandler.MonsterKills >= kills + 3, 900));
-			Assert.True(area.QuestRemaining < questLeft);
+			// A kill quest counts each kill; a collect quest counts what a later kill drops.
+			Assert.True(game.Player.RunUntil(() => area.QuestRemaining < questLeft, 1800));
 			Assert.True(game.Player.RunUntil(() => acd.Gold > gold, 900));
 
 			Assert.True(game.Player.RunUntil(() => acd.CurrentArea != area && !C.Transistioning, 3000));
@@ -168,7 +220,7 @@ namespace CrusadersGame.Tests
 		public void BossAreaSpawnsItsBossAndItsChestGooberOpensOnClick()
 		{
 			FinishTutorial();
-			WaitForPlay();
+			PlayNewestArea();
 			ActiveCampaignData acd = C.ActiveCampaignData;
 			// The quest of each area before the boss is finished as a kill finishes it.
 			while (!acd.CurrentArea.AreaDef.IsBossArea)
@@ -264,6 +316,8 @@ namespace CrusadersGame.Tests
 			Hero bramble = H(1), gilda = H(2);
 			if (bramble.Level < 50) Hire(1, 50 - bramble.Level);
 			if (gilda.Level == 0) Hire(2, 1);
+			PlaceInFormation(bramble);
+			PlaceInFormation(gilda);
 			if (!bramble.IsUpgradePurchased(3))
 			{
 				C.ActiveCampaignData.SetGold(1000);
