@@ -168,6 +168,79 @@ namespace CrusadersGame.Tests
 			NoErrors(errors);
 		}
 	
+		[Fact]
+		public void MissionOddsStartAtTheBaseAndMatchedTagsAddTheirShareFloored()
+		{
+			MissionDef def = CrusadersGameDataSet.Instance.MissionDefines.First().Copy();
+			def.BaseSuccess = 60;
+			def.GearCheck = false;
+			def.HighLevel = false;
+			def.RequiredTags = new List<string> { "human", "tank" };
+			var heroes = C.ActiveCampaignData.HeroHandler;
+			Hero humanTank = heroes.GetHeroByID(1), tank = heroes.GetHeroByID(4);
+			Assert.Equal(60f, User.MissionHandler.GetMissionOdds(def, new List<Hero>()));
+			Assert.Equal(80f, User.MissionHandler.GetMissionOdds(def, new List<Hero> { tank }));
+			// Each hero tag fills one required tag only: two tanks do not make a human.
+			Assert.Equal(80f, User.MissionHandler.GetMissionOdds(def, new List<Hero> { tank, tank }));
+			Assert.Equal(100f, User.MissionHandler.GetMissionOdds(def, new List<Hero> { tank, humanTank }));
+			def.BaseSuccess = 61;
+			Assert.Equal(80f, User.MissionHandler.GetMissionOdds(def, new List<Hero> { tank }));
+		}
+
+		/// <summary>
+		/// Runs an offered mission through the handler with the server's success chance set, and
+		/// returns it completed.
+		/// </summary>
+		private MissionDef CompleteMissionAtOdds(int baseSuccess)
+		{
+			MissionDef mission = AvailableMission(1);
+			var serverDef = Get<GameServer.Definitions>(game.Player.Server, "defs").Mission(mission.ID);
+			object before = serverDef["base_success"];
+			try
+			{
+				serverDef["base_success"] = baseSuccess;
+				Hero hero = C.ActiveCampaignData.HeroHandler.Heroes.First(h => h.Owned && !User.MissionHandler.isCrusaderOnMission(h.Def.ID));
+				bool started = false;
+				User.MissionHandler.StartMission(mission, new List<Hero> { hero }, () => started = true);
+				Assert.True(Wait(() => started && mission.Active));
+				FinishMissionsOnTheServer();
+				MissionDef done = null;
+				User.MissionHandler.CompleteMission(mission, m => done = m);
+				Assert.True(Wait(() => done != null));
+				Assert.False(User.MissionHandler.isCrusaderOnMission(hero.Def.ID));
+				return done;
+			}
+			finally
+			{
+				serverDef["base_success"] = before;
+			}
+		}
+
+		[Fact]
+		public void FailedMissionGivesNothingAndASuccessfulOneGivesItsReward()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			int chests = User.ChestHandler.GetChestCount(1), rubies = User.RedRubies;
+			MissionDef failed = CompleteMissionAtOdds(0);
+			Assert.False(failed.Successful);
+			Assert.Equal(chests, User.ChestHandler.GetChestCount(1));
+			Assert.Equal(rubies, User.RedRubies);
+
+			MissionDef won = CompleteMissionAtOdds(100);
+			Assert.True(won.Successful);
+			var reward = won.Rewards.Single();
+			if (SafeRead.GetString(reward, "reward") == "chest")
+			{
+				Assert.Equal(chests + SafeRead.Int(reward, "amount"), User.ChestHandler.GetChestCount(1));
+			}
+			else
+			{
+				Assert.Equal(rubies + SafeRead.Int(reward, "amount"), User.RedRubies);
+			}
+			Assert.Equal(User.RedRubies, game.Player.Server.Rubies);
+			NoErrors(errors);
+		}
+
 		// ---- campaigns and objectives ----
 
 		private CampaignSelectDialog OpenCampaignSelect()
@@ -223,6 +296,41 @@ namespace CrusadersGame.Tests
 			NoErrors(errors);
 		}
 	
+		[Fact]
+		public void CampaignIsLockedUntilTheObjectiveItRequiresIsComplete()
+		{
+			CampaignDef frost = CrusadersGameDataSet.Instance.CampaignDefines.First(c => c.Requirements.Count > 0);
+			int needed = SafeRead.Int(frost.Requirements.Single(), "objective_id");
+			var objectives = User.ObjectiveHandler;
+			int was = objectives.GetObjectiveStatusByID(needed).Complete;
+			try
+			{
+				objectives.UpdateObjectiveStatusData(new Dictionary<string, object> { { "objective_id", needed }, { "complete", 0 } });
+				Assert.False(frost.CheckRequirements());
+				objectives.UpdateObjectiveStatusData(new Dictionary<string, object> { { "objective_id", needed }, { "complete", 1 } });
+				Assert.True(frost.CheckRequirements());
+			}
+			finally
+			{
+				objectives.UpdateObjectiveStatusData(new Dictionary<string, object> { { "objective_id", needed }, { "complete", was } });
+			}
+		}
+
+		[Fact]
+		public void AchievementIsNotMetJustBelowItsValueAndMetAtIt()
+		{
+			AchievementDef explorer = CrusadersGameDataSet.Instance.AchievementDefines.Values.First(a => a.AchievementStatName == "HighestAreaCompletedEver");
+			Assert.Equal(AchievementDef.AchievementComparison.GreaterThanOrEqual, explorer.Comparison);
+			if (User.AchievementHandler.IsAchievementUnlocked(explorer.ID))
+			{
+				return; // earned by play earlier in this run; it unlocks once
+			}
+			User.StatHandler.UpdateStatByStatKey(explorer.AchievementStatName, explorer.RequiredAchievementValue - 1);
+			Assert.False(User.AchievementHandler.IsAchievementUnlocked(explorer.ID));
+			User.StatHandler.UpdateStatByStatKey(explorer.AchievementStatName, explorer.RequiredAchievementValue);
+			Assert.True(User.AchievementHandler.IsAchievementUnlocked(explorer.ID));
+		}
+
 		// ---- daily quests ----
 
 		/// <summary>
@@ -268,6 +376,34 @@ namespace CrusadersGame.Tests
 			NoErrors(errors);
 		}
 	
+		[Fact]
+		public void DailyQuestProgressCountsOnlyItsGoalAndStopsAtTheAmount()
+		{
+			DailyQuestDef quest = DailyQuest("kill_monster");
+			var goal = quest.UserGoals.Single(g => g.Goal == "kill_monster");
+			goal.Progress = 0;
+			var completed = new List<DailyQuestDef>();
+			var quests = User.DailyQuestHandler;
+			Action<DailyQuestDef> before = quests.QuestProgressCompleteCallback;
+			quests.QuestProgressCompleteCallback = q => completed.Add(q);
+			try
+			{
+				User.EventDispatcher.FireGenericChestOpened(new Dictionary<string, object> { { "amount", 3 } });
+				Assert.Equal(0, goal.Progress);
+				C.ActiveCampaignData.EventDispatcher.FireMonsterKilled(CrusadersGameDataSet.Instance.MonsterDefines.First(), Monster.MonsterDamageType.DPS);
+				Assert.Equal(1, goal.Progress);
+				quests.QuestProgress("kill_monster", goal.Amount + 50);
+				Assert.Equal(goal.Amount, goal.Progress);
+				quests.QuestProgress("kill_monster", 5);
+				Assert.Equal(goal.Amount, goal.Progress);
+				Assert.Equal(new[] { quest }, completed);
+			}
+			finally
+			{
+				quests.QuestProgressCompleteCallback = before;
+			}
+		}
+
 		// ---- redeem code and newsletter ----
 
 		[Fact]
