@@ -490,6 +490,38 @@ namespace CrusadersGame.Tests
 			}
 		}
 	
+		[Fact]
+		public void PortalUserWithAnAccountIsOfferedTheLinkChoicesAndLinksThePortalAccountHere()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			const long kongId = 7002;
+			var server = game.Player.Server;
+			server.Handle(new Dictionary<string, string> { { "call", "getkongdetails" }, { "kong_user_id", "" + kongId }, { "kong_auth_token", "t" } });
+			var accounts = Get<GameServer.Accounts>(server, "accounts");
+			int device = server.UserId;
+			try
+			{
+				KongregateGameObject.SetPortalUser(kongId, "PortalKeeper", "portal-token-2");
+				Assert.True(Wait(() => DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.KongLink.KongLinkDialog", DialogManager.UseLayer.Dialogs) != null, 300));
+				Click(Shown<CrusadersGame.Dialogs.KongLink.KongLinkDialog>("CrusadersGame.Dialogs.KongLink.KongLinkDialog"), "confirmButton");
+				var chooser = Shown<CrusadersGame.Dialogs.KongLink.KongLinkChooserDialog>("CrusadersGame.Dialogs.KongLink.KongLinkChooserDialog");
+				Assert.NotNull(Get<DrawableButton>(chooser, "linkMobileToKong").Parent);
+				Assert.NotNull(Get<DrawableButton>(chooser, "linkKongToMobile").Parent);
+				Click(chooser, "linkKongToMobile");
+				Assert.True(Wait(() => accounts.ByKong(kongId).LinkedTo != 0));
+				Assert.Equal(accounts.Effective(accounts.ById(device)).Id, accounts.ByKong(kongId).LinkedTo);
+				Assert.True(Wait(() => new[] { "Engine.Dialogs.MessageBox", "Engine.Dialogs.MessageBoxLarge" }.Any(d => DialogManager.Instance.GetActiveDialog(d, DialogManager.UseLayer.Dialogs) != null)));
+				NoErrors(errors);
+			}
+			finally
+			{
+				KongregateGameObject.ClearPortalUser();
+				game.Player.RunFrames(20);
+				DialogManager.Instance.HideAllActiveDialogs();
+				game.Player.RunUntil(() => C != null && C.Area != null, 900);
+			}
+		}
+
 		// ---- permissions ----
 
 		[Fact]
