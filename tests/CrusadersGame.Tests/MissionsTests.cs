@@ -605,6 +605,10 @@ namespace CrusadersGame.Tests
 				() => { GameDialogs.Instance.ShowSelectLanguageDialog(); return DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.SelectLanguageDialog", DialogManager.UseLayer.Dialogs); },
 				() => GameDialogs.Instance.ShowNewsDialog(User),
 				() => GameDialogs.Instance.ShowChangelogDialog(User),
+				() => GameDialogs.Instance.ShowRateUsDialog(),
+				() => GameDialogs.Instance.ShowLoadingError("The loading went wrong"),
+				() => GameDialogs.Instance.ShowWelcomeBackDialog(3 * 3600, 12345),
+				() => { GameDialogs.Instance.ShowStatsDialog(C.ActiveCampaignData); return DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.StatsDialogLarge", DialogManager.UseLayer.Dialogs); },
 			};
 			foreach (Func<Dialog> open in opened)
 			{
