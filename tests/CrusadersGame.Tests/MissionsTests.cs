@@ -9,6 +9,7 @@ using CrusadersGame.Dialogs.Missions;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
+using CrusadersGame.SpecialEvent;
 using CrusadersGame.User;
 using Engine.Core;
 using Engine.Dialogs;
@@ -37,7 +38,7 @@ namespace CrusadersGame.Tests
 		private CrusadersGameController C { get { return game.Controller; } }
 		private UserData User { get { return game.Controller.UserData; } }
 
-		private static T Get<T>(object o, string field)
+		internal static T Get<T>(object o, string field)
 		{
 			for (Type t = o.GetType(); t != null; t = t.BaseType)
 			{
@@ -621,6 +622,125 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(30);
 			}
 			Assert.True(Wait(() => SafeRead.Int(game.Player.Server.User, "last_news_seen") == 1 && SafeRead.Int(game.Player.Server.User, "last_changelog_seen") == 1));
+		}
+	}
+
+	/// <summary>
+	/// A special event: its notification and dialog, its buff and its chest bought with tokens.
+	/// The event is given to the user on the server stand-in and read through the game's own
+	/// reload; it is ended again through the game's own expiry so other tests never see it.
+	/// </summary>
+	[Collection("game")]
+	public class SpecialEventTests
+	{
+		private readonly GameFixture game;
+
+		public SpecialEventTests(GameFixture game)
+		{
+			this.game = game;
+			DialogManager.Instance.HideAllActiveDialogs();
+			game.Player.RunFrames(2);
+		}
+
+		private CrusadersGameController C { get { return game.Controller; } }
+		private Dictionary<string, object> Server { get { return game.Player.Server.User; } }
+
+		private static Dictionary<string, object> HarvestFair()
+		{
+			return new Dictionary<string, object>
+			{
+				{ "event_id", 1 }, { "event_instance", 1 }, { "active", 1 },
+				{ "name", "Harvest Fair" }, { "description", "Gather acorns for Harvest Chests." },
+				{ "total_duration", 604800 }, { "ends_in", 604800 }, { "end_purchases_in", 604800 },
+				{ "user_data", new Dictionary<string, object> { { "event_tokens", 0 } } },
+				{ "details", new Dictionary<string, object>
+					{
+						{ "event_token", new Dictionary<string, object> { { "name", "Acorn" }, { "name_plural", "Acorns" }, { "win_every", 300 }, { "win_range", 60 }, { "graphic_id", 720 } } },
+						{ "allow_premium_chest_purchase", true }, { "premium_chest_type_id", 3 }, { "premium_chest_token_cost", 50 },
+						{ "chest_ids", new List<object> { 3 } }, { "hero_ids", new List<object> { 1 } },
+						{ "notification_background", 700 }, { "notification_type", "event" },
+						{ "buff_id", 60 }, { "promo_buff_title", "Harvest Blessing" }, { "promo_buff_desc", "+25% DPS" },
+						{ "effects_by_crusader", new Dictionary<string, object> { { "1", new List<object> { "global_dps_multiplier_mult,25" } } } },
+					}
+				},
+			};
+		}
+
+		/// <summary>Gives the server user the event and resets, then reloads as the game does.</summary>
+		private void Reload(object events, int resets)
+		{
+			Server["event_details"] = events;
+			((Dictionary<string, object>)Server["stats"])["Resets"] = resets;
+			CrusadersGameController old = C;
+			C.Game.ClearAndReload(true);
+			Assert.True(game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900));
+		}
+
+		private bool? Buy(SpecialEventHandler ev)
+		{
+			bool? bought = null;
+			UserData.Instance.ChestHandler.BuyEventJeweledChest(ev.EventID, 0, (ok, loot) => bought = ok);
+			Assert.True(game.Player.RunUntil(() => bought != null, 300));
+			return bought;
+		}
+
+		[Fact]
+		public void AnEventShowsItsDialogAndBuffAndSellsItsChestForTokens()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			UserSpecialEvents events = UserData.Instance.SpecialEvents;
+			events.Events.Clear();
+			int resets = UserData.Instance.StatHandler.Resets;
+			Reload(new List<object> { HarvestFair() }, resets + 1);
+			SpecialEventHandler ev = events.GetActiveEvent();
+			try
+			{
+				Assert.Equal("Harvest Fair", ev.Name);
+				Assert.Equal(3, ev.Chests.Single().ID);
+
+				// The notification on the right opens the event's dialog; its shop button opens
+				// the shop on the event's tab.
+				NotificationStackDisplay stack = C.GameScreen.UIController.RightNotificationStack;
+				var notification = MissionsTests.Get<List<StackDisplayNotificationBase>>(stack, "notifications")
+					.OfType<StackDisplayNotification<SpecialEventHandler>>().Single();
+				notification.OnClick(notification);
+				game.Player.RunFrames(30);
+				Assert.Contains("Harvest Fair", game.Player.Dump());
+				var dialog = DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.Event.SpecialEventDialog", DialogManager.UseLayer.Dialogs);
+				MissionsTests.Get<DrawableButton>(dialog, "shopButton").OnClick();
+				game.Player.RunFrames(30);
+				var shop = (ShopDialog)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ShopDialog", DialogManager.UseLayer.Dialogs);
+				Assert.Contains(ev, MissionsTests.Get<List<SpecialEventHandler>>(shop, "tabs"));
+
+				// The buff runs once the tutorial is done.
+				C.RunOnTutorialDone(() => { });
+				Assert.True(game.Player.RunUntil(() => UserData.Instance.BuffHandler.ActiveBuffs.Any(b => b.ID == 60), 3000));
+
+				// Short of tokens the server refuses; with enough it takes them and gives the chest.
+				int chests = UserData.Instance.ChestHandler.GetChestCount(3);
+				Assert.False(Buy(ev));
+				ev.EventToken.AddTokens(60);
+				bool? saved = null;
+				UserData.Instance.ForceSave(ok => saved = ok, true);
+				Assert.True(game.Player.RunUntil(() => saved != null, 300));
+				Assert.True(Buy(ev));
+				Assert.Equal(10, ev.EventToken.UserCount);
+				Assert.Equal(chests + 1, UserData.Instance.ChestHandler.GetChestCount(3));
+				Assert.Equal(errors, UnityEngine.Internal.HostLoop.ExceptionCount);
+			}
+			finally
+			{
+				// The event ends through its own timer: its buff and notification go and the game
+				// reloads; the server then holds no event any more.
+				Server["event_details"] = new List<object>();
+				((Dictionary<string, object>)Server["stats"])["Resets"] = resets;
+				UserData.Instance.StatHandler.UpdateStatByStatKey("Resets", resets);
+				DialogManager.Instance.HideAllActiveDialogs();
+				CrusadersGameController old = C;
+				ev.EndsAt = Engine.Utilities.Utils.NowTime() - 1;
+				game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900);
+				events.Events.Clear();
+			}
 		}
 	}
 }
