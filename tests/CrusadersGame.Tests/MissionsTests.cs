@@ -742,5 +742,26 @@ namespace CrusadersGame.Tests
 				events.Events.Clear();
 			}
 		}
+
+		[Fact]
+		public void APlayerWithoutResetsKeepsOnlyMiniEvents()
+		{
+			UserSpecialEvents events = UserData.Instance.SpecialEvents;
+			events.Events.Clear();
+			int resets = UserData.Instance.StatHandler.Resets;
+			try
+			{
+				Reload(new List<object> { HarvestFair() }, 0);
+				Assert.Null(events.GetActiveEvent());
+				Assert.DoesNotContain(UserData.Instance.BuffHandler.ActiveBuffs, b => b.ID == 60);
+			}
+			finally
+			{
+				Server["event_details"] = new List<object>();
+				((Dictionary<string, object>)Server["stats"])["Resets"] = resets;
+				UserData.Instance.StatHandler.UpdateStatByStatKey("Resets", resets);
+				events.Events.Clear();
+			}
+		}
 	}
 }
