@@ -282,6 +282,12 @@ namespace CrusadersGame.Tests
 			}
 			game.Player.RunUntil(() => !Controller.Transistioning, 600);
 			var user = Controller.UserData;
+			// A potion another test drank may still run; it is let run out first, as its time does.
+			foreach (Defs.BuffDef buff in user.BuffHandler.ActiveBuffs.Where(b => b.RemainingTime > 0).ToList())
+			{
+				buff.RemainingTime = 0.01f;
+			}
+			Assert.True(game.Player.RunUntil(() => user.BuffHandler.ActiveBuffs.All(b => b.RemainingTime <= 0), 60), "buffs run out");
 			Hero hero = HeroOne;
 			while (hero.Level < 100)
 			{

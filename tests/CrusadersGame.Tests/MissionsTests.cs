@@ -282,6 +282,19 @@ namespace CrusadersGame.Tests
 			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
 			AchievementDef hunter = CrusadersGameDataSet.Instance.AchievementDefines.Values.First(a => a.AchievementStatName == "MonsterKills" && a.RequiredAchievementValue == 100);
 			User.StatHandler.UpdateStatByStatKey("MonsterKills", 40);
+			if (User.AchievementHandler.IsAchievementUnlocked(hunter.ID))
+			{
+				// Earned by another test's play: unlocks are read from the stats when the user loads,
+				// so the kills are saved and the game reloads.
+				bool? saved = null;
+				User.ForceSave(ok => saved = ok);
+				Assert.True(Wait(() => saved != null, 300) && saved.Value);
+				CrusadersGameController old = C;
+				C.Game.ClearAndReload(true);
+				Assert.True(Wait(() => C != null && C != old && C.Area != null, 900));
+				DialogManager.Instance.HideAllActiveDialogs();
+				User.StatHandler.UpdateStatByStatKey("MonsterKills", 40);
+			}
 			var dialog = (AchievementsDialog)GameDialogs.Instance.ShowAchievementsDialog(C);
 			game.Player.RunFrames(40);
 			string shown = game.Player.Dump();

@@ -122,12 +122,15 @@ namespace CrusadersGame.Tests
 			return C.Formation.Slots.FirstOrDefault(s => s.GetHero() == hero);
 		}
 
-		/// <summary>Closes the protips on the screen as a click on one does (its CloseClicked).</summary>
+		/// <summary>Closes the protips on the screen as a click on one does (its CloseClicked); a closed one may
+		/// bring up the next queued one, so keep closing until none remain.</summary>
 		private void CloseProtips()
 		{
-			foreach (CrusadersGame.Dialogs.Protip.ProtipDialog tip in Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root).ToList())
+			for (int i = 0; i < 50; i++)
 			{
-				tip.CloseClicked();
+				List<CrusadersGame.Dialogs.Protip.ProtipDialog> tips = Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root).ToList();
+				if (tips.Count == 0) break;
+				foreach (CrusadersGame.Dialogs.Protip.ProtipDialog tip in tips) tip.CloseClicked();
 			}
 			Assert.Empty(Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root));
 		}
@@ -356,6 +359,9 @@ namespace CrusadersGame.Tests
 				C.ActiveCampaignData.SetGold(500);
 				Assert.True(bramble.PurchaseUpgrade(2, C));
 			}
+			// The kills while it runs must not earn a DPS achievement in between: those for kills are earned first.
+			double kills = CrusadersGameDataSet.Instance.AchievementDefines.Values.Where(a => a.AchievementStatName == "MonsterKills").Max(a => a.RequiredAchievementValue);
+			if (C.UserData.StatHandler.MonsterKills < kills) C.UserData.StatHandler.UpdateStatByStatKey("MonsterKills", kills);
 			game.Player.RunFrames(2);
 			AbilityBarItem item = Find<AbilityBarItem>(Drawable.Root).First(i => i.AbilityDef != null && i.AbilityDef.ID == 2);
 			AbilityDef def = item.AbilityDef;
