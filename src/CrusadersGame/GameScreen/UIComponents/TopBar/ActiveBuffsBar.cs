@@ -106,6 +106,13 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 				}
 			}
 			buffBoxes.Clear();
+			if( eventsAdded )
+			{
+				userData.EventDispatcher.BuffActivated -= BuffActivatedEvent;
+				userData.EventDispatcher.BuffCooldown -= BuffCooldownEvent;
+				userData.EventDispatcher.BuffExpired -= BuffExpiredEvent;
+				eventsAdded = false;
+			}
 		}
 
 		void BuffExpiredEvent( UserData e )

@@ -650,6 +650,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 			gameController.CancelOnTutorialDone( AddBuffDisplay );
 
             quickmenu.Clear();
+            activeBuffBar.Clear();
         }
 
         public void ShowNextAreaArrow()
