@@ -100,7 +100,7 @@ namespace CrusadersGame.Dialogs.Protip
 
         /// <summary>
         /// Points the arrow at a screen position from the side named by direction ("up", "down",
-        /// "left", "right": the way the arrow points). getTarget, when given, is asked again as the
+        /// "left", "right": the way the arrow points, and the box side it sits on). getTarget, when given, is asked again as the
         /// tip is shown, since what it points at may have moved.
         /// </summary>
         public void PointTo(Vector2 target, string direction, Func<Vector2> getTarget = null)
@@ -176,7 +176,9 @@ namespace CrusadersGame.Dialogs.Protip
         }
 
         /// <summary>
-        /// The arrow's tip sits on the target, given in the coordinates of the layer the box is on.
+        /// The arrow sits against the box's side that faces the target (given in the coordinates of
+        /// the layer the box is on), across from it along that side, so box and arrow are one piece
+        /// a click lands on. The arrow turns about its top left corner.
         /// </summary>
         private void PlaceArrow()
         {
@@ -184,23 +186,33 @@ namespace CrusadersGame.Dialogs.Protip
             {
                 return;
             }
+            float w = arrow.Width;
+            float h = arrow.Height;
+            float across = Mathf.Clamp(target.Value.x - X, w / 2, background.Width - w / 2);
+            float along = Mathf.Clamp(target.Value.y - Y, w / 2, background.Height - w / 2);
             switch (pointDirection)
             {
                 case "up":
                     arrow.Rotation = 180;
+                    arrow.X = across + w / 2;
+                    arrow.Y = 0;
                     break;
                 case "left":
                     arrow.Rotation = 90;
+                    arrow.X = -h;
+                    arrow.Y = along + w / 2;
                     break;
                 case "right":
                     arrow.Rotation = -90;
+                    arrow.X = background.Width + h;
+                    arrow.Y = along - w / 2;
                     break;
                 default:
                     arrow.Rotation = 0;
+                    arrow.X = across - w / 2;
+                    arrow.Y = background.Height;
                     break;
             }
-            arrow.X = target.Value.x - X;
-            arrow.Y = target.Value.y - Y;
         }
     }
 }

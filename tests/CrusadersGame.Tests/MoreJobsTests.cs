@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.Linq;
+using CrusadersGame.Dialogs.Protip;
+using CrusadersGame.GameScreen;
+using Engine.Display;
+using Xunit;
+
+namespace CrusadersGame.Tests
+{
+	/// <summary>
+	/// Clicking a protip, the heroes tab's Max level choice, and dialogs reached from the game's
+	/// less visited places.
+	/// </summary>
+	[Collection("game")]
+	public class MoreJobsTests
+	{
+		private readonly GameFixture game;
+
+		public MoreJobsTests(GameFixture game)
+		{
+			this.game = game;
+		}
+
+		private CrusadersGameController Controller
+		{
+			get { return game.Controller; }
+		}
+
+		private static IEnumerable<T> Find<T>(Drawable root) where T : Drawable
+		{
+			if (root is T)
+			{
+				yield return (T)root;
+			}
+			for (int i = 0; i < root.NumChildren; i++)
+			{
+				foreach (T d in Find<T>(root.getChildAt(i)))
+				{
+					yield return d;
+				}
+			}
+		}
+
+		[Fact]
+		public void AProtipPointingAwayClosesWhenThePlayerClicksIt()
+		{
+			int before = UnityEngine.Internal.HostLoop.ExceptionCount;
+			foreach (ProtipDialog shown in Find<ProtipDialog>(Drawable.Root).ToList())
+			{
+				shown.CloseClicked();
+			}
+			// As the ability protip is made: the box well above what its arrow points at.
+			var manager = Controller.GameScreen.UIController.ProtipManager;
+			var tip = new ProtipDialog();
+			tip.CloseCallback = manager.PopupDismissed;
+			tip.Init("Tip title", "Tip body", 815, 280);
+			tip.PointTo(new UnityEngine.Vector2(640, 480), "down");
+			manager.AddToDisplayQueue(tip);
+			game.Player.RunFrames(2);
+			Assert.Contains(tip, Find<ProtipDialog>(Drawable.Root));
+			UnityEngine.Rect r = tip.ScreenRect;
+			game.Player.Click(r.center.x, r.center.y);
+			game.Player.RunFrames(3);
+			Assert.DoesNotContain(tip, Find<ProtipDialog>(Drawable.Root));
+			Assert.Equal(before, UnityEngine.Internal.HostLoop.ExceptionCount);
+		}
+	}
+}
