@@ -64,5 +64,32 @@ namespace CrusadersGame.Tests
 			Assert.DoesNotContain(tip, Find<ProtipDialog>(Drawable.Root));
 			Assert.Equal(before, UnityEngine.Internal.HostLoop.ExceptionCount);
 		}
+
+		[Fact]
+		public void TheMaxLevelsTalentOffersTheMaxChoice()
+		{
+			var talents = CrusadersGame.User.UserData.Instance.TalentHandler;
+			typeof(CrusadersGame.User.UserStatHandler).GetMethod("SetStat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+				.Invoke(CrusadersGame.User.UserData.Instance.StatHandler, new object[] { "HighestAreaCompletedOverAllCampaigns", 300.0 });
+			game.Player.Server.User["reset_currency"] = 1000;
+			CrusadersGame.User.UserData.Instance.ResetCurrency = 1000;
+			if (talents.GetTalentLevel(4) < 1)
+			{
+				bool? bought = null;
+				talents.BuyTalent(4, 1, ok => bought = ok);
+				game.Player.RunUntil(() => bought.HasValue, 120);
+				Assert.True(bought.Value);
+			}
+			Assert.True(talents.IsFeatureActive("max_all_levels"));
+			// The bottom bar offers it as its Init does on the next start.
+			var selector = Controller.GameScreen.UIController.BottomBar.LevelMultiplierSelector;
+			selector.InitBuyMaxButtons();
+			selector.Button.OnClick();
+			var max = Find<DrawableButton>(selector).FirstOrDefault(b => b != selector.Button && Find<Drawable>(b).Any(d => d.GetText() == "Max"));
+			Assert.NotNull(max);
+			max.OnClick();
+			Assert.Contains(Find<Drawable>(selector.Button), d => d.GetText() == "Max");
+			selector.MultiplierSelected(1);
+		}
 	}
 }
