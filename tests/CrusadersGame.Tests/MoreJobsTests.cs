@@ -90,6 +90,9 @@ namespace CrusadersGame.Tests
 			max.OnClick();
 			Assert.Contains(Find<Drawable>(selector.Button), d => d.GetText() == "Max");
 			selector.MultiplierSelected(1);
+			// Other tests expect a user without this talent: take it back off.
+			((Dictionary<int, int>)typeof(CrusadersGame.User.UserTalentHandler).GetField("talentLevels", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(talents)).Remove(4);
+			((Dictionary<string, object>)game.Player.Server.User["talents"]).Remove("4");
 		}
 	}
 }
