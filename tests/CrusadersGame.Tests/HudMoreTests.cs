@@ -107,5 +107,80 @@ namespace CrusadersGame.Tests
 			}
 			Assert.True(before == UnityEngine.Internal.HostLoop.ExceptionCount, "exception: " + UnityEngine.Internal.HostLoop.LastException);
 		}
-	}
+	
+		private T FindOnStage<T>() where T : Drawable
+		{
+			return Find<T>(Drawable.Root).FirstOrDefault(d => d.Visible && OnStage(d));
+		}
+
+		[Fact]
+		public void APotionRunningIntoAResetLeavesTheResetScreenWorking()
+		{
+			int before = UnityEngine.Internal.HostLoop.ExceptionCount;
+			var tutorial = Controller.TutorialController;
+			for (int i = 0; i < 3000 && tutorial.Active; i++)
+			{
+				Campaign.AddGold(1e6 - Campaign.Gold);
+				var dialog = Find<Dialogs.Tutorial.TutorialDialog>(Engine.Dialogs.DialogManager.Instance.GetTutorialLayer()).FirstOrDefault(d => d.Visible);
+				if (dialog != null) dialog.CloseButton.OnClick();
+				if (Controller.UserData.HeroHandler.GetHeroByID(1).Level == 0) Controller.GameScreen.UIController.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+				var monster = Find<Monster>(Controller.GameScreen.CharacterLayer).FirstOrDefault();
+				if (monster != null && i % 3 == 0) game.Player.Click(monster.ScreenRect.center.x, monster.ScreenRect.center.y);
+				game.Player.RunFrames(1);
+			}
+			Assert.False(tutorial.Active);
+			Defs.ObjectiveDef objective = Controller.UserData.ObjectiveHandler.CurrentObjective;
+			if (objective.GetCompleteCondition("reach_area") == null)
+			{
+				var goal = objective.CampaignDef.Objectives.First(o => o.GetCompleteCondition("reach_area") != null);
+				var playing = Controller;
+				var campaigns = (Dialogs.CampaignSelect.CampaignSelectDialog)Dialogs.GameDialogs.Instance.ShowCampaignSelectDialog(Controller.UserData.ObjectiveHandler.ObjectiveStatus, null, true);
+				campaigns.ShowObjective(goal);
+				campaigns.StartObjectiveClicked();
+				FindOnStage<Dialogs.AbandonCampaignDialog>().ClickedOK();
+				Assert.True(game.Player.RunUntil(() => Controller != null && Controller != playing && Controller.Area != null, 2000), "objective chosen");
+				objective = goal;
+			}
+			game.Player.RunUntil(() => !Controller.Transistioning, 600);
+			var user = Controller.UserData;
+			Hero hero = user.HeroHandler.GetHeroByID(1);
+			while (hero.Level < 100)
+			{
+				Campaign.AddGold(1e15 - Campaign.Gold);
+				Campaign.EventDispatcher.FireHeroLevelAmount(100);
+				Controller.GameScreen.UIController.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+			}
+			Campaign.EventDispatcher.FireHeroLevelAmount(-1);
+			int goalArea = Engine.Utilities.SafeRead.Int(objective.GetCompleteCondition("reach_area"), "area");
+			if (Campaign.HighestAvailableAreaLevel < goalArea)
+			{
+				Campaign.EventDispatcher.FireAreaCompleted(Campaign.CampaignDef.GetAreaByLevel(Campaign, goalArea - 1), 1);
+			}
+			// A potion runs, shown in the top bar, when the player resets.
+			user.BuffHandler.AddBuffInventory(1);
+			user.BuffHandler.UserActivateBuff(Controller, 1);
+			game.Player.RunFrames(2);
+			Controller.GameScreen.UIController.BottomBar.HeroPanel.GetUpgradeButton(1, 96).PurchaseButtonClicked();
+			game.Player.RunFrames(2);
+			var warning = FindOnStage<Dialogs.SoftReset.SoftResetWarningDialog>();
+			Find<DrawableButton>(warning).First(b => b.Visible && b.Text.GetText() == "Reset").OnClick();
+			Assert.True(game.Player.RunUntil(() => FindOnStage<ResetScreen.SoftResetScreen>() != null, 300), "reset screen");
+			game.Player.RunFrames(30);
+			Assert.True(before == UnityEngine.Internal.HostLoop.ExceptionCount, "exception: " + UnityEngine.Internal.HostLoop.LastException);
+
+			// The game starts again after the reset screen.
+			var screen = FindOnStage<ResetScreen.SoftResetScreen>();
+			Find<DrawableButton>(screen).First(b => b.Parent is ResetScreen.ResetButtonPanel).OnClick();
+			DrawableButton close = null;
+			Assert.True(game.Player.RunUntil(() => (close = Find<DrawableButton>(screen).FirstOrDefault(b => b.Visible && b.Parent is ResetScreen.ResetRewardsPanel)) != null, 600), "close button");
+			var oldController = Controller;
+			close.OnClick();
+			var select = FindOnStage<Dialogs.CampaignSelect.CampaignSelectDialog>();
+			select.ShowObjective(objective);
+			select.StartObjectiveClicked();
+			Assert.True(game.Player.RunUntil(() => Controller != null && Controller != oldController && Controller.Area != null, 2000), "game screen");
+			game.Player.RunFrames(10);
+			Assert.True(before == UnityEngine.Internal.HostLoop.ExceptionCount, "exception: " + UnityEngine.Internal.HostLoop.LastException);
+		}
+}
 }

@@ -235,6 +235,8 @@ namespace CrusadersGame.GameScreen
 			area.Remove();
 			formation.Clear();
 			gooberManager.Clear();
+			// The bars stop listening before the campaign's rules go (the reset screen clears here).
+			gameScreen.UIController.Clear();
 			activeCampaignData.Clear();
 		}
 

@@ -78,7 +78,6 @@ namespace CrusadersGame.GameScreen
 		/// </summary>
 		public void Clear()
 		{
-			uiController.Clear();
 			gameController.Clear();
 		}
 
