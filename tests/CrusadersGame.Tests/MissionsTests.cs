@@ -568,7 +568,7 @@ namespace CrusadersGame.Tests
 		// ---- device notifications ----
 
 		[Fact]
-		public void GoldNotificationIsScheduledOnPauseAndClearedOnResume()
+		public void GoldNotificationIsScheduledOnPauseAndReplacedAtTheNextPause()
 		{
 			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
 			{
