@@ -568,7 +568,7 @@ namespace CrusadersGame.Tests
 		// ---- device notifications ----
 
 		[Fact]
-		public void GoldNotificationIsScheduledOnPauseAndReplacedAtTheNextPause()
+		public void GoldNotificationIsScheduledOnPauseAndClearedOnResume()
 		{
 			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
 			{
@@ -589,10 +589,12 @@ namespace CrusadersGame.Tests
 				Assert.Contains("gold while away", scheduled.Body);
 				Assert.Equal(8 * 3600 * 1000L, scheduled.Delay);
 
-				// Coming back restarts the game on the user fetched again; a second pause replaces
-				// the pending notification rather than adding one.
+				// Coming back clears the shown notifications and restarts the game on the user
+				// fetched again; a second pause replaces the pending notification rather than adding one.
 				CrusadersGameController before = C;
+				int cleared = Area730.Notifications.AndroidNotifications.ClearedCount;
 				UnityEngine.Internal.HostLoop.SendApplicationPause(false);
+				Assert.Equal(cleared + 1, Area730.Notifications.AndroidNotifications.ClearedCount);
 				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
 				before = C;
 				UnityEngine.Internal.HostLoop.SendApplicationPause(true);
