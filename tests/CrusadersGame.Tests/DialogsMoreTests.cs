@@ -10,6 +10,7 @@ using Engine.Dialogs;
 using Engine.Display;
 using UnityEngine.Internal;
 using Xunit;
+using static CrusadersGame.Tests.GameTestHelpers;
 
 namespace CrusadersGame.Tests
 {
@@ -31,15 +32,6 @@ namespace CrusadersGame.Tests
 
 		private CrusadersGameController C { get { return game.Controller; } }
 		private Dictionary<string, object> Server { get { return game.Player.Server.User; } }
-
-		private static IEnumerable<T> FindAll<T>(Drawable d) where T : Drawable
-		{
-			if (d is T)
-				yield return (T)d;
-			for (int i = 0; i < d.NumChildren; i++)
-				foreach (T found in FindAll<T>(d.getChildAt(i)))
-					yield return found;
-		}
 
 		private static List<string> Texts(Drawable d)
 		{
@@ -100,7 +92,7 @@ namespace CrusadersGame.Tests
 			game.Player.RunFrames(5);
 			HeroInfoDialogPanel info = (HeroInfoDialogPanel)GameDialogs.Instance.ShowHeroInfoPanelDialog(bramble, C, 640, 360, 1);
 			game.Player.RunFrames(20);
-			Drawable art = MissionsTests.Get<Drawable>(FindAll<HeroInfoBox>(info).Single(), "heroCoveringFormationBuffClickRegion");
+			Drawable art = Get<Drawable>(FindAll<HeroInfoBox>(info).Single(), "heroCoveringFormationBuffClickRegion");
 			UnityEngine.Rect r = art.ScreenRect;
 			game.Player.Click(r.x + r.width / 2, r.y + r.height / 2);
 			game.Player.RunFrames(10);
@@ -126,12 +118,12 @@ namespace CrusadersGame.Tests
 			try
 			{
 				NotificationStackDisplay stack = C.GameScreen.UIController.RightNotificationStack;
-				var notification = MissionsTests.Get<List<StackDisplayNotificationBase>>(stack, "notifications")
+				var notification = Get<List<StackDisplayNotificationBase>>(stack, "notifications")
 					.OfType<StackDisplayNotification<SpecialEventHandler>>().Single();
 				notification.OnClick(notification);
 				game.Player.RunFrames(30);
 				Dialog dialog = DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.Event.SpecialEventDialog", DialogManager.UseLayer.Dialogs);
-				MissionsTests.Get<DrawableButton>(dialog, "faqButton").OnClick();
+				Get<DrawableButton>(dialog, "faqButton").OnClick();
 				game.Player.RunFrames(30);
 				Dialog faq = DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.Event.EventFAQDialog", DialogManager.UseLayer.Dialogs);
 				List<string> texts = Texts(faq);

@@ -6,6 +6,7 @@ using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.User;
 using Engine.Display;
 using Xunit;
+using static CrusadersGame.Tests.GameTestHelpers;
 
 namespace CrusadersGame.Tests
 {
@@ -32,42 +33,15 @@ namespace CrusadersGame.Tests
 			get { return Controller.ActiveCampaignData; }
 		}
 
-		private static IEnumerable<T> Find<T>(Drawable root) where T : Drawable
-		{
-			if (root is T)
-			{
-				yield return (T)root;
-			}
-			for (int i = 0; i < root.NumChildren; i++)
-			{
-				foreach (T d in Find<T>(root.getChildAt(i)))
-				{
-					yield return d;
-				}
-			}
-		}
-
-		private static bool OnStage(Drawable d)
-		{
-			while (d != null && d != Drawable.Root)
-			{
-				d = d.Parent;
-			}
-			return d != null;
-		}
-
 		[Fact]
 		public void TheHeroPanelsMaxLevelsButtonSpendsTheGoldOnLevels()
 		{
 			int before = UnityEngine.Internal.HostLoop.ExceptionCount;
 			game.Player.RunUntil(() => !Controller.Transistioning, 600);
 			var talents = UserData.Instance.TalentHandler;
-			typeof(UserStatHandler).GetMethod("SetStat", BindingFlags.NonPublic | BindingFlags.Instance)
-				.Invoke(UserData.Instance.StatHandler, new object[] { "HighestAreaCompletedOverAllCampaigns", 300.0 });
-			game.Player.Server.User["reset_currency"] = 1000;
-			UserData.Instance.ResetCurrency = 1000;
+			AllowTalents(game.Player);
 			var panel = Controller.GameScreen.UIController.BottomBar.HeroPanel;
-			var button = (DrawableButton)typeof(GameScreen.UIComponents.BottomBar.HeroPanel).GetField("maxLevelButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
+			var button = Get<DrawableButton>(panel, "maxLevelButton");
 			try
 			{
 				if (talents.GetTalentLevel(4) < 1)
@@ -87,7 +61,7 @@ namespace CrusadersGame.Tests
 				int level = hero.Level;
 				Campaign.AddGold(1e9 - Campaign.Gold);
 				button.OnClick();
-				var box = Find<Engine.Dialogs.MessageBox>(Drawable.Root).FirstOrDefault(OnStage);
+				var box = FindAll<Engine.Dialogs.MessageBox>(Drawable.Root).FirstOrDefault(OnStage);
 				Assert.NotNull(box);
 				box.ClickedOK();
 				game.Player.RunFrames(2);
@@ -102,15 +76,14 @@ namespace CrusadersGame.Tests
 			finally
 			{
 				// Other tests expect a user without this talent: take it back off.
-				((Dictionary<int, int>)typeof(UserTalentHandler).GetField("talentLevels", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(talents)).Remove(4);
-				((Dictionary<string, object>)game.Player.Server.User["talents"]).Remove("4");
+				RemoveTalent(game.Player, 4);
 			}
 			Assert.True(before == UnityEngine.Internal.HostLoop.ExceptionCount, "exception: " + UnityEngine.Internal.HostLoop.LastException);
 		}
 	
 		private T FindOnStage<T>() where T : Drawable
 		{
-			return Find<T>(Drawable.Root).FirstOrDefault(d => d.Visible && OnStage(d));
+			return FindAll<T>(Drawable.Root).FirstOrDefault(d => d.Visible && OnStage(d));
 		}
 
 		[Fact]
@@ -121,10 +94,10 @@ namespace CrusadersGame.Tests
 			for (int i = 0; i < 3000 && tutorial.Active; i++)
 			{
 				Campaign.AddGold(1e6 - Campaign.Gold);
-				var dialog = Find<Dialogs.Tutorial.TutorialDialog>(Engine.Dialogs.DialogManager.Instance.GetTutorialLayer()).FirstOrDefault(d => d.Visible);
+				var dialog = FindAll<Dialogs.Tutorial.TutorialDialog>(Engine.Dialogs.DialogManager.Instance.GetTutorialLayer()).FirstOrDefault(d => d.Visible);
 				if (dialog != null) dialog.CloseButton.OnClick();
 				if (Controller.UserData.HeroHandler.GetHeroByID(1).Level == 0) Controller.GameScreen.UIController.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
-				var monster = Find<Monster>(Controller.GameScreen.CharacterLayer).FirstOrDefault();
+				var monster = FindAll<Monster>(Controller.GameScreen.CharacterLayer).FirstOrDefault();
 				if (monster != null && i % 3 == 0) game.Player.Click(monster.ScreenRect.center.x, monster.ScreenRect.center.y);
 				game.Player.RunFrames(1);
 			}
@@ -163,16 +136,16 @@ namespace CrusadersGame.Tests
 			Controller.GameScreen.UIController.BottomBar.HeroPanel.GetUpgradeButton(1, 96).PurchaseButtonClicked();
 			game.Player.RunFrames(2);
 			var warning = FindOnStage<Dialogs.SoftReset.SoftResetWarningDialog>();
-			Find<DrawableButton>(warning).First(b => b.Visible && b.Text.GetText() == "Reset").OnClick();
+			FindAll<DrawableButton>(warning).First(b => b.Visible && b.Text.GetText() == "Reset").OnClick();
 			Assert.True(game.Player.RunUntil(() => FindOnStage<ResetScreen.SoftResetScreen>() != null, 300), "reset screen");
 			game.Player.RunFrames(30);
 			Assert.True(before == UnityEngine.Internal.HostLoop.ExceptionCount, "exception: " + UnityEngine.Internal.HostLoop.LastException);
 
 			// The game starts again after the reset screen.
 			var screen = FindOnStage<ResetScreen.SoftResetScreen>();
-			Find<DrawableButton>(screen).First(b => b.Parent is ResetScreen.ResetButtonPanel).OnClick();
+			FindAll<DrawableButton>(screen).First(b => b.Parent is ResetScreen.ResetButtonPanel).OnClick();
 			DrawableButton close = null;
-			Assert.True(game.Player.RunUntil(() => (close = Find<DrawableButton>(screen).FirstOrDefault(b => b.Visible && b.Parent is ResetScreen.ResetRewardsPanel)) != null, 600), "close button");
+			Assert.True(game.Player.RunUntil(() => (close = FindAll<DrawableButton>(screen).FirstOrDefault(b => b.Visible && b.Parent is ResetScreen.ResetRewardsPanel)) != null, 600), "close button");
 			var oldController = Controller;
 			close.OnClick();
 			var select = FindOnStage<Dialogs.CampaignSelect.CampaignSelectDialog>();

@@ -6,6 +6,7 @@ using CrusadersGame.User;
 using Engine.Display;
 using Xunit;
 using Xunit.Abstractions;
+using static CrusadersGame.Tests.GameTestHelpers;
 
 namespace CrusadersGame.Tests
 {
@@ -65,19 +66,6 @@ namespace CrusadersGame.Tests
 				}
 			}
 			return null;
-		}
-
-		private static bool OnStage(Drawable d)
-		{
-			while (d != null)
-			{
-				if (d == Drawable.Root)
-				{
-					return true;
-				}
-				d = d.Parent;
-			}
-			return false;
 		}
 
 		[Fact]

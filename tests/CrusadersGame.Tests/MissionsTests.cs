@@ -16,6 +16,7 @@ using Engine.Dialogs;
 using Engine.Display;
 using Engine.Utilities;
 using Xunit;
+using static CrusadersGame.Tests.GameTestHelpers;
 
 namespace CrusadersGame.Tests
 {
@@ -37,19 +38,6 @@ namespace CrusadersGame.Tests
 
 		private CrusadersGameController C { get { return game.Controller; } }
 		private UserData User { get { return game.Controller.UserData; } }
-
-		internal static T Get<T>(object o, string field)
-		{
-			for (Type t = o.GetType(); t != null; t = t.BaseType)
-			{
-				FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-				if (f != null)
-				{
-					return (T)f.GetValue(o);
-				}
-			}
-			throw new MissingFieldException(o.GetType().Name, field);
-		}
 
 		private static void Click(object o, string buttonField)
 		{
@@ -716,16 +704,16 @@ namespace CrusadersGame.Tests
 				// The notification on the right opens the event's dialog; its shop button opens
 				// the shop on the event's tab.
 				NotificationStackDisplay stack = C.GameScreen.UIController.RightNotificationStack;
-				var notification = MissionsTests.Get<List<StackDisplayNotificationBase>>(stack, "notifications")
+				var notification = Get<List<StackDisplayNotificationBase>>(stack, "notifications")
 					.OfType<StackDisplayNotification<SpecialEventHandler>>().Single();
 				notification.OnClick(notification);
 				game.Player.RunFrames(30);
 				Assert.Contains("Harvest Fair", game.Player.Dump());
 				var dialog = DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.Event.SpecialEventDialog", DialogManager.UseLayer.Dialogs);
-				MissionsTests.Get<DrawableButton>(dialog, "shopButton").OnClick();
+				Get<DrawableButton>(dialog, "shopButton").OnClick();
 				game.Player.RunFrames(30);
 				var shop = (ShopDialog)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ShopDialog", DialogManager.UseLayer.Dialogs);
-				Assert.Contains(ev, MissionsTests.Get<List<SpecialEventHandler>>(shop, "tabs"));
+				Assert.Contains(ev, Get<List<SpecialEventHandler>>(shop, "tabs"));
 
 				// The buff runs once the tutorial is done.
 				C.RunOnTutorialDone(() => { });

@@ -4,6 +4,7 @@ using CrusadersGame.Dialogs.Protip;
 using CrusadersGame.GameScreen;
 using Engine.Display;
 using Xunit;
+using static CrusadersGame.Tests.GameTestHelpers;
 
 namespace CrusadersGame.Tests
 {
@@ -26,26 +27,11 @@ namespace CrusadersGame.Tests
 			get { return game.Controller; }
 		}
 
-		private static IEnumerable<T> Find<T>(Drawable root) where T : Drawable
-		{
-			if (root is T)
-			{
-				yield return (T)root;
-			}
-			for (int i = 0; i < root.NumChildren; i++)
-			{
-				foreach (T d in Find<T>(root.getChildAt(i)))
-				{
-					yield return d;
-				}
-			}
-		}
-
 		[Fact]
 		public void AProtipPointingAwayClosesWhenThePlayerClicksIt()
 		{
 			int before = UnityEngine.Internal.HostLoop.ExceptionCount;
-			foreach (ProtipDialog shown in Find<ProtipDialog>(Drawable.Root).ToList())
+			foreach (ProtipDialog shown in FindAll<ProtipDialog>(Drawable.Root).ToList())
 			{
 				shown.CloseClicked();
 			}
@@ -57,11 +43,11 @@ namespace CrusadersGame.Tests
 			tip.PointTo(new UnityEngine.Vector2(640, 480), "down");
 			manager.AddToDisplayQueue(tip);
 			game.Player.RunFrames(2);
-			Assert.Contains(tip, Find<ProtipDialog>(Drawable.Root));
+			Assert.Contains(tip, FindAll<ProtipDialog>(Drawable.Root));
 			UnityEngine.Rect r = tip.ScreenRect;
 			game.Player.Click(r.center.x, r.center.y);
 			game.Player.RunFrames(3);
-			Assert.DoesNotContain(tip, Find<ProtipDialog>(Drawable.Root));
+			Assert.DoesNotContain(tip, FindAll<ProtipDialog>(Drawable.Root));
 			Assert.Equal(before, UnityEngine.Internal.HostLoop.ExceptionCount);
 		}
 
@@ -69,10 +55,7 @@ namespace CrusadersGame.Tests
 		public void TheMaxLevelsTalentOffersTheMaxChoice()
 		{
 			var talents = CrusadersGame.User.UserData.Instance.TalentHandler;
-			typeof(CrusadersGame.User.UserStatHandler).GetMethod("SetStat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-				.Invoke(CrusadersGame.User.UserData.Instance.StatHandler, new object[] { "HighestAreaCompletedOverAllCampaigns", 300.0 });
-			game.Player.Server.User["reset_currency"] = 1000;
-			CrusadersGame.User.UserData.Instance.ResetCurrency = 1000;
+			AllowTalents(game.Player);
 			if (talents.GetTalentLevel(4) < 1)
 			{
 				bool? bought = null;
@@ -85,14 +68,13 @@ namespace CrusadersGame.Tests
 			var selector = Controller.GameScreen.UIController.BottomBar.LevelMultiplierSelector;
 			selector.InitBuyMaxButtons();
 			selector.Button.OnClick();
-			var max = Find<DrawableButton>(selector).FirstOrDefault(b => b != selector.Button && Find<Drawable>(b).Any(d => d.GetText() == "Max"));
+			var max = FindAll<DrawableButton>(selector).FirstOrDefault(b => b != selector.Button && FindAll<Drawable>(b).Any(d => d.GetText() == "Max"));
 			Assert.NotNull(max);
 			max.OnClick();
-			Assert.Contains(Find<Drawable>(selector.Button), d => d.GetText() == "Max");
+			Assert.Contains(FindAll<Drawable>(selector.Button), d => d.GetText() == "Max");
 			selector.MultiplierSelected(1);
 			// Other tests expect a user without this talent: take it back off.
-			((Dictionary<int, int>)typeof(CrusadersGame.User.UserTalentHandler).GetField("talentLevels", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(talents)).Remove(4);
-			((Dictionary<string, object>)game.Player.Server.User["talents"]).Remove("4");
+			RemoveTalent(game.Player, 4);
 		}
 	}
 }

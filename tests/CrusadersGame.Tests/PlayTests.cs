@@ -13,6 +13,7 @@ using Engine.Display;
 using Engine.Utilities;
 using UnityEngine.Internal;
 using Xunit;
+using static CrusadersGame.Tests.GameTestHelpers;
 
 namespace CrusadersGame.Tests
 {
@@ -31,13 +32,6 @@ namespace CrusadersGame.Tests
 
 		private CrusadersGameController C { get { return game.Controller; } }
 
-		private static IEnumerable<T> Find<T>(Drawable d) where T : Drawable
-		{
-			if (d is T t) yield return t;
-			for (int i = 0; i < d.NumChildren; i++)
-				foreach (T c in Find<T>(d.getChildAt(i))) yield return c;
-		}
-
 		/// <summary>Moves the mouse onto a drawable, rests there (so the press is no flick) and clicks it.</summary>
 		private void ClickDrawable(Drawable d)
 		{
@@ -52,7 +46,7 @@ namespace CrusadersGame.Tests
 
 		private HeroBoxBase HeroBox(int heroId)
 		{
-			return Find<HeroBoxBase>(Drawable.Root).First(b => b.Hero != null && b.Hero.Def.ID == heroId);
+			return FindAll<HeroBoxBase>(Drawable.Root).First(b => b.Hero != null && b.Hero.Def.ID == heroId);
 		}
 
 		/// <summary>Plays the tutorial through as a player does: closes its dialog, hires the first hero, kills monsters.</summary>
@@ -61,7 +55,7 @@ namespace CrusadersGame.Tests
 			Ready();
 			for (int i = 0; i < 300 && C.TutorialActive; i++)
 			{
-				TutorialDialog dialog = Find<TutorialDialog>(Drawable.Root).FirstOrDefault();
+				TutorialDialog dialog = FindAll<TutorialDialog>(Drawable.Root).FirstOrDefault();
 				if (dialog != null && dialog.CloseButton.Parent != null)
 				{
 					ClickDrawable(dialog.CloseButton);
@@ -128,11 +122,11 @@ namespace CrusadersGame.Tests
 		{
 			for (int i = 0; i < 50; i++)
 			{
-				List<CrusadersGame.Dialogs.Protip.ProtipDialog> tips = Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root).ToList();
+				List<CrusadersGame.Dialogs.Protip.ProtipDialog> tips = FindAll<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root).ToList();
 				if (tips.Count == 0) break;
 				foreach (CrusadersGame.Dialogs.Protip.ProtipDialog tip in tips) tip.CloseClicked();
 			}
-			Assert.Empty(Find<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root));
+			Assert.Empty(FindAll<CrusadersGame.Dialogs.Protip.ProtipDialog>(Drawable.Root));
 		}
 
 		/// <summary>Closes the protips and waits for play to go on.</summary>
@@ -166,7 +160,7 @@ namespace CrusadersGame.Tests
 			WaitForPlay();
 			var quick = C.GameScreen.UIController.TopBar.QuickMenu;
 			quick.SettingsButton.OnClick();
-			DrawableButton toggle = Find<DrawableButton>(quick.SettingsMenu).First(b => b.background.GraphicName == "QuickButton_Dropdown_AutoProgress");
+			DrawableButton toggle = FindAll<DrawableButton>(quick.SettingsMenu).First(b => b.background.GraphicName == "QuickButton_Dropdown_AutoProgress");
 			if (UserOptions.AutoProgress && C.ActiveCampaignData.CurrentArea.IsComplete)
 			{
 				toggle.OnClick();
@@ -238,18 +232,18 @@ namespace CrusadersGame.Tests
 			Hire(1, 100);
 			Hire(2, 100);
 			Goober chest = null;
-			Assert.True(game.Player.RunUntil(() => (chest = Find<Goober>(Drawable.Root).FirstOrDefault(g => g.GooberDataObj.GooberType == "chest")) != null, 1500));
+			Assert.True(game.Player.RunUntil(() => (chest = FindAll<Goober>(Drawable.Root).FirstOrDefault(g => g.GooberDataObj.GooberType == "chest")) != null, 1500));
 			// Clicked once it has landed and the loading box of the chest check has gone.
 			Assert.True(game.Player.RunUntil(() => chest.OnGround && Engine.Dialogs.DialogManager.Instance.GetNumActiveDialogs() == 0, 90));
-			ClickDrawable(Find<Drawable>(chest).First(d => d != chest && d.Graphic != null));
+			ClickDrawable(FindAll<Drawable>(chest).First(d => d != chest && d.Graphic != null));
 			Assert.True(C.Area.WaitingForEarnedChestDialog);
-			var dialog = Find<CrusadersGame.Dialogs.EarnChest.EarnedChestDialog>(Drawable.Root).FirstOrDefault();
+			var dialog = FindAll<CrusadersGame.Dialogs.EarnChest.EarnedChestDialog>(Drawable.Root).FirstOrDefault();
 			Assert.NotNull(dialog);
 
 			// Its OK closes it and the game moves on past the boss.
 			int bossLevel = acd.CurrentAreaLevel;
 			game.Player.RunFrames(30);
-			Find<DrawableButton>(dialog).Single(b => b.OnClick != null).OnClick();
+			FindAll<DrawableButton>(dialog).Single(b => b.OnClick != null).OnClick();
 			Assert.True(game.Player.RunUntil(() => !C.Area.WaitingForEarnedChestDialog && acd.CurrentAreaLevel == bossLevel + 1 && !C.Transistioning, 600));
 			Assert.Equal(exceptions, HostLoop.ExceptionCount);
 		}
@@ -363,7 +357,7 @@ namespace CrusadersGame.Tests
 			double kills = CrusadersGameDataSet.Instance.AchievementDefines.Values.Where(a => a.AchievementStatName == "MonsterKills").Max(a => a.RequiredAchievementValue);
 			if (C.UserData.StatHandler.MonsterKills < kills) C.UserData.StatHandler.UpdateStatByStatKey("MonsterKills", kills);
 			game.Player.RunFrames(2);
-			AbilityBarItem item = Find<AbilityBarItem>(Drawable.Root).First(i => i.AbilityDef != null && i.AbilityDef.ID == 2);
+			AbilityBarItem item = FindAll<AbilityBarItem>(Drawable.Root).First(i => i.AbilityDef != null && i.AbilityDef.ID == 2);
 			AbilityDef def = item.AbilityDef;
 			Assert.True(def.Available);
 			Assert.True(def.Ready);

@@ -14,6 +14,7 @@ using Engine.Display;
 using Engine.Utilities;
 using UnityEngine.Internal;
 using Xunit;
+using static CrusadersGame.Tests.GameTestHelpers;
 
 namespace CrusadersGame.Tests
 {
@@ -68,15 +69,6 @@ namespace CrusadersGame.Tests
 		private bool ServerOwns(int lootId)
 		{
 			return ((List<object>)Server["loot"]).Cast<Dictionary<string, object>>().Any(l => SafeRead.Int(l, "loot_id") == lootId);
-		}
-
-		private static IEnumerable<T> FindAll<T>(Drawable d) where T : Drawable
-		{
-			if (d is T)
-				yield return (T)d;
-			for (int i = 0; i < d.NumChildren; i++)
-				foreach (T found in FindAll<T>(d.getChildAt(i)))
-					yield return found;
 		}
 
 		/// <summary>
@@ -141,7 +133,7 @@ namespace CrusadersGame.Tests
 			Assert.Equal(0, game.Player.Server.Rubies);
 			// The store was asked for the item's own product, and the dialog is free again.
 			Assert.Equal("rubies_small", game.Controller.PaymentsController.GetSku(1));
-			Assert.False((bool)typeof(ShopDialog).GetField("waiting", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(shop));
+			Assert.False(Get<bool>(shop, "waiting"));
 
 			// Claiming without a paid purchase gives nothing either.
 			bool? claimed = null;
@@ -341,10 +333,7 @@ namespace CrusadersGame.Tests
 		{
 			UserTalentHandler talents = UserData.Instance.TalentHandler;
 			// The first tier opens once area 150 was completed.
-			typeof(UserStatHandler).GetMethod("SetStat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-				.Invoke(UserData.Instance.StatHandler, new object[] { "HighestAreaCompletedOverAllCampaigns", 300.0 });
-			Server["reset_currency"] = 1000;
-			UserData.Instance.ResetCurrency = 1000;
+			AllowTalents(game.Player);
 			GameDialogs.Instance.ShowTalentDialog(game.Controller);
 			game.Player.RunFrames(20);
 
@@ -513,7 +502,7 @@ namespace CrusadersGame.Tests
 			Supersonic.RewardedVideoAvailable = false;
 			BuffDialog dialog = (BuffDialog)GameDialogs.Instance.ShowBuffDialog(game.Controller);
 			game.Player.RunFrames(10);
-			DrawableButton adButton = (DrawableButton)typeof(BuffDialog).GetField("adButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dialog);
+			DrawableButton adButton = Get<DrawableButton>(dialog, "adButton");
 			Assert.Null(adButton.Parent);
 			dialog.Hide(true);
 			game.Player.RunFrames(10);

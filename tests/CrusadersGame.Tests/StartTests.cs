@@ -59,3 +59,66 @@ namespace CrusadersGame.Tests
 		}
 	}
 }
+
+namespace CrusadersGame.Tests
+{
+	/// <summary>
+	/// What the game tests share: walking the display tree, reading a private field, and the
+	/// talent set-up several tests need.
+	/// </summary>
+	internal static class GameTestHelpers
+	{
+		public static System.Collections.Generic.IEnumerable<T> FindAll<T>(Engine.Display.Drawable d) where T : Engine.Display.Drawable
+		{
+			if (d is T)
+				yield return (T)d;
+			for (int i = 0; i < d.NumChildren; i++)
+				foreach (T found in FindAll<T>(d.getChildAt(i)))
+					yield return found;
+		}
+
+		public static bool OnStage(Engine.Display.Drawable d)
+		{
+			while (d != null && d != Engine.Display.Drawable.Root)
+			{
+				d = d.Parent;
+			}
+			return d != null;
+		}
+
+		public static T Get<T>(object o, string field)
+		{
+			for (System.Type t = o.GetType(); t != null; t = t.BaseType)
+			{
+				System.Reflection.FieldInfo f = t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+				if (f != null)
+				{
+					return (T)f.GetValue(o);
+				}
+			}
+			throw new System.MissingFieldException(o.GetType().Name, field);
+		}
+
+		/// <summary>
+		/// Opens the first talent tier (area 150 completed) and gives 1000 idols, on the client and
+		/// the server stand-in.
+		/// </summary>
+		public static void AllowTalents(GamePlayer player)
+		{
+			typeof(UserStatHandler).GetMethod("SetStat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+				.Invoke(UserData.Instance.StatHandler, new object[] { "HighestAreaCompletedOverAllCampaigns", 300.0 });
+			player.Server.User["reset_currency"] = 1000;
+			UserData.Instance.ResetCurrency = 1000;
+		}
+
+		/// <summary>
+		/// Takes a bought talent back off the client and the server stand-in, for tests that expect
+		/// a user without it.
+		/// </summary>
+		public static void RemoveTalent(GamePlayer player, int id)
+		{
+			Get<System.Collections.Generic.Dictionary<int, int>>(UserData.Instance.TalentHandler, "talentLevels").Remove(id);
+			((System.Collections.Generic.Dictionary<string, object>)player.Server.User["talents"]).Remove(id.ToString());
+		}
+	}
+}
