@@ -42,14 +42,13 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// The whole definitions with their checksum; when the client's cached checksum (sent in
-		/// the checksum field, or as definitions_checksum alone or inside it) matches, only
-		/// passed_checksum.
+		/// The whole definitions with their checksum; when the client's cached checksum (sent as
+		/// "&definitions_checksum=N" in the checksum field) matches, only passed_checksum.
 		/// </summary>
 		private Dictionary<string, object> GetDefinitions(Call call)
 		{
 			string checksumField = call.Str("checksum");
-			string given = call.Has("definitions_checksum") ? call.Str("definitions_checksum") : (checksumField != string.Empty ? checksumField : null);
+			string given = null;
 			int at = checksumField.IndexOf("definitions_checksum=", StringComparison.Ordinal);
 			if (at >= 0)
 			{
