@@ -1,10 +1,12 @@
 // Stands in for the game server's account store: one account per device (platform id) or
 // portal (Kong id), found or created at sign-in, each with its hash and its game state (the
 // user details the client loads and saves). An account linked to another plays on that one's
-// state. Everything is kept in memory for the run.
+// state. Everything is kept in memory for the run, and written to a state file when the host names one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace GameServer
 {
@@ -124,6 +126,49 @@ namespace GameServer
 			byte[] bytes = new byte[16];
 			random.NextBytes(bytes);
 			return string.Concat(bytes.Select(b => b.ToString("x2")));
+		}
+
+		private static readonly JsonSerializerOptions StateOptions = new JsonSerializerOptions
+		{
+			IncludeFields = true,
+			PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate,
+			Converters = { new PlainValues() },
+		};
+
+		/// <summary>
+		/// Every account as JSON, as the state file holds them.
+		/// </summary>
+		public string Write()
+		{
+			return JsonSerializer.Serialize(all, StateOptions);
+		}
+
+		/// <summary>
+		/// Takes back the accounts that Write gave.
+		/// </summary>
+		public void Read(string text)
+		{
+			all.AddRange(JsonSerializer.Deserialize<List<Account>>(text, StateOptions));
+			nextId = all.Select(a => a.Id + 1).DefaultIfEmpty(1).Max();
+		}
+
+		/// <summary>
+		/// The user details' values as the server's Json reads and writes them.
+		/// </summary>
+		private class PlainValues : JsonConverter<object>
+		{
+			public override object Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options)
+			{
+				using (JsonDocument doc = JsonDocument.ParseValue(ref reader))
+				{
+					return Json.Parse(doc.RootElement.GetRawText());
+				}
+			}
+
+			public override void Write(Utf8JsonWriter writer, object value, JsonSerializerOptions options)
+			{
+				writer.WriteRawValue(Json.Write(value));
+			}
 		}
 
 		public Account ByLinkCode(string code, long now)

@@ -2,7 +2,7 @@
 // rebuilt: an HttpListener on 127.0.0.1 at a free port that answers each `call=...` request the
 // client sends (form fields in a POST body or a GET query string) with the JSON the client
 // reads, from the data folder (definitions.json, new_user.json, coupons.json) and the state of
-// the run.
+// the run (kept in a state file too when the host names one).
 // No licence or payment is ever granted; checksums and salts the client sends are not checked.
 using System;
 using System.Collections.Generic;
@@ -43,6 +43,8 @@ namespace GameServer
 		private Accounts accounts;
 		private Random random;
 		private Account current;
+		private string statePath;
+		private string savedState;
 
 		public Server()
 		{
@@ -58,10 +60,11 @@ namespace GameServer
 		public string Url { get; private set; }
 
 		/// <summary>
-		/// Loads the data folder (the "data" folder beside this assembly by default), starts
+		/// Loads the data folder (the "data" folder beside this assembly by default) and the accounts
+		/// of the state file if given and present (written back as they change), starts
 		/// listening on a free loopback port and returns the base URL.
 		/// </summary>
-		public string Start(string dataDir = null)
+		public string Start(string dataDir = null, string stateFile = null)
 		{
 			if (listener != null)
 			{
@@ -72,6 +75,12 @@ namespace GameServer
 				dataDir = Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "data");
 			}
 			LoadData(dataDir);
+			statePath = stateFile;
+			if (statePath != null && File.Exists(statePath))
+			{
+				savedState = File.ReadAllText(statePath);
+				accounts.Read(savedState);
+			}
 
 			for (int attempt = 0; ; attempt++)
 			{
@@ -331,7 +340,14 @@ namespace GameServer
 					call.Account = account;
 					call.User = accounts.Effective(account);
 				}
-				return handler(call);
+				Dictionary<string, object> reply = handler(call);
+				string state = statePath != null ? accounts.Write() : savedState;
+				if (state != savedState)
+				{
+					savedState = state;
+					File.WriteAllText(statePath, state);
+				}
+				return reply;
 			}
 		}
 

@@ -25,7 +25,7 @@ namespace Player
 		public OrthoCamera Camera;
 		public int Frame;
 
-		public GamePlayer(string dataDir, string serverUrl = null, RuntimePlatform platform = RuntimePlatform.Android, int width = 1280, int height = 720)
+		public GamePlayer(string dataDir, string serverUrl = null, RuntimePlatform platform = RuntimePlatform.Android, int width = 1280, int height = 720, string serverData = null, string serverState = null)
 		{
 			Directory.CreateDirectory(dataDir);
 			Application.persistentDataPath = Path.GetFullPath(dataDir);
@@ -37,7 +37,7 @@ namespace Player
 			if (serverUrl == null)
 			{
 				Server = new GameServer.Server();
-				serverUrl = Server.Start();
+				serverUrl = Server.Start(serverData, serverState);
 			}
 			ServerUrl = serverUrl;
 
@@ -112,6 +112,33 @@ namespace Player
 		public void Click(float x, float y)
 		{
 			HostInput.Click(x * Camera.scale, (Camera.resolution.y - y) * Camera.scale);
+		}
+
+		/// <summary>
+		/// One input line without its frame: `click|press|move|release X Y` (press holds mouse button 0
+		/// until release), `key KEYCODE`, `type TEXT` (the rest of the line), `pause` or `resume` (the app).
+		/// </summary>
+		public void Input(string line)
+		{
+			string[] e = line.Split(' ', 2);
+			string[] xy = e.Length > 1 ? e[1].Split(' ', StringSplitOptions.RemoveEmptyEntries) : null;
+			switch (e[0])
+			{
+				case "click": Click(float.Parse(xy[0]), float.Parse(xy[1])); break;
+				case "key": Key((KeyCode)Enum.Parse(typeof(KeyCode), xy[0])); break;
+				case "press":
+				case "move":
+				case "release":
+					HostInput.SetMousePosition(float.Parse(xy[0]) * Camera.scale, (Camera.resolution.y - float.Parse(xy[1])) * Camera.scale);
+					if (e[0] != "move")
+					{
+						HostInput.SetMouseButton(0, e[0] == "press");
+					}
+					break;
+				case "type": HostInput.TypeText(e.Length > 1 ? e[1] : string.Empty); break;
+				case "pause": HostLoop.SendApplicationPause(true); break;
+				case "resume": HostLoop.SendApplicationPause(false); break;
+			}
 		}
 
 		public void Key(KeyCode key)
