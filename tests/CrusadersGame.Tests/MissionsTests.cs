@@ -438,7 +438,7 @@ namespace CrusadersGame.Tests
 		private SingleLineInputBox Type(string text)
 		{
 			var box = Shown<SingleLineInputBox>("CrusadersGame.Dialogs.SingleLineInputBox");
-			UnityEngine.Internal.HostInput.TypeText(text);
+			game.Player.Input("type " + text);
 			game.Player.RunFrames(2);
 			return box;
 		}
@@ -478,6 +478,7 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(20);
 				GameDialogs.Instance.ShowLinkedAccountDialog(C);
 				var links = Shown<LinkedAccountDialog>("CrusadersGame.Dialogs.LinkedAccountDialog");
+				Assert.True(OnStage(Get<DrawableButton>(links, "seeLinksButton")), "a linked account is offered its links");
 				Click(links, "seeLinksButton");
 				Assert.True(Wait(() => game.Player.Dump().Contains("Portal player 7001")));
 				string shown = game.Player.Dump();
@@ -571,7 +572,7 @@ namespace CrusadersGame.Tests
 					C.Formation.Slots.First(slot => slot.GetHero() == null).Init(hero);
 				}
 				Area730.Notifications.AndroidNotifications.cancelAll();
-				UnityEngine.Internal.HostLoop.SendApplicationPause(true);
+				game.Player.Input("pause");
 				game.Player.RunFrames(2);
 				var scheduled = Area730.Notifications.AndroidNotifications.ScheduledNotifications.Single();
 				Assert.Contains("gold while away", scheduled.Body);
@@ -581,13 +582,13 @@ namespace CrusadersGame.Tests
 				// fetched again; a second pause replaces the pending notification rather than adding one.
 				CrusadersGameController before = C;
 				int cleared = Area730.Notifications.AndroidNotifications.ClearedCount;
-				UnityEngine.Internal.HostLoop.SendApplicationPause(false);
+				game.Player.Input("resume");
 				Assert.Equal(cleared + 1, Area730.Notifications.AndroidNotifications.ClearedCount);
 				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
 				before = C;
-				UnityEngine.Internal.HostLoop.SendApplicationPause(true);
+				game.Player.Input("pause");
 				game.Player.RunFrames(2);
-				UnityEngine.Internal.HostLoop.SendApplicationPause(false);
+				game.Player.Input("resume");
 				Assert.Single(Area730.Notifications.AndroidNotifications.ScheduledNotifications);
 				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
 				NoErrors(errors);

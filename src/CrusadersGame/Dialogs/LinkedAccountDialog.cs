@@ -275,9 +275,9 @@ namespace CrusadersGame.Dialogs
         }
 
         /// <summary>
-        /// The controller must be set through Init before this. The paste option is shown when the
-        /// user is linked or has more than one linked account; otherwise "already linked" text and
-        /// the see-links button are shown.
+        /// The controller must be set through Init before this. The paste option is shown while the
+        /// user is not linked (plays on its own account, no other linked to it); once linked, the
+        /// "already linked" text and the see-links button are shown.
         /// </summary>
         public void Show()
         {
@@ -288,7 +288,7 @@ namespace CrusadersGame.Dialogs
             }
             this.ShowDialog(null);
 
-            if(GameSettings.UserID != GameSettings.UnlinkedUserID || controller.UserData.LinkedAccounts.Count > 1)
+            if(GameSettings.UserID == GameSettings.UnlinkedUserID && controller.UserData.LinkedAccounts.Count <= 1)
             {
                 this.addChild(this.pasteCodeButton);
                 this.removeChild(this.seeLinksButton);
