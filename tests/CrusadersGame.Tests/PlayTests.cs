@@ -86,22 +86,22 @@ namespace CrusadersGame.Tests
 			return hero;
 		}
 
-		/// <summary>Presses at one point, moves in steps and releases at another, in the game's units (y down).</summary>
+		/// <summary>Presses at one point, moves in steps and releases at another, in the game's units (y down),
+		/// through the player's press, move and release input lines.</summary>
 		private void Drag(UnityEngine.Vector2 from, UnityEngine.Vector2 to)
 		{
 			CloseProtips();
-			OrthoCamera cam = game.Player.Camera;
-			Action<UnityEngine.Vector2> move = p => HostInput.SetMousePosition(p.x * cam.scale, (cam.resolution.y - p.y) * cam.scale);
-			move(from);
+			Action<string, UnityEngine.Vector2> input = (kind, p) => game.Player.Input(kind + " " + p.x + " " + p.y);
+			input("move", from);
 			game.Player.RunFrames(1);
-			HostInput.SetMouseButton(0, true);
+			input("press", from);
 			game.Player.RunFrames(1);
 			for (int i = 1; i <= 8; i++)
 			{
-				move(UnityEngine.Vector2.Lerp(from, to, i / 8f));
+				input("move", UnityEngine.Vector2.Lerp(from, to, i / 8f));
 				game.Player.RunFrames(1);
 			}
-			HostInput.SetMouseButton(0, false);
+			input("release", to);
 			game.Player.RunFrames(3);
 		}
 

@@ -16,7 +16,7 @@ namespace CrusadersGame.Tests
 		public GameFixture()
 		{
 			TestPaths.UseTempDataFolder();
-			Player = new GamePlayer(UnityEngine.Application.persistentDataPath);
+			Player = new GamePlayer(UnityEngine.Application.persistentDataPath, serverState: System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "server-state.json"));
 			Player.RunUntil(() => Controller != null && Controller.Area != null, 20000);
 		}
 
