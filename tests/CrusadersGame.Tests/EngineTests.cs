@@ -174,11 +174,11 @@ namespace CrusadersGame.Tests
 				Assert.False(called);
 				Assert.Empty(Shown("Engine.Dialogs.ErrorBox"));
 			}
-			Dialog box = Shown("Engine.Dialogs.MessageBox").Find((d) => TextOf(d).Contains("Lost instance id"));
+			Dialog box = Shown("Engine.Dialogs.MessageBox").Find((d) => TextOf(d).Contains("Your session was lost"));
 			Assert.NotNull(box);
 
 			game.Player.RunFrames(20);
-			ClickOn(FindButton(box, "Ok button"));
+			ClickOn(FindButton(box, "OK"));
 			Assert.True(game.Player.RunUntil(() => !box.Active && game.Controller != null && game.Controller.Area != null, 600));
 			game.Player.RunFrames(60);
 			Assert.Equal(before, HostLoopExceptions());

@@ -366,7 +366,7 @@ namespace CrusadersGame.Tests
 			Controller.SetActiveAreaByID(7);
 			Assert.True(game.Player.RunUntil(() => Controller.TransitionReachedNewArea, 600));
 			Assert.True(stats.AdBonusProtipSeen);
-			System.Func<Drawable> adTip = () => Find(Controller.GameScreen.UILayer, d => d is Dialogs.Protip.ProtipDialog && HasText(d, "Protip ads title"));
+			System.Func<Drawable> adTip = () => Find(Controller.GameScreen.UILayer, d => d is Dialogs.Protip.ProtipDialog && HasText(d, "Free Buffs"));
 			Assert.Null(adTip());
 			Assert.True(game.Player.RunUntil(() => !Controller.Transistioning, 600));
 			var tip = adTip();

@@ -91,7 +91,7 @@ namespace CrusadersGame.Tests
 		private void BuyItem(ShopDialog shop, System.Func<ShopItemRadioButton, bool> which)
 		{
 			Click(FindAll<ShopItemRadioButton>(shop).First(which), 20);
-			DrawableButton buy = FindAll<DrawableButton>(shop).First(b => FindAll<Drawable>(b).Any(t => t.GetText() == "Shop dialog buy button"));
+			DrawableButton buy = FindAll<DrawableButton>(shop).First(b => FindAll<Drawable>(b).Any(t => t.GetText() == "Buy"));
 			Click(buy, buy.ScreenRect.width / 2);
 			game.Player.RunFrames(60);
 		}
@@ -542,7 +542,7 @@ namespace CrusadersGame.Tests
 			try
 			{
 				game.Player.RunUntil(() => offerBox.Showing, 120);
-				Assert.Contains(FindAll<Drawable>(offerBox), d => d.GetText() == "Buff me up title");
+				Assert.Contains(FindAll<Drawable>(offerBox), d => d.GetText() == "Buff Me Up!");
 
 				// The buff dialog's ad offers: the DPS buff's get button plays a video, whose reward starts the buff.
 				BuffDialog dialog = (BuffDialog)GameDialogs.Instance.ShowBuffDialog(game.Controller);
