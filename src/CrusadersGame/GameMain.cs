@@ -27,7 +27,14 @@ namespace CrusadersGame
 		{
 			GameSettings.WebRoot = ServerURL;
 			GameSettings.ADMIN = Admin;
-			GameScreen.UISettings.SetForWeb();
+			if (GameSettings.IsMobileDevice)
+			{
+				GameScreen.UISettings.SetForMobile();
+			}
+			else
+			{
+				GameScreen.UISettings.SetForWeb();
+			}
 
 			game = new Game(FindObjectOfType<OrthoCamera>());
 		}

@@ -18,6 +18,35 @@ namespace CrusadersGame.Tests
 			TestPaths.UseTempDataFolder();
 			Player = new GamePlayer(UnityEngine.Application.persistentDataPath);
 			Player.RunUntil(() => Controller != null && Controller.Area != null, 20000);
+			StartedMobile = UISettings.LargeHeroBox;
+			// The game starts on Android with the mobile layout; most tests are of the web one.
+			UseLayout(false);
+		}
+
+		/// <summary>
+		/// The layout the start picked on this Android device: mobile.
+		/// </summary>
+		public bool StartedMobile;
+
+		/// <summary>
+		/// Sets the mobile or web preset and rebuilds the game screen through the game's own reload.
+		/// </summary>
+		public void UseLayout(bool mobile)
+		{
+			if (mobile)
+				UISettings.SetForMobile();
+			else
+				UISettings.SetForWeb();
+			// Once the start's calls are answered: a reload with calls out leaves their loading boxes.
+			Player.RunUntil(Calm, 600);
+			CrusadersGameController old = Controller;
+			old.Game.ClearAndReload();
+			Player.RunUntil(() => Controller != null && Controller != old && Controller.Area != null && Calm(), 2000);
+		}
+
+		private static bool Calm()
+		{
+			return UnityEngine.Internal.HttpJob.Pending == 0 && Engine.Dialogs.DialogManager.Instance.GetActiveDialog("Engine.Dialogs.LoadingTextBox", Engine.Dialogs.DialogManager.UseLayer.Dialogs) == null;
 		}
 
 		public CrusadersGameController Controller
@@ -55,6 +84,7 @@ namespace CrusadersGame.Tests
 			Assert.NotNull(game.Controller.Area);
 			int userArea = SafeRead.Int(game.Player.Server.User, "current_area");
 			Assert.Equal(userArea, game.Controller.ActiveCampaignData.CurrentAreaLevel);
+			Assert.True(game.StartedMobile);
 			Assert.Equal(0, UnityEngine.Internal.HostLoop.ExceptionCount);
 		}
 	}
