@@ -33,14 +33,18 @@ namespace CrusadersGame.Tests
 		/// </summary>
 		public void UseLayout(bool mobile)
 		{
-			if (mobile)
-				UISettings.SetForMobile();
-			else
-				UISettings.SetForWeb();
 			// Once the start's calls are answered: a reload with calls out leaves their loading boxes.
 			Player.RunUntil(Calm, 600);
 			CrusadersGameController old = Controller;
-			old.Game.ClearAndReload();
+			// The preset changes once the old screen is cleared, before the new one is built.
+			old.Game.ClearAndReload(false, load =>
+			{
+				if (mobile)
+					UISettings.SetForMobile();
+				else
+					UISettings.SetForWeb();
+				load();
+			});
 			Player.RunUntil(() => Controller != null && Controller != old && Controller.Area != null && Calm(), 2000);
 		}
 

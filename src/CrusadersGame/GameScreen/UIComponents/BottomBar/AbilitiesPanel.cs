@@ -15,6 +15,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		private const int TileGap = 20;
 
 		private List<AbilityPanelItem> items = new List<AbilityPanelItem>();
+		private bool eventsAdded;
 
 		public AbilitiesPanel(CrusadersGameController gameController) : base(gameController)
 		{
@@ -23,6 +24,11 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		public override void Init(ActiveCampaignData activeCampaignData)
 		{
 			base.Init(activeCampaignData);
+			if (!eventsAdded)
+			{
+				activeCampaignData.EventDispatcher.AbilityChanged += AbilityChanged;
+				eventsAdded = true;
+			}
 			foreach (AbilityPanelItem item in items)
 			{
 				item.RemoveFromParent();
@@ -41,6 +47,26 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 				items[i].Init(abilityDef);
 				addChild(items[i]);
 				i++;
+			}
+		}
+
+		public override void Clear()
+		{
+			activeCampaignData.EventDispatcher.AbilityChanged -= AbilityChanged;
+			eventsAdded = false;
+		}
+
+		/// <summary>
+		/// An ability unlocked or locked again by an upgrade shows so on its tile.
+		/// </summary>
+		private void AbilityChanged(ActiveCampaignData e, AbilityDef abilityDef)
+		{
+			foreach (AbilityPanelItem item in items)
+			{
+				if (item.AbilityDef != null && item.AbilityDef.ID == abilityDef.ID)
+				{
+					item.Init(item.AbilityDef);
+				}
 			}
 		}
 

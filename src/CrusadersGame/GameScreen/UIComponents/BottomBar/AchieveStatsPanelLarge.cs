@@ -90,6 +90,11 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			achievementsPanel.Hide();
 			statsPanel.Hide();
 			shownPanel = panel;
+			if (panel == achievementsPanel)
+			{
+				// The rows are made again, so their progress is today's.
+				achievementsPanel.UpdateList();
+			}
 			panel.Show(this);
 			if (panel == achievementsPanel && HideNewItemStarCallback != null)
 			{
