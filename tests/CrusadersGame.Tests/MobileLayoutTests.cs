@@ -183,5 +183,82 @@ namespace CrusadersGame.Tests
 				game.UseLayout(false);
 			}
 		}
+
+		[Fact]
+		public void TheMobileFormationSeatsAHeroDraggedFromItsLargeBoxAndADailyQuestDonePopsTheMobileNotice()
+		{
+			game.UseLayout(true);
+			try
+			{
+				int errors = HostLoop.ExceptionCount;
+				// Gilda, dragged by her box's portrait onto a free seat, joins the formation.
+				Hero gilda = C.UserData.HeroHandler.GetHeroByID(2);
+				foreach (Hero hero in new[] { C.UserData.HeroHandler.GetHeroByID(1), gilda }.Where(h => h.Level == 0))
+				{
+					C.ActiveCampaignData.SetGold(hero.FutureLevelCost(1));
+					game.Player.RunFrames(2);
+					FindAll<HeroBoxLargeSimplified>(UI.BottomBar).First(b => b.Hero == hero).LevelUpButton.OnClick();
+				}
+				FormationSlot seat = C.Formation.Slots.FirstOrDefault(s => s.GetHero() == gilda);
+				if (seat != null)
+				{
+					Drag(Spot(seat), new UnityEngine.Vector2(Spot(seat).x, 700));
+				}
+				Assert.True(gilda.Benched);
+				FormationSlot free = C.Formation.Slots.First(s => !s.HasHero);
+				Drag(FindAll<HeroBoxLargeSimplified>(UI.BottomBar).First(b => b.Hero == gilda).HeroPortrait.ScreenRect.center, Spot(free));
+				Assert.Same(gilda, free.GetHero());
+
+				// A kill quest done pops the mobile notice above the quests tab; its redeem gives the chest.
+				UserDailyQuestHandler quests = C.UserData.DailyQuestHandler;
+				if (!quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == "kill_monster")))
+				{
+					GameServer.Server.ClockOffset += 2 * 24 * 3600;
+					typeof(UserDailyQuestHandler).GetField("nextQuestTime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(quests, (long)Engine.Utilities.Utils.NowTime());
+					Assert.True(game.Player.RunUntil(() => quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == "kill_monster")), 600));
+				}
+				DailyQuestDef quest = quests.ActiveQuests.First(q => q.UserGoals.Any(g => g.Goal == "kill_monster"));
+				while (!quest.Complete)
+				{
+					C.ActiveCampaignData.EventDispatcher.FireMonsterKilled(CrusadersGameDataSet.Instance.MonsterDefines.First(), Monster.MonsterDamageType.DPS);
+				}
+				var notice = Get<DailyQuestNotificationBox>(UI, "dailyQuestNotificationBox");
+				Assert.IsType<MobileDailyQuestNotificationBox>(notice);
+				Assert.True(OnStage(notice));
+				int chests = C.UserData.ChestHandler.GetChestCount(1);
+				Get<DrawableButton>(notice, "redeemButton").OnClick();
+				Assert.True(game.Player.RunUntil(() => !quests.ActiveQuests.Contains(quest), 300));
+				Assert.Equal(chests + 1, C.UserData.ChestHandler.GetChestCount(1));
+				NoErrors(errors);
+			}
+			finally
+			{
+				DialogManager.Instance.HideAllActiveDialogs();
+				game.UseLayout(false);
+			}
+		}
+
+		private void Drag(UnityEngine.Vector2 from, UnityEngine.Vector2 to)
+		{
+			OrthoCamera cam = game.Player.Camera;
+			System.Action<UnityEngine.Vector2> move = p => HostInput.SetMousePosition(p.x * cam.scale, (cam.resolution.y - p.y) * cam.scale);
+			move(from);
+			game.Player.RunFrames(1);
+			HostInput.SetMouseButton(0, true);
+			game.Player.RunFrames(1);
+			for (int i = 1; i <= 8; i++)
+			{
+				move(UnityEngine.Vector2.Lerp(from, to, i / 8f));
+				game.Player.RunFrames(1);
+			}
+			HostInput.SetMouseButton(0, false);
+			game.Player.RunFrames(3);
+		}
+
+		private static UnityEngine.Vector2 Spot(FormationSlot slot)
+		{
+			Engine.Utilities.VectorD p = slot.LocalToGlobal(new Engine.Utilities.VectorD(FormationSlot.CenterOffsetX, FormationSlot.CenterOffsetY));
+			return new UnityEngine.Vector2((float)p.x, (float)p.y);
+		}
 	}
 }
