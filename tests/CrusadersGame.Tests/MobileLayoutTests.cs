@@ -101,12 +101,6 @@ namespace CrusadersGame.Tests
 		[Fact]
 		public void TheMobileBottomBarLevelsHeroesByTheChosenMultipleAndItsTabsShowAbilitiesChestsTrinketsAndAchievements()
 		{
-			// A trinket on the user's account, read when the game loads.
-			var loot = (List<object>)game.Player.Server.User["loot"];
-			if (!loot.Any(l => Engine.Utilities.SafeRead.Int((Dictionary<string, object>)l, "loot_id") == 8))
-			{
-				loot.Add(new Dictionary<string, object> { { "loot_id", 8 }, { "count", 1 } });
-			}
 			game.UseLayout(true);
 			try
 			{
@@ -157,7 +151,9 @@ namespace CrusadersGame.Tests
 				Assert.NotNull(Active("CrusadersGame.Dialogs.OpenChestDialog"));
 				DialogManager.Instance.HideAllActiveDialogs();
 
-				// Trinkets: the trinket held shows in its group's box.
+				// Trinkets: a trinket dealt from a chest shows in its group's box.
+				var card = new Dictionary<string, object> { { "loot_action", "add_item" }, { "add_item_id", 8 } };
+				user.LootHandler.AddChestLoots(user.LootHandler.ProcessChestLoot(new List<Dictionary<string, object>> { card }));
 				tabs.SetTab(BottomBarTabs.BottomBarTab.Trinkets);
 				Assert.Contains(FindAll<HeroEquipmentBox>(bar), b => OnStage(b));
 

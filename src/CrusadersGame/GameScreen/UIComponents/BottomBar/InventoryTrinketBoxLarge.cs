@@ -77,7 +77,8 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			int i = 0;
 			foreach (LootDef trinket in loot)
 			{
-				if (userData.LootHandler.GetLootCount(trinket) <= 0)
+				// A trinket dealt from a chest this session counts on its define, not in the loaded loot.
+				if (userData.LootHandler.GetLootCount(trinket) <= 0 && trinket.Count <= 0)
 				{
 					continue;
 				}
