@@ -72,7 +72,12 @@ namespace CrusadersGame.Tests
 				var options = Get<List<SettingsPanelOption>>(settings, "options");
 				System.Action<string> click = text => options.First(o => Get<DrawableButton>(o, "button").Text.GetText() == text).OnClick();
 				click("Credits");
-				Active("CrusadersGame.Dialogs.CreditsDialog").Hide(true);
+				Dialog credits = Active("CrusadersGame.Dialogs.CreditsDialog");
+				game.Player.RunFrames(20);
+				UnityEngine.Rect close = Get<DrawableButton>(credits, "closeButton").ScreenRect;
+				game.Player.Click(close.center.x, close.center.y);
+				game.Player.RunFrames(20);
+				Assert.False(credits.Active);
 				click("Sign Up");
 				Active("CrusadersGame.Dialogs.SingleLineInputBox").Hide(true);
 				click("Link");

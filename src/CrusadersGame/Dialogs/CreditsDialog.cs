@@ -77,6 +77,8 @@ namespace CrusadersGame.Dialogs
 				headerTextFont = "Grobold26";
 				bodyTextFont = "Grobold26";
 				background = new Drawable();
+				// Made now, as Layout makes it again, so the text placed from its width below finds it.
+				background.GetSprite().SetAsBox(DialogWidth, DialogHeight, Color.red, new UnityEngine.Color(0.1f, 0.1f, 0.1f, 1.0f));
 			}
 			else
 			{
