@@ -78,8 +78,6 @@ namespace CrusadersGame.Tests
 				game.Player.Click(close.center.x, close.center.y);
 				game.Player.RunFrames(20);
 				Assert.False(credits.Active);
-				click("Sign Up");
-				Active("CrusadersGame.Dialogs.SingleLineInputBox").Hide(true);
 				click("Link");
 				Dialog links = Active("CrusadersGame.Dialogs.LinkedAccountDialog");
 				Get<DrawableButton>(links, "seeLinksButton").OnClick();
