@@ -168,7 +168,7 @@ namespace CrusadersGame.Tests
 		{
 			int before = Exceptions;
 			var stack = UI.RightNotificationStack;
-			var card = (StackDisplayNotificationBase)Find(stack, d => d is StackDisplayNotificationBase);
+			var card = (StackDisplayNotificationBase)Find(stack, d => d is StackDisplayNotification<UserPromotionHandler.Promotion>);
 			Assert.NotNull(card);
 			Assert.NotNull(Find(card, d => d.GetText() == "Rubies on sale!"));
 			((StackDisplayNotification<UserPromotionHandler.Promotion>)card).OnClick((StackDisplayNotification<UserPromotionHandler.Promotion>)card);
@@ -178,6 +178,15 @@ namespace CrusadersGame.Tests
 			shop.Hide();
 			game.Player.RunFrames(10);
 			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void SaleNotificationShowsTheSalesGraphic()
+		{
+			var card = (StackDisplayNotification<UserSaleHandler.Sale>)Find(UI.RightNotificationStack, d => d is StackDisplayNotification<UserSaleHandler.Sale>);
+			Assert.NotNull(card);
+			Assert.Equal(1801, card.NotificationDef.BackgroundGraphicID);
+			Assert.NotNull(Find(card, d => d.Graphic != null && d.Graphic.Name == "Sale_1801"));
 		}
 
 		[Fact]

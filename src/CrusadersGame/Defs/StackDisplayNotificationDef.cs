@@ -27,7 +27,7 @@ namespace CrusadersGame.Defs
     /// Text variant: "$(nl)" markers in the description become line breaks, and TextGraphicID stays
     /// null. The Count argument is not stored.
     /// </summary>
-    public StackDisplayNotificationDef(StackDisplayNotificationType type, int backgroundGraphicID, int iconID, string desc = "", int Count = 0, bool duringEvents = true)
+    public StackDisplayNotificationDef(StackDisplayNotificationType type, int backgroundGraphicID, int iconID, string desc, int Count = 0, bool duringEvents = true)
     {
         NotificationType = type;
         BackgroundGraphicID = backgroundGraphicID;
@@ -36,6 +36,13 @@ namespace CrusadersGame.Defs
         DuringEvents = duringEvents;
         TextGraphicID = null;
         Dismissed = false;
+    }
+
+    /// <summary>
+    /// Background-only variant: no icon unless one is given, no description.
+    /// </summary>
+    public StackDisplayNotificationDef(StackDisplayNotificationType type, int backgroundGraphicID, int iconID = -1) : this(type, backgroundGraphicID, iconID, string.Empty)
+    {
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ namespace CrusadersGame.User
 					int notify = !sale.Properties.ContainsKey("mobile_notification") ? SafeRead.Int(sale.Properties, "notification") : SafeRead.Int(sale.Properties, "mobile_notification");
 					StackDisplayNotification<Sale> notification = new StackDisplayNotification<Sale>();
 					StackDisplayNotificationDef.StackDisplayNotificationType type = StackDisplayNotificationDef.StackDisplayNotificationType.Sale;
-					StackDisplayNotificationDef def = new StackDisplayNotificationDef(type, 0, notify, string.Empty);
+					StackDisplayNotificationDef def = new StackDisplayNotificationDef(type,notify);
 					notification.Init(def, sale);
 					Action<StackDisplayNotification<Sale>> clicked = (StackDisplayNotification<Sale> s) =>
 					{
