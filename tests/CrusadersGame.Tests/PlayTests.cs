@@ -448,6 +448,24 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
+		public void NegativePercentCopiesCompoundTheReduction()
+		{
+			Effect effect = new Effect(new SimpleEffectSource("test"), "global_dps_multiplier_mult,50");
+			effect.SetController(C);
+			effect.Count = 2;
+			effect.Def.Negative = true;
+			try
+			{
+				// Each copy halves: 10 x 0.5 x 0.5.
+				Assert.Equal(2.5, effect.GetEffectValue(10, null, EffectCombineMode.Multiplicative, null), 6);
+			}
+			finally
+			{
+				effect.Def.Negative = false;
+			}
+		}
+
+		[Fact]
 		public void EffectsInACampaignCombineIntoTheHerosDamage()
 		{
 			FinishTutorial();

@@ -1459,9 +1459,10 @@ namespace CrusadersGame.Effects
 						if (def.IsPercentBonus)
 						{ //converts percent like 130% to 1.3
 							// Percent amounts are divided by 100. Plain multiplicative compounds
-							// each copy: 50% with count 2 gives 1.5 * 1.5, a factor of 2.25. AddPools
-							// multiplies instead: 0.5 * 2 = 1.0, a factor of 2.0.
-							double finalMult = Math.Pow(1 + amount / 100, count) - 1;
+							// each copy: 50% with count 2 gives 1.5 * 1.5, a factor of 2.25, or
+							// 0.5 * 0.5 = 0.25 when Negative. AddPools multiplies instead:
+							// 0.5 * 2 = 1.0, a factor of 2.0.
+							double finalMult = def.Negative ? 1 - Math.Pow(1 - amount / 100, count) : Math.Pow(1 + amount / 100, count) - 1;
 							if (combineMode == EffectCombineMode.MultiplicativeAddPools) {
 								finalMult = (amount / 100) * count;
 							}
