@@ -575,6 +575,36 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
+		public void StatsTabFollowsPlay()
+		{
+			int before = Exceptions;
+			FinishTheTutorial();
+			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Stats);
+			game.Player.RunFrames(2);
+			var stats = Controller.UserData.StatHandler;
+			double clicks = stats.GetStatValue("Clicks");
+			for (int i = 0; i < 30; i++)
+			{
+				var monster = Find(Controller.GameScreen.CharacterLayer, d => d is Monster);
+				if (monster != null)
+				{
+					game.Player.Click(monster.ScreenRect.center.x, monster.ScreenRect.center.y);
+				}
+				game.Player.RunFrames(3);
+			}
+			Assert.True(stats.GetStatValue("Clicks") > clicks);
+			SetGold(HeroOne.LevelCost);
+			double gained = stats.GetStatValue("GoldGained");
+			UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+			// Spent gold is no gold gained.
+			Assert.Equal(gained, stats.GetStatValue("GoldGained"));
+			string[,] rows = { { "stat_total_clicks_name", "Clicks" }, { "stat_monster_kills_name", "MonsterKills" }, { "stat_total_hero_levels_name", "TotalHeroLevels" }, { "stat_gold_gained_name", "GoldGained" } };
+			Assert.True(game.Player.RunUntil(() => Enumerable.Range(0, rows.GetLength(0)).All(r => HasText(UI.BottomBar, rows[r, 0] + " : " + Engine.Utilities.Utils.FormatBigNumber(stats.GetStatValue(rows[r, 1])))), 90));
+			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Heros);
+			AssertNoNewException(before);
+		}
+
+		[Fact]
 		public void BottomBarTabsShowTheirPanels()
 		{
 			int before = Exceptions;

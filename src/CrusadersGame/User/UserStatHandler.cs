@@ -20,6 +20,8 @@ namespace CrusadersGame.User
 		private bool dataChanged;
 		private bool active;
 		private float unsavedSeconds;
+		private double goldThisSecond;
+		private Queue<double> goldBySecond = new Queue<double>();
 
 		private int adsWatched;
 		private uint lastAdWatchTime;
@@ -349,7 +351,29 @@ namespace CrusadersGame.User
 				unsavedSeconds -= seconds;
 				AddToStat("SecondsPlayed", seconds);
 				AddToStat("SecondsSinceReset", seconds);
+				UpdateGoldGainedInLastMinute(seconds);
 			}
+		}
+
+		/// <summary>
+		/// Gold gained in the last 60 seconds, kept a second at a time; the estimate scales the
+		/// seconds counted so far up to a minute. Each stats panel row refreshes when the estimate
+		/// changes, so the panel follows play once a second.
+		/// </summary>
+		private void UpdateGoldGainedInLastMinute(int seconds)
+		{
+			for (int i = 0; i < seconds; i++)
+			{
+				goldBySecond.Enqueue(i == 0 ? goldThisSecond : 0);
+			}
+			goldThisSecond = 0;
+			while (goldBySecond.Count > 60)
+			{
+				goldBySecond.Dequeue();
+			}
+			double lastMinute = goldBySecond.Sum();
+			SetStat("GoldGainedInLastMinute", lastMinute);
+			SetStat("GoldGainedInLastMinuteEstimate", lastMinute * 60 / goldBySecond.Count);
 		}
 
 		private void MonsterKilled(ActiveCampaignData e, MonsterDef monster, Monster.MonsterDamageType damageType)
@@ -366,8 +390,16 @@ namespace CrusadersGame.User
 			AddToStat("Clicks", 1);
 		}
 
+		/// <summary>
+		/// Gold spent comes through here as a negative amount and is not counted.
+		/// </summary>
 		private void GoldGained(ActiveCampaignData e, double amount, bool gainedAtCurrentTime)
 		{
+			if (amount <= 0)
+			{
+				return;
+			}
+			goldThisSecond += amount;
 			AddToStat("GoldGained", amount);
 			AddToStat("GoldGainedAcrossAllResets", amount);
 		}
