@@ -299,6 +299,33 @@ namespace CrusadersGame.Tests
 		}
 	
 		[Fact]
+		public void AchievementsTabListsTheNextGoalOnceTheShownOneIsEarned()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			List<AchievementDef> kills = CrusadersGameDataSet.Instance.AchievementDefines.Values.Where(a => a.AchievementStatName == "MonsterKills").OrderBy(a => a.RequiredAchievementValue).ToList();
+			double was = User.StatHandler.GetStatValue("MonsterKills");
+			var panel = Get<AchievementsPanel>(C.GameScreen.UIController.BottomBar, "achievementsPanel");
+			var listed = Get<Dictionary<int, RecycledScrollItem<AchievementDef, AchievementsListItem>>>(panel, "paneItemsByAchievement");
+			try
+			{
+				// A user who has earned none of them, as the panel is built for one.
+				kills.ForEach(a => User.AchievementHandler.UnlockedAchievements.Remove(a.ID));
+				User.StatHandler.UpdateStatByStatKey("MonsterKills", 0);
+				panel.SetAchievements(CrusadersGameDataSet.Instance.AchievementDefines.Values);
+				Assert.True(listed.ContainsKey(kills[0].ID));
+				Assert.False(listed.ContainsKey(kills[1].ID));
+				User.StatHandler.UpdateStatByStatKey("MonsterKills", kills[0].RequiredAchievementValue);
+				Assert.True(User.AchievementHandler.IsAchievementUnlocked(kills[0].ID));
+				Assert.True(listed.ContainsKey(kills[1].ID));
+			}
+			finally
+			{
+				User.StatHandler.UpdateStatByStatKey("MonsterKills", was);
+			}
+			NoErrors(errors);
+		}
+
+		[Fact]
 		public void CampaignIsLockedUntilTheObjectiveItRequiresIsComplete()
 		{
 			CampaignDef frost = CrusadersGameDataSet.Instance.CampaignDefines.First(c => c.Requirements.Count > 0);

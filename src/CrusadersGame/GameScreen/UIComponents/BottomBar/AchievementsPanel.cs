@@ -372,30 +372,30 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             // the "recentlyUnlocked" bucket.
             alreadySortedByRecentlyUnlocked = false;
 
-            // The panel reuses achievementListItem drawables so we only need to add a drawable for unlocked if it is the very first achievement of it's type
+            // The panel reuses achievementListItem drawables, so an unlocked achievement gets a drawable only when it is not listed yet (the next goal of its stat always is)
             if (!paneItemsByAchievement.ContainsKey(def.ID))
             {
                 GetScrollPaneItem(def);
-                // indexByStat throws if the stat name is unknown, so SetAchievements must already
-                // have run to build it.
-                int index = indexByStat[def.AchievementStatName];
-                List<AchievementDef> defList = sortedAchievements[index];
-                int achievementIndex = defList.FindIndex((AchievementDef listDef) => {
-                    return listDef.ID == def.ID;
-                });
+            }
+            // indexByStat throws if the stat name is unknown, so SetAchievements must already
+            // have run to build it.
+            int index = indexByStat[def.AchievementStatName];
+            List<AchievementDef> defList = sortedAchievements[index];
+            int achievementIndex = defList.FindIndex((AchievementDef listDef) => {
+                return listDef.ID == def.ID;
+            });
 
-                // This adds the first one that isn't already here, meaning that is the next higher one
-                if (achievementIndex + 1 < defList.Count && !paneItemsByAchievement.ContainsKey(defList[achievementIndex + 1].ID))
-                {
-                    GetScrollPaneItem(defList[achievementIndex + 1]);
-                }
+            // This adds the first one that isn't already here, meaning that is the next higher one
+            if (achievementIndex + 1 < defList.Count && !paneItemsByAchievement.ContainsKey(defList[achievementIndex + 1].ID))
+            {
+                GetScrollPaneItem(defList[achievementIndex + 1]);
+            }
 
-                RebuildList();
+            RebuildList();
 
-                if (!gameController.TutorialActive)
-                {
-                    SoundPlayer.Instance.PlaySound(Sound.Achivement, 0.5f, true);
-                }
+            if (!gameController.TutorialActive)
+            {
+                SoundPlayer.Instance.PlaySound(Sound.Achivement, 0.5f, true);
             }
         }
 
