@@ -42,8 +42,9 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// The whole definitions with their checksum; when the client's cached checksum (sent as
-		/// "&definitions_checksum=N" in the checksum field) matches, only passed_checksum.
+		/// The whole definitions in the language_id asked, with their checksum; when the client's
+		/// cached checksum (sent as "&definitions_checksum=N" in the checksum field) matches, only
+		/// passed_checksum.
 		/// </summary>
 		private Dictionary<string, object> GetDefinitions(Call call)
 		{
@@ -55,16 +56,18 @@ namespace GameServer
 				given = checksumField.Substring(at + "definitions_checksum=".Length).Split('&')[0];
 			}
 
-			if (given != null && V.Long(given, -1) == defs.Checksum)
+			long checksum;
+			Dictionary<string, object> all = defs.InLanguage(call.Long("language_id", 1), out checksum);
+			if (given != null && V.Long(given, -1) == checksum)
 			{
 				Dictionary<string, object> passed = Ok();
 				passed["passed_checksum"] = true;
 				return passed;
 			}
 
-			Dictionary<string, object> reply = new Dictionary<string, object>(defs.All);
+			Dictionary<string, object> reply = new Dictionary<string, object>(all);
 			reply["success"] = true;
-			reply["checksum"] = defs.Checksum;
+			reply["checksum"] = checksum;
 			return reply;
 		}
 

@@ -1,6 +1,7 @@
 // Stands in for the game server's definitions store: data/definitions.json holds every
-// *_defines set the client reads (getDefinitions hands them out whole); the server's own rules
-// (chest loot, costs, rewards) look records up here by set and id.
+// *_defines set the client reads (getDefinitions hands them out whole, with the texts of the
+// language asked where data/translations.json has them); the server's own rules (chest loot,
+// costs, rewards) look records up here by set and id.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,6 +13,7 @@ namespace GameServer
 	{
 		public readonly Dictionary<string, object> All;
 		public readonly long Checksum;
+		private readonly Dictionary<string, object> translations;
 
 		public Definitions(string path)
 		{
@@ -19,14 +21,55 @@ namespace GameServer
 			All = Json.Parse(text) as Dictionary<string, object> ?? new Dictionary<string, object>();
 			All.Remove("success");
 			All.Remove("checksum");
-			// FNV-1a over the file: the same file gives the same checksum, any change another.
+			Checksum = Hash(text);
+			string translationsPath = Path.Combine(Path.GetDirectoryName(path), "translations.json");
+			translations = File.Exists(translationsPath) ? V.Dict(Json.Parse(File.ReadAllText(translationsPath))) : null;
+			translations = translations ?? new Dictionary<string, object>();
+		}
+
+		/// <summary>
+		/// FNV-1a over the text: the same text gives the same checksum, any change another.
+		/// </summary>
+		private static long Hash(string text)
+		{
 			ulong hash = 14695981039346656037UL;
 			foreach (byte b in System.Text.Encoding.UTF8.GetBytes(text))
 			{
 				hash ^= b;
 				hash *= 1099511628211UL;
 			}
-			Checksum = (long)(hash & 0x7FFFFFFF);
+			return (long)(hash & 0x7FFFFFFF);
+		}
+
+		/// <summary>
+		/// The definitions in a language: text defines whose key the language's translations hold
+		/// carry its contents, the others stay as they are. A language with translations has its
+		/// own checksum, so a copy cached in another language is not taken for it.
+		/// </summary>
+		public Dictionary<string, object> InLanguage(long languageId, out long checksum)
+		{
+			List<object> texts = V.List(V.Get(translations, "" + languageId));
+			checksum = Checksum;
+			if (texts == null)
+			{
+				return All;
+			}
+			checksum = Hash(Checksum + "/" + languageId + "/" + Json.Write(texts));
+			Dictionary<string, string> byKey = V.Dicts(texts).ToDictionary(t => V.Str(V.Get(t, "key")), t => V.Str(V.Get(t, "contents")));
+			List<object> translated = new List<object>();
+			foreach (Dictionary<string, object> text in Set("text_defines"))
+			{
+				Dictionary<string, object> copy = new Dictionary<string, object>(text);
+				string key = V.Str(V.Get(text, "key"));
+				if (byKey.ContainsKey(key))
+				{
+					copy["contents"] = byKey[key];
+				}
+				translated.Add(copy);
+			}
+			Dictionary<string, object> all = new Dictionary<string, object>(All);
+			all["text_defines"] = translated;
+			return all;
 		}
 
 		public IEnumerable<Dictionary<string, object>> Set(string name)

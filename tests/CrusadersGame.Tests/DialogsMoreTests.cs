@@ -68,6 +68,38 @@ namespace CrusadersGame.Tests
 			};
 		}
 
+		/// <summary>
+		/// Picks a language by its button in the language dialog and waits for the game to reload.
+		/// </summary>
+		private void ChooseLanguage(string name)
+		{
+			GameDialogs.Instance.ShowSelectLanguageDialog();
+			game.Player.RunFrames(20);
+			Dialog dialog = DialogManager.Instance.GetActiveDialog(typeof(SelectLanguageDialog).FullName, DialogManager.UseLayer.Dialogs);
+			CrusadersGameController old = C;
+			FindAll<DrawableButton>(dialog).Single(b => Texts(b).Contains(name)).OnClick();
+			Assert.True(game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900));
+		}
+
+		[Fact]
+		public void AChosenLanguageReloadsTheGameWithItsTexts()
+		{
+			int errors = HostLoop.ExceptionCount;
+			try
+			{
+				ChooseLanguage("Deutsch");
+				Assert.Equal(2, Engine.Core.GameSettings.LanguageID);
+				Assert.Contains(Texts(C.GameScreen.UIController.TopBar), t => t.StartsWith("Klickschaden"));
+			}
+			finally
+			{
+				if (Engine.Core.GameSettings.LanguageID != 1)
+					ChooseLanguage("English");
+			}
+			Assert.DoesNotContain(Texts(C.GameScreen.UIController.TopBar), t => t.StartsWith("Klickschaden"));
+			Assert.Equal(errors, HostLoop.ExceptionCount);
+		}
+
 		[Fact]
 		public void FormationDescriptionsAndTheEventFAQShowWhatTheyAreHanded()
 		{

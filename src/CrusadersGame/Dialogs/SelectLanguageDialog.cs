@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using Engine.Core;
 using Engine.Dialogs;
 using Engine.Display;
+using CrusadersGame.Defs;
 using CrusadersGame.User;
 
 namespace CrusadersGame.Dialogs
 {
 	/// <summary>
-	/// One button per language. Picking another language than the current one sets
+	/// One button per language of the definitions. Picking another language than the current one sets
 	/// GameSettings.LanguageID and reloads the game, so the definitions and texts come again in
 	/// that language.
 	/// </summary>
@@ -29,20 +30,20 @@ namespace CrusadersGame.Dialogs
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("Language", "Grobold36", "center");
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("language_dialog_title"), "Grobold36", "center");
 			titleText.Y = 20;
 			addChild(titleText);
 
 			float y = 80;
-			foreach (Language language in Enum.GetValues(typeof(Language)))
+			foreach (LanguageDef language in CrusadersGameDataSet.Instance.LanguageDefines)
 			{
 				DrawableButton button = new DrawableButton("UIPhone_GenericBlueButton", string.Empty);
 				button.MatchTextSize = false;
 				button.SetWidth(220);
-				button.SetButtonText(language.ToString(), "Grobold20", "left", 1f);
+				button.SetButtonText(language.Name, "Grobold20", "left", 1f);
 				button.X = (DialogWidth - button.Width) / 2;
 				button.Y = y;
-				Language chosen = language;
+				LanguageDef chosen = language;
 				button.OnClick = () => LanguageClicked(chosen);
 				addChild(button);
 				languageButtons.Add(button);
@@ -66,15 +67,15 @@ namespace CrusadersGame.Dialogs
 			ShowDialog();
 		}
 
-		private void LanguageClicked(Language language)
+		private void LanguageClicked(LanguageDef language)
 		{
 			Hide();
-			if (GameSettings.LanguageID == (int)language)
+			if (GameSettings.LanguageID == language.ID)
 			{
 				return;
 			}
 
-			GameSettings.LanguageID = (int)language;
+			GameSettings.LanguageID = language.ID;
 			UserData.Instance.GameRef.ClearAndReload();
 		}
 
