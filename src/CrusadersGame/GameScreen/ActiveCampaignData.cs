@@ -522,7 +522,7 @@ namespace CrusadersGame.GameScreen
         
         private double CalculateGoldMultiplier()
         {
-            // A Sum adjustment replaces the whole gold multiplier with 1 plus the value and
+            // A Set adjustment replaces the whole gold multiplier with 1 plus the value and
             // ignores gold effects; Multiplier and Divisor scale the effect result instead.
             if (currentRules.GoldBonusAdjustmentChange != null && currentRules.GoldBonusAdjustmentChange.Type == GameChanges.GameRules.GoldBonusAdjustment.AdjustmentType.Set)
             {

@@ -358,7 +358,7 @@ namespace Engine.Utilities
 		/// are divided by the largest fitting power of 1000 and given its suffix, e.g. 1234567
 		/// gives "1.23M".
 		/// </summary>
-		public static string FormatBigNumber (double number, bool round = false)
+		public static string FormatBigNumber (this double number, bool round = false)
 		{
 			if (Double.IsInfinity(number))
 	            return "INF";

@@ -180,7 +180,7 @@ namespace CrusadersGame.GameScreen.Goobers {
 			Goober.GooberData data = new Goober.GooberData(
 				(!specialGoober) ? 1274 : 5080,
 				(!specialGoober) ? 4249 : 5080,
-				Utils.FormatBigNumber( goldAmount, false ),
+				goldAmount.FormatBigNumber( false ),
 				(int)endPos.x,
 				(int)endPos.y,
 				24,
@@ -199,7 +199,7 @@ namespace CrusadersGame.GameScreen.Goobers {
 		}
 
 		public static string GetGoldGooberText( double goldAmount ) {
-			return "+" + Utils.FormatBigNumber( goldAmount, true ) + " " + CrusadersGameDataSet.Instance.GetTextDefineByKey( "goober_gold_name" );
+			return "+" + goldAmount.FormatBigNumber( true ) + " " + CrusadersGameDataSet.Instance.GetTextDefineByKey( "goober_gold_name" );
 		}
 
 		public void AddBuffGoober( BuffDef buff, int x, int y, int xRange, int maxFlipHeight, float delay = 0 ) {
@@ -231,7 +231,7 @@ namespace CrusadersGame.GameScreen.Goobers {
 			Goober.GooberData data = new Goober.GooberData(
 				1274, 
 				4249,
-				Utils.FormatBigNumber( goldAmount, false ),
+				goldAmount.FormatBigNumber( false ),
 				(int)endPos.x,
 				(int)endPos.y,
 				24,
@@ -255,7 +255,7 @@ namespace CrusadersGame.GameScreen.Goobers {
 			Goober.GooberData data = new Goober.GooberData(
 				1582, 
 				1582, 
-				Utils.FormatBigNumber( rubyAmount, false ),
+				rubyAmount.FormatBigNumber( false ),
 				(int)endPos.x,
 				(int)endPos.y,
 				24,
@@ -263,7 +263,7 @@ namespace CrusadersGame.GameScreen.Goobers {
 				() => { return gameController.GameScreen.UIController.TopBar.GoldIconPosition; } );
 			data.InitDrop( dropRangeX );
 			data.GooberType = "ruby";
-			data.Text = "+" + Utils.FormatBigNumber( rubyAmount, true ) + " " + CrusadersGameDataSet.Instance.GetTextDefineByKey( "goober_ruby_name" );
+			data.Text = "+" + rubyAmount.FormatBigNumber( true ) + " " + CrusadersGameDataSet.Instance.GetTextDefineByKey( "goober_ruby_name" );
 
 			data.Payload.InitRuby( rubyAmount );
 			goober.Init( data, x, y, gooberLayer, gooberFlyLayer, GooberComplete, delay );
@@ -276,7 +276,7 @@ namespace CrusadersGame.GameScreen.Goobers {
 			Goober.GooberData data = new Goober.GooberData(
 				UserResetHandler.BonusBossIdolsGraphicId, 
 				UserResetHandler.BonusBossIdolsGraphicId,
-				Utils.FormatBigNumber( idolAmount, false ),
+				idolAmount.FormatBigNumber( false ),
 				(int)endPos.x,
 				(int)endPos.y,
 				24,
@@ -284,7 +284,7 @@ namespace CrusadersGame.GameScreen.Goobers {
 				() => { return gameController.GameScreen.UIController.TopBar.ActiveBuffBar.GetBuffTargetPosition( "bonus_boss_idols" ); } );
 			data.InitDrop( dropRangeX );
 			data.GooberType = "bonus_boss_idol";
-			data.Text = "+" + Utils.FormatBigNumber( idolAmount, true ) + " " + CrusadersGameDataSet.Instance.GetTextDefineByKey( "idols_word" );
+			data.Text = "+" + idolAmount.FormatBigNumber( true ) + " " + CrusadersGameDataSet.Instance.GetTextDefineByKey( "idols_word" );
 			
 			data.Payload.InitBonusBossIdols( idolAmount );
 			goober.Init( data, x, y, gooberLayer, gooberFlyLayer, GooberComplete, delay );
