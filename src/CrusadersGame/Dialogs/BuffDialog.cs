@@ -34,7 +34,7 @@ namespace CrusadersGame.Dialogs
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("Buffs", "Grobold36", "center", 1f);
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_dialog_title"), "Grobold36", "center", 1f);
 			titleText.Y = 15;
 			addChild(titleText);
 

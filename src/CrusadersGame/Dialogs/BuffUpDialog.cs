@@ -65,7 +65,7 @@ namespace CrusadersGame.Dialogs
 		{
 			if (!IncentivizedAdsManager.Instance.AdAvailable)
 			{
-				GameDialogs.Instance.ShowPrettyMessageBox(CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_ad_unavailable"), "Aww", "Shucks");
+				GameDialogs.Instance.ShowPrettyMessageBox(CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_ad_unavailable"), CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_ad_unavailable_ok_button"), CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_ad_unavailable_close_button"));
 				Hide();
 				return;
 			}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.GameScreen;
 using Engine.Display;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs
 {
@@ -34,7 +35,7 @@ namespace CrusadersGame.Dialogs
 		{
 			int count = hero.HeroEffectBubbles.Count();
 			hasFormationBuffs = count > 0;
-			button.SetButtonText("Formation Buffs: " + count, "Grobold14", "left", 1f);
+			button.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("hero_info_formation_buffs_button").Replace("$(amount)", string.Empty + count), "Grobold14", "left", 1f);
 			Visible = hasFormationBuffs;
 		}
 

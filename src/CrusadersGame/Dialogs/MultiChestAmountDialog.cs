@@ -57,7 +57,7 @@ namespace CrusadersGame.Dialogs
 			this.parentStack = parentStack;
 			waiting = false;
 
-			titleText.SetText("Open how many " + chestType.Name + "?", "Grobold22", "center", 1f);
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("multi_chest_amount_dialog_title").Replace("$(name)", chestType.Name), "Grobold22", "center", 1f);
 
 			foreach (DrawableButton button in amountButtons)
 			{
@@ -81,7 +81,7 @@ namespace CrusadersGame.Dialogs
 				DrawableButton button = new DrawableButton("UIPhone_GenericGreenButton", string.Empty);
 				button.MatchTextSize = false;
 				button.SetWidth(80);
-				button.SetButtonText(amount == parentStack.Count ? "All (" + amount + ")" : "x" + amount, "Grobold18", "left", 1f);
+				button.SetButtonText(amount == parentStack.Count ? CrusadersGameDataSet.Instance.GetTextDefineByKey("multi_chest_amount_dialog_all_button").Replace("$(amount)", string.Empty + amount) : "x" + amount, "Grobold18", "left", 1f);
 				int chosen = amount;
 				button.OnClick = () => AmountChosen(chosen);
 				button.X = x;

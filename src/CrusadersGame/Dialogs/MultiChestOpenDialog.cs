@@ -47,7 +47,7 @@ namespace CrusadersGame.Dialogs
 
 			okButton.MatchTextSize = false;
 			okButton.SetWidth(140);
-			okButton.SetButtonText("OK", "Grobold20", "left", 1f);
+			okButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("ok_button"), "Grobold20", "left", 1f);
 			okButton.X = (DialogWidth - okButton.Width) / 2;
 			okButton.Y = DialogHeight - okButton.Height - 25;
 			okButton.OnClick = ClickedOK;
@@ -59,11 +59,11 @@ namespace CrusadersGame.Dialogs
 			this.loot = loot.ToList();
 			this.callbackFunction = callbackFunction;
 
-			titleText.SetText("Opened " + amount + " " + chestType.Name, "Grobold26", "center", 1f);
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("multi_chest_open_dialog_title").Replace("$(amount)", string.Empty + amount).Replace("$(name)", chestType.Name), "Grobold26", "center", 1f);
 
 			// Same cards are counted together, in the order first found.
 			List<string> lines = this.loot
-				.GroupBy(item => item.IsChest ? "Chests" : item.CardName)
+				.GroupBy(item => item.IsChest ? CrusadersGameDataSet.Instance.GetTextDefineByKey("chests_word") : item.CardName)
 				.Select(group => group.Key + (group.Count() > 1 ? " x" + group.Count() : string.Empty))
 				.ToList();
 			lootText.SetText(string.Join("\n", lines), "Grobold16", "left", 1f);

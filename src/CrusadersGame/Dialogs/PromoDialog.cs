@@ -2,6 +2,7 @@ using Engine.Dialogs;
 using Engine.Display;
 using CrusadersGame.GameScreen;
 using CrusadersGame.SpecialEvent;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs
 {
@@ -52,7 +53,7 @@ namespace CrusadersGame.Dialogs
 
 			shopButton.MatchTextSize = false;
 			shopButton.SetWidth(160);
-			shopButton.SetButtonText("Shop", "Grobold20", "left", 1f);
+			shopButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("shop_button"), "Grobold20", "left", 1f);
 			shopButton.X = (DialogWidth - shopButton.Width) / 2;
 			shopButton.Y = DialogHeight - shopButton.Height - 25;
 			shopButton.OnClick = ClickedShop;

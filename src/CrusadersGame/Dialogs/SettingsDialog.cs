@@ -38,7 +38,7 @@ namespace CrusadersGame.Dialogs
 			addChild(background);
 
 			titleText.SetTint(255, 232, 66);
-			titleText.SetText("Settings", "Grobold36", "left", 1f);
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_title"), "Grobold36", "left", 1f);
 			titleText.Y = 15;
 			addChild(titleText);
 
@@ -49,15 +49,15 @@ namespace CrusadersGame.Dialogs
 			soundOption.OnClick = () => UserOptions.Sound = soundOption.Selected;
 			musicOption = AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("button_text_music"), "QuickButton_Dropdown_Music", true, string.Empty);
 			musicOption.OnClick = () => UserOptions.Music = musicOption.Selected;
-			autoPauseOption = AddOption("Auto Pause", "QuickButton_Dropdown_Auto", true, string.Empty);
+			autoPauseOption = AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_auto_pause"), "QuickButton_Dropdown_Auto", true, string.Empty);
 			autoPauseOption.OnClick = () => UserOptions.AutoPause = autoPauseOption.Selected;
-			autoProgressOption = AddOption("Auto Progress", "QuickButton_Dropdown_AutoProgress", true, string.Empty);
+			autoProgressOption = AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_auto_progress"), "QuickButton_Dropdown_AutoProgress", true, string.Empty);
 			autoProgressOption.OnClick = AutoProgressClicked;
 
-			AddOption("Language", "QuickButton_Dropdown_Credits", false, "Language").OnClick = () => GameDialogs.Instance.ShowSelectLanguageDialog();
-			AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("button_text_credits"), "QuickButton_Dropdown_Credits", false, "Credits").OnClick = () => GameDialogs.Instance.ShowCreditsDialog();
-			AddOption("Link Account", "QuickButton_Link", false, "Link").OnClick = () => GameDialogs.Instance.ShowLinkedAccountDialog(gameController);
-			AddOption("Newsletter", "QuickButton_Dropdown_Newsletter", false, "Sign Up").OnClick = NewsletterClicked;
+			AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("language_dialog_title"), "QuickButton_Dropdown_Credits", false, CrusadersGameDataSet.Instance.GetTextDefineByKey("language_dialog_title")).OnClick = () => GameDialogs.Instance.ShowSelectLanguageDialog();
+			AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("button_text_credits"), "QuickButton_Dropdown_Credits", false, CrusadersGameDataSet.Instance.GetTextDefineByKey("button_text_credits")).OnClick = () => GameDialogs.Instance.ShowCreditsDialog();
+			AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_link_account"), "QuickButton_Link", false, CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_link_button")).OnClick = () => GameDialogs.Instance.ShowLinkedAccountDialog(gameController);
+			AddOption(CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_newsletter"), "QuickButton_Dropdown_Newsletter", false, CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_sign_up_button")).OnClick = NewsletterClicked;
 
 			DialogWidth = Columns * (OptionWidth + 20) + 40;
 			DialogHeight = 80 + ((options.Count + Columns - 1) / Columns) * (OptionHeight + 10) + 20;
@@ -116,7 +116,7 @@ namespace CrusadersGame.Dialogs
 
 		private void NewsletterClicked()
 		{
-			GameDialogs.Instance.ShowSingleLineInputBox("Enter your e-mail address for our newsletter", EmailEntered);
+			GameDialogs.Instance.ShowSingleLineInputBox(CrusadersGameDataSet.Instance.GetTextDefineByKey("settings_dialog_newsletter_prompt"), EmailEntered);
 		}
 
 		private void EmailEntered(string email)

@@ -2,6 +2,7 @@ using System;
 using Engine.Dialogs;
 using Engine.Display;
 using UnityEngine;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs
 {
@@ -51,10 +52,10 @@ namespace CrusadersGame.Dialogs
 
 			okButton.MatchTextSize = false;
 			okButton.SetWidth(120);
-			okButton.SetButtonText("OK", "Grobold20", "left", 1f);
+			okButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("ok_button"), "Grobold20", "left", 1f);
 			cancelButton.MatchTextSize = false;
 			cancelButton.SetWidth(120);
-			cancelButton.SetButtonText("Cancel", "Grobold20", "left", 1f);
+			cancelButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("cancel_button"), "Grobold20", "left", 1f);
 
 			int gap = (int)(DialogWidth - okButton.Width - cancelButton.Width) / 3;
 			okButton.X = gap;

@@ -1,6 +1,7 @@
 using Engine.Dialogs;
 using Engine.Display;
 using Engine.Utilities;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs
 {
@@ -28,7 +29,7 @@ namespace CrusadersGame.Dialogs
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("Welcome Back!", "Grobold36", "center");
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("welcome_back_dialog_title"), "Grobold36", "center");
 			titleText.Y = 20;
 			addChild(titleText);
 
@@ -44,7 +45,7 @@ namespace CrusadersGame.Dialogs
 
 			okButton.MatchTextSize = false;
 			okButton.SetWidth(140);
-			okButton.SetButtonText("OK", "Grobold20", "left", 1f);
+			okButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("ok_button"), "Grobold20", "left", 1f);
 			okButton.X = (DialogWidth - okButton.Width) / 2;
 			okButton.Y = DialogHeight - okButton.Height - 25;
 			okButton.OnClick = ClickedOK;
@@ -55,8 +56,8 @@ namespace CrusadersGame.Dialogs
 
 		public void Show(int secondsAway, double goldAmount)
 		{
-			awayText.SetText("You were away for " + Utils.FormatTime(secondsAway), "Grobold20", "center");
-			goldText.SetText("Your Crusaders earned " + Utils.FormatBigNumber(goldAmount) + " gold", "Grobold20", "center");
+			awayText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("welcome_back_dialog_away").Replace("$(time)", Utils.FormatTime(secondsAway)), "Grobold20", "center");
+			goldText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("welcome_back_dialog_gold").Replace("$(amount)", Utils.FormatBigNumber(goldAmount)), "Grobold20", "center");
 			ShowDialog();
 		}
 

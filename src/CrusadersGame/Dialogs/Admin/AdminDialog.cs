@@ -32,13 +32,13 @@ namespace CrusadersGame.Dialogs.Admin
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("Admin", "Grobold36", "center");
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("admin_dialog_title"), "Grobold36", "center");
 			titleText.Y = 20;
 			addChild(titleText);
 
 			addChestsButton.MatchTextSize = false;
 			addChestsButton.SetWidth(240);
-			addChestsButton.SetButtonText("Add Chests", "Grobold20", "left", 1f);
+			addChestsButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("admin_dialog_add_chests_button"), "Grobold20", "left", 1f);
 			addChestsButton.X = (DialogWidth - addChestsButton.Width) / 2;
 			addChestsButton.Y = 90;
 			addChestsButton.OnClick = ClickedAddChests;
@@ -46,7 +46,7 @@ namespace CrusadersGame.Dialogs.Admin
 
 			addIdolsButton.MatchTextSize = false;
 			addIdolsButton.SetWidth(240);
-			addIdolsButton.SetButtonText("Add Idols", "Grobold20", "left", 1f);
+			addIdolsButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("admin_dialog_add_idols_button"), "Grobold20", "left", 1f);
 			addIdolsButton.X = addChestsButton.X;
 			addIdolsButton.Y = addChestsButton.Y + addChestsButton.Height + 20;
 			addIdolsButton.OnClick = ClickedAddIdols;

@@ -105,7 +105,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
             timeText.Visible = handler != null;
             if (handler != null)
             {
-                timeText.SetText("Ends in " + Utils.FormatTime(handler.TimeLeft > 0 ? handler.TimeLeft : 0), "Grobold16", "left", 1f);
+                timeText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("ends_in_text").Replace("$(time)", Utils.FormatTime(handler.TimeLeft > 0 ? handler.TimeLeft : 0)), "Grobold16", "left", 1f);
             }
         }
 

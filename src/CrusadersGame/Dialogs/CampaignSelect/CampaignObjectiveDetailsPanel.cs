@@ -47,11 +47,11 @@ namespace CrusadersGame.Dialogs.CampaignSelect
             warningText.Tint = Color.red;
             warningText.TextAreaWidth = PanelWidth - 20;
             warningText.X = 10;
-            warningText.SetText("Starting this objective abandons the one you are playing.", "Grobold14", "center", 1f);
+            warningText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("campaign_objective_details_abandon_warning"), "Grobold14", "center", 1f);
 
             startButton.MatchTextSize = false;
             startButton.SetWidth(160);
-            startButton.SetButtonText("Start", "Grobold20", "left", 1f);
+            startButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("campaign_objective_details_start_button"), "Grobold20", "left", 1f);
             startButton.OnClick = StartClicked;
         }
 

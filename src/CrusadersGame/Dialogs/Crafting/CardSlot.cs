@@ -31,7 +31,7 @@ namespace CrusadersGame.Dialogs.Crafting
 			addChild(slotBackground);
 
 			emptyText.TextAreaWidth = CardWidth;
-			emptyText.SetText("Empty", "Grobold20", "center", 1f);
+			emptyText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("card_slot_empty_text"), "Grobold20", "center", 1f);
 		}
 
 		public ChestCard Card

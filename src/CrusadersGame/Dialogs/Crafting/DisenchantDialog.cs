@@ -34,7 +34,7 @@ namespace CrusadersGame.Dialogs.Crafting
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("Disenchant", "Grobold36", "center");
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("disenchant_dialog_title"), "Grobold36", "center");
 			titleText.Y = 20;
 			addChild(titleText);
 
@@ -46,10 +46,10 @@ namespace CrusadersGame.Dialogs.Crafting
 
 			okButton.MatchTextSize = false;
 			okButton.SetWidth(150);
-			okButton.SetButtonText("Disenchant", "Grobold20", "left", 1f);
+			okButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("disenchant_dialog_button"), "Grobold20", "left", 1f);
 			cancelButton.MatchTextSize = false;
 			cancelButton.SetWidth(150);
-			cancelButton.SetButtonText("Cancel", "Grobold20", "left", 1f);
+			cancelButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("cancel_button"), "Grobold20", "left", 1f);
 
 			int gap = (int)(DialogWidth - okButton.Width - cancelButton.Width) / 3;
 			okButton.X = gap;
@@ -68,7 +68,7 @@ namespace CrusadersGame.Dialogs.Crafting
 			this.callbackFunction = callbackFunction;
 
 			int materials = acd.UserData.CraftingHandler.GetDisenchantCommonMaterialsReturned(lootDef);
-			descText.SetText("Disenchant " + lootDef.Name + " back to its epic form?\nYou get back " + materials + " crafting materials.", "Grobold20", "center");
+			descText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("disenchant_dialog_desc").Replace("$(name)", lootDef.Name).Replace("$(amount)", string.Empty + materials), "Grobold20", "center");
 
 			ShowDialog();
 		}

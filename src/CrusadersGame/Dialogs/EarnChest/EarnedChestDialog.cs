@@ -33,7 +33,7 @@ namespace CrusadersGame.Dialogs.EarnChest
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("You earned a chest!", "Grobold26", "center");
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("earned_chest_dialog_title"), "Grobold26", "center");
 			titleText.Y = 25;
 			addChild(titleText);
 
@@ -44,7 +44,7 @@ namespace CrusadersGame.Dialogs.EarnChest
 
 			okButton.MatchTextSize = false;
 			okButton.SetWidth(140);
-			okButton.SetButtonText("OK", "Grobold20", "left", 1f);
+			okButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("ok_button"), "Grobold20", "left", 1f);
 			okButton.X = (DialogWidth - okButton.Width) / 2;
 			okButton.Y = DialogHeight - okButton.Height - 25;
 			okButton.OnClick = ClickedOK;

@@ -2,6 +2,7 @@ using Engine.Dialogs;
 using Engine.Display;
 using Engine.Utilities;
 using CrusadersGame.SpecialEvent;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.Event
 {
@@ -40,7 +41,7 @@ namespace CrusadersGame.Dialogs.Event
 
 			okButton.MatchTextSize = false;
 			okButton.SetWidth(140);
-			okButton.SetButtonText("OK", "Grobold20", "left", 1f);
+			okButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("ok_button"), "Grobold20", "left", 1f);
 			okButton.X = (DialogWidth - okButton.Width) / 2;
 			okButton.Y = DialogHeight - okButton.Height - 25;
 			okButton.OnClick = ClickedOK;
@@ -56,7 +57,7 @@ namespace CrusadersGame.Dialogs.Event
 			string body = specialEvent.Description;
 			if (specialEvent.EventToken != null)
 			{
-				body += "\n\n" + specialEvent.EventToken.NamePlural + " are found about every " + Utils.FormatTime(specialEvent.EventToken.WinEvery) + " while you play.";
+				body += "\n\n" + CrusadersGameDataSet.Instance.GetTextDefineByKey("event_faq_token_frequency").Replace("$(tokens)", specialEvent.EventToken.NamePlural).Replace("$(time)", Utils.FormatTime(specialEvent.EventToken.WinEvery));
 			}
 			bodyText.SetText(body, "Grobold20", "center");
 		}

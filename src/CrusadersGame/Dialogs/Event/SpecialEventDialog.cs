@@ -4,6 +4,7 @@ using Engine.Utilities;
 using CrusadersGame.GameScreen;
 using CrusadersGame.SpecialEvent;
 using CrusadersGame.User;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.Event
 {
@@ -60,10 +61,10 @@ namespace CrusadersGame.Dialogs.Event
 
 			shopButton.MatchTextSize = false;
 			shopButton.SetWidth(150);
-			shopButton.SetButtonText("Shop", "Grobold20", "left", 1f);
+			shopButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("shop_button"), "Grobold20", "left", 1f);
 			faqButton.MatchTextSize = false;
 			faqButton.SetWidth(150);
-			faqButton.SetButtonText("FAQ", "Grobold20", "left", 1f);
+			faqButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("event_dialog_faq_button"), "Grobold20", "left", 1f);
 
 			int gap = (int)(DialogWidth - shopButton.Width - faqButton.Width) / 3;
 			shopButton.X = gap;
@@ -118,7 +119,7 @@ namespace CrusadersGame.Dialogs.Event
 				return;
 			}
 			shownTimeLeft = timeLeft;
-			timeText.SetText("Time left: " + Utils.FormatTime(timeLeft > 0 ? timeLeft : 0), "Grobold20", "center");
+			timeText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("event_dialog_time_left").Replace("$(time)", Utils.FormatTime(timeLeft > 0 ? timeLeft : 0)), "Grobold20", "center");
 		}
 
 		private void ClickedShop()

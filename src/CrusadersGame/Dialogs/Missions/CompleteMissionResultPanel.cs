@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using CrusadersGame.GameScreen;
 using Engine.Display;
 using UnityEngine;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.Missions
 {
@@ -54,7 +55,7 @@ namespace CrusadersGame.Dialogs.Missions
                 Drawable nameText = new Drawable();
                 nameText.TextAreaWidth = PortraitSize + Spacing;
                 nameText.Tint = injured ? Color.red : Color.white;
-                nameText.SetText(injured ? hero.Def.Name + "\nInjured" : hero.Def.Name, "Grobold14", "center", 1f);
+                nameText.SetText(injured ? hero.Def.Name + "\n" + CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_result_injured") : hero.Def.Name, "Grobold14", "center", 1f);
                 nameText.X = portrait.X - Spacing / 2;
                 nameText.Y = PortraitSize + 2;
                 names.Add(nameText);

@@ -1,6 +1,7 @@
 using System;
 using Engine.Display;
 using UnityEngine;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.Missions
 {
@@ -26,7 +27,7 @@ namespace CrusadersGame.Dialogs.Missions
         public void Init(bool successful, Action ready)
         {
             stampText.Tint = successful ? Color.green : Color.red;
-            stampText.SetText(successful ? "SUCCESS!" : "FAILED", "Grobold36", "center", 1f);
+            stampText.SetText(successful ? CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_result_success") : CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_result_failed"), "Grobold36", "center", 1f);
             if (ready != null)
             {
                 ready();

@@ -43,7 +43,7 @@ namespace CrusadersGame.Dialogs.Missions
             addChild(background);
 
             titleText.SetTint(255, 232, 66);
-            titleText.SetText("Missions", "Grobold36", "left", 1f);
+            titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_dialog_title"), "Grobold36", "left", 1f);
             titleText.X = 20;
             titleText.Y = 15;
             addChild(titleText);
@@ -53,10 +53,10 @@ namespace CrusadersGame.Dialogs.Missions
 
             completeAllButton.MatchTextSize = false;
             completeAllButton.SetWidth(MissionButtonWidth);
-            completeAllButton.SetButtonText("Complete All", "Grobold18", "left", 1f);
+            completeAllButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_dialog_complete_all_button"), "Grobold18", "left", 1f);
             completeAllButton.OnClick = ClickedCompleteAll;
 
-            noMissionsText.SetText("No missions available right now.", "Grobold20", "left", 1f);
+            noMissionsText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_dialog_no_missions"), "Grobold20", "left", 1f);
         }
 
         public ActiveCampaignData ActiveCampaignData
@@ -133,7 +133,7 @@ namespace CrusadersGame.Dialogs.Missions
                 }
                 DrawableButton button = missionButtons[i];
                 MissionDef mission = missions[i];
-                string state = mission.Active ? (mission.ReadyToComplete ? " (done)" : " (away)") : string.Empty;
+                string state = mission.Active ? " " + (mission.ReadyToComplete ? CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_dialog_mission_done") : CrusadersGameDataSet.Instance.GetTextDefineByKey("mission_dialog_mission_away")) : string.Empty;
                 button.SetButtonText(mission.Name + state, "Grobold14", "left", 1f);
                 button.OnClick = () => SelectMission(mission);
                 button.X = 20;

@@ -4,6 +4,7 @@ using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.User;
 using Engine.Dialogs;
 using Engine.Display;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.PackageDeals
 {
@@ -31,7 +32,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("Special Offers", "Grobold36", "center", 1f);
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("package_deal_selector_dialog_title"), "Grobold36", "center", 1f);
 			titleText.Y = 20;
 			addChild(titleText);
 

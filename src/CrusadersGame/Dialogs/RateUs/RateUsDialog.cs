@@ -2,6 +2,7 @@ using Engine.Core;
 using Engine.Dialogs;
 using Engine.Display;
 using UnityEngine;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.RateUs
 {
@@ -32,11 +33,11 @@ namespace CrusadersGame.Dialogs.RateUs
 			titleText.TextAreaWidth = DialogWidth - 40;
 			titleText.X = 20;
 			titleText.Y = 30;
-			titleText.SetText("Enjoying the game? Please rate us!", "Grobold26", "center");
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("rate_us_dialog_title"), "Grobold26", "center");
 			addChild(titleText);
 
 			DrawableButton[] buttons = { rateButton, feedbackButton, laterButton };
-			string[] texts = { "Rate", "Feedback", "Later" };
+			string[] texts = { CrusadersGameDataSet.Instance.GetTextDefineByKey("rate_us_dialog_rate_button"), CrusadersGameDataSet.Instance.GetTextDefineByKey("rate_us_dialog_feedback_button"), CrusadersGameDataSet.Instance.GetTextDefineByKey("rate_us_dialog_later_button") };
 			for (int i = 0; i < buttons.Length; i++)
 			{
 				buttons[i].MatchTextSize = false;

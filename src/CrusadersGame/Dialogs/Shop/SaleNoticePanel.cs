@@ -1,6 +1,7 @@
 using CrusadersGame.User;
 using Engine.Display;
 using Engine.Utilities;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.Shop
 {
@@ -42,7 +43,7 @@ namespace CrusadersGame.Dialogs.Shop
 			{
 				return;
 			}
-			timeText.SetText("Ends in " + Utils.FormatTime(sale.TimeLeft), "Grobold16", "left", 1f);
+			timeText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("ends_in_text").Replace("$(time)", Utils.FormatTime(sale.TimeLeft)), "Grobold16", "left", 1f);
 		}
 
 		public void Layout(float width, float height)

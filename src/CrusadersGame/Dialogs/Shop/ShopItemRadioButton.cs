@@ -3,6 +3,7 @@ using CrusadersGame.User;
 using Engine.Display;
 using Engine.Utilities;
 using UnityEngine;
+using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.Shop
 {
@@ -74,7 +75,7 @@ namespace CrusadersGame.Dialogs.Shop
 			string name = details.Name;
 			if (rareChestCount > 0)
 			{
-				name += " (" + rareChestCount + " chests)";
+				name += " " + CrusadersGameDataSet.Instance.GetTextDefineByKey("shop_item_chests_count").Replace("$(amount)", string.Empty + rareChestCount);
 			}
 			nameText.Tint = hasSale ? Color.green : Color.white;
 			nameText.SetText(name, "Grobold16", "left", 1f);
@@ -82,11 +83,11 @@ namespace CrusadersGame.Dialogs.Shop
 			string cost;
 			if (details.Rubies)
 			{
-				cost = Utils.FormatNumber(details.Cost) + " rubies";
+				cost = CrusadersGameDataSet.Instance.GetTextDefineByKey("shop_item_cost_rubies").Replace("$(amount)", Utils.FormatNumber(details.Cost));
 			}
 			else if (details.Tokens)
 			{
-				cost = Utils.FormatNumber(details.Cost) + " tokens";
+				cost = CrusadersGameDataSet.Instance.GetTextDefineByKey("shop_item_cost_tokens").Replace("$(amount)", Utils.FormatNumber(details.Cost));
 			}
 			else
 			{

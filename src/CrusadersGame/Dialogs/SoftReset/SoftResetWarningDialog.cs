@@ -36,7 +36,7 @@ namespace CrusadersGame.Dialogs.SoftReset
 
 			titleText.SetTint(255, 232, 66);
 			titleText.TextAreaWidth = DialogWidth;
-			titleText.SetText("Reset?", "Grobold36", "center");
+			titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("soft_reset_dialog_title"), "Grobold36", "center");
 			titleText.Y = 20;
 			addChild(titleText);
 
@@ -48,10 +48,10 @@ namespace CrusadersGame.Dialogs.SoftReset
 
 			resetButton.MatchTextSize = false;
 			resetButton.SetWidth(150);
-			resetButton.SetButtonText("Reset", "Grobold20", "left", 1f);
+			resetButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("soft_reset_dialog_reset_button"), "Grobold20", "left", 1f);
 			cancelButton.MatchTextSize = false;
 			cancelButton.SetWidth(150);
-			cancelButton.SetButtonText("Cancel", "Grobold20", "left", 1f);
+			cancelButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("cancel_button"), "Grobold20", "left", 1f);
 
 			int gap = (int)(DialogWidth - resetButton.Width - cancelButton.Width) / 3;
 			resetButton.X = gap;
@@ -70,11 +70,11 @@ namespace CrusadersGame.Dialogs.SoftReset
 			this.callback = callback;
 			answered = false;
 
-			string desc = "Hero levels: " + Utils.FormatBigNumber(resetInfo.HeroLevels) +
-				"\nIdols earned: " + Utils.FormatBigNumber(resetInfo.Idols);
+			string desc = CrusadersGameDataSet.Instance.GetTextDefineByKey("soft_reset_dialog_desc").Replace("$(levels)", Utils.FormatBigNumber(resetInfo.HeroLevels))
+				.Replace("$(idols)", Utils.FormatBigNumber(resetInfo.Idols));
 			if (resetInfo.OriginalIdols > resetInfo.Idols)
 			{
-				desc += "\n(" + Utils.FormatBigNumber(resetInfo.OriginalIdols) + " without the reset penalty)";
+				desc += "\n" + CrusadersGameDataSet.Instance.GetTextDefineByKey("soft_reset_dialog_penalty_note").Replace("$(amount)", Utils.FormatBigNumber(resetInfo.OriginalIdols));
 			}
 			if (resetInfo.ObjectiveBeforeReset != null)
 			{
