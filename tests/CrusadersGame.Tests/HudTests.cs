@@ -168,7 +168,7 @@ namespace CrusadersGame.Tests
 		{
 			int before = Exceptions;
 			var stack = UI.RightNotificationStack;
-			var card = (StackDisplayNotificationBase)Find(stack, d => d is StackDisplayNotificationBase);
+			var card = (StackDisplayNotificationBase)Find(stack, d => d is StackDisplayNotification<UserPromotionHandler.Promotion>);
 			Assert.NotNull(card);
 			Assert.NotNull(Find(card, d => d.GetText() == "Rubies on sale!"));
 			((StackDisplayNotification<UserPromotionHandler.Promotion>)card).OnClick((StackDisplayNotification<UserPromotionHandler.Promotion>)card);
@@ -178,6 +178,15 @@ namespace CrusadersGame.Tests
 			shop.Hide();
 			game.Player.RunFrames(10);
 			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void SaleNotificationShowsTheSalesGraphic()
+		{
+			var card = (StackDisplayNotification<UserSaleHandler.Sale>)Find(UI.RightNotificationStack, d => d is StackDisplayNotification<UserSaleHandler.Sale>);
+			Assert.NotNull(card);
+			Assert.Equal(1801, card.NotificationDef.BackgroundGraphicID);
+			Assert.NotNull(Find(card, d => d.Graphic != null && d.Graphic.Name == "Sale_1801"));
 		}
 
 		[Fact]
@@ -561,6 +570,36 @@ namespace CrusadersGame.Tests
 			Assert.NotNull(buffs.GetActiveBuff(potion.ID));
 			var box = (GameScreen.UIComponents.TopBar.ActiveBuffBox)Find(UI.TopBar.ActiveBuffBar, d => d is GameScreen.UIComponents.TopBar.ActiveBuffBox && ((GameScreen.UIComponents.TopBar.ActiveBuffBox)d).Def != null && ((GameScreen.UIComponents.TopBar.ActiveBuffBox)d).Def.ID == potion.ID);
 			Assert.NotNull(box);
+			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Heros);
+			AssertNoNewException(before);
+		}
+
+		[Fact]
+		public void StatsTabFollowsPlay()
+		{
+			int before = Exceptions;
+			FinishTheTutorial();
+			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Stats);
+			game.Player.RunFrames(2);
+			var stats = Controller.UserData.StatHandler;
+			double clicks = stats.GetStatValue("Clicks");
+			for (int i = 0; i < 30; i++)
+			{
+				var monster = Find(Controller.GameScreen.CharacterLayer, d => d is Monster);
+				if (monster != null)
+				{
+					game.Player.Click(monster.ScreenRect.center.x, monster.ScreenRect.center.y);
+				}
+				game.Player.RunFrames(3);
+			}
+			Assert.True(stats.GetStatValue("Clicks") > clicks);
+			SetGold(HeroOne.LevelCost);
+			double gained = stats.GetStatValue("GoldGained");
+			UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+			// Spent gold is no gold gained.
+			Assert.Equal(gained, stats.GetStatValue("GoldGained"));
+			string[,] rows = { { "stat_total_clicks_name", "Clicks" }, { "stat_monster_kills_name", "MonsterKills" }, { "stat_total_hero_levels_name", "TotalHeroLevels" }, { "stat_gold_gained_name", "GoldGained" } };
+			Assert.True(game.Player.RunUntil(() => Enumerable.Range(0, rows.GetLength(0)).All(r => HasText(UI.BottomBar, rows[r, 0] + " : " + Engine.Utilities.Utils.FormatBigNumber(stats.GetStatValue(rows[r, 1])))), 90));
 			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Heros);
 			AssertNoNewException(before);
 		}

@@ -71,7 +71,7 @@ namespace CrusadersGame.Tests
 				Assert.NotNull(settings);
 				var options = Get<List<SettingsPanelOption>>(settings, "options");
 				System.Action<string> click = text => options.First(o => Get<DrawableButton>(o, "button").Text.GetText() == text).OnClick();
-				click("Credits");
+				click(CrusadersGameDataSet.Instance.GetTextDefineByKey("button_text_credits"));
 				Dialog credits = Active("CrusadersGame.Dialogs.CreditsDialog");
 				game.Player.RunFrames(20);
 				UnityEngine.Rect close = Get<DrawableButton>(credits, "closeButton").ScreenRect;
@@ -87,9 +87,9 @@ namespace CrusadersGame.Tests
 				// The language chosen reloads the game in it, on the same layout.
 				click("Language");
 				CrusadersGameController old = C;
-				FindAll<DrawableButton>(Active("CrusadersGame.Dialogs.SelectLanguageDialog")).First(b => b.Text.GetText() == "German").OnClick();
+				FindAll<DrawableButton>(Active("CrusadersGame.Dialogs.SelectLanguageDialog")).First(b => b.Text.GetText() == "Deutsch").OnClick();
 				Assert.True(game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900));
-				Assert.Equal((int)Engine.Core.Language.German, Engine.Core.GameSettings.LanguageID);
+				Assert.Equal(CrusadersGameDataSet.Instance.LanguageDefines.Single(l => l.Name == "Deutsch").ID, Engine.Core.GameSettings.LanguageID);
 				Assert.Single(FindAll<CondensedDpsDisplay>(UI.TopBar));
 				NoErrors(errors);
 			}
