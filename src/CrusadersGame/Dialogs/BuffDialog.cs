@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents.TopBar;
@@ -20,6 +21,7 @@ namespace CrusadersGame.Dialogs
 		private BuffsQuickMenu buffMenu;
 		private AdBuffDetails adBuffDetails = new AdBuffDetails();
 		private CrusadersGameController gameController;
+		private List<BuffDef> usedBuffs = new List<BuffDef>();
 
 		public BuffDialog(Drawable parentClip) : base(parentClip)
 		{
@@ -64,7 +66,7 @@ namespace CrusadersGame.Dialogs
 		public void Init(CrusadersGameController gameController)
 		{
 			this.gameController = gameController;
-			buffMenu.Init(gameController.UserData, gameController, null, null);
+			buffMenu.Init(gameController.UserData, gameController, null, usedBuffs.Add);
 		}
 
 		/// <summary>
@@ -104,6 +106,20 @@ namespace CrusadersGame.Dialogs
 			{
 				adBuffDetails.Update(timeElapsed);
 			}
+		}
+
+		/// <summary>
+		/// The large buff items only count their uses; the buffs used start as the dialog closes.
+		/// </summary>
+		public override void Hide(bool instant = false)
+		{
+			foreach (BuffDef buff in usedBuffs)
+			{
+				buff.buffUseCount--;
+				gameController.UserData.BuffHandler.UserActivateBuff(gameController, buff.ID);
+			}
+			usedBuffs.Clear();
+			base.Hide(instant);
 		}
 
 		private void ClickedClose()

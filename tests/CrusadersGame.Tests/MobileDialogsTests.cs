@@ -1,0 +1,116 @@
+using System.Linq;
+using CrusadersGame.Defs;
+using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.Tutorial;
+using CrusadersGame.GameScreen;
+using CrusadersGame.GameScreen.Loot;
+using CrusadersGame.GameScreen.UIComponents;
+using CrusadersGame.GameScreen.UIComponents.BottomBar;
+using CrusadersGame.GameScreen.UIComponents.TopBar;
+using CrusadersGame.User;
+using Engine.Dialogs;
+using Engine.Display;
+using UnityEngine.Internal;
+using Xunit;
+using static CrusadersGame.Tests.GameTestHelpers;
+
+namespace CrusadersGame.Tests
+{
+	/// <summary>
+	/// The dialogs and branches that only the mobile layout reaches, each opened the way the
+	/// mobile screen opens it; every test plays on the mobile preset and goes back to the web one.
+	/// </summary>
+	[Collection("game")]
+	public class MobileDialogsTests
+	{
+		private readonly GameFixture game;
+
+		public MobileDialogsTests(GameFixture game)
+		{
+			this.game = game;
+		}
+
+		private CrusadersGameController C { get { return game.Controller; } }
+
+		private UIController UI { get { return C.GameScreen.UIController; } }
+
+		private static Dialog Active(string type)
+		{
+			return DialogManager.Instance.GetActiveDialog(type, DialogManager.UseLayer.Dialogs);
+		}
+
+		private static bool HasText(Drawable d, string text)
+		{
+			return FindAll<Drawable>(d).Any(t => t.GetText() == text);
+		}
+
+		/// <summary>
+		/// Plays the tutorial through as the hero panel and a monster click do, rebuilds the screen
+		/// on the mobile preset, runs the test and rebuilds on the web preset.
+		/// </summary>
+		private void OnMobile(System.Action test)
+		{
+			for (int i = 0; i < 300 && C.TutorialActive; i++)
+			{
+				TutorialDialog tip = FindAll<TutorialDialog>(Drawable.Root).FirstOrDefault();
+				if (tip != null && tip.CloseButton.Parent != null)
+					tip.CloseButton.OnClick();
+				if (C.UserData.HeroHandler.GetHeroByID(1).Level == 0)
+					UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+				foreach (Monster m in C.Area.ActiveMonsters.ToList()) m.MonsterClicked(null);
+				game.Player.RunFrames(10);
+			}
+			DialogManager.Instance.HideAllActiveDialogs();
+			game.UseLayout(true);
+			// Counted from here: the old screen may still tick once under the new preset.
+			int errors = HostLoop.ExceptionCount;
+			try
+			{
+				Assert.False(C.TutorialActive);
+				test();
+				Assert.True(errors == HostLoop.ExceptionCount, "exception: " + HostLoop.LastException);
+			}
+			finally
+			{
+				DialogManager.Instance.HideAllActiveDialogs();
+				game.UseLayout(false);
+			}
+		}
+
+		[Fact]
+		public void TheBuffButtonsLargeDialogStartsTheBuffUsedAsItClosesAndItsBoxShowsTheDetails()
+		{
+			OnMobile(() =>
+			{
+				UserBuffHandler buffs = C.UserData.BuffHandler;
+				buffs.AddBuffInventory(1);
+				BuffDef stock = buffs.GetBuffsByType("global_dps_multiplier_mult").Single(b => b.ID == 1);
+				int potions = stock.InventoryAmount;
+				float time = buffs.ActiveBuffs.Where(b => b.ID == 1).Sum(b => b.RemainingTime);
+
+				UI.TopBar.OnBuffButtonClick();
+				var dialog = (BuffDialog)Active("CrusadersGame.Dialogs.BuffDialog");
+				Get<System.Collections.Generic.List<DrawableButton>>(FindAll<BuffsQuickMenu>(dialog).Single(), "buttons")[0].OnClick();
+				BuffsItemBoxLarge potion = FindAll<BuffsItemBoxLarge>(dialog).First(b => b.Parent != null);
+				Get<DrawableButton>(potion, "useButton").OnClick();
+				Assert.True(HasText(potion, "x" + (potions - 1)));
+				Assert.Equal(potions, stock.InventoryAmount);
+
+				// Closing starts it: the inventory gives it up and its box is in the active bar.
+				Get<DrawableButton>(dialog, "closeButton").OnClick();
+				game.Player.RunFrames(30);
+				Assert.Equal(potions - 1, stock.InventoryAmount);
+				Assert.True(buffs.GetActiveBuff(1).RemainingTime > time + 800);
+				ActiveBuffBox box = FindAll<ActiveBuffBox>(UI.TopBar.ActiveBuffBar).Single(b => b.Def != null && b.Def.ID == 1);
+
+				UnityEngine.Rect r = box.ScreenRect;
+				OrthoCamera cam = game.Player.Camera;
+				HostInput.SetMousePosition(r.center.x * cam.scale, (cam.resolution.y - r.center.y) * cam.scale);
+				game.Player.RunFrames(3);
+				game.Player.Click(r.center.x, r.center.y);
+				game.Player.RunFrames(20);
+				Assert.True(HasText(Active("CrusadersGame.Dialogs.ActiveBuffsDetailsDialog"), buffs.GetActiveBuff(1).Name));
+			});
+		}
+	}
+}
