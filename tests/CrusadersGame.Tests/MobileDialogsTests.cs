@@ -112,5 +112,80 @@ namespace CrusadersGame.Tests
 				Assert.True(HasText(Active("CrusadersGame.Dialogs.ActiveBuffsDetailsDialog"), buffs.GetActiveBuff(1).Name));
 			});
 		}
+
+		[Fact]
+		public void ThePresetPicksTheFullScreenShopLargeMessageBoxAltCampaignSelectAndFullScreenResetWarning()
+		{
+			OnMobile(() =>
+			{
+				game.Player.Server.User["red_rubies"] = 0;
+				UserData.Instance.RedRubies = 0;
+				var card = FindAll<StackDisplayNotification<UserPromotionHandler.Promotion>>(UI.RightNotificationStack).First();
+				card.OnClick(card);
+				game.Player.RunFrames(30);
+				var shop = (ShopDialog)Active("CrusadersGame.Dialogs.ShopDialogFullScreen");
+				FindAll<Dialogs.Shop.ShopItemRadioButton>(shop).First(i => i.Details.Rubies).OnClick();
+				Get<DrawableButton>(shop, "buyButton").OnClick();
+				game.Player.RunFrames(10);
+				Assert.True(HasText(Active("Engine.Dialogs.MessageBoxLarge"), "Not Enough Rubies."));
+				DialogManager.Instance.HideAllActiveDialogs();
+				game.Player.RunFrames(30);
+
+				// The objective box drops its details down; their button lists the campaigns,
+				// whose objective opens in its own window.
+				TopBarObjectiveDisplay objective = UI.TopBar.ObjectiveDisplay;
+				UnityEngine.Rect r = objective.ScreenRect;
+				game.Player.Click(r.center.x, r.center.y);
+				game.Player.RunFrames(30);
+				ObjectiveToolTip tip = FindAll<ObjectiveToolTip>(Drawable.Root).Single(OnStage);
+				Get<DrawableButton>(tip, "seeAllButton").OnClick();
+				game.Player.RunFrames(30);
+				var select = (Dialogs.CampaignSelect.CampaignSelectAltDialog)Active("CrusadersGame.Dialogs.CampaignSelect.CampaignSelectAltDialog");
+				select.ShowObjective(C.UserData.ObjectiveHandler.CurrentObjective);
+				game.Player.RunFrames(30);
+				Assert.True(HasText(Active("CrusadersGame.Dialogs.CampaignSelect.CampaignMobileObjectivesDialog"), C.UserData.ObjectiveHandler.CurrentObjective.Name));
+				DialogManager.Instance.HideAllActiveDialogs();
+				game.Player.RunFrames(30);
+
+				// The reset upgrade's warning; cancelling it keeps the run.
+				CrusadersGameController playing = C;
+				C.UserData.ResetHandler.ShowSoftResetWarningDialog(CrusadersGameDataSet.Instance.GetUpgradeDefByID(96));
+				Dialog warning = Active("CrusadersGame.Dialogs.SoftReset.SoftResetWarningDialogFullScreen");
+				Get<DrawableButton>(warning, "cancelButton").OnClick();
+				game.Player.RunFrames(30);
+				Assert.Null(Active("CrusadersGame.Dialogs.SoftReset.SoftResetWarningDialogFullScreen"));
+				Assert.Same(playing, C);
+			});
+		}
+
+		[Fact]
+		public void TheChestsTabOpensAChestIntoLargeCardsAndTheLootIsKept()
+		{
+			OnMobile(() =>
+			{
+				((System.Collections.Generic.Dictionary<string, object>)game.Player.Server.User["chests"])["1"] = 1;
+				UserData.Instance.ChestHandler.SetChestCount(1, 1);
+				UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Chests);
+				game.Player.RunFrames(10);
+				InventoryChestItemBox row = FindAll<InventoryChestItemBox>(UI.BottomBar).First(OnStage);
+				Get<DrawableButton>(row, "button").OnClick();
+				game.Player.RunFrames(30);
+				var dialog = (OpenChestDialog)Active("CrusadersGame.Dialogs.OpenChestDialog");
+				dialog.ChestClicked(FindAll<Dialogs.OpenChest.DragChest>(dialog).First());
+				Assert.True(game.Player.RunUntil(() => dialog.state == OpenChestDialog.State.CARDS_SHOWN, 300));
+				ChestCard card = FindAll<ChestCard>(dialog).First(OnStage);
+				Assert.Equal(1.4f, Get<Drawable>(card, "cardBack").ScaleX);
+
+				// A click turns the top card, the next puts it away, until every card is kept.
+				for (int i = 0; i < 40 && dialog.state != OpenChestDialog.State.IDLE; i++)
+				{
+					game.Player.Click(640, 100);
+					game.Player.RunFrames(20);
+				}
+				Assert.Equal(OpenChestDialog.State.IDLE, dialog.state);
+				Assert.Equal(0, game.Player.Server.ChestCount(1));
+				Assert.Equal(0, UserData.Instance.ChestHandler.GetChestCount(1));
+			});
+		}
 	}
 }
