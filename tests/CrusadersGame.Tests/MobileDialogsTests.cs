@@ -61,9 +61,8 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(10);
 			}
 			DialogManager.Instance.HideAllActiveDialogs();
-			game.UseLayout(true);
-			// Counted from here: the old screen may still tick once under the new preset.
 			int errors = HostLoop.ExceptionCount;
+			game.UseLayout(true);
 			try
 			{
 				Assert.False(C.TutorialActive);
