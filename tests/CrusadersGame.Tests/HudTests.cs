@@ -217,8 +217,11 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(2);
 				Assert.True(Controller.TutorialBlocker.Active);
 				Assert.NotNull(Find(Drawable.Root, d => d is Tutorial.TutorialArrow));
-				UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
-				game.Player.RunFrames(2);
+				// The hire goes through a click at the centre of the recruit button on the screen.
+				UnityEngine.Rect r = UI.BottomBar.HeroPanel.GetLevelUpButton(1).background.ScreenRect;
+				Assert.True(r.xMin >= 0 && r.xMax <= 1280 && r.yMin >= 0 && r.yMax <= 720, "recruit button at " + r);
+				game.Player.Click(r.center.x, r.center.y);
+				game.Player.RunFrames(4);
 				Assert.True(tutorial.AtOrPastState("kill_monsters"));
 				Assert.False(Controller.TutorialBlocker.Active);
 			}

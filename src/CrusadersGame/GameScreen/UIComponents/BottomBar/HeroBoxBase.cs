@@ -106,6 +106,8 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             levelUpButton.addChild(levelUpCostText);
             levelUpButton.addChild(levelUpCoin);
             levelUpCoin.MouseEnabled = false;
+            levelUpText.MouseEnabled = false;
+            levelUpCostText.MouseEnabled = false;
             
             levelUpFlare.MouseEnabled = false;
 

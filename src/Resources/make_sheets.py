@@ -1,0 +1,38 @@
+#!/usr/bin/env python3
+"""Writes the UI sprite sheets that LoadingScreen.LoadGraphics loads (CrusadersUI.bytes, UIPeter.bytes,
+iconSheet.bytes, VisualEffects.bytes) in the cache format CachedClipLoader reads: one blank 1x1 PNG
+texture, then one single-clip entry (mode 1) per graphic with one frame of the size below. No art
+ships: the frames are blank and only give each UI graphic the size its layout code reads.
+Where the code placing a graphic expects its registration point elsewhere than the top left, the
+line gives that point (x y from the top left).
+Run from this folder after editing the table: python3 make_sheets.py"""
+import struct, zlib
+
+FRAMES = """
+CrusadersUI HeroBoxBG 315 87
+CrusadersUI LevelUpButtonBG 86 32
+iconSheet Icon_General_GoldBG 14 14
+CrusadersUI TutorialArrow 40 56 20 0
+"""
+
+def png_1x1():
+    def chunk(kind, data):
+        return struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data))
+    return (b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", 1, 1, 8, 6, 0, 0, 0))
+            + chunk(b"IDAT", zlib.compress(b"\0\0\0\0\0")) + chunk(b"IEND", b""))
+
+def entry(name, w, h, reg):
+    clip = struct.pack("<i", 1) + struct.pack("<5d", 0, 0, w, h, 30) + struct.pack("<i?iii", 1, False, 0, 1, 0)
+    clip += struct.pack("<?", bool(reg)) + (struct.pack("<2d", -reg[0], -reg[1]) if reg else b"")
+    clip += struct.pack("<i4d", 0, 0, 0, w, h)
+    data = name.encode("utf-8")
+    return struct.pack("<ih", 0, len(data)) + data + struct.pack("<i", len(clip)) + clip
+
+sheets = {}
+for line in FRAMES.strip().splitlines():
+    sheet, name, w, h, *reg = line.split()
+    sheets.setdefault(sheet, []).append(entry(name, int(w), int(h), [float(v) for v in reg]))
+for sheet in ("CrusadersUI", "UIPeter", "iconSheet", "VisualEffects"):
+    png = png_1x1()
+    with open(sheet + ".bytes", "wb") as f:
+        f.write(struct.pack("<ii", 1, len(png)) + png + b"".join(sheets.get(sheet, [])))
