@@ -13,6 +13,24 @@ CrusadersUI HeroBoxBG 315 87
 CrusadersUI LevelUpButtonBG 86 32
 iconSheet Icon_General_GoldBG 14 14
 CrusadersUI TutorialArrow 40 56 20 0
+CrusadersUI Crusaders_GoldIcon 21 21
+CrusadersUI Crusaders_DPSIcon 21 21
+CrusadersUI LineFade 64 21
+CrusadersUI QuickButton_Settings 40 40
+CrusadersUI QuickButton_Shop 40 40
+CrusadersUI QuickButton_Talents 40 40
+CrusadersUI BuffQuickMenuButton 40 40
+CrusadersUI QuestActiveIcon 20 20
+CrusadersUI QuestCompleteIcon 20 20
+CrusadersUI YellowArrowButton 36 36
+CrusadersUI MapNodeUI 20 20 10 10
+CrusadersUI NextAreaArrow 16 16
+CrusadersUI Cape_Back_SkullShield 24 24
+CrusadersUI UI_BrownTabBarTab 64 30
+CrusadersUI UI_CloseButton 26 26 13 13
+CrusadersUI AbilityBarBackground 380 40
+CrusadersUI PowerBarItemBackground 36 36
+UIPeter PromotionNotificationBG 200 56 200 0
 """
 
 def png_1x1():

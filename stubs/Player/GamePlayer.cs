@@ -135,7 +135,8 @@ namespace Player
 			{
 				return;
 			}
-			Rect r = d.ScreenRect;
+			// All four corners go through the transform, so a rotated drawable shows where it lies.
+			Rect r = d.LocalRectToGlobal(d.getRect());
 			string graphic = d.Graphic != null ? d.Graphic.Name : string.Empty;
 			string text = d.GetText();
 			sb.Append(new string(' ', depth * 2)).Append(d.GetType().Name);

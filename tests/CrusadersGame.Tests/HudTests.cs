@@ -167,11 +167,16 @@ namespace CrusadersGame.Tests
 		public void PromotionNotificationOpensTheShop()
 		{
 			int before = Exceptions;
+			FinishTheTutorial();
+			game.Player.RunFrames(30);
 			var stack = UI.RightNotificationStack;
 			var card = (StackDisplayNotificationBase)Find(stack, d => d is StackDisplayNotificationBase);
 			Assert.NotNull(card);
 			Assert.NotNull(Find(card, d => d.GetText() == "Rubies on sale!"));
-			((StackDisplayNotification<UserPromotionHandler.Promotion>)card).OnClick((StackDisplayNotification<UserPromotionHandler.Promotion>)card);
+			// The card takes the click on its background, inside the screen.
+			UnityEngine.Rect r = card.LocalRectToGlobal(card.GetBounds());
+			Assert.True(r.xMin >= 0 && r.xMax <= 1280 && r.yMin >= 0 && r.yMax <= 720 && r.width > 0, "card at " + r);
+			game.Player.Click(r.center.x, r.center.y);
 			game.Player.RunFrames(10);
 			var shop = Engine.Dialogs.DialogManager.Instance.GetActiveDialog(typeof(Dialogs.ShopDialog).FullName, Engine.Dialogs.DialogManager.UseLayer.Dialogs);
 			Assert.NotNull(shop);

@@ -73,10 +73,14 @@ namespace CrusadersGame.Tests
 			var buttons = Get<List<DrawableButton>>(dialog, "missionButtons");
 			var panel = Get<MissionDetailsPanel>(dialog, "detailsPanel");
 			buttons.First(b => b.Parent != null && b.Text.GetText().StartsWith(mission.Name)).OnClick();
+			game.Player.RunFrames(30);
 			for (int i = 0; i < mission.Slots; i++)
 			{
+				// A hero box takes a click at its centre on the screen.
 				MissionHeroBox box = Get<List<MissionHeroBox>>(dialog, "heroBoxes").First(b => b.Parent != null);
-				box.OnClick(box);
+				UnityEngine.Rect r = box.LocalRectToGlobal(new UnityEngine.Rect(0, 0, MissionHeroBox.BoxWidth, MissionHeroBox.BoxHeight));
+				game.Player.Click(r.center.x, r.center.y);
+				game.Player.RunFrames(3);
 			}
 			Assert.True(Get<DrawableButton>(panel, "startButton").Enabled);
 			Click(panel, "startButton");

@@ -37,6 +37,7 @@ namespace CrusadersGame.Dialogs.Missions
 			addChild(nameText);
 
 			MouseChildren = false;
+			AdditionalMouseRect = new Rect(0, 0, BoxWidth, BoxHeight);
 			Events.MouseClick += Clicked;
 		}
 

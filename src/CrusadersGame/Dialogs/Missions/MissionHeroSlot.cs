@@ -40,6 +40,7 @@ namespace CrusadersGame.Dialogs.Missions
 			nameText.Y = SlotSize + 2;
 
 			MouseChildren = false;
+			AdditionalMouseRect = new Rect(0, 0, SlotSize, SlotSize);
 			Events.MouseClick += Clicked;
 		}
 

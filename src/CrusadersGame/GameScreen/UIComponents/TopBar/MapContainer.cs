@@ -72,6 +72,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar {
 				AddNodeClickClosure(node, i);
 
 				Drawable nodeIDText = new Drawable();
+				nodeIDText.MouseEnabled = false;
 				addChild(nodeIDText);
 				nodeID.Add(nodeIDText);
 			}
