@@ -31,6 +31,12 @@ CrusadersUI UI_CloseButton 26 26 13 13
 CrusadersUI AbilityBarBackground 380 40
 CrusadersUI PowerBarItemBackground 36 36
 UIPeter PromotionNotificationBG 200 56 200 0
+CrusadersUI UI_GenericGreenButton 64 32
+CrusadersUI UI_GenericBlueButton 64 32
+UIPeter UIPhone_ReturnRewardBackground 200 200
+UIPeter UIPhone_GenericBlueButton 64 56
+UIPeter UIPhone_GenericGreenButton 64 56
+UIPeter UIPhone_CloseButton 56 56
 """
 
 def png_1x1():

@@ -135,8 +135,11 @@ namespace Player
 			{
 				return;
 			}
-			// All four corners go through the transform, so a rotated drawable shows where it lies.
-			Rect r = d.LocalRectToGlobal(d.getRect());
+			// getRect holds the node's own scale; all four corners then go through the transform, so a
+			// rotated drawable shows where it lies.
+			Rect l = d.getRect();
+			float sx = d.ScaleX != 0 ? d.ScaleX : 1, sy = d.ScaleY != 0 ? d.ScaleY : 1;
+			Rect r = d.LocalRectToGlobal(new Rect(l.x / sx, l.y / sy, l.width / sx, l.height / sy));
 			string graphic = d.Graphic != null ? d.Graphic.Name : string.Empty;
 			string text = d.GetText();
 			sb.Append(new string(' ', depth * 2)).Append(d.GetType().Name);

@@ -10,14 +10,14 @@ namespace CrusadersGame.Dialogs.Missions
 {
 	/// <summary>
 	/// The missions screen: the missions on offer and under way on the left, the chosen
-	/// mission's details panel in the middle, and below it the heroes free to send. Clicking a
+	/// mission's details panel in the middle, and right of it the heroes free to send. Clicking a
 	/// hero puts it in the mission's first empty slot; the panel starts or completes the mission.
 	/// </summary>
 	public class MissionDialog : Dialog
 	{
 		public static readonly int MissionButtonWidth = 220;
 		public static readonly int PanelWidth = 620;
-		public static readonly int PanelHeight = 420;
+		public static readonly int PanelHeight = 520;
 
 		private CrusadersGameController controller;
 		private ActiveCampaignData activeCampaignData;
@@ -198,8 +198,10 @@ namespace CrusadersGame.Dialogs.Missions
 				box.RemoveFromParent();
 			}
 
-			float x = 20 + MissionButtonWidth + 20;
-			float y = 80 + PanelHeight + 20;
+			// The free heroes fill the column right of the panel, row by row.
+			float left = 20 + MissionButtonWidth + 20 + PanelWidth + 20;
+			float x = left;
+			float y = 80;
 			for (int i = 0; i < freeHeroes.Count; i++)
 			{
 				if (heroBoxes.Count < i + 1)
@@ -212,7 +214,7 @@ namespace CrusadersGame.Dialogs.Missions
 				box.Init(freeHeroes[i]);
 				if (x + MissionHeroBox.BoxWidth > DialogWidth - 20)
 				{
-					x = 20 + MissionButtonWidth + 20;
+					x = left;
 					y += MissionHeroBox.BoxHeight + 10;
 				}
 				box.X = x;

@@ -75,11 +75,12 @@ namespace CrusadersGame.GameScreen.UIComponents
 		}
 
 		/// <summary>
-		/// x and y are the box's top-left corner in the parent.
+		/// x and y are the box's top-left corner in the parent; the box is moved left as far as
+		/// it takes to stay on the screen.
 		/// </summary>
 		public void Show(Drawable parentClip, int x, int y)
 		{
-			X = x;
+			X = Mathf.Min(x, Engine.Core.GameSettings.ScreenWidth - boxWidth - 10);
 			Y = y;
 			parentClip.addChild(this);
 		}
