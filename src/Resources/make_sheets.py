@@ -37,6 +37,23 @@ UIPeter UIPhone_ReturnRewardBackground 200 200
 UIPeter UIPhone_GenericBlueButton 64 56
 UIPeter UIPhone_GenericGreenButton 64 56
 UIPeter UIPhone_CloseButton 56 56
+CrusadersUI EquipmentBox 44 44
+CrusadersUI UI_Generic_Green_SquareBG 28 28 14 14
+CrusadersUI HeroUpgradeBGShapes 28 28 14 14
+UIPeter UIPhone_HeroBench_MiniHeroUpgrade 24 24 12 12
+UIPeter UIPhone_HeroBench_DollarSign 12 12
+UIPeter UIPhone_HeroBench_ProfileBorder 92 78
+UIPeter UIPhone_LevelUpButton 116 88
+UIPeter UIPhone_HeroBench_GoldIcon 24 24 12 12
+UIPeter UIPhone_HeroBench_DPSBackground 72 90
+UIPeter UIPhone_HeroBench_DPSIcon 20 20 10 10
+UIPeter UIPhone_HeroBench_EquipmentBox 25 20
+UIPeter UIPhone_GoldIcon 40 40
+UIPeter UIPhoneDPSIcon 40 40 20 20
+UIPeter UIPhone_MiniArrow 16 10 8 5
+UIPeter UIPhone_SettingsIcon 60 60
+UIPeter UIPhone_BuffButton 60 60
+CrusadersUI UI_RadioButton 26 26
 """
 
 def png_1x1():

@@ -164,6 +164,31 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
+		public void MobileHeroBoxLevelsItsHeroOnAClickAtItsButton()
+		{
+			int before = Exceptions;
+			FinishTheTutorial();
+			game.UseLayout(true);
+			try
+			{
+				Hero hero = HeroOne;
+				SetGold(hero.LevelCost * 10);
+				game.Player.RunFrames(2);
+				int level = hero.Level;
+				UnityEngine.Rect r = UI.BottomBar.HeroPanel.GetLevelUpButton(1).background.ScreenRect;
+				Assert.True(r.xMin >= 0 && r.xMax <= 1280 && r.yMin >= 0 && r.yMax <= 720, "level up button at " + r);
+				game.Player.Click(r.center.x, r.center.y);
+				game.Player.RunFrames(4);
+				Assert.True(hero.Level > level);
+			}
+			finally
+			{
+				game.UseLayout(false);
+			}
+			AssertNoNewException(before);
+		}
+
+		[Fact]
 		public void PromotionNotificationOpensTheShop()
 		{
 			int before = Exceptions;

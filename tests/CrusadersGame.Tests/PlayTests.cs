@@ -243,7 +243,7 @@ namespace CrusadersGame.Tests
 			// Its OK closes it and the game moves on past the boss.
 			int bossLevel = acd.CurrentAreaLevel;
 			game.Player.RunFrames(30);
-			FindAll<DrawableButton>(dialog).Single(b => b.OnClick != null).OnClick();
+			ClickDrawable(FindAll<DrawableButton>(dialog).Single(b => b.OnClick != null).background);
 			Assert.True(game.Player.RunUntil(() => !C.Area.WaitingForEarnedChestDialog && acd.CurrentAreaLevel == bossLevel + 1 && !C.Transistioning, 600));
 			Assert.Equal(exceptions, HostLoop.ExceptionCount);
 		}

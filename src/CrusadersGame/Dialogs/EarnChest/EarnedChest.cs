@@ -13,6 +13,8 @@ namespace CrusadersGame.Dialogs.EarnChest
 		public EarnedChest()
 		{
 			name = "EarnedChest";
+			// Only shown: clicks go to the dialog beneath, its OK button among them.
+			MouseChildren = false;
 			addChild(chestGraphic);
 		}
 

@@ -93,6 +93,20 @@ namespace CrusadersGame.Dialogs.Shop
 				cost = details.Description;
 			}
 			costText.SetText(cost, "Verdana14", "left", 1f);
+			FitText(nameText);
+			FitText(costText);
+		}
+
+		/// <summary>
+		/// A text wider than the room right of the radio is scaled down to it, as DrawableButton
+		/// does with ConstrainText, so the items beside each other do not overlap.
+		/// </summary>
+		private void FitText(Drawable text)
+		{
+			float room = background.Width - text.X - 5;
+			float scale = text.TextWidth > room ? room / text.TextWidth : 1f;
+			text.ScaleX = scale;
+			text.ScaleY = scale;
 		}
 
 		private void Clicked(Drawable d)

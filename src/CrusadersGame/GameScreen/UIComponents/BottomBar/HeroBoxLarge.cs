@@ -62,6 +62,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             background.Events.MouseClick += HeroBoxClicked;
             portraitBorder.MouseEnabled = false;
             dpsBackground.MouseEnabled = false;
+            levelUpShadow.MouseEnabled = levelUpCostShadow.MouseEnabled = false;
             
             heroPortrait.OnMouseClick = HeroPortraitMouseClick;
         }

@@ -40,6 +40,12 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 				icon.Events.MouseExit += HideToolTip;
 			}
 
+			// A box given its own background art takes that art's size.
+			if (!string.IsNullOrEmpty(backgroundGraphic))
+			{
+				boxWidth = background.Width;
+				boxHeight = background.Height;
+			}
 			SetBoxSize((int)boxWidth, (int)boxHeight);
 		}
 

@@ -414,6 +414,8 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 			}
 			if (condensedMap != null)
 			{
+				// Laid out first, so that its width counts its arrows.
+				this.condensedMap.Layout();
 				questDisplayXOffset = width - this.condensedMap.GetWidth() - 10;
 				this.condensedMap.X = questDisplayXOffset;
 				this.condensedMap.Y = (int) this.objectiveDisplay.Y;
