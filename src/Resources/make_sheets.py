@@ -54,6 +54,17 @@ UIPeter UIPhone_MiniArrow 16 10 8 5
 UIPeter UIPhone_SettingsIcon 60 60
 UIPeter UIPhone_BuffButton 60 60
 CrusadersUI UI_RadioButton 26 26
+CrusadersUI UI_ShopDialog_CurrencyBox 150 34
+CrusadersUI UI_ShopBuyButton_CurrencyRubyIcon 20 20
+CrusadersUI UITextFieldBackGround 64 28
+UIPeter UIPhone_HeroBench_Tab 110 54
+iconSheet UIPhone_TabIcon_Crusaders 40 40
+iconSheet UIPhone_TabIcon_Abilities 40 40
+iconSheet UIPhone_TabIcon_Inventory 40 40
+iconSheet UIPhone_TabIcon_Trinket 40 40
+iconSheet UIPhone_TabIcon_Quests 40 40
+iconSheet UIPhone_TabIcon_Achieves 40 40
+iconSheet TabIcon_Stats 40 40
 """
 
 def png_1x1():

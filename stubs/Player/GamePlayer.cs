@@ -135,11 +135,7 @@ namespace Player
 			{
 				return;
 			}
-			// getRect holds the node's own scale; all four corners then go through the transform, so a
-			// rotated drawable shows where it lies.
-			Rect l = d.getRect();
-			float sx = d.ScaleX != 0 ? d.ScaleX : 1, sy = d.ScaleY != 0 ? d.ScaleY : 1;
-			Rect r = d.LocalRectToGlobal(new Rect(l.x / sx, l.y / sy, l.width / sx, l.height / sy));
+			Rect r = ScreenBounds(d);
 			string graphic = d.Graphic != null ? d.Graphic.Name : string.Empty;
 			string text = d.GetText();
 			sb.Append(new string(' ', depth * 2)).Append(d.GetType().Name);
@@ -151,6 +147,39 @@ namespace Player
 			{
 				Dump(d.getChildAt(i), depth + 1, sb);
 			}
+		}
+
+		/// <summary>
+		/// Where the drawable and its visible children lie on the screen: each one's own mesh through
+		/// its transform (scale and rotation included), merged. One with nothing to show gives its
+		/// position and no size.
+		/// </summary>
+		private static Rect ScreenBounds(Drawable d)
+		{
+			Rect own = d.GetSprite().GetRect();
+			Rect r = own.width != 0 ? d.LocalRectToGlobal(own) : new Rect(d.ScreenX, d.ScreenY, 0, 0);
+			bool any = own.width != 0;
+			for (int i = 0; i < d.NumChildren; i++)
+			{
+				Drawable child = d.getChildAt(i);
+				if (!child.Visible)
+				{
+					continue;
+				}
+				Rect c = ScreenBounds(child);
+				if (c.width == 0 && c.height == 0)
+				{
+					continue;
+				}
+				if (any)
+				{
+					float xMin = Mathf.Min(r.xMin, c.xMin), yMin = Mathf.Min(r.yMin, c.yMin);
+					c = new Rect(xMin, yMin, Mathf.Max(r.xMax, c.xMax) - xMin, Mathf.Max(r.yMax, c.yMax) - yMin);
+				}
+				r = c;
+				any = true;
+			}
+			return r;
 		}
 
 		public void Dispose()

@@ -366,16 +366,23 @@ namespace CrusadersGame.Tests
 			Assert.Contains("text=\"" + quest.Name + "\"", game.Player.Dump());
 
 			var goal = quest.UserGoals.First(g => g.Goal == "kill_monster");
+			// Kills in earlier tests may have counted already.
+			goal.Progress = 0;
 			MonsterDef monster = CrusadersGameDataSet.Instance.MonsterDefines.First();
 			while (goal.Progress < goal.Amount)
 			{
 				C.ActiveCampaignData.EventDispatcher.FireMonsterKilled(monster, Monster.MonsterDamageType.DPS);
 			}
 			Assert.True(quest.Complete);
-			var panel = Get<object>(bar, "dailyQuestPanel");
-			var box = Get<List<DailyQuestNotificationBox>>(panel, "questBoxes")[User.DailyQuestHandler.ActiveQuests.IndexOf(quest)];
+			// The quest done pops its box up above the tab, on the screen; its redeem button takes
+			// a click at its centre once no dialog is up.
+			DialogManager.Instance.HideAllActiveDialogs();
+			game.Player.RunFrames(30);
+			var popup = Get<DailyQuestNotificationBox>(UserData.Instance.GameRef.GetGameScreen().UIController, "dailyQuestNotificationBox");
+			UnityEngine.Rect r = Get<DrawableButton>(popup, "redeemButton").background.ScreenRect;
+			Assert.True(r.xMin >= 0 && r.xMax <= 1280 && r.yMin >= 0 && r.yMax <= 720, "redeem button at " + r);
 			int chests = game.Player.Server.ChestCount(1);
-			Click(box, "redeemButton");
+			game.Player.Click(r.center.x, r.center.y);
 			Assert.True(Wait(() => !User.DailyQuestHandler.ActiveQuests.Contains(quest)));
 			Assert.Equal(chests + 1, game.Player.Server.ChestCount(1));
 			Assert.Equal(chests + 1, User.ChestHandler.GetChestCount(1));

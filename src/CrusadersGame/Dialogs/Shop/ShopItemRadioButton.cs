@@ -103,6 +103,8 @@ namespace CrusadersGame.Dialogs.Shop
 		/// </summary>
 		private void FitText(Drawable text)
 		{
+			text.ScaleX = 1f;
+			text.ScaleY = 1f;
 			float room = background.Width - text.X - 5;
 			float scale = text.TextWidth > room ? room / text.TextWidth : 1f;
 			text.ScaleX = scale;
