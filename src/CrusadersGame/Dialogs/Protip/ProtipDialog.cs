@@ -136,13 +136,14 @@ namespace CrusadersGame.Dialogs.Protip
         }
 
         /// <summary>
-        /// Moves the box's centre; the arrow keeps pointing at its target.
+        /// Moves the box's centre, as far as the box stays on the screen; the arrow keeps pointing
+        /// at its target.
         /// </summary>
         public void SetPosition(float x, float y)
         {
             center = new Vector2(x, y);
-            X = x - background.Width / 2;
-            Y = y - background.Height / 2;
+            X = Mathf.Clamp(x - background.Width / 2, 0, Engine.Core.GameSettings.ScreenWidth - background.Width);
+            Y = Mathf.Clamp(y - background.Height / 2, 0, Engine.Core.GameSettings.ScreenHeight - background.Height);
             PlaceArrow();
         }
 
