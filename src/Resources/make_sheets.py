@@ -65,6 +65,7 @@ iconSheet UIPhone_TabIcon_Trinket 40 40
 iconSheet UIPhone_TabIcon_Quests 40 40
 iconSheet UIPhone_TabIcon_Achieves 40 40
 iconSheet TabIcon_Stats 40 40
+iconSheet NewIcon 20 20
 """
 
 def png_1x1():
