@@ -66,6 +66,7 @@ iconSheet UIPhone_TabIcon_Quests 40 40
 iconSheet UIPhone_TabIcon_Achieves 40 40
 iconSheet TabIcon_Stats 40 40
 iconSheet NewIcon 20 20
+VisualEffects LevelUpFlarePortrait 41 34
 """
 
 def png_1x1():
