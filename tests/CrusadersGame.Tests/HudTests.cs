@@ -164,14 +164,44 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
+		public void MobileHeroBoxLevelsItsHeroOnAClickAtItsButton()
+		{
+			int before = Exceptions;
+			FinishTheTutorial();
+			game.UseLayout(true);
+			try
+			{
+				Hero hero = HeroOne;
+				SetGold(hero.LevelCost * 10);
+				game.Player.RunFrames(2);
+				int level = hero.Level;
+				UnityEngine.Rect r = UI.BottomBar.HeroPanel.GetLevelUpButton(1).background.ScreenRect;
+				Assert.True(r.xMin >= 0 && r.xMax <= 1280 && r.yMin >= 0 && r.yMax <= 720, "level up button at " + r);
+				game.Player.Click(r.center.x, r.center.y);
+				game.Player.RunFrames(4);
+				Assert.True(hero.Level > level);
+			}
+			finally
+			{
+				game.UseLayout(false);
+			}
+			AssertNoNewException(before);
+		}
+
+		[Fact]
 		public void PromotionNotificationOpensTheShop()
 		{
 			int before = Exceptions;
+			FinishTheTutorial();
+			game.Player.RunFrames(30);
 			var stack = UI.RightNotificationStack;
 			var card = (StackDisplayNotificationBase)Find(stack, d => d is StackDisplayNotification<UserPromotionHandler.Promotion>);
 			Assert.NotNull(card);
 			Assert.NotNull(Find(card, d => d.GetText() == "Rubies on sale!"));
-			((StackDisplayNotification<UserPromotionHandler.Promotion>)card).OnClick((StackDisplayNotification<UserPromotionHandler.Promotion>)card);
+			// The card takes the click on its background, inside the screen.
+			UnityEngine.Rect r = card.LocalRectToGlobal(card.GetBounds());
+			Assert.True(r.xMin >= 0 && r.xMax <= 1280 && r.yMin >= 0 && r.yMax <= 720 && r.width > 0, "card at " + r);
+			game.Player.Click(r.center.x, r.center.y);
 			game.Player.RunFrames(10);
 			var shop = Engine.Dialogs.DialogManager.Instance.GetActiveDialog(typeof(Dialogs.ShopDialog).FullName, Engine.Dialogs.DialogManager.UseLayer.Dialogs);
 			Assert.NotNull(shop);
@@ -186,7 +216,7 @@ namespace CrusadersGame.Tests
 			var card = (StackDisplayNotification<UserSaleHandler.Sale>)Find(UI.RightNotificationStack, d => d is StackDisplayNotification<UserSaleHandler.Sale>);
 			Assert.NotNull(card);
 			Assert.Equal(1801, card.NotificationDef.BackgroundGraphicID);
-			Assert.NotNull(Find(card, d => d.Graphic != null && d.Graphic.Name == "Sale_1801"));
+			Assert.NotNull(Find(card, d => d.Graphic != null && d.Graphic.Name == "PromotionNotificationBG"));
 		}
 
 		[Fact]
@@ -226,8 +256,11 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(2);
 				Assert.True(Controller.TutorialBlocker.Active);
 				Assert.NotNull(Find(Drawable.Root, d => d is Tutorial.TutorialArrow));
-				UI.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
-				game.Player.RunFrames(2);
+				// The hire goes through a click at the centre of the recruit button on the screen.
+				UnityEngine.Rect r = UI.BottomBar.HeroPanel.GetLevelUpButton(1).background.ScreenRect;
+				Assert.True(r.xMin >= 0 && r.xMax <= 1280 && r.yMin >= 0 && r.yMax <= 720, "recruit button at " + r);
+				game.Player.Click(r.center.x, r.center.y);
+				game.Player.RunFrames(4);
 				Assert.True(tutorial.AtOrPastState("kill_monsters"));
 				Assert.False(Controller.TutorialBlocker.Active);
 			}
