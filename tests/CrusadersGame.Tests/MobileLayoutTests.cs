@@ -217,6 +217,8 @@ namespace CrusadersGame.Tests
 					Assert.True(game.Player.RunUntil(() => quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == "kill_monster")), 600));
 				}
 				DailyQuestDef quest = quests.ActiveQuests.First(q => q.UserGoals.Any(g => g.Goal == "kill_monster"));
+				// Kills in earlier tests may have counted already.
+				quest.UserGoals.First(g => g.Goal == "kill_monster").Progress = 0;
 				while (!quest.Complete)
 				{
 					C.ActiveCampaignData.EventDispatcher.FireMonsterKilled(CrusadersGameDataSet.Instance.MonsterDefines.First(), Monster.MonsterDamageType.DPS);
