@@ -551,8 +551,8 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(10);
 				BuffsItemBoxLargeAd offer = FindAll<BuffsItemBoxLargeAd>(dialog).Single(b => b.Parent != null && b.Def.ID == UserBuffHandler.OPTINADBUFFID);
 				DrawableButton get = FindAll<DrawableButton>(offer).Single(b => b.Parent != null);
-				// The offer's texts lie over the left of the button.
-				Click(get, get.ScreenRect.width - 10, get.ScreenRect.height / 2);
+				// A click at its centre, on its label, reaches the button.
+				Click(get, get.ScreenRect.width / 2, get.ScreenRect.height / 2);
 				game.Player.RunUntil(() => buffs.GetDPSAdBuff() != null && buffs.GetDPSAdBuff().RemainingTime > 0, 120);
 				game.Player.RunFrames(5);
 

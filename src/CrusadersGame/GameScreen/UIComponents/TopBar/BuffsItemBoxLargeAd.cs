@@ -56,6 +56,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 			// The shadow is added first so it draws under the main label.
 			getButton.addChild(buttonTextShadow);
 			getButton.addChild(buttonText);
+			buttonTextShadow.MouseEnabled = buttonText.MouseEnabled = false;
 			getButton.SetHeight(61);			
 			
 			buttonText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_me_up_get_button"), "Grobold26", "left");
