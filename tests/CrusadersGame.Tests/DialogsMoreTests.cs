@@ -87,8 +87,12 @@ namespace CrusadersGame.Tests
 			int errors = HostLoop.ExceptionCount;
 			try
 			{
+				GameDialogs.Instance.ShowSettingsDialog(C).Hide(true);
 				ChooseLanguage("Deutsch");
 				Assert.Equal(2, Engine.Core.GameSettings.LanguageID);
+				// A dialog built before the reload is built again, in the language chosen.
+				Assert.Contains("Ton", Texts(GameDialogs.Instance.ShowSettingsDialog(C)));
+				DialogManager.Instance.HideAllActiveDialogs();
 				Assert.Contains(Texts(C.GameScreen.UIController.TopBar), t => t.StartsWith("Klickschaden"));
 			}
 			finally

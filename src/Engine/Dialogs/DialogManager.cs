@@ -234,7 +234,8 @@ namespace Engine.Dialogs
 		}
 
 		/// <summary>
-		/// Before a reload every open dialog goes at once, since the game they belong to is gone.
+		/// Before a reload every open dialog goes at once, since the game they belong to is gone;
+		/// none is kept for reuse, so the reloaded game builds them in its language.
 		/// </summary>
 		public void DismissReloadDialogs()
 		{
@@ -245,6 +246,7 @@ namespace Engine.Dialogs
 					dialogs[i].Hide(true);
 				}
 			}
+			dialogs.Clear();
 		}
 
 		public void ResolutionChanged(int width, int height)
