@@ -179,7 +179,7 @@ namespace CrusadersGame.Dialogs.Protip
         /// <summary>
         /// The arrow sits against the box's side that faces the target (given in the coordinates of
         /// the layer the box is on), across from it along that side, so box and arrow are one piece
-        /// a click lands on. The arrow turns about its top left corner.
+        /// a click lands on. The arrow turns about its tip, the middle of its top edge.
         /// </summary>
         private void PlaceArrow()
         {
@@ -195,22 +195,22 @@ namespace CrusadersGame.Dialogs.Protip
             {
                 case "up":
                     arrow.Rotation = 180;
-                    arrow.X = across + w / 2;
+                    arrow.X = across;
                     arrow.Y = 0;
                     break;
                 case "left":
                     arrow.Rotation = 90;
                     arrow.X = -h;
-                    arrow.Y = along + w / 2;
+                    arrow.Y = along;
                     break;
                 case "right":
                     arrow.Rotation = -90;
                     arrow.X = background.Width + h;
-                    arrow.Y = along - w / 2;
+                    arrow.Y = along;
                     break;
                 default:
                     arrow.Rotation = 0;
-                    arrow.X = across - w / 2;
+                    arrow.X = across;
                     arrow.Y = background.Height;
                     break;
             }
