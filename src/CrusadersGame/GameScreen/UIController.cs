@@ -350,8 +350,8 @@ namespace CrusadersGame.GameScreen
 			protipManager.SetDimensions(width, height);
 
 			leftNotificationStack.Y = bottomBar.Y;
-			// The right stack starts above the bottom bar's tabs, which are right-aligned too.
-			rightNotificationStack.Y = bottomBar.Y + bottomBar.BottomBarTabs.Y;
+			// The right stack starts above where a completed daily quest pops up over the tabs.
+			rightNotificationStack.Y = bottomBar.DailyQuestsPanel.PopupTop;
 			// The right stack's X is set to the screen's right edge, and the stack is aligned
 			// right.
 			rightNotificationStack.X = width;

@@ -200,6 +200,11 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			}
 		}
 		
+		public DailyQuestsPanel DailyQuestsPanel
+		{
+			get { return dailyQuestPanel; }
+		}
+
 		public HeroPanel HeroPanel
 		{
 			get

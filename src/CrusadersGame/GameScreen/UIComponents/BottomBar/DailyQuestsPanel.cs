@@ -50,6 +50,14 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			tabY = y;
 		}
 
+		/// <summary>
+		/// Screen y of the top of the box a completed quest pops up.
+		/// </summary>
+		public float PopupTop
+		{
+			get { return tabY - PopupHeight; }
+		}
+
 		public override void Show(Drawable parentClip)
 		{
 			UpdateQuests();
