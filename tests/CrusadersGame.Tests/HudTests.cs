@@ -632,7 +632,7 @@ namespace CrusadersGame.Tests
 			// Spent gold is no gold gained.
 			Assert.Equal(gained, stats.GetStatValue("GoldGained"));
 			string[,] rows = { { "stat_total_clicks_name", "Clicks" }, { "stat_monster_kills_name", "MonsterKills" }, { "stat_total_hero_levels_name", "TotalHeroLevels" }, { "stat_gold_gained_name", "GoldGained" } };
-			Assert.True(game.Player.RunUntil(() => Enumerable.Range(0, rows.GetLength(0)).All(r => HasText(UI.BottomBar, rows[r, 0] + " : " + Engine.Utilities.Utils.FormatBigNumber(stats.GetStatValue(rows[r, 1])))), 90));
+			Assert.True(game.Player.RunUntil(() => Enumerable.Range(0, rows.GetLength(0)).All(r => HasText(UI.BottomBar, Defs.CrusadersGameDataSet.Instance.GetTextDefineByKey(rows[r, 0]) + " : " + Engine.Utilities.Utils.FormatBigNumber(stats.GetStatValue(rows[r, 1])))), 90));
 			UI.BottomBar.BottomBarTabs.SetTab(BottomBarTabs.BottomBarTab.Heros);
 			AssertNoNewException(before);
 		}

@@ -16,7 +16,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		}
 	}
 	/// <summary>
-	/// One stat row: displayString is a text key shown as given, statName is looked up in the stat
+	/// One stat row: displayString is the text key of its name, statName is looked up in the stat
 	/// handler, and isTime formats the value as a duration.
 	/// </summary>
 	public struct ItemData
@@ -56,7 +56,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			numValue = activeCampaignData.UserData.StatHandler.GetStatValue( statData.statName );
 			
 			// Time stats are cast to long, so fractional seconds are dropped before formatting.
-			statText.SetText( statData.displayString + " : " + ( statData.isTime ? Engine.Utilities.Utils.FormatTime( (long)numValue ) : Engine.Utilities.Utils.FormatBigNumber( numValue ) ), "Grobold14", "left", 1f );
+			statText.SetText( CrusadersGameDataSet.Instance.GetTextDefineByKey( statData.displayString ) + " : " + ( statData.isTime ? Engine.Utilities.Utils.FormatTime( (long)numValue ) : Engine.Utilities.Utils.FormatBigNumber( numValue ) ), "Grobold14", "left", 1f );
 		}
 		
 		public void AddScrollPaneEvents( DrawableEventDispatcher.FlickEventHandler flicked, DrawableEventDispatcher.EventHandler beginTouch ){
@@ -117,7 +117,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			double numValue;
 			numValue = activeCampaignData.UserData.StatHandler.GetStatValue( statData.statName );
 			
-			statText.SetText( statData.displayString + " : " + ( statData.isTime ? Engine.Utilities.Utils.FormatTime( (long)numValue ) : Engine.Utilities.Utils.FormatBigNumber( numValue ) ), "Grobold14", "left", 1f );
+			statText.SetText( CrusadersGameDataSet.Instance.GetTextDefineByKey( statData.displayString ) + " : " + ( statData.isTime ? Engine.Utilities.Utils.FormatTime( (long)numValue ) : Engine.Utilities.Utils.FormatBigNumber( numValue ) ), "Grobold14", "left", 1f );
 		}
 	
 	}
