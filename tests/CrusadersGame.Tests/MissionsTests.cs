@@ -532,6 +532,34 @@ namespace CrusadersGame.Tests
 		}
 	
 		[Fact]
+		public void ALinkCodeTypedInTheLinkDialogLinksThisAccountToTheCodesOwner()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			var server = game.Player.Server;
+			var accounts = Get<GameServer.Accounts>(server, "accounts");
+			GameServer.Account device = accounts.ById(server.UserId);
+			GameServer.Account owner = accounts.Create(new Dictionary<string, object>());
+			owner.LinkCode = "LINKME42";
+			owner.LinkCodeExpires = long.MaxValue;
+			try
+			{
+				GameDialogs.Instance.ShowLinkedAccountDialog(C);
+				Click(Shown<LinkedAccountDialog>("CrusadersGame.Dialogs.LinkedAccountDialog"), "pasteCodeButton");
+				Click(Type("LINKME42"), "okButton");
+				Assert.True(Wait(() => device.LinkedTo == owner.Id));
+				NoErrors(errors);
+			}
+			finally
+			{
+				device.LinkedTo = 0;
+				DialogManager.Instance.HideAllActiveDialogs();
+				CrusadersGameController old = C;
+				C.Game.ClearAndReload(true);
+				game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900);
+			}
+		}
+
+		[Fact]
 		public void PortalUserWithAnAccountIsOfferedTheLinkChoicesAndLinksThePortalAccountHere()
 		{
 			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;

@@ -135,13 +135,14 @@ namespace CrusadersGame.Dialogs
         }
 
         /// <summary>
-        /// On success nothing is reset here, so waiting stays true. A failure clears it and shows
-        /// the server message. A missing "code_ok" key throws.
+        /// On success the account is linked with the code, and waiting stays true. A failure clears
+        /// it and shows the server message. A missing "code_ok" key throws.
         /// </summary>
         private void ValidateCallback(Dictionary<string, object> details)
         {
             if ((details["code_ok"] != null) && ((bool)details["code_ok"]) == true)
             {
+                this.controller.UserData.LinkAccount(this.lastLinkCode);
                 return;
             }
             else
