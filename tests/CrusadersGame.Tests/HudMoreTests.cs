@@ -97,7 +97,7 @@ namespace CrusadersGame.Tests
 				var dialog = FindAll<Dialogs.Tutorial.TutorialDialog>(Engine.Dialogs.DialogManager.Instance.GetTutorialLayer()).FirstOrDefault(d => d.Visible);
 				if (dialog != null) dialog.CloseButton.OnClick();
 				if (Controller.UserData.HeroHandler.GetHeroByID(1).Level == 0) Controller.GameScreen.UIController.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
-				var monster = FindAll<Monster>(Controller.GameScreen.CharacterLayer).FirstOrDefault();
+				var monster = FindAll<Monster>(Controller.GameScreen.CharacterLayer).FirstOrDefault(m => TakesClickAt(m, game.Player, m.ScreenRect.center.x, m.ScreenRect.center.y));
 				if (monster != null && i % 3 == 0) game.Player.Click(monster.ScreenRect.center.x, monster.ScreenRect.center.y);
 				game.Player.RunFrames(1);
 			}

@@ -616,9 +616,11 @@ namespace CrusadersGame.Tests
 			game.Player.RunFrames(2);
 			var stats = Controller.UserData.StatHandler;
 			double clicks = stats.GetStatValue("Clicks");
-			for (int i = 0; i < 30; i++)
+			// Until a click counts: a monster still walking in, off the screen or under the cards,
+			// is not clicked.
+			for (int i = 0; i < 200 && stats.GetStatValue("Clicks") <= clicks; i++)
 			{
-				var monster = Find(Controller.GameScreen.CharacterLayer, d => d is Monster);
+				var monster = FindAll<Monster>(Controller.GameScreen.CharacterLayer).FirstOrDefault(m => TakesClickAt(m, game.Player, m.ScreenRect.center.x, m.ScreenRect.center.y));
 				if (monster != null)
 				{
 					game.Player.Click(monster.ScreenRect.center.x, monster.ScreenRect.center.y);

@@ -96,6 +96,25 @@ namespace CrusadersGame.Tests
 			Assert.True(Wait(() => updated));
 		}
 
+		/// <summary>
+		/// Plays the tutorial through as the hero panel and a monster click do: while it runs, its
+		/// layer takes the clicks meant for the mission dialog's hero boxes.
+		/// </summary>
+		private void FinishTutorial()
+		{
+			for (int i = 0; i < 300 && C.TutorialActive; i++)
+			{
+				var tip = FindAll<Dialogs.Tutorial.TutorialDialog>(Drawable.Root).FirstOrDefault();
+				if (tip != null && tip.CloseButton.Parent != null)
+					tip.CloseButton.OnClick();
+				if (User.HeroHandler.GetHeroByID(1).Level == 0)
+					C.GameScreen.UIController.BottomBar.HeroPanel.GetLevelUpButton(1).OnClick();
+				foreach (Monster m in C.Area.ActiveMonsters.ToList()) m.MonsterClicked(null);
+				game.Player.RunFrames(10);
+			}
+			Assert.False(C.TutorialActive);
+		}
+
 		private MissionDef AvailableMission(int slots)
 		{
 			MissionDef m = User.MissionHandler.AvailableMissions.FirstOrDefault(d => d.Slots == slots);
@@ -135,6 +154,7 @@ namespace CrusadersGame.Tests
 		public void CompleteAllCompletesEveryReadyMissionInTurn()
 		{
 			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			FinishTutorial();
 			MissionDef one = AvailableMission(1);
 			StartMission(one);
 			MissionDef two = AvailableMission(2);

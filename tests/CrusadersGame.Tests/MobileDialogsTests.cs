@@ -130,6 +130,9 @@ namespace CrusadersGame.Tests
 				DialogManager.Instance.HideAllActiveDialogs();
 				game.Player.RunFrames(30);
 
+				// A "gained while away" message from the reload covers the screen with its blocker
+				// on the UI layer for its few seconds; the click waits for it to go.
+				Assert.True(game.Player.RunUntil(() => ((DialogLayer)DialogManager.Instance.GetUILayer()).ActiveBlockers == 0, 600));
 				// The objective box drops its details down; their button lists the campaigns,
 				// whose objective opens in its own window.
 				TopBarObjectiveDisplay objective = UI.TopBar.ObjectiveDisplay;

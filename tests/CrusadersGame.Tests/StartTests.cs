@@ -120,6 +120,24 @@ namespace CrusadersGame.Tests
 			return d != null;
 		}
 
+		/// <summary>
+		/// Whether a click at the point (game units, y down) reaches d: the point is on the screen
+		/// and d, or a drawable inside it, is the top one there. A monster walking in under the
+		/// notification cards is covered by them, and its centre there would close a card.
+		/// </summary>
+		public static bool TakesClickAt(Engine.Display.Drawable d, GamePlayer player, float x, float y)
+		{
+			UnityEngine.Vector2 screen = player.Camera.resolution;
+			if (x < 0 || y < 0 || x > screen.x || y > screen.y)
+				return false;
+			for (Engine.Display.Drawable t = Engine.Display.Drawable.Root.GetTopDrawableUnderCoord((int)x, (int)(screen.y - y)); t != null; t = t.Parent)
+			{
+				if (t == d)
+					return true;
+			}
+			return false;
+		}
+
 		public static T Get<T>(object o, string field)
 		{
 			for (System.Type t = o.GetType(); t != null; t = t.BaseType)
