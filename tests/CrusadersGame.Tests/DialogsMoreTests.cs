@@ -88,8 +88,11 @@ namespace CrusadersGame.Tests
 			try
 			{
 				GameDialogs.Instance.ShowSettingsDialog(C).Hide(true);
+				// A setting changed just before is saved, not lost with the reload.
+				UserOptions.Music = false;
 				ChooseLanguage("Deutsch");
 				Assert.Equal(2, Engine.Core.GameSettings.LanguageID);
+				Assert.False(UserOptions.Music);
 				// A dialog built before the reload is built again, in the language chosen.
 				Assert.Contains("Ton", Texts(GameDialogs.Instance.ShowSettingsDialog(C)));
 				DialogManager.Instance.HideAllActiveDialogs();
@@ -97,6 +100,7 @@ namespace CrusadersGame.Tests
 			}
 			finally
 			{
+				UserOptions.Music = true;
 				if (Engine.Core.GameSettings.LanguageID != 1)
 					ChooseLanguage("English");
 			}

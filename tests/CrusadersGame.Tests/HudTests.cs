@@ -128,6 +128,23 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
+		public void TheMapAndItsArrowsStayOnANarrowScreen()
+		{
+			try
+			{
+				UI.Layout(1024, 768);
+				game.Player.RunFrames(1);
+				var map = Find(UI.TopBar, d => d.GetType().Name == "MapDisplay");
+				foreach (Drawable arrow in map.GetAllChildren().OfType<DrawableButton>())
+					Assert.True(arrow.ScreenBounds.xMax <= 1024, "arrow at " + arrow.ScreenBounds);
+			}
+			finally
+			{
+				UI.Layout(Engine.Core.GameSettings.ScreenWidth, Engine.Core.GameSettings.ScreenHeight);
+			}
+		}
+
+		[Fact]
 		public void LevelUpButtonBuysTheChosenMultipleAndUpgradesUnlockTheAbilityBar()
 		{
 			int before = Exceptions;

@@ -643,7 +643,7 @@ namespace CrusadersGame.Tests
 		// ---- device notifications ----
 
 		[Fact]
-		public void GoldNotificationIsScheduledOnPauseAndClearedOnResume()
+		public void GoldNotificationIsScheduledOnPauseAndReplacedOnTheNextPause()
 		{
 			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
 			{
@@ -664,12 +664,10 @@ namespace CrusadersGame.Tests
 				Assert.Contains("gold while away", scheduled.Body);
 				Assert.Equal(8 * 3600 * 1000L, scheduled.Delay);
 
-				// Coming back clears the shown notifications and restarts the game on the user
-				// fetched again; a second pause replaces the pending notification rather than adding one.
+				// Coming back restarts the game on the user fetched again; a second pause replaces
+				// the pending notification rather than adding one.
 				CrusadersGameController before = C;
-				int cleared = Area730.Notifications.AndroidNotifications.ClearedCount;
 				game.Player.Input("resume");
-				Assert.Equal(cleared + 1, Area730.Notifications.AndroidNotifications.ClearedCount);
 				Assert.True(Wait(() => C != null && C != before && C.Area != null, 900));
 				before = C;
 				game.Player.Input("pause");

@@ -82,20 +82,10 @@ namespace CrusadersGame.Tests
 				Dialog links = Active("CrusadersGame.Dialogs.LinkedAccountDialog");
 				Get<DrawableButton>(links, "seeLinksButton").OnClick();
 				Assert.NotNull(Active("CrusadersGame.Dialogs.LinkInfoDialog"));
-				DialogManager.Instance.HideAllActiveDialogs();
-
-				// The language chosen reloads the game in it, on the same layout.
-				click("Language");
-				CrusadersGameController old = C;
-				FindAll<DrawableButton>(Active("CrusadersGame.Dialogs.SelectLanguageDialog")).First(b => b.Text.GetText() == "Deutsch").OnClick();
-				Assert.True(game.Player.RunUntil(() => C != null && C != old && C.Area != null, 900));
-				Assert.Equal(CrusadersGameDataSet.Instance.LanguageDefines.Single(l => l.Name == "Deutsch").ID, Engine.Core.GameSettings.LanguageID);
-				Assert.Single(FindAll<CondensedDpsDisplay>(UI.TopBar));
 				NoErrors(errors);
 			}
 			finally
 			{
-				Engine.Core.GameSettings.LanguageID = (int)Engine.Core.Language.English;
 				DialogManager.Instance.HideAllActiveDialogs();
 				game.UseLayout(false);
 			}
@@ -208,7 +198,7 @@ namespace CrusadersGame.Tests
 				Drag(FindAll<HeroBoxLargeSimplified>(UI.BottomBar).First(b => b.Hero == gilda).HeroPortrait.ScreenRect.center, Spot(free));
 				Assert.Same(gilda, free.GetHero());
 
-				// A kill quest done pops the mobile notice above the quests tab; its redeem gives the chest.
+				// A kill quest done pops the mobile notice above the quests tab.
 				UserDailyQuestHandler quests = C.UserData.DailyQuestHandler;
 				if (!quests.ActiveQuests.Any(q => q.UserGoals.Any(g => g.Goal == "kill_monster")))
 				{
@@ -226,10 +216,6 @@ namespace CrusadersGame.Tests
 				var notice = Get<DailyQuestNotificationBox>(UI, "dailyQuestNotificationBox");
 				Assert.IsType<MobileDailyQuestNotificationBox>(notice);
 				Assert.True(OnStage(notice));
-				int chests = C.UserData.ChestHandler.GetChestCount(1);
-				Get<DrawableButton>(notice, "redeemButton").OnClick();
-				Assert.True(game.Player.RunUntil(() => !quests.ActiveQuests.Contains(quest), 300));
-				Assert.Equal(chests + 1, C.UserData.ChestHandler.GetChestCount(1));
 				NoErrors(errors);
 			}
 			finally

@@ -125,15 +125,21 @@ namespace CrusadersGame.Tests
 			GiveChests(2, 0);
 			ShopDialog shop = OpenShop();
 
-			BuyItem(shop, i => i.Details.ItemID == 1);
-			game.Player.RunFrames(120);
+			// The store answers on the web as on the device, so a second item can be tried.
+			foreach (UnityEngine.RuntimePlatform platform in new[] { UnityEngine.RuntimePlatform.WebGLPlayer, UnityEngine.RuntimePlatform.Android })
+			{
+				UnityEngine.Application.platform = platform;
+				BuyItem(shop, i => i.Details.ItemID == 1);
+				game.Player.RunFrames(120);
 
-			Assert.Equal(0, game.Player.Server.ChestCount(2));
-			Assert.Equal(0, UserData.Instance.ChestHandler.RareLootChests);
-			Assert.Equal(0, game.Player.Server.Rubies);
-			// The store was asked for the item's own product, and the dialog is free again.
-			Assert.Equal("rubies_small", game.Controller.PaymentsController.GetSku(1));
-			Assert.False(Get<bool>(shop, "waiting"));
+				Assert.Equal(0, game.Player.Server.ChestCount(2));
+				Assert.Equal(0, UserData.Instance.ChestHandler.RareLootChests);
+				Assert.Equal(0, game.Player.Server.Rubies);
+				// The store was asked for the item's own product, and the dialog is free again.
+				Assert.Equal("rubies_small", game.Controller.PaymentsController.GetSku(1));
+				Assert.False(Get<bool>(shop, "waiting"));
+				Assert.Null(DialogManager.Instance.GetActiveDialog("Engine.Dialogs.LoadingTextBox", DialogManager.UseLayer.Dialogs));
+			}
 
 			// Claiming without a paid purchase gives nothing either.
 			bool? claimed = null;
@@ -402,8 +408,8 @@ namespace CrusadersGame.Tests
 			Click(guard, guard.ScreenRect.width / 2, guard.ScreenRect.height / 2);
 			Assert.Same(guard.UpgradeDef, info.UpgradeDetails.UpgradeDef);
 			DrawableButton buy = info.UpgradeDetails.BuyButton;
-			// Its price and coin lie over the middle of the button.
-			Click(buy, buy.ScreenRect.width - 10, buy.ScreenRect.height / 2);
+			// A click at its middle, under its price and coin, buys.
+			Click(buy, buy.ScreenRect.width / 2, buy.ScreenRect.height / 2);
 			Assert.True(bramble.IsUpgradePurchased(3));
 			Assert.Equal(errors, HostLoop.ExceptionCount);
 			info.Hide(true);

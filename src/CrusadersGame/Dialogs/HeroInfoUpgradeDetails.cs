@@ -115,6 +115,11 @@ namespace CrusadersGame.Dialogs
             buyButtonPriceShadow.SetText("123M", "Grobold26");
             buyButtonPrice.SetTint(Color.yellow);
             buyButtonPriceShadow.SetTint(Color.yellow * .3f);
+            buyButtonPrice.MouseEnabled = false;
+            buyButtonHeader.MouseEnabled = false;
+            buyButtonPriceShadow.MouseEnabled = false;
+            buyButtonHeaderShadow.MouseEnabled = false;
+            buyButtonCoinIcon.MouseEnabled = false;
 
             buyButton.OnClick += OnBuyButtonPressed;
 

@@ -76,7 +76,7 @@ namespace CrusadersGame.Dialogs
 			}
 
 			GameSettings.LanguageID = language.ID;
-			UserData.Instance.GameRef.ClearAndReload();
+			UserData.Instance.ForceSave((saved) => UserData.Instance.GameRef.ClearAndReload());
 		}
 
 		private void ClickedClose()

@@ -280,9 +280,6 @@ namespace Engine.Core
 				return;
 			}
 
-			// Coming back, the notifications shown while the player was away are cleared.
-			MobileNotificationsManager.Instance.Init();
-
 			if (pauseUnsafeActions.Count > 0)
 			{
 				List<Action> actions = new List<Action>(pauseUnsafeActions);

@@ -139,12 +139,8 @@ namespace Area730.Notifications
         }
 
         /// <summary>Removes shown notifications from the bar; none are ever shown here.</summary>
-        /// <summary>How many times the shown notifications were cleared.</summary>
-        public static int ClearedCount { get; private set; }
-
         public static void clearAll()
         {
-            ClearedCount++;
             Debug.Log("AndroidNotifications: cleared all shown notifications");
         }
     }

@@ -1,7 +1,7 @@
 // Stand-in for the Prime31 app-store billing plug-in (IAP, GoogleIAB, GoogleIABManager,
 // GooglePurchase, IAPProduct). There is no store: product data is the configured list
 // (IAP.ConfiguredProducts, empty unless the host or a test fills it) and no purchase ever
-// completes: on Android a purchase raises GoogleIABManager.purchaseFailedEvent on the next frame,
+// completes: on every platform a purchase raises GoogleIABManager.purchaseFailedEvent on the next frame,
 // and the completion handler, if any, is told it failed.
 using System;
 using System.Collections.Generic;
@@ -131,10 +131,7 @@ namespace Prime31
             Debug.Log("IAP.purchaseConsumableProduct: " + productId + " cannot complete (no store on this device)");
             HostLoop.Post(() =>
             {
-                if (Application.platform == RuntimePlatform.Android)
-                {
-                    GoogleIABManager.RaisePurchaseFailed(error, GoogleIABManager.BILLING_RESPONSE_RESULT_BILLING_UNAVAILABLE);
-                }
+                GoogleIABManager.RaisePurchaseFailed(error, GoogleIABManager.BILLING_RESPONSE_RESULT_BILLING_UNAVAILABLE);
                 if (completionHandler != null)
                 {
                     completionHandler(false, error);

@@ -607,7 +607,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
         {
             // Only restarts the glow when it is not already running, so a second tween chain is
             // not started; the glow exists only with the buff select button.
-            if ( !glowing && buffButtonGlow != null )
+            if ( !glowing && UISettings.ShowBuffSelectButton )
             {
                 BuffDef dpsAd = activeCampaignData.UserData.BuffHandler.GetDPSAdBuff();
                 if (dpsAd == null || (dpsAd != null && dpsAd.RemainingTime == 0))

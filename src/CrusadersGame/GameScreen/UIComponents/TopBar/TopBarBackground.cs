@@ -14,6 +14,11 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 		/// </summary>
 		public const int BarHeight = 140;
 
+		/// <summary>
+		/// Narrowest a side is: the right one holds the map (292 wide with its arrows, placed 30 in).
+		/// </summary>
+		public const int MinSideWidth = 345;
+
 		private Drawable left = new Drawable("UI_GeneralBox");
 		private Drawable center = new Drawable("UI_GeneralBox");
 		private Drawable right = new Drawable("UI_GeneralBox");
@@ -42,12 +47,12 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 		}
 
 		/// <summary>
-		/// Each side takes 27% of the width, the centre the rest. The height is capped at
-		/// BarHeight, since the top bar passes the whole screen height.
+		/// Each side takes 27% of the width, at least MinSideWidth, the centre the rest. The height
+		/// is capped at BarHeight, since the top bar passes the whole screen height.
 		/// </summary>
 		public void SetSize(int width, int height)
 		{
-			sideWidth = (int)(width * 0.27f);
+			sideWidth = Mathf.Max((int)(width * 0.27f), MinSideWidth);
 			centerWidth = width - sideWidth * 2;
 			barHeight = Mathf.Min(height, BarHeight);
 
