@@ -198,10 +198,9 @@ namespace CrusadersGame.Defs
 
 		protected int? StartsWithStringThenID(string goal, string str)
 		{
-			// Substring throws when the goal is shorter than the prefix, so every goal name
-			// reaching this check must be at least as long as "level_hero_" or "use_ability_".
+			// A goal shorter than the prefix does not match and gives null.
 			// int.Parse throws when the rest is not a whole number.
-			if (goal.Substring(0, str.Length) == str) {
+			if (goal.StartsWith(str, StringComparison.Ordinal)) {
                 return int.Parse(goal.Substring(str.Length));
             }
             return null;
