@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using System.Linq;
+using System.Globalization;
 using CrusadersGame.Effects;
 using Engine.Utilities;
 using Engine.Data;
@@ -577,11 +578,11 @@ namespace CrusadersGame.Defs
 						
 						switch (param.Type)
 						{
-							case ParamType.String: data[param.Name] = "0"; break;
-							case ParamType.Int: data[param.Name] = 0; break;
+							case ParamType.String: data[levelReplacementParamName] = "0"; break;
+							case ParamType.Int: data[levelReplacementParamName] = 0; break;
 							case ParamType.Double:
 							default:
-								data[param.Name] = 0.0;
+								data[levelReplacementParamName] = 0.0;
 								break;
 						}
 					}
@@ -590,7 +591,7 @@ namespace CrusadersGame.Defs
 						double val = 0.0;
 						try
 						{
-							val = double.Parse(paramValue);
+							val = double.Parse(paramValue, CultureInfo.InvariantCulture);
 						}
 						catch (FormatException ex)
 						{
@@ -618,7 +619,7 @@ namespace CrusadersGame.Defs
 							{
 								data[dataKey] = effectStringSplit.Skip(i).Select(part =>
 								{
-									try { return double.Parse(part); }
+									try { return double.Parse(part, CultureInfo.InvariantCulture); }
 									catch (System.FormatException ex) { return 0d; }
 								}).ToList();
 							}
@@ -659,7 +660,7 @@ namespace CrusadersGame.Defs
 						{
 							try
 							{
-								value = double.Parse(paramValue);
+								value = double.Parse(paramValue, CultureInfo.InvariantCulture);
 							}
 							catch (FormatException ex)
 							{
