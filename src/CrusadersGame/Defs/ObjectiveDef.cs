@@ -404,6 +404,10 @@ namespace CrusadersGame.Defs
       ObjectiveDef objectiveCopy = new ObjectiveDef();
       objectiveCopy.ID = this.ID;
       objectiveCopy.CampaignID = this.CampaignID;
+      objectiveCopy.Tier = this.Tier;
+      objectiveCopy.GraphicID = this.GraphicID;
+      objectiveCopy.eventID = this.eventID;
+      objectiveCopy.eventTokenCost = this.eventTokenCost;
       objectiveCopy.Name = this.Name;
       objectiveCopy.Description = this.Description;
       objectiveCopy.GameChanges = this.GameChanges;
