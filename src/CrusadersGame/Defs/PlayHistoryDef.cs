@@ -146,12 +146,14 @@ namespace CrusadersGame.Defs
                         case "buy_generic":
                             if (info.ContainsKey("chests"))
                             {
-                                foreach (int chestid in SafeRead.ListInt(info, "chests", null, true))
+                                Dictionary<int, object> boughtChests = SafeRead.DictIntObj(info, "chests");
+                                foreach (int chestid in boughtChests.Keys)
                                 {
                                     ChestTypeDef def = CrusadersGameDataSet.Instance.GetChestTypeDefByID(chestid);
                                     if (def != null)
                                     {
-                                        displayString = displayString + "\t Bought " + def.Name + " x" + SafeRead.Int((SafeRead.ListDictStrObj(info, "chests"))[chestid], "gained") + " (from " + SafeRead.Int((SafeRead.ListDictStrObj(info, "chests"))[chestid], "before") + " chests to " + SafeRead.Int((SafeRead.ListDictStrObj(info, "chests"))[chestid], "after") + ")";
+                                        Dictionary<string, object> boughtInfo = (Dictionary<string, object>)boughtChests[chestid];
+                                        displayString = displayString + "\t Bought " + def.Name + " x" + SafeRead.Int(boughtInfo, "gained") + " (from " + SafeRead.Int(boughtInfo, "before") + " chests to " + SafeRead.Int(boughtInfo, "after") + ")";
                                     }
                                 }
                             }
@@ -250,7 +252,7 @@ namespace CrusadersGame.Defs
                                 ChestTypeDef def = CrusadersGameDataSet.Instance.GetChestTypeDefByID(chestID);
                                 if (def != null)
                                 {
-                                    displayString = displayString + "\n\t Got " + def.Name + " x" + chestID;
+                                    displayString = displayString + "\n\t Got " + def.Name;
                                 }
                             }
                         }
@@ -271,7 +273,7 @@ namespace CrusadersGame.Defs
                         List<int> chestInventoryPlacedHolderBefore = SafeRead.ListInt(SafeRead.DictStrObj(info, "chest_inventory"), "before", null, true);
                         List<int> chestInventoryPlacedHolderAfter = SafeRead.ListInt(SafeRead.DictStrObj(info, "chest_inventory"), "after", null, true);
 
-                        foreach (int chestID2 in chestInventoryPlacedHolderBefore)
+                        for (int chestID2 = 0; chestID2 < chestInventoryPlacedHolderBefore.Count && chestID2 < chestInventoryPlacedHolderAfter.Count; ++chestID2)
                         {
                             if (chestInventoryPlacedHolderBefore[chestID2] < chestInventoryPlacedHolderAfter[chestID2])
                             {
