@@ -29,6 +29,8 @@ namespace CrusadersGame.Dialogs
 			addChild(background);
 			addChild(titleText);
 			addChild(descText);
+			addChild(allowButton);
+			addChild(closeButton);
 			allowButton.OnClick = ClickedAllow;
 			closeButton.OnClick = ClickedClose;
 
@@ -124,7 +126,7 @@ namespace CrusadersGame.Dialogs
 			UnityEngine.Rect allowbounds = allowButton.getBounds();
             
 			allowButton.X = (dialogWidth - allowbounds.width) / 2 - allowbounds.xMin;
-			allowButton.Y = -allowbounds.yMax - 10;
+			allowButton.Y = dialogHeight - allowbounds.yMax - 10;
 
 			descText.X = 25;
 			descText.Y = 385 - 300;
