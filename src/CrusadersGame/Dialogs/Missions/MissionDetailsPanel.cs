@@ -128,6 +128,8 @@ namespace CrusadersGame.Dialogs.Missions
             addChild(headerText);
             addChild(descriptionText);
             addChild(durationText);
+            addChild(rewardSuccessRateText);
+            addChild(rewardDescription);
         }
 
         public virtual void RemoveText()
@@ -377,10 +379,9 @@ namespace CrusadersGame.Dialogs.Missions
 
         public List<string> outstandingRequiredTags()
         {
-            // This reads every cached tag box, including boxes kept from an earlier mission with
-            // more tags. Stale boxes are removed from the display but their Checked state is still
-            // counted here.
-            return (propertyTags.Where(t => !t.Checked)).Select(t => t.Tag).ToList();
+            // This reads only the tag boxes of the current mission. Boxes kept from an earlier
+            // mission with more tags are not counted here.
+            return (propertyTags.Take(def == null ? propertyTags.Count : def.RequiredTags.Count).Where(t => !t.Checked)).Select(t => t.Tag).ToList();
         }
 
         public void Init()
@@ -734,7 +735,7 @@ namespace CrusadersGame.Dialogs.Missions
 
         /// <summary>
         /// The Large variant never shows the description text, and it adds the reward texts here,
-        /// which the base version leaves to its constructor.
+        /// as the base version also does.
         /// </summary>
         public override void AddText()
         {
