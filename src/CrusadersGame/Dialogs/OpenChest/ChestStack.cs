@@ -18,6 +18,7 @@ namespace CrusadersGame.Dialogs.OpenChest
         private const int padding = 5;
         private ChestTypeDef type;
         private int count;
+        private IDragChestReceiver receiver;
 
         private bool hasScrollPaneEvents = false;
 
@@ -114,6 +115,7 @@ namespace CrusadersGame.Dialogs.OpenChest
         public void Init(ChestTypeDef type, int count, IDragChestReceiver receiver)
         {
             this.type = type;
+            this.receiver = receiver;
             this.Reset();
             this.countText.Y = 15;
             this.countTextShadow.Y = this.countText.Y + 1;
@@ -178,9 +180,18 @@ namespace CrusadersGame.Dialogs.OpenChest
             {
                 return;
             }
-            // Relies on the slot for the new count already holding a chest; an empty slot would
-            // throw here.
-            this.chests[this.count - 1].Visible = true;
+            // An empty slot for the new count is filled with a chest from the pool.
+            int slot = this.count - 1;
+            if (this.chests[slot] == null)
+            {
+                this.chests[slot] = this.GetChest();
+                this.chests[slot].Init(this.type, null, string.Empty);
+                this.chests[slot].InitReceiver(this.receiver);
+                this.addChildAt(this.chests[slot], this.getChildIndex(this.background) + 1);
+                this.chests[slot].X = this.chestX;
+                this.chests[slot].Y = this.GetYForIndex(slot);
+            }
+            this.chests[slot].Visible = true;
         }
 
         public void ReturnChest(DragChest chest)
