@@ -488,11 +488,11 @@ namespace CrusadersGame.Dialogs.OpenChest
 
 			explosionStartRotationTween.Init(rot => { explosionDrawable.Rotation = rot; }, SimpleTween.EaseLinear, 45f, 0f, explosionTime);
 			explosionWaiter.Wait();
-			explosionStartAlphaTween.OnFinish = () => { explosionWaiter.WaitDone(); };
+			explosionStartRotationTween.OnFinish = () => { explosionWaiter.WaitDone(); };
 
 			explosionStartScaleTween.Init(scale => { explosionDrawable.ScaleX = explosionDrawable.ScaleY = scale; }, SimpleTween.EaseLinear, 2f, 0f, explosionTime);
 			explosionWaiter.Wait();
-			explosionStartAlphaTween.OnFinish = () => { explosionWaiter.WaitDone(); };
+			explosionStartScaleTween.OnFinish = () => { explosionWaiter.WaitDone(); };
 		}
 
 		private void ExplosionFinished()
