@@ -459,7 +459,7 @@ namespace CrusadersGame.Dialogs {
         }
 
         /// <summary>
-        /// Pickup is turned off while sliding. It is not turned back on in this method.
+        /// Pickup is turned off while sliding and turned back on by SlideDone.
         /// </summary>
         protected void SlideChests(int dir)
         {
@@ -474,12 +474,13 @@ namespace CrusadersGame.Dialogs {
                 scrollPaneController.ScrollLeft();
 
             }
-           
+            SlideDone();
         }
 
 
         protected void SlideDone()
         {
+            EnableChestPickup(!waitingOnAnimation && !waitingOnData && !cardsShown);
         }
 		/// <summary>
 		/// Background click: when idle, it auto-opens the first visible stack that accepts. When
@@ -735,6 +736,7 @@ namespace CrusadersGame.Dialogs {
 
             waitingOnAnimation = true;
             waitingOnData = true;
+            closeButton.Enabled = false;
 
             // Unlike the clicked chest, the gift chest falls in from chestOriginVector over 1.2 s.
             // It opens on arrival.
@@ -966,6 +968,12 @@ namespace CrusadersGame.Dialogs {
         private void MaterialCardDone(ChestItem item)
         {
             activeChestItems.Remove(item);
+            if (item.Parent != null)
+            {
+                item.Parent.removeChild(item);
+            }
+            if (item.ReturnToPool != null)
+                item.ReturnToPool();
             materialCardsWaiter.WaitDone();
         }
 
