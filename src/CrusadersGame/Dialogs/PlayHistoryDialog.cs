@@ -167,9 +167,9 @@ namespace CrusadersGame.Dialogs
 			Layout();
 
 			leftPageArrow.Enabled = (currentPage != 0);
-			// A full page of at least 45 kept entries suggests there may be more. A shorter page
+			// A full page of at least 45 server entries suggests there may be more. A shorter page
 			// is treated as the last.
-			rightPageArrow.Enabled = (historyDefs.Count >= PAGESIZE);
+			rightPageArrow.Enabled = (entries.Count >= PAGESIZE);
 
 		}
 
