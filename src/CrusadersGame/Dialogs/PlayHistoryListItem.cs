@@ -36,6 +36,7 @@ namespace CrusadersGame.Dialogs
 
 		public void Init(PlayHistoryDef def)
 		{
+			Def = def;
 			SetTexts(def);
 			Layout(width, isTinted);
 		}
@@ -54,12 +55,14 @@ namespace CrusadersGame.Dialogs
 			for (int u = 0; u <= cliplevel; u++)
 			{
 				int length = (u == cliplevel) ? (tempString.Length - startingpos) : 10000;
-				if (u > 0)
+				int skip = (u > 0) ? 1 : 0;
+				if (u > 0 && u < cliplevel)
 				{
 					string temp = tempString.Substring(startingpos, length);
-					// Later chunks are cut back to their last newline. This stops text being split
-					// mid-line, and the +1 below skips that newline.
-					length = temp.LastIndexOf('\n');
+					// Later chunks other than the last are cut back to their last newline, when they have one. This stops text being split
+					// mid-line, and the skip below passes over that newline.
+					int nl = temp.LastIndexOf('\n');
+					if (nl >= 0) length = nl; else skip = 0;
 				}
 
 				Drawable tempDrawable = new Drawable();
@@ -67,7 +70,7 @@ namespace CrusadersGame.Dialogs
 				tempDrawable.TextAreaWidth = width - rightSidePadding;
 				tempDrawable.SetText(tempString.Substring(startingpos, length), "Verdana12");
 				contentTextList.Add(tempDrawable);
-				startingpos += (length + 1);
+				startingpos += (length + skip);
 			}
 		}
 
