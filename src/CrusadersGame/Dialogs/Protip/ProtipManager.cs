@@ -105,6 +105,11 @@ namespace CrusadersGame.Dialogs.Protip
             controller.Resume(false);
             controller.GameScreen.UILayer.removeChild(popup);
             activeProtips.Remove(popup);
+            foreach (Drawable g in dismissGraphics.Where(p => p.Value == popup).Select(p => p.Key).ToList())
+            {
+                g.Events.MouseDown -= DismissGraphicClicked;
+                dismissGraphics.Remove(g);
+            }
             protipPool.ReturnObject(popup);
 
             if (waitingDialogs.Count > 0)
