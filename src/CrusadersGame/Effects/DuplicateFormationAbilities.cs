@@ -86,7 +86,8 @@ namespace CrusadersGame.Effects {
 		void AddAbility(FormationAbility ability) {
 			// Skips abilities already copied and abilities owned by the source itself, so the
 			// source never copies its own abilities.
-			if (!mapTargetToSourceAbilities.ContainsKey(ability) && ability.Owner != source) {
+			if (!mapTargetToSourceAbilities.ContainsKey(ability) && ability.Owner != source
+				&& ability.Def.IsDuplicatable && ability.Def.BuffType != BubbleBuffType.Debuff && !ability.BlockedFromDuplication) {
 				var dup = new FormationAbility(controller.Formation, activeCampaign, ability.Def);
 				// amount is a percentage, so 50 becomes 0.5.
 				dup.BaseAmountForTargets = amount / 100d;
