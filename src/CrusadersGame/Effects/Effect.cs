@@ -760,7 +760,7 @@ namespace CrusadersGame.Effects
 			if (def.AmountFuncName == "per_most_fa_buffs_limit_100") {
 				foreach (FormationSlot slot in this.controller.Formation.Slots) {
 					slot.OnAddEffectBubble += SlotFormationAbilityBuffsChanged;
-					slot.OnAddEffectBubble += SlotFormationAbilityBuffsChanged;
+					slot.OnRemoveEffectBubble += SlotFormationAbilityBuffsChanged;
 				}
 			}
 
@@ -1138,7 +1138,7 @@ namespace CrusadersGame.Effects
 			if (def.AmountFuncName == "per_most_fa_buffs_limit_100") {
 				foreach (FormationSlot slot in this.controller.Formation.Slots) {
 					slot.OnAddEffectBubble -= SlotFormationAbilityBuffsChanged;
-					slot.OnAddEffectBubble -= SlotFormationAbilityBuffsChanged;
+					slot.OnRemoveEffectBubble -= SlotFormationAbilityBuffsChanged;
 				}
 			}
 
