@@ -600,10 +600,11 @@ namespace CrusadersGame.Effects
                         return "NO CONDITION";
                     case "monster_name":
                         // split always has one element here, because this branch only runs for
-                        // single-word placeholders, so split[1] is out of range.
-                        if (data.ContainsKey(split[1]))
+                        // single-word placeholders, so the monster id is read from the data entry
+                        // named by the placeholder itself.
+                        if (data.ContainsKey(split[0]))
                         {
-                            int id = SafeRead.Int(data, split[1]);
+                            int id = SafeRead.Int(data, split[0]);
                             MonsterDef def = CrusadersGameDataSet.Instance.GetMonsterDefByID(id);
                             if (def != null)
                             {
