@@ -996,9 +996,9 @@ namespace CrusadersGame.FormationAbilities
                     }
                     return effectDescription;
                 }).ToArray());
+                result += GetAdditionalBonusDescriptions(targetHero);
+                result += GetAdditionalEffectDescriptions(targetHero);
             }
-            result += GetAdditionalBonusDescriptions(targetHero);
-            result += GetAdditionalEffectDescriptions(targetHero);
 
             string otherFAEffects = string.Empty;
             if (def.ShowOtherFAEffects != null)
