@@ -645,8 +645,8 @@ namespace CrusadersGame.GameChanges {
                 if(Loop != null && areaLevel >= Loop.LoopAt) {
                     // Maps a level past LoopAt back into the loop. With LoopAt 51 and LoopStartsAt
                     // 1, level 51 becomes (50 % 50) + 1 = 1 and level 75 becomes (74 % 50) + 1 =
-                    // 25. A LoopAt of 1 divides by zero.
-                    areaLevel = (areaLevel - 1) % (Loop.LoopAt - 1);
+                    // 25. A LoopAt equal to LoopStartsAt divides by zero.
+                    areaLevel = (areaLevel - Loop.LoopStartsAt) % (Loop.LoopAt - Loop.LoopStartsAt);
                     areaLevel += Loop.LoopStartsAt;
                 }
                 // Repeated calls for the same level, after loop mapping, skip the search and
