@@ -30,10 +30,9 @@ namespace CrusadersGame.GameChanges
 
             /// <summary>
             /// Defaults apply to whatever keys the config leaves out. Percent is already a fraction
-            /// here (50 would mean fifty times max health), so configs are expected to supply
-            /// "percent", which ReadFrom divides by 100.
+            /// here (0.5 is half of max health); a config's "percent" is divided by 100 in ReadFrom.
             /// </summary>
-            public OptionSet(double percent = 50, string visualEffect = "drop", int graphicId = 1) {
+            public OptionSet(double percent = 0.5, string visualEffect = "drop", int graphicId = 1) {
                 Percent = percent;
                 VisualEffect = visualEffect;
                 GraphicId = graphicId;
@@ -73,7 +72,7 @@ namespace CrusadersGame.GameChanges
             if (details.ContainsKey("effects")) {
                 var effects = SafeRead.ListDictStrObj(details, "effects");
                 foreach (var d in effects) {
-                    OptionSet val = new OptionSet();
+                    OptionSet val = new OptionSet(percent: 0.5);
                     // The top-level details are read first so that each entry in "effects"
                     // inherits shared settings and overrides only the keys it names.
                     val.ReadFrom(details);
@@ -84,7 +83,7 @@ namespace CrusadersGame.GameChanges
                 }
             }
             else {
-                OptionSet val = new OptionSet();
+                OptionSet val = new OptionSet(percent: 0.5);
                 val.ReadFrom(details);
 
                 options.Add(val);
