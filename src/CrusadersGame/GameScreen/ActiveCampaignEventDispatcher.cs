@@ -393,14 +393,12 @@ namespace CrusadersGame.GameScreen
 						// This is checked before every listener, including the first. A hero that
 						// is already alive on entry notifies no one, and a revive stops the
 						// remaining listeners, even those at the same priority. This early exit
-						// leaves the toAdd and toRemove queues untouched, so they are applied only
-						// after the next pass that runs to completion.
+						// still resets the flag and applies the toAdd and toRemove queues below.
 						if(hero.Alive) // revive was used
 						{
-							// This must be reset before returning, or every later add and remove
-							// would keep going into the queues.
-							inEventLoop = false;
-							return;
+							// The flag must be reset and the queues replayed, or every later add
+							// and remove would keep going into the queues.
+							goto ReplayQueues;
 						}
 
 						// canRevive is passed unchanged to every listener. Only the hero's Alive
@@ -410,6 +408,7 @@ namespace CrusadersGame.GameScreen
 			
 				// This is cleared before replaying the queues, so the Add and Remove calls below
 				// change heroPreKilled directly instead of queueing themselves again.
+				ReplayQueues:
 				inEventLoop = false;
 
 				// Adds are replayed before removes. Each queueing call cancels the opposite
