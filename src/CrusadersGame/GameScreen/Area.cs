@@ -1054,17 +1054,11 @@ namespace CrusadersGame.GameScreen
 				gameController.GooberManager.DropBonusBossIdolGoobers(bonusBossIdols, 25, 0.01f);
 			}
 
-			// With no chest to show, the stage completes at once. Without auto-progress, it
-			// reactivates and replays the boss waves.
+			// With no chest to show, the stage completes at once. Without auto-progress, play goes
+			// on with the boss waves that MonsterKilled has already restarted.
 			if (numChestsToShow == 0)
 			{
 				areaLevel.DoAreaComplete(gameController, bossCheckChestTime);
-				
-				if (!UserOptions.AutoProgress)
-				{
-					Activate(false);
-					StartBossWaves();
-				}
 			}
 		}
 
