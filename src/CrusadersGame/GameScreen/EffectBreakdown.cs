@@ -374,7 +374,7 @@ namespace CrusadersGame.GameScreen
 					
 					// Display each layer of sub sections. Intentionally eats up ALL of the effects, even if the lowest sections
 					// doesn't display them all. This implies the filters need to be well designed.
-					List<Section> subsections = GetDisplaySections(effectSection, sectionEffects, newType, displaySection.SubSections);					
+					List<Section> subsections = GetDisplaySections(effectSection, sectionEffects, groupType, displaySection.SubSections);					
 					// Individual entries are queried one effect at a time. Effects rejected by
 					// AllowForQuery or with another source type are skipped.
 					List<Pair<string, double>> values = GetIndividualEffectInfo(effectSection, sectionEffects, displaySection.SourceName);
