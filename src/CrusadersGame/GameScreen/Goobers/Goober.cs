@@ -266,6 +266,7 @@ namespace CrusadersGame.GameScreen.Goobers
             {
                 MouseChildren = true;
                 MouseEnabled = true;
+                graphic.Events.MouseDown -= OnClick;
                 graphic.Events.MouseDown += OnClick;
             }
             else
