@@ -1006,6 +1006,8 @@ namespace CrusadersGame.GameScreen {
                 this.powerBoostTimer.Stop();
             }
             this.effects.RemoveCallback("monster_speed_mod", MonsterSpeedEffectCallback);
+            this.effects.RemoveCallback("monster_scale_increase", MonsterScaleEffectCallback);
+            this.effects.RemoveCallback("freeze_monster", MonsterFeezeEffectCallback);
             this.effects.EffectAmountChanged -= EffectAmountChanged;
 
             healTimer.Stop();
@@ -1234,16 +1236,18 @@ namespace CrusadersGame.GameScreen {
                 });
             }
         }
+        private static void ExplosionCompleted(Drawable d) {
+            d.RemoveFromParent();
+            explosionGraphics.ReturnObject(d);
+        }
         private void CreateExplosionInternal(float x, float y, float scale) {
             Drawable explosion = explosionGraphics.GetNextObject("EffectExplosion");
             explosion.X = x;
             explosion.Y = y;
             explosion.ScaleX = explosion.ScaleY = scale;
             explosion.StopAtEnd = true;
-            explosion.AnimationCompleted += (d) => {
-                d.RemoveFromParent();
-                explosionGraphics.ReturnObject(d);
-            };
+            explosion.AnimationCompleted -= ExplosionCompleted;
+            explosion.AnimationCompleted += ExplosionCompleted;
             // The sort value is one past y so the explosion draws in front of the monster at that
             // height.
             explosion.SortInfo = new CustomSortInfo() {SortValue = y + 1};
