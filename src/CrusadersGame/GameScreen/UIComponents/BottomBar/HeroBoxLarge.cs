@@ -109,6 +109,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
         {
             if (hero == null)
             {
+                this.hero = null;
                 InitEmpty();
                 return;
             }
