@@ -346,7 +346,8 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			{
 				// Only boxes currently drawn return a drawable, so this yields null for heroes
 				// scrolled out of view.
-				if (child.Clip.Hero.Def.ID == heroId && child.GetDrawable() != null)
+				if (child.Clip != null && child.Clip.Hero != null && child.Clip.Hero.Def.ID == heroId &&
+				    child.GetDrawable() != null)
 				{
 					return child.GetDrawable();
 				}
