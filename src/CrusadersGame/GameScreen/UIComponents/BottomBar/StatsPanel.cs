@@ -107,12 +107,15 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			item.MaskLayer = 3;
 			item.Masked = true;
 			
-			// A null activeCampaignData marks a new pooled item, so listeners and scroll events
-			// are added once and not again when it is reused.
+			// A null activeCampaignData marks a new pooled item, so scroll events are added once
+			// and not again when it is reused; the change listener follows the current campaign data.
 			if( item.activeCampaignData == null )
 			{
-				item.AttachChangeListener( activeCampaignData );
 				item.AddScrollPaneEvents( scrollPaneController.Flicked, scrollPaneController.BeginTouchScroll );
+			}
+			if( item.activeCampaignData != activeCampaignData )
+			{
+				item.AttachChangeListener( activeCampaignData );
 			}
 			item.Init( stat );
 			
