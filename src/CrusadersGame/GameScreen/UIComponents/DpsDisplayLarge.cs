@@ -89,10 +89,10 @@ namespace CrusadersGame.GameScreen.UIComponents {
 			// Multiplier shown as extra percent, e.g. 2.5 gives 150.
 			critDmgBonus = "" + Math.Round(acd.CritMultiplier * 100 - 100, 0);
 			var goldBonusAsNumber = acd.GoldMultiplier * 100 - 100;
-			// Below a 100 percent bonus the raw multiplier is printed with two decimals, e.g. 1.25
-			// gives 1.25, while the line still ends in a percent sign.
+			// Below a 100 percent bonus the bonus percentage is printed with two decimals, e.g. 1.25
+			// gives 25.00, and the line ends in a percent sign.
 			if (goldBonusAsNumber < 100) {
-				goldBonus = acd.GoldMultiplier.ToString("0.00");
+				goldBonus = goldBonusAsNumber.ToString("0.00");
 			} else {
 				goldBonus = Utils.FormatBigNumber(goldBonusAsNumber);
 			}
