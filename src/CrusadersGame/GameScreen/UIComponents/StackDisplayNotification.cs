@@ -103,7 +103,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 
         /// <summary>
         /// Type-specific children are removed first so a card can be set up again with another def
-        /// without doubling parts. The count text and shadow are not removed here.
+        /// without doubling parts. The count text and shadow are removed here too.
         /// </summary>
         public void Init(StackDisplayNotificationDef def)
         {
@@ -112,6 +112,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             this.removeChild(this.descriptionText);
             this.removeChild(this.icon);
             this.removeChild(this.countText);
+            this.removeChild(this.countTextShadow);
             // CheckGraphic unhooks itself after the first load, so each Init fires GraphicChanged
             // once.
             this.background.OnGraphicLoaded += this.CheckGraphic;
