@@ -38,9 +38,9 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 		public void Init( UserBuffHandler buffHandler )
 		{
 			List<BuffDef> defs = CrusadersGameDataSet.Instance.BuffDefines;
-			// EffectKey is called on every buff define, so a define whose effect key is null makes
-			// Equals throw.
-			List<BuffDef> filteredDefs = defs.Where( buff => CrusadersUtils.EffectKey( buff.CurrentEffectString ).Equals( effectKey ) ).ToList();
+			// EffectKey is called on every buff define; a define whose effect key is null simply
+			// does not match.
+			List<BuffDef> filteredDefs = defs.Where( buff => string.Equals( CrusadersUtils.EffectKey( buff.CurrentEffectString ), effectKey ) ).ToList();
 			// The icon comes from the Epic buff with this key; if none exists, the next line
 			// throws.
 			BuffDef epicBuffDef = filteredDefs.Find( item => item.RarityValue == Rarity.Epic );
