@@ -202,6 +202,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar {
 				currentAreaArrow.Y = ((float)(Math.Cos(v) * 2)) + arrowBounceStartPos;
 			}, SimpleTween.EaseLinear, 0, (float)(Math.PI * 2), 1.5f);
 			// Restarts itself when finished so the bounce loops.
+			arrowBounce.OnFinish -= ArrowBounce;
 			arrowBounce.OnFinish += ArrowBounce;
 		}
 
