@@ -291,6 +291,10 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 		private void ButtonClicked(DrawableButton button, int index)
 		{		
 			SetButton((DropDownButtons)index);  
+			if(OnDropDownButtonPressed != null)
+			{
+				OnDropDownButtonPressed((DropDownButtons)index);
+			}
 									
 		}
 		
