@@ -527,8 +527,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 
         /// <summary>
         /// Sequence: scale from start to end scale in 0.1s, shake, wait 0.2s, fade out over 0.5s,
-        /// then remove. Uses += here, so handlers from earlier runs may also fire; later steps
-        /// replace OnFinish with =.
+        /// then remove. Each step replaces OnFinish with =.
         /// </summary>
         private void AreaCompleteTextAnimation()
         {
@@ -542,7 +541,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
                 areaCompleteHolder.ScaleX = v;
                 areaCompleteHolder.ScaleY = v;
             },SimpleTween.EaseLinear, areaCompleteStartScale, areaCompleteEndScale,0.1f,false);
-            areaCompleteTextAnim.OnFinish += ShakeAreaCompleteText;
+            areaCompleteTextAnim.OnFinish = ShakeAreaCompleteText;
         }
 
         private void ShakeAreaCompleteText()
@@ -695,7 +694,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
             SetNextAreaArrowX(nextAreaArrowStartPos);
             arrowAnim.Init(SetNextAreaArrowX,
                 SimpleTween.QuadEaseOut, nextAreaArrowStartPos, nextAreaArrowEndPos, 0.7f, false);
-            arrowAnim.OnFinish += AnimateArrow;
+            arrowAnim.OnFinish = AnimateArrow;
         }
 
         public void HideNextAreaArrow()
@@ -724,7 +723,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
                     // instead.
                     SetNextAreaArrowX((float)Math.Sin(v) * 15 + nextAreaArrowEndPos);
                 }, SimpleTween.QuadEaseInOut, 0, (float)(Math.PI), 1.2f, false);
-                arrowAnim.OnFinish += AnimateArrow;
+                arrowAnim.OnFinish = AnimateArrow;
             }
         }
 
