@@ -131,7 +131,7 @@ namespace CrusadersGame.GameUtils
                 // errors propagate only through the value it returns, not through the outer
                 // visitor's position.
                 TagVisitor<TResult, TFinal> visitor2 = visitor.GetSubExprVisitor(str.Substring(0, startIndex - 1));
-                visitor.RemainingExpr = visitor.RemainingExpr.Substring(startIndex);
+                visitor.RemainingExpr = visitor.RemainingExpr.Substring(startIndex).Trim();
                 TResult valueOfExpression = VisitInternal<TResult, TFinal>(visitor2);
                 return visitor.SubExpression(valueOfExpression);
             }
