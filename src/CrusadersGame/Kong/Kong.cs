@@ -108,7 +108,8 @@ namespace CrusadersGame.Kong
             }
             else
             {
-                KongregateGameObject kongGameObject = GetGameObject();
+                UnityEngine.GameObject go = UnityEngine.GameObject.Find("KongregateGameObject");
+                KongregateGameObject kongGameObject = go != null ? go.GetComponent<KongregateGameObject>() : null;
 
                 if (kongGameObject != null)
                 {
