@@ -540,8 +540,11 @@ namespace CrusadersGame.Kong
 
         public void AddBlockedLinkId(string id)
         {
-            this.blockedLinkIds.Add(id);
-            LocalFiles.Instance.SaveFileContentsToCache("blocked_link.json", MiniJSON.Json.Serialize(this.blockedLinkIds));
+            if (!this.blockedLinkIds.Contains(id))
+            {
+                this.blockedLinkIds.Add(id);
+                LocalFiles.Instance.SaveFileContentsToCache("blocked_link.json", MiniJSON.Json.Serialize(this.blockedLinkIds));
+            }
         }
 
         public void RemoveBlockedLinkId(string id)

@@ -72,6 +72,7 @@ namespace CrusadersGame.Kong
 			bool showDialog = forceShowLink || !KongAccountLinkHandler.Instance.BlockedLinkIds.Contains(string.Empty + kongInfo.KongUserID);
 			if (!showDialog)
 			{
+				dontShowAgain = true;
 				Done(LinkDialogResults.NoLink);
 				return;
 			}
