@@ -168,6 +168,7 @@ namespace CrusadersGame
 		
 		private void SocialUserAuthenticated(bool success)
 		{
+			bool authAlreadyDone = socialUserAuthenticationDone;
 			GameSettings.SocialLocalUserId = Social.localUser.id;
 		
 			if (success)
@@ -182,7 +183,7 @@ namespace CrusadersGame
 			}
 			// Login needs both this auth result and LoadGameUser having been asked for; whichever
 			// arrives last starts it.
-			if (socialUserAuthenticationDone && loadUserReady && !loadingGameUser)
+			if (!authAlreadyDone && socialUserAuthenticationDone && loadUserReady && !loadingGameUser)
 			{
 				LoadGameUser();
 			}
