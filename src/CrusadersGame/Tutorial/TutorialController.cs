@@ -184,7 +184,7 @@ namespace CrusadersGame.Tutorial
         private void InitialUILayoutComplete()
         {
             controller.GameScreen.UIController.OnInitialLayoutComplete -= InitialUILayoutComplete;
-            if (activeState != null)
+            if (activeState != null && activeStateStarted)
             {
                 SetupTutorialStateUI();
             }
