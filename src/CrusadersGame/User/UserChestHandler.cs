@@ -279,18 +279,18 @@ namespace CrusadersGame.User
                 callback(lootDetails);
             }
 
-            // The remaining normal and rare values are assigned straight to the fields, so the
-            // dictionary and opened events are not touched for types 1 and 2 on this path.
+            // The remaining normal and rare values go through SetChestCount, so the dictionary
+            // and events are updated for types 1 and 2 on this path.
             if (details.ContainsKey("normal_chests_remaining"))
             {
                 int normal_chests = Engine.Utilities.SafeRead.Int(details, "normal_chests_remaining");
-                NormalLootChests = normal_chests;
+                SetChestCount(NORMAL_LOOT_CHESTTYPE_ID, normal_chests);
             }
 
             if (details.ContainsKey("rare_chests_remaining"))
             {
                 int rare_chests = Engine.Utilities.SafeRead.Int(details, "rare_chests_remaining");
-                RareLootChests = rare_chests;
+                SetChestCount(RARE_LOOT_CHESTTYPE_ID, rare_chests);
             }
 
             // Generic remaining counts apply only when the caller names a chest type; RedeemCode
