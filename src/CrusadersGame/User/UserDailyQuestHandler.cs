@@ -275,10 +275,9 @@ namespace CrusadersGame.User
                         string goal = questDef.UserGoals[i].Goal;
                         if (statsListened.ContainsKey(goal))
                         {
-                            // Removes the whole entry for the goal rather than lowering its count,
-                            // so other active quests that share the goal stop receiving progress
-                            // too.
-                            statsListened.Remove(goal);
+                            // Lowers the count for the goal, so other active quests that share
+                            // the goal keep receiving progress.
+                            statsListened[goal]--;
                         }
                     }
 
