@@ -1002,6 +1002,15 @@ namespace CrusadersGame.User
 					return;
 				}
 
+				if (GameRef == null || !GameRef.GameStarted || saveFailed || preventSave)
+				{
+					if (callback != null)
+					{
+						callback(false);
+					}
+					return;
+				}
+
 				forceSaveCallback = callback;
 				showSaveErrorBox = showErrorBox;
 				MakeSaveCall(saveData, Saved);
