@@ -274,14 +274,14 @@ namespace CrusadersGame.User
 					if (hero.InSeat && hero.Owned) found = true;
 				}
 
-				// If no owned hero of a seat is seated, the first hero in the seat's list is
-				// seated. That hero may not itself be owned, in which case GetHeroInSeat still
-				// returns null for the seat.
+				// If no owned hero of a seat is seated, the first owned hero in the seat's list
+				// becomes the only seated hero of that seat.
 				if (!found)
 				{
-					if (list.Count(hero => hero.Owned) > 0)
+					var firstOwned = list.FirstOrDefault(hero => hero.Owned);
+					if (firstOwned != null)
 					{
-						list[0].InSeat = true;
+						foreach (var hero in list) hero.InSeat = hero == firstOwned;
 					}
 				}
 			}
