@@ -558,8 +558,6 @@ namespace CrusadersGame.User
         public List<ChestLootDetails> ProcessChestLoot(
             Dictionary<string, object> lootDetails, System.Action<List<ChestLootDetails>> callback = null)
         {
-            parentUser.ReadActions(lootDetails);
-
             int chestType = -1;
             // The jeweled-chest count from before this payload, used as the baseline for the
             // analytics deltas.
