@@ -373,7 +373,7 @@ namespace CrusadersGame.User
             var total = 0;
             var loot = hero.Loot;
             for(int j = 0; j < loot.Count; ++j) {
-                total = (int)Math.Pow(2, (double)loot[j].RarityValue - 1);
+                total += (int)Math.Pow(2, (double)loot[j].RarityValue - 1);
             }
             return total;
         }
