@@ -260,19 +260,25 @@ namespace Engine.Core
 						mouseTarget.Events.FireMouseFlick(mouseVelocityVec);
 					}
 				}
-				else if (delta.magnitude < 35 && mouseTarget != null)
+				else if (delta.magnitude < ClickThreshold && mouseTarget != null)
 				{
 					// A click needs the release to land on the same object that got the press,
-					// with less than 35 units of total travel.
+					// with less than ClickThreshold units of total travel.
 					if (mouseTarget == mouseDownObject)
 					{
-						mouseTarget.Events.FireMouseClick();
+						if (mouseTarget.Events != null)
+						{
+							mouseTarget.Events.FireMouseClick();
+						}
 
 						// This is to allow containers to tap the parents. Useful for when we want to just tap on the item list
 						// in the scroll selection instead of the entire selection (including title)
 						for (Engine.Display.Drawable t = mouseTarget; t != null; t = t.Parent)
 						{
-							t.Events.FireContainerMouseClick();
+							if (t.Events != null)
+							{
+								t.Events.FireContainerMouseClick();
+							}
 						}
 					}
 				}
