@@ -413,8 +413,8 @@ namespace Engine.Display
 			state.Index = 0;
 			while ( state.Index < text.Length )
 			{
-				// Surrogate pairs are read as one codepoint, but Index moves by a single char. The
-				// low surrogate is then read on its own.
+				// Surrogate pairs are read as one codepoint, and Index then also moves past the
+				// low surrogate.
 				int codepoint = Char.ConvertToUtf32( text, state.Index );
 
 				if ( IsWordBreak( codepoint ) )
@@ -446,6 +446,8 @@ namespace Engine.Display
 				else
 				{
 					state.CurrentWord.Add( codepoint );
+					if ( codepoint > 0xFFFF )
+						state.Index++;
 				}
 
 				state.Index++;
