@@ -183,8 +183,8 @@ namespace Engine.Display
                     Rect vTextureCoord = new Rect(0,0,0,0);
                     vTextureCoord.x = vSourceImage.x / vTextureAsset.width;
                     // Texture coordinates count up from the bottom, so a top-down y of 0 becomes
-                    // 1. This stores the top edge of the region, not its bottom.
-                    vTextureCoord.y = 1 - (vSourceImage.y / vTextureAsset.height);
+                    // 1. This stores the bottom edge of the region, not its top.
+                    vTextureCoord.y = 1 - ((vSourceImage.y + vSourceImage.height) / vTextureAsset.height);
                     vTextureCoord.width = vSourceImage.width / vTextureAsset.width;
                     vTextureCoord.height = vSourceImage.height / vTextureAsset.height;
                     // Converts the source rectangle's top edge into a bottom-up y: height minus y
