@@ -1405,9 +1405,9 @@ namespace Engine.Display
                     skelAnim.InitSequence(s, frame);
 
                 sequenceFrames = GetSequenceLength(s);
-                // Clamped to at least 1 before SetFrame wraps it. For example, with 1 frame the
+                // Clamped to at least 0 before SetFrame wraps it. For example, with 1 frame the
                 // result is cds 0.
-                cds = Math.Max(1, Math.Min(sequenceFrames, frame));
+                cds = Math.Max(0, Math.Min(sequenceFrames, frame));
                 DirtyFrame = true;
                 SetFrame(cds);
             }
