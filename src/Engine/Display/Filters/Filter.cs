@@ -69,8 +69,11 @@ namespace Engine.Display.Filters
 			Drawable.Root.SortUpdate(Drawable.MaxOrderRange);
 			Drawable.Root.DrawableUpdate(0.0f);
 
-			// This always renders a 128x128 texture, whatever the drawable's size.
-			int splitSize = 128;
+			int drawableWidth = (int)drawableRect.width + addedWidth;
+			int drawableHeight = (int)drawableRect.height + addedHeight;
+
+			// This renders a square texture of at least 128 pixels, large enough for the padded drawable.
+			int splitSize = Mathf.Max(128, Mathf.Max(drawableWidth, drawableHeight));
 
 			Texture2D image = Core.GameSettings.Camera.RenderToTexture(1024, splitSize, splitSize);
 
@@ -81,9 +84,6 @@ namespace Engine.Display.Filters
 			}
 
 			int atlasID = GraphicFactory.Instance.AddTextureToCache(image);
-
-			int drawableWidth = (int)drawableRect.width + addedWidth;
-			int drawableHeight = (int)drawableRect.height + addedHeight;
 
 			Rect pieceRect = new Rect(0, 0, drawableWidth, drawableHeight);
 			Rect pieceUVRect = new Rect();
