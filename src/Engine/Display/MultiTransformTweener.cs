@@ -123,7 +123,7 @@ namespace Engine.Display
                 SimpleTween xT = tweens.GetNextObject();
                 xT.Init(((float x) => { drawable.X = x; }),
                         SimpleTween.EaseLinear,
-                        (float)currentTransform.X,
+                        (float)currentTransform.X * (position > 1 ? moveFactor : 1f),
                         (float)end.X * moveFactor,
                         totalTime,
                         false
@@ -138,7 +138,7 @@ namespace Engine.Display
                 SimpleTween yT = tweens.GetNextObject();
                 yT.Init(((float y) => { drawable.Y = y; }),
                         SimpleTween.EaseLinear,
-                        (float)currentTransform.Y,
+                        (float)currentTransform.Y * (position > 1 ? moveFactor : 1f),
                         (float)end.Y * moveFactor,
                         totalTime,
                         false
