@@ -135,7 +135,7 @@ namespace Engine.Display
             float ty = -(cameraY + cameraHeight - yFlipper) / (cameraHeight - cameraY);
             // Depth uses the near and far planes of the camera, so changing them in the inspector
             // still affects clipping.
-            float tz = -(2f * cameraZfar * cameraZnear) / (cameraZfar - cameraZnear);
+            float tz = -(cameraZfar + cameraZnear) / (cameraZfar - cameraZnear);
 
             var projectionMatrix = new Matrix4x4();
             projectionMatrix[0, 0] = sx;
