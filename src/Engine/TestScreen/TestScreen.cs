@@ -53,7 +53,7 @@ namespace Engine.TestScreen
 		DrawableButton fourButton;
 		DrawableButton tanksButton;
 
-		Drawable fbLogin;
+		Drawable fbLogin = new Drawable();
 
 		public const bool skeletalHeroes = true;
 		private Drawable rect;
@@ -409,8 +409,7 @@ namespace Engine.TestScreen
 		}
 
 		/// <summary>
-		/// fbLogin must be set before a login change arrives. It is added only in ShowShared, which
-		/// also subscribes this handler.
+		/// fbLogin is added only in ShowShared, which also subscribes this handler.
 		/// </summary>
 		public void UserLogedIn(GameUser user)
 		{
