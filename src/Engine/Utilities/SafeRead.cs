@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 namespace Engine.Utilities
 {
@@ -182,7 +183,7 @@ public class SafeRead
 					if(dict[key] is List<object>)
 					{
 						List<object> list = (List<object>)dict[key];
-						return list.Select(Convert.ToDouble).ToList();    
+						return list.Select(o => Convert.ToDouble(o, CultureInfo.InvariantCulture)).ToList();    
 					}
 				}
 				else
@@ -382,7 +383,7 @@ public class SafeRead
 		// Conversions
 		public static double GetDouble(object o)
 		{
-			return Convert.ToDouble(o);
+			return Convert.ToDouble(o, CultureInfo.InvariantCulture);
 		}
 		
 		public static string GetString(Dictionary<string, object> dict, string key)
@@ -416,7 +417,7 @@ public class SafeRead
 					// A range string without exactly two parts does not fall back to the plain
 					// prefix value and gives the default.
 					if (range.Length == 2)
-						return new Pair<double, double>(double.Parse(range[0]), double.Parse(range[1]));
+						return new Pair<double, double>(double.Parse(range[0], CultureInfo.InvariantCulture), double.Parse(range[1], CultureInfo.InvariantCulture));
 				}
 				else if (dict.ContainsKey(prefix))
 				{
@@ -442,7 +443,7 @@ public class SafeRead
 				{
 					string[] range = ((string)dict[prefix + "_range"]).Split(',');
 					if (range.Length == 2)
-						return new RefPair<double, double>(double.Parse(range[0]), double.Parse(range[1]));
+						return new RefPair<double, double>(double.Parse(range[0], CultureInfo.InvariantCulture), double.Parse(range[1], CultureInfo.InvariantCulture));
 				}
 				else if (dict.ContainsKey(prefix))
 				{
