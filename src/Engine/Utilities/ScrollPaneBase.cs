@@ -16,12 +16,13 @@ namespace Engine.Utilities
 		public float ScrollAreaWidth;
 		
 		/// <summary>
-		/// Invokes OnScroll directly, so at least one handler must be attached before this is
-		/// called.
+		/// Invokes OnScroll if at least one handler is attached; otherwise does nothing.
 		/// </summary>
 		public void ThrowOnScroll()
 		{
-			OnScroll(this);
+			ScrollEvent handler = OnScroll;
+			if (handler != null)
+				handler(this);
 		}
 		
 		/// <summary>
