@@ -286,7 +286,7 @@ namespace Engine.Utilities
 			// Assumes all items are as tall as the first. Height 400 with 60px items gives 7
 			// visible items, so with 20 items one step is 1/13 of the range.
 			float visibleItemCount = (float)Math.Ceiling(visibleHeight / Items[0].Height);
-			ScrollToPercent(ScrollPercent + (1f / (Items.Count - visibleItemCount)));
+			ScrollToPercent(ScrollPercent + (1f / Math.Max(1f, Items.Count - visibleItemCount)));
 		}
 
 		public void ScrollUpOneItem()
@@ -294,7 +294,7 @@ namespace Engine.Utilities
 			if (Items.Count == 0)
 				return;
 			float visibleItemCount = (float)Math.Ceiling(visibleHeight / Items[0].Height);
-			ScrollToPercent(ScrollPercent - (1f / (Items.Count - visibleItemCount)));
+			ScrollToPercent(ScrollPercent - (1f / Math.Max(1f, Items.Count - visibleItemCount)));
 		}
 
 		public void ScrollToPercent(float p)
@@ -349,7 +349,7 @@ namespace Engine.Utilities
 			this.vel = vel;
 		}
 		/// <summary>
-		/// Velocity is clamped to ±1600 px/s. Deceleration takes the sign of the added velocity so
+		/// Velocity is clamped to ±1600 px/s. Deceleration takes the sign of the resulting velocity so
 		/// that Update pulls it back toward zero.
 		/// </summary>
 		public override void AddScrollVelocity(float vel)
@@ -359,9 +359,9 @@ namespace Engine.Utilities
 				this.vel = -1600f;
 			if (this.vel > 1600)
 				this.vel = 1600f;
-			if (vel > 0)
+			if (this.vel > 0)
 				decelleration = 600;
-			if (vel < 0)
+			if (this.vel < 0)
 				decelleration = -600;
 
 			Debug.Log(vel);
