@@ -79,6 +79,7 @@ namespace Engine.Utilities
 			OnFinish = callback;
 
 			this.duration = time;
+			pauseCount = 0;
 			this.t = time;
 			SetTSeconds();
 			// The timer registers itself as the frame key. A second Start replaces the
