@@ -297,7 +297,7 @@ namespace Engine.Utilities
 				if (dictionary [key] is Dictionary<string, object>) {
 					newObj = CopyObject ((Dictionary<string, object>)dictionary [key]);
 				} else if (dictionary [key] is List<object>) {
-					newObj = CopyObject ((List<object>)dictionary [key]);
+					newObj = CopyList ((List<object>)dictionary [key]);
 				} else {
 					newObj = dictionary [key];
 				}
@@ -308,6 +308,22 @@ namespace Engine.Utilities
 			}
 			
 			return newDict;
+		}
+		
+		private static List<object> CopyList (List<object> list)
+		{
+			List<object> newList = new List<object> ();
+			foreach (object obj in list) {
+				if (obj is Dictionary<string, object>) {
+					newList.Add (CopyObject ((Dictionary<string, object>)obj));
+				} else if (obj is List<object>) {
+					newList.Add (CopyList ((List<object>)obj));
+				} else {
+					newList.Add (obj);
+				}
+			}
+			
+			return newList;
 		}
 		
 		public static List<Dictionary<string, object>> CopyObject (List<Dictionary<string, object>> list)
