@@ -38,7 +38,7 @@ namespace CrusadersGame.GameChanges {
             // fright_range must be "min,max" with two numbers. A missing second value or a
             // non-number throws here.
             string[] rangeVals = SafeRead.GetString(details, "fright_range").Split(',');
-            this.frightRange = new Pair<double, double>(double.Parse(rangeVals[0]), double.Parse(rangeVals[1]));
+            this.frightRange = new Pair<double, double>(double.Parse(rangeVals[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(rangeVals[1], System.Globalization.CultureInfo.InvariantCulture));
             this.frightMax = SafeRead.Double(details, "fright_max");
 
             if (details.ContainsKey("fright_name"))

@@ -695,7 +695,7 @@ namespace CrusadersGame.Tutorial
                 case "spawn_treasure_monster":
                     {
                         // The optional second param defaults to 0 when absent.
-                        controller.Area.SetNextWaveToSpawnTreasureMonsters(double.Parse(action.Params[0]).ToSingleEnumerable().ToList(),
+                        controller.Area.SetNextWaveToSpawnTreasureMonsters(double.Parse(action.Params[0], System.Globalization.CultureInfo.InvariantCulture).ToSingleEnumerable().ToList(),
                             action.Params.Length > 1 ? int.Parse(action.Params[1]) : 0);
                         break;
                     }
@@ -1024,7 +1024,7 @@ namespace CrusadersGame.Tutorial
                 {
                     // "wait" uses the one shared timer, so a second "wait" in the same list
                     // restarts it.
-                    waitTimer.Start(float.Parse(condition.Params[0]), WaitTimerDone, false);
+                    waitTimer.Start(float.Parse(condition.Params[0], System.Globalization.CultureInfo.InvariantCulture), WaitTimerDone, false);
                     break;
                 }
                 case "click_to_close":
