@@ -60,6 +60,7 @@ namespace Engine.Utilities
 		public void Start()
 		{
 			StopCurrent();
+			paused = 0;
 			if (segments.Count == 0)
 				return;
 			active = true;

@@ -117,6 +117,7 @@ namespace Engine.Utilities
 			// A zero duration evaluates as t=d=1, which produces the end value on the first
 			// counted frame and avoids dividing by zero.
 			this.instant = this.d == 0;
+			this.paused = 0;
 			EnterFrameManager.Instance.Add(this, delegate(float timeElapsed) { Update(timeElapsed); });
 			this.active = true;
 		}
