@@ -193,13 +193,12 @@ namespace CrusadersGame.Dialogs.Tutorial {
 
         public void wizardAnimationBreathIn() {
             wizardBreath.Init(WizardBreathingAdjustments, SimpleTween.EaseLinear, 0f, wizardHeightChange, 1f);
-            // This uses += rather than =, so handlers pile up if Init does not clear OnFinish.
-            wizardBreath.OnFinish += wizardAnimationBreathOut;
+            wizardBreath.OnFinish = wizardAnimationBreathOut;
         }
 
         public void wizardAnimationBreathOut() {
             wizardBreath.Init(WizardBreathingAdjustments, SimpleTween.QuadEaseIn, wizardHeightChange, 0f, 1f);
-            wizardBreath.OnFinish += wizardAnimationBreathIn;
+            wizardBreath.OnFinish = wizardAnimationBreathIn;
         }
 
         private void WizardBreathingAdjustments(float diff) {
