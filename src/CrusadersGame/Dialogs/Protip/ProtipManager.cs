@@ -847,7 +847,6 @@ namespace CrusadersGame.Dialogs.Protip
             TopBar topBar = controller.GameScreen.UIController.TopBar;
             topBar.AddBuffDisplay();
             Vector2 buffPos = topBar.GetBuffDisplayPosition();
-            topBar.AddBuffClickDismiss(() => { popup.CloseClicked(); });
 
             popup.Init(CrusadersGameDataSet.Instance.GetTextDefineByKey("protip_buff_title"),
                       CrusadersGameDataSet.Instance.GetTextDefineByKey("protip_buffs"),
