@@ -11,6 +11,7 @@ using Engine.Core;
 using Engine.Dialogs;
 using Engine.Display;
 using Engine.Network;
+using Engine.Utilities;
 using UnityEngine;
 using Xunit;
 
@@ -182,6 +183,49 @@ namespace CrusadersGame.Tests
 			Assert.True(game.Player.RunUntil(() => !box.Active && game.Controller != null && game.Controller.Area != null, 600));
 			game.Player.RunFrames(60);
 			Assert.Equal(before, HostLoopExceptions());
+		}
+
+		[Fact]
+		public void ATimerOrTweenPausedThenStoppedRunsWhenStartedAgain()
+		{
+			bool finished = false;
+			SimpleTimer timer = new SimpleTimer(10, () => { });
+			timer.Pause();
+			timer.Stop();
+			timer.Start(0.1f, () => finished = true);
+
+			float value = 0;
+			SimpleTween tween = new SimpleTween((v) => { }, SimpleTween.TweenType.EaseLinear, 0, 1, 10);
+			tween.Pause();
+			tween.Stop();
+			tween.Init((v) => value = v, SimpleTween.EaseLinear, 0, 1, 0.1f);
+			try
+			{
+				game.Player.RunFrames(10);
+				Assert.True(finished);
+				Assert.Equal(1f, value);
+			}
+			finally
+			{
+				timer.Stop();
+				tween.Stop();
+			}
+		}
+
+		[Fact]
+		public void TextWithAnEmojiIsLaidOutInABitmapFont()
+		{
+			Drawable text = new Drawable();
+			try
+			{
+				text.SetText("Hero \U0001F600 wins");
+				Assert.Equal(1, text.NumTextLines);
+				Assert.True(text.TextWidth > 0);
+			}
+			finally
+			{
+				text.Destroy();
+			}
 		}
 
 		private static int HostLoopExceptions()

@@ -9,11 +9,13 @@ using CrusadersGame.Dialogs.Missions;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
+using CrusadersGame.Kong;
 using CrusadersGame.SpecialEvent;
 using CrusadersGame.User;
 using Engine.Core;
 using Engine.Dialogs;
 using Engine.Display;
+using Engine.UserLogin;
 using Engine.Utilities;
 using Xunit;
 using static CrusadersGame.Tests.GameTestHelpers;
@@ -475,6 +477,7 @@ namespace CrusadersGame.Tests
 			User.ChestHandler.RedeemCode("welcome", l => loot = l);
 			Assert.True(Wait(() => loot != null));
 			Assert.Equal(chests + 2, User.ChestHandler.GetChestCount(1));
+			Assert.Equal(chests + 2, User.ChestHandler.ChestCounts[1]);
 			Assert.Equal(chests + 2, game.Player.Server.ChestCount(1));
 
 			bool answered = false;
@@ -600,10 +603,22 @@ namespace CrusadersGame.Tests
 				Assert.True(Wait(() => accounts.ByKong(kongId).LinkedTo != 0));
 				Assert.Equal(accounts.Effective(accounts.ById(device)).Id, accounts.ByKong(kongId).LinkedTo);
 				Assert.True(Wait(() => new[] { "Engine.Dialogs.MessageBox", "Engine.Dialogs.MessageBoxLarge" }.Any(d => DialogManager.Instance.GetActiveDialog(d, DialogManager.UseLayer.Dialogs) != null)));
+
+				// A blocked portal user is not offered the link again, and stays blocked exactly once.
+				var links = KongAccountLinkHandler.Instance;
+				links.AddBlockedLinkId("" + kongId);
+				var ended = new List<KongLinkProcess.LinkDialogResults>();
+				new KongLinkProcess().Start((DeviceUser)LoginManager.Instance.LoggedInUser, C, new KongAccountInfo { KongUserID = kongId }, new KongInternalAccountInfo(), true, false, ended.Add);
+				Assert.Equal(new[] { KongLinkProcess.LinkDialogResults.NoLink }, ended);
+				Assert.Single(links.BlockedLinkIds, "" + kongId);
 				NoErrors(errors);
 			}
 			finally
 			{
+				while (KongAccountLinkHandler.Instance.BlockedLinkIds.Contains("" + kongId))
+				{
+					KongAccountLinkHandler.Instance.RemoveBlockedLinkId("" + kongId);
+				}
 				KongregateGameObject.ClearPortalUser();
 				game.Player.RunFrames(20);
 				DialogManager.Instance.HideAllActiveDialogs();
@@ -710,6 +725,27 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(30);
 			}
 			Assert.True(Wait(() => SafeRead.Int(game.Player.Server.User, "last_news_seen") == 1 && SafeRead.Int(game.Player.Server.User, "last_changelog_seen") == 1));
+		}
+
+		[Fact]
+		public void PlayHistoryNamesTheChestsAResetAwardedAndShowsAVeryLongEntry()
+		{
+			// A completed reset as the server records it: the awarded chests are listed by type id.
+			ObjectiveDef objective = CrusadersGameDataSet.Instance.ObjectiveDefines.First();
+			ChestTypeDef chest = CrusadersGameDataSet.Instance.GetChestTypeDefByID(2);
+			var reset = new PlayHistoryDef(new Dictionary<string, object> { { "type", 1 }, { "history_date", "2026-01-01 10:00:00" }, { "info", new Dictionary<string, object>
+			{
+				{ "campaign_id", objective.CampaignID }, { "objective_id", objective.ID }, { "objective_complete", true },
+				{ "objective_awards", new Dictionary<string, object> { { "chests", new List<object> { chest.ID } } } },
+			} } });
+			Assert.EndsWith("\n\t Got " + chest.Name, reset.displayString);
+
+			// An entry of over 10000 characters is split into several texts.
+			var redeemed = new PlayHistoryDef(new Dictionary<string, object> { { "type", 6 }, { "history_date", "2026-01-01 10:00:00" }, { "info", new Dictionary<string, object>
+			{
+				{ "code", new string('x', 10000) }, { "redeem_results", new Dictionary<string, object> { { "success", true } } },
+			} } });
+			new PlayHistoryListItem().Init(redeemed);
 		}
 	}
 

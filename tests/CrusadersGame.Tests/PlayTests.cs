@@ -249,6 +249,56 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
+		public void ABossBeatenWithoutAutoProgressOrAChestBringsBackOneBossWave()
+		{
+			FinishTutorial();
+			PlayNewestArea();
+			ActiveCampaignData acd = C.ActiveCampaignData;
+			while (!acd.CurrentArea.AreaDef.IsBossArea)
+			{
+				AreaLevel passed = acd.CurrentArea;
+				passed.AddQuestProgress(C, passed.QuestRemaining);
+				Assert.True(game.Player.RunUntil(() => acd.CurrentArea != passed && !C.Transistioning, 600));
+			}
+			AreaLevel area = acd.CurrentArea;
+			try
+			{
+				UserOptions.AutoProgress = false;
+				// The server gives no chest for this boss.
+				game.Player.Server.ReplyOnce("addnormalchest", new Dictionary<string, object> { { "success", true }, { "chest_details", new Dictionary<string, object> { { "normal_chests_gained", 0 }, { "rare_chests_gained", 0 } } } });
+				Hire(1, 100);
+				Hire(2, 100);
+				Assert.True(game.Player.RunUntil(() => area.IsComplete && !C.UserData.ChestHandler.WaitingForAddChestCall, 1500));
+				// Play goes on with the boss waves restarted once: the first wave is on screen once.
+				Assert.Equal(area.GetBossWave(1).Count, C.Area.ActiveMonsters.Count());
+			}
+			finally
+			{
+				UserOptions.AutoProgress = true;
+				// Takes back the server's reply if the game never asked for it.
+				game.Player.Server.Handle(new Dictionary<string, string> { { "call", "addnormalchest" } });
+			}
+		}
+
+		[Fact]
+		public void AChestGooberTakenFromThePoolAgainRunsItsClickOnce()
+		{
+			FinishTutorial();
+			WaitForPlay();
+			ChestTypeDef chestType = CrusadersGameDataSet.Instance.GetChestTypeDefByID(1);
+			int clicks = 0;
+			// Opened at once, as the boss chest's auto-open timer does, it goes back to the pool and is
+			// the next chest goober.
+			Goober first = C.GooberManager.AddChestGoober(chestType, 640, 300, () => clicks++);
+			first.OnClick(null);
+			Goober chest = C.GooberManager.AddChestGoober(chestType, 640, 300, () => clicks++);
+			Assert.Same(first, chest);
+			Assert.True(game.Player.RunUntil(() => chest.OnGround, 300));
+			ClickDrawable(FindAll<Drawable>(chest).First(d => d != chest && d.Graphic != null));
+			Assert.Equal(2, clicks);
+		}
+
+		[Fact]
 		public void ClickingAMonsterDoesClickDamage()
 		{
 			FinishTutorial();

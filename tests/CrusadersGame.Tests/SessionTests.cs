@@ -140,6 +140,20 @@ namespace CrusadersGame.Tests
 			Assert.Equal(987654, SafeRead.Double(details, "gold"));
 			Assert.Equal(campaign.CurrentAreaLevel, SafeRead.Int(details, "current_area"));
 			Assert.Equal(0, SafeRead.Int(details, "is_new_game"));
+
+			// While saving is prevented the caller is still answered, with false.
+			saved = null;
+			UserData.Instance.PreventSave = true;
+			try
+			{
+				UserData.Instance.ForceSave(ok => saved = ok);
+				game.Player.RunUntil(() => saved != null, 60);
+			}
+			finally
+			{
+				UserData.Instance.PreventSave = false;
+			}
+			Assert.False(saved);
 		}
 
 		[Fact]

@@ -175,13 +175,11 @@ namespace CrusadersGame.Tests
 		}
 
 		/// <summary>
-		/// Opens one chest as the dialog does and clicks through its cards until they are kept.
+		/// Waits for the opened chest's cards and clicks through them until they are kept.
 		/// </summary>
-		private void OpenAndViewChest(OpenChestDialog dialog)
+		private void ViewCards(OpenChestDialog dialog)
 		{
-			DragChest chest = FindAll<DragChest>(dialog).First();
-			dialog.ChestClicked(chest);
-			game.Player.RunUntil(() => dialog.state == OpenChestDialog.State.CARDS_SHOWN, 300);
+			Assert.True(game.Player.RunUntil(() => dialog.state == OpenChestDialog.State.CARDS_SHOWN, 300));
 			// A click on the top card turns it over, a click on the turned card puts it away.
 			for (int i = 0; i < 40 && dialog.state != OpenChestDialog.State.IDLE; i++)
 			{
@@ -201,7 +199,11 @@ namespace CrusadersGame.Tests
 
 			OpenChestDialog dialog = (OpenChestDialog)GameDialogs.Instance.ShowOpenChestDialog(null);
 			game.Player.RunFrames(30);
-			OpenAndViewChest(dialog);
+			// An arrow clicked while the shelf is idle leaves its top chest to be picked up by a click.
+			DragChest chest = FindAll<DragChest>(dialog).First(c => c.DragEnabled());
+			FindAll<DrawableButton>(dialog).First(b => b.background.GraphicName == "YellowArrowButtonLarge").OnClick();
+			Click(chest, chest.ScreenRect.width / 2, chest.ScreenRect.height / 2);
+			ViewCards(dialog);
 
 			Assert.Equal(OpenChestDialog.State.IDLE, dialog.state);
 			Assert.Equal(0, game.Player.Server.ChestCount(1));
@@ -213,6 +215,21 @@ namespace CrusadersGame.Tests
 			Assert.Equal(((List<object>)Server["loot"]).Count, UserData.Instance.LootHandler.CurrentLoot.Count);
 			Assert.Equal(materials + 5, UserData.Instance.CraftingHandler.GetCraftingMaterialCount(CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1)));
 			Assert.Equal(ServerMaterial(1), UserData.Instance.CraftingHandler.GetCraftingMaterialCount(CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1)));
+			dialog.Hide(true);
+
+			// A gift chest (loot already dealt, as the shop shows a bought chest) keeps Done disabled
+			// while it falls, so a click on Done does not lose its loot.
+			GiveChests(1, 1);
+			List<UserLootHandler.ChestLootDetails> loot = null;
+			UserData.Instance.LootHandler.GetChestLoot(false, 1, l => loot = l);
+			Assert.True(game.Player.RunUntil(() => loot != null, 120));
+			dialog = (OpenChestDialog)GameDialogs.Instance.ShowOpenChestDialog(loot);
+			Assert.True(game.Player.RunUntil(() => FindAll<DragChest>(dialog).Any(c => c.Parent == dialog), 120));
+			DrawableButton done = FindAll<DrawableButton>(dialog).First(b => FindAll<Drawable>(b).Any(t => t.GetText() == "Done"));
+			Click(done, done.ScreenRect.width / 2, done.ScreenRect.height / 2);
+			ViewCards(dialog);
+			Assert.Equal(ServerMaterial(1), UserData.Instance.CraftingHandler.GetCraftingMaterialCount(CrusadersGameDataSet.Instance.GetCraftingMaterialDefByID(1)));
+			Assert.True(dialog.Active);
 			Assert.Equal(errors, HostLoop.ExceptionCount);
 			dialog.Hide(true);
 		}
