@@ -105,6 +105,11 @@ namespace CrusadersGame.Dialogs.Protip
             controller.Resume(false);
             controller.GameScreen.UILayer.removeChild(popup);
             activeProtips.Remove(popup);
+            foreach (Drawable g in dismissGraphics.Where(p => p.Value == popup).Select(p => p.Key).ToList())
+            {
+                g.Events.MouseDown -= DismissGraphicClicked;
+                dismissGraphics.Remove(g);
+            }
             protipPool.ReturnObject(popup);
 
             if (waitingDialogs.Count > 0)
@@ -842,7 +847,6 @@ namespace CrusadersGame.Dialogs.Protip
             TopBar topBar = controller.GameScreen.UIController.TopBar;
             topBar.AddBuffDisplay();
             Vector2 buffPos = topBar.GetBuffDisplayPosition();
-            topBar.AddBuffClickDismiss(() => { popup.CloseClicked(); });
 
             popup.Init(CrusadersGameDataSet.Instance.GetTextDefineByKey("protip_buff_title"),
                       CrusadersGameDataSet.Instance.GetTextDefineByKey("protip_buffs"),
