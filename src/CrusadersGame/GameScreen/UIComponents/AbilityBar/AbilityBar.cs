@@ -46,21 +46,21 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         if (abilityItem.Parent != null)
           abilityItem.Parent.removeChild((global::Engine.Display.Drawable) abilityItem);
       }
-      int num = 0;
-      int val = 35;
-      int num1 = 40;
+      int itemIndex = 0;
+      int itemX = 35;
+      int itemSpacing = 40;
       foreach (AbilityDef abilityDef in abilities)
       {
         // Grow the pool only when the ability count exceeds it; with 3 items and 5 abilities, two
         // new items are created.
-        if (this.abilityItems.Count - 1 < num)
+        if (this.abilityItems.Count - 1 < itemIndex)
           this.abilityItems.Add(new AbilityBarItem(this.uiController.GameController));
-        AbilityBarItem abilityBarItem = this.abilityItems[num];
+        AbilityBarItem abilityBarItem = this.abilityItems[itemIndex];
         abilityBarItem.Init(abilityDef, acd.UserData.AbilityHandler.GetActiveHeroForAbility(abilityDef.ID));
         // Items start at x=35 and step 40 apart: the third item sits at 35 + 2*40 = 115.
-        abilityBarItem.X = (float) val;
-        val += num1;
-        ++num;
+        abilityBarItem.X = (float) itemX;
+        itemX += itemSpacing;
+        ++itemIndex;
         abilityBarItem.OnAbility = new Action<AbilityBarItem, AbilityDef>(this.AbilityClicked);
         this.addChild((global::Engine.Display.Drawable) abilityBarItem);
       }

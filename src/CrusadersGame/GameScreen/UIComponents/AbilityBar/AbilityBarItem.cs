@@ -115,12 +115,12 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     {
       this.abilityDef = abilityDef;
       this.abilityIcon.SetGraphicByID(abilityDef.Graphic);
-      int num1 = abilityDef.Available ? 1 : 0;
-      int num2 = abilityDef.Active ? 1 : 0;
-      int num3 = abilityDef.Ready ? 1 : 0;
+      int available = abilityDef.Available ? 1 : 0;
+      int active = abilityDef.Active ? 1 : 0;
+      int ready = abilityDef.Ready ? 1 : 0;
       // Enabled only when ready, not already active, available and the hero is alive.
-      this.backgroundButton.Enabled = num3 != 0 && num2 == 0 && (num1 != 0 && this.heroAlive);
-      if (num1 != 0)
+      this.backgroundButton.Enabled = ready != 0 && active == 0 && (available != 0 && this.heroAlive);
+      if (available != 0)
         this.removeChild((global::Engine.Display.Drawable) this.lockIcon);
       else
         this.addChild((global::Engine.Display.Drawable) this.lockIcon);
@@ -138,17 +138,17 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       if (cooldownRemaining > 0)
       {
         this.addChild((global::Engine.Display.Drawable) this.cooldownText);
-        int num1 = 0;
-        int num2 = cooldownRemaining / 60;
-        int num3 = cooldownRemaining - num1 * 60 * 60 - num2 * 60;
-        string hoursText = num1 <= 0 ? string.Empty : num1.ToString() + ":";
-        if (num1 > 0 && num1 < 10)
+        int hours = 0;
+        int minutes = cooldownRemaining / 60;
+        int seconds = cooldownRemaining - hours * 60 * 60 - minutes * 60;
+        string hoursText = hours <= 0 ? string.Empty : hours.ToString() + ":";
+        if (hours > 0 && hours < 10)
           hoursText = "0" + hoursText;
-        string minutesText = num2 <= 0 ? string.Empty : num2.ToString() + ":";
-        if (num2 > 0 && num2 < 10)
+        string minutesText = minutes <= 0 ? string.Empty : minutes.ToString() + ":";
+        if (minutes > 0 && minutes < 10)
           minutesText = "0" + minutesText;
-        string secondsText = num3.ToString() + string.Empty;
-        if (num3 < 10)
+        string secondsText = seconds.ToString() + string.Empty;
+        if (seconds < 10)
           secondsText = "0" + secondsText;
         this.cooldownText.SetText(hoursText + minutesText + secondsText, this.cooldownTextFont, "left", 1f);
         this.cooldownText.X = (float) ((30.0 - (double) this.cooldownText.TextWidth) / 2.0);

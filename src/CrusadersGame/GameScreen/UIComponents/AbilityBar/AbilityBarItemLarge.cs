@@ -62,13 +62,13 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       this.addChild((global::Engine.Display.Drawable) this.requireHeroText);
       this.abilityIcon.SetSize(65, 65, 1f);
       this.lockIcon.SetSize(65, 65, 1f);
-      int num = 380;
+      int infoWidth = 380;
       this.infoBG.NineRect = new Rect(0.79f, 0.49f, 0.8f, 0.5f);
-      this.infoBG.Width = (float) num;
+      this.infoBG.Width = (float) infoWidth;
       // Text lines wrap at 88% of the 380 wide info box, about 334 pixels.
-      this.effectText.TextAreaWidth = (float) ((double) num * 0.879999995231628);
-      this.durationText.TextAreaWidth = (float) ((double) num * 0.879999995231628);
-      this.abilityCooldownText.TextAreaWidth = (float) ((double) num * 0.879999995231628);
+      this.effectText.TextAreaWidth = (float) ((double) infoWidth * 0.879999995231628);
+      this.durationText.TextAreaWidth = (float) ((double) infoWidth * 0.879999995231628);
+      this.abilityCooldownText.TextAreaWidth = (float) ((double) infoWidth * 0.879999995231628);
       this.effectText.Tint = new Color(1f, 0.917f, 0.0f);
       this.durationText.Tint = new Color(1f, 0.917f, 0.0f);
       this.abilityCooldownText.Tint = new Color(1f, 0.917f, 0.0f);
@@ -179,11 +179,11 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       this.useButton.X = (float) ((double) this.backgroundButton.X + ((double) this.backgroundButton.Width - (double) this.useButton.Width) / 2.0);
       this.useButton.Y = this.backgroundButton.Y + this.backgroundButton.Height;
       this.infoBG.X = (float) ((double) this.backgroundButton.X + (double) this.backgroundButton.Width + 5.0);
-      int num = 115;
+      int textX = 115;
       float y = 10f;
       if (this.showTitleText)
       {
-        this.titleText.X = (float) num;
+        this.titleText.X = (float) textX;
         this.titleText.Y = y;
         y = this.titleText.Y + this.titleText.TextHeight;
       }
@@ -191,18 +191,18 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       // Storm Rider.
       if ((this.getChildIndex((Drawable) this.currentBonusText)) >= 0)
       {
-        this.currentBonusText.X = (float) num;
+        this.currentBonusText.X = (float) textX;
         this.currentBonusText.Y = y;
         y = this.currentBonusText.Y + this.currentBonusText.TextHeight;
       }
-      this.requireHeroText.X = (float) num;
+      this.requireHeroText.X = (float) textX;
       this.requireHeroText.Y = y;
       float top = this.requireHeroText.Y + this.requireHeroText.TextHeight;
-      this.effectText.X = (float) num;
+      this.effectText.X = (float) textX;
       this.effectText.Y = top;
-      this.durationText.X = !this.showTitleText ? (float) num : this.infoBG.X + this.infoBG.Width - this.durationText.TextWidth - 10f;
+      this.durationText.X = !this.showTitleText ? (float) textX : this.infoBG.X + this.infoBG.Width - this.durationText.TextWidth - 10f;
       this.durationText.Y = !this.showTitleText ? this.effectText.Y + this.effectText.TextHeight : (float) ((double) top + ((double) this.titleText.TextHeight - (double) this.durationText.TextHeight) / 2.0);
-      this.abilityCooldownText.X = (float) num;
+      this.abilityCooldownText.X = (float) textX;
       this.abilityCooldownText.Y = !this.showTitleText ? this.durationText.Y + this.durationText.TextHeight : this.effectText.Y + this.effectText.TextHeight;
       this.cooldownText.X = (float) ((double) this.backgroundButton.X + ((double) this.backgroundButton.Width - (double) this.cooldownText.TextWidth) / 2.0);
       this.cooldownText.Y = (float) ((double) this.backgroundButton.Y + ((double) this.backgroundButton.Height - (double) this.cooldownText.TextHeight));

@@ -125,14 +125,14 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     {
       this.abilityDef = abilityDef;
       this.abilityIcon.SetGraphicByID(abilityDef.Graphic);
-      int num1 = abilityDef.Available ? 1 : 0;
-      int num2 = abilityDef.Active ? 1 : 0;
-      int num3 = abilityDef.Ready ? 1 : 0;
+      int available = abilityDef.Available ? 1 : 0;
+      int active = abilityDef.Active ? 1 : 0;
+      int ready = abilityDef.Ready ? 1 : 0;
       this.useButton.Enabled = !this.inInstantCooldown && (abilityDef.Ready && !abilityDef.Active && (abilityDef.Available && this.heroAlive));
-      this.abilityIcon.Contents.GetSprite().Greyscale = this.inInstantCooldown || num1 == 0;
+      this.abilityIcon.Contents.GetSprite().Greyscale = this.inInstantCooldown || available == 0;
       this.backgroundButton.background.GetSprite().Greyscale = this.inInstantCooldown || !abilityDef.Ready || !this.heroAlive;
       this.removeChild((global::Engine.Display.Drawable) this.lockIcon);
-      if (num1 == 0 && !abilityDef.AbilityUnlockedButHeroBenched)
+      if (available == 0 && !abilityDef.AbilityUnlockedButHeroBenched)
         this.addChild((global::Engine.Display.Drawable) this.lockIcon);
       this.lastCooldownRemaining = abilityDef.CooldownRemaining;
       this.UpdateCooldownText();
@@ -154,18 +154,18 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       if (cooldownRemaining > 0)
       {
         this.addChild((global::Engine.Display.Drawable) this.cooldownText);
-        int num1 = 0;
+        int hours = 0;
         // Minutes and seconds only: 75 shows as "01:15", 5 as "05".
-        int num2 = cooldownRemaining / 60;
-        int num3 = cooldownRemaining - num1 * 60 * 60 - num2 * 60;
-        string hoursText = num1 <= 0 ? string.Empty : num1.ToString() + ":";
-        if (num1 > 0 && num1 < 10)
+        int minutes = cooldownRemaining / 60;
+        int seconds = cooldownRemaining - hours * 60 * 60 - minutes * 60;
+        string hoursText = hours <= 0 ? string.Empty : hours.ToString() + ":";
+        if (hours > 0 && hours < 10)
           hoursText = "0" + hoursText;
-        string minutesText = num2 <= 0 ? string.Empty : num2.ToString() + ":";
-        if (num2 > 0 && num2 < 10)
+        string minutesText = minutes <= 0 ? string.Empty : minutes.ToString() + ":";
+        if (minutes > 0 && minutes < 10)
           minutesText = "0" + minutesText;
-        string secondsText = num3.ToString() + string.Empty;
-        if (num3 < 10)
+        string secondsText = seconds.ToString() + string.Empty;
+        if (seconds < 10)
           secondsText = "0" + secondsText;
         this.cooldownText.SetText(hoursText + minutesText + secondsText, this.cooldownTextFont, "left", 1f);
       }
