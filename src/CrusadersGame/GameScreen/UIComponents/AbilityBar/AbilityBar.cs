@@ -23,7 +23,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     public AbilityBar(UIController uiController)
     {
       this.uiController = uiController;
-      this.addChild((global::Engine.Display.Drawable) this.background);
+      this.addChild(this.background);
       this.background.NineRect = new Rect(0.4f, 0.4f, 0.6f, 0.6f);
       this.background.Width = 380f;
     }
@@ -44,7 +44,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       foreach (AbilityBarItem abilityItem in this.abilityItems)
       {
         if (abilityItem.Parent != null)
-          abilityItem.Parent.removeChild((global::Engine.Display.Drawable) abilityItem);
+          abilityItem.Parent.removeChild(abilityItem);
       }
       int itemIndex = 0;
       int itemX = 35;
@@ -62,7 +62,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         itemX += itemSpacing;
         ++itemIndex;
         abilityBarItem.OnAbility = new Action<AbilityBarItem, AbilityDef>(this.AbilityClicked);
-        this.addChild((global::Engine.Display.Drawable) abilityBarItem);
+        this.addChild(abilityBarItem);
       }
     }
 
@@ -77,7 +77,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       foreach (AbilityBarItem abilityItem in this.abilityItems)
       {
         // Detached pooled items are still in the list, so they are refreshed here too.
-        if (Enumerable.Contains<int>((IEnumerable<int>) abilityItem.AbilityDef.HeroIDs, hero.Def.ID) && hero.ShouldAllowAbilities)
+        if (Enumerable.Contains<int>(abilityItem.AbilityDef.HeroIDs, hero.Def.ID) && hero.ShouldAllowAbilities)
           abilityItem.Init(abilityItem.AbilityDef, hero);
       }
     }

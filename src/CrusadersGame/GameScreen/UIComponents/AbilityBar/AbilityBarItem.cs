@@ -32,10 +32,10 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     public AbilityBarItem(CrusadersGameController gameController)
     {
       this.gameController = gameController;
-      this.addChild((global::Engine.Display.Drawable) this.backgroundButton);
-      this.addChild((global::Engine.Display.Drawable) this.abilityIcon);
-      this.addChild((global::Engine.Display.Drawable) this.lockIcon);
-      this.addChild((global::Engine.Display.Drawable) this.cooldownText);
+      this.addChild(this.backgroundButton);
+      this.addChild(this.abilityIcon);
+      this.addChild(this.lockIcon);
+      this.addChild(this.cooldownText);
       this.cooldownText.Y = 24f;
       this.abilityIcon.MouseEnabled = false;
       this.backgroundButton.OnClick = new ButtonCallback(this.AbilityClicked);
@@ -121,9 +121,9 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       // Enabled only when ready, not already active, available and the hero is alive.
       this.backgroundButton.Enabled = ready != 0 && active == 0 && (available != 0 && this.heroAlive);
       if (available != 0)
-        this.removeChild((global::Engine.Display.Drawable) this.lockIcon);
+        this.removeChild(this.lockIcon);
       else
-        this.addChild((global::Engine.Display.Drawable) this.lockIcon);
+        this.addChild(this.lockIcon);
       // Recorded before UpdateCooldownText so a zero cooldown here does not trigger the re-Init
       // path again.
       this.lastCooldownRemaining = abilityDef.CooldownRemaining;
@@ -137,7 +137,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       int cooldownRemaining = this.abilityDef.CooldownRemaining;
       if (cooldownRemaining > 0)
       {
-        this.addChild((global::Engine.Display.Drawable) this.cooldownText);
+        this.addChild(this.cooldownText);
         int hours = 0;
         int minutes = cooldownRemaining / 60;
         int seconds = cooldownRemaining - hours * 60 * 60 - minutes * 60;
@@ -151,11 +151,11 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         if (seconds < 10)
           secondsText = "0" + secondsText;
         this.cooldownText.SetText(hoursText + minutesText + secondsText, this.cooldownTextFont, "left", 1f);
-        this.cooldownText.X = (float) ((30.0 - (double) this.cooldownText.TextWidth) / 2.0);
+        this.cooldownText.X = (float) ((30.0 - this.cooldownText.TextWidth) / 2.0);
       }
       else
       {
-        this.removeChild((global::Engine.Display.Drawable) this.cooldownText);
+        this.removeChild(this.cooldownText);
         // When the countdown has just reached zero, re-Init refreshes lock and state for the now
         // ready ability.
         if (this.lastCooldownRemaining > 0)
@@ -172,7 +172,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     public void Update(float timeElapsed)
     {
       this.cooldownTick += timeElapsed;
-      if ((double) this.cooldownTick <= 1.0)
+      if (this.cooldownTick <= 1.0)
         return;
       this.cooldownTick = 0.0f;
       this.UpdateCooldownText();

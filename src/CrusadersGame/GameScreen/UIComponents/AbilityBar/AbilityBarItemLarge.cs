@@ -45,30 +45,30 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         this.useButton.SetWidth(78);
         this.useButton.SetHeight(36);
         this.useButton.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_inventory_dropdown_item_use_button"), "Verdana12", "left", 1f);
-        if ((double) this.useButton.Text.TextWidth > 78.0)
+        if (this.useButton.Text.TextWidth > 78.0)
           this.useButton.SetWidth((int) this.useButton.Text.TextWidth + 10);
       }
       if (showUseButton)
-        this.addChild((global::Engine.Display.Drawable) this.useButton);
-      this.addChild((global::Engine.Display.Drawable) this.infoBG);
+        this.addChild(this.useButton);
+      this.addChild(this.infoBG);
       if (this.showTitleText)
       {
         this.titleText = new global::Engine.Display.Drawable();
         this.addChild(this.titleText);
       }
-      this.addChild((global::Engine.Display.Drawable) this.effectText);
-      this.addChild((global::Engine.Display.Drawable) this.durationText);
-      this.addChild((global::Engine.Display.Drawable) this.abilityCooldownText);
-      this.addChild((global::Engine.Display.Drawable) this.requireHeroText);
+      this.addChild(this.effectText);
+      this.addChild(this.durationText);
+      this.addChild(this.abilityCooldownText);
+      this.addChild(this.requireHeroText);
       this.abilityIcon.SetSize(65, 65, 1f);
       this.lockIcon.SetSize(65, 65, 1f);
       int infoWidth = 380;
       this.infoBG.NineRect = new Rect(0.79f, 0.49f, 0.8f, 0.5f);
       this.infoBG.Width = (float) infoWidth;
       // Text lines wrap at 88% of the 380 wide info box, about 334 pixels.
-      this.effectText.TextAreaWidth = (float) ((double) infoWidth * 0.879999995231628);
-      this.durationText.TextAreaWidth = (float) ((double) infoWidth * 0.879999995231628);
-      this.abilityCooldownText.TextAreaWidth = (float) ((double) infoWidth * 0.879999995231628);
+      this.effectText.TextAreaWidth = (float) (infoWidth * 0.879999995231628);
+      this.durationText.TextAreaWidth = (float) (infoWidth * 0.879999995231628);
+      this.abilityCooldownText.TextAreaWidth = (float) (infoWidth * 0.879999995231628);
       this.effectText.Tint = new Color(1f, 0.917f, 0.0f);
       this.durationText.Tint = new Color(1f, 0.917f, 0.0f);
       this.abilityCooldownText.Tint = new Color(1f, 0.917f, 0.0f);
@@ -85,7 +85,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     {
       // The bonus line is removed first and re-added only for Storm Rider, so a reused item never
       // keeps a stale bonus.
-      this.removeChild((Drawable) this.currentBonusText);
+      this.removeChild(this.currentBonusText);
       this.abilityDef = abilityDef;
       this.abilityIcon.SetGraphicByID(abilityDef.Graphic);
       bool available = abilityDef.Available;
@@ -93,7 +93,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       bool ready = abilityDef.Ready;
       this.useButton.Enabled = ready;
       this.backgroundButton.Enabled = ready;
-      this.removeChild((Drawable) this.lockIcon);
+      this.removeChild(this.lockIcon);
       this.abilityIcon.Contents.GetSprite().Greyscale = !available;
       if (available)
       {
@@ -103,7 +103,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         this.durationText.Tint = new Color(1f, 0.917f, 0.0f);
         this.abilityCooldownText.Tint = new Color(1f, 0.917f, 0.0f);
         this.requireHeroText.Tint = new Color(0.73f, 0.73f, 0.73f);
-        this.removeChild((Drawable) this.lockIcon);
+        this.removeChild(this.lockIcon);
       }
       else
       {
@@ -116,12 +116,12 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         // No lock when the ability is unlocked but its hero is benched; the red requirement text
         // carries that case.
         if (!abilityDef.AbilityUnlockedButHeroBenched)
-          this.addChild((Drawable) this.lockIcon);
+          this.addChild(this.lockIcon);
       }
       string key = !this.showTitleText ? "Verdana12" : "Verdana11";
       if (abilityDef.ID == AbilityDef.AbilityStormRider)
       {
-        this.addChild((Drawable) this.currentBonusText);
+        this.addChild(this.currentBonusText);
         this.currentBonusText.Tint = new Color(1f, 0.917f, 0.0f);
         string text = CrusadersGameDataSet.Instance.GetTextDefineByKey("current_bonus") + ": " + this.controller.ActiveCampaignData.UserData.StatHandler.StormRiderMult.ToString() + "%";
         EffectCollection effects = this.controller.UserData.AbilityHandler.AbilityBuffs.GetEffectsByDefID(AbilityDef.AbilityStormRider, true).Effects;
@@ -151,7 +151,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         }
       }
       if (reLevelToRequiredLevel.HasValue)
-        this.requireHeroText.SetText("Re-level " + hero.Def.Name + " to Level " + (object) reLevelToRequiredLevel.Value, key, "left", 1f);
+        this.requireHeroText.SetText("Re-level " + hero.Def.Name + " to Level " + reLevelToRequiredLevel.Value, key, "left", 1f);
       else
         this.requireHeroText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("requires_word") + " " + this.controller.ActiveCampaignData.UserData.AbilityHandler.GetActiveHeroForAbility(abilityDef.ID).Def.Name, key, "left", 1f);
       this.effectText.SetText(abilityDescription.Replace("\n", " "), key, "left", 1f);
@@ -189,7 +189,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       }
       // getChildIndex is negative when the bonus line is detached, so it takes a row only for
       // Storm Rider.
-      if ((this.getChildIndex((Drawable) this.currentBonusText)) >= 0)
+      if ((this.getChildIndex(this.currentBonusText)) >= 0)
       {
         this.currentBonusText.X = (float) textX;
         this.currentBonusText.Y = y;

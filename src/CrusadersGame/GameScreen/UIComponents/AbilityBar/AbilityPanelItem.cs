@@ -37,12 +37,12 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     public AbilityPanelItem(CrusadersGameController gameController)
     {
       this.gameController = gameController;
-      this.addChild((global::Engine.Display.Drawable) this.backgroundButton);
-      this.addChild((global::Engine.Display.Drawable) this.abilityIcon);
-      this.addChild((global::Engine.Display.Drawable) this.lockIcon);
-      this.addChild((global::Engine.Display.Drawable) this.cooldownText);
-      this.addChild((global::Engine.Display.Drawable) this.useButton);
-      this.addChild((global::Engine.Display.Drawable) this.uglyMagnifyIcon);
+      this.addChild(this.backgroundButton);
+      this.addChild(this.abilityIcon);
+      this.addChild(this.lockIcon);
+      this.addChild(this.cooldownText);
+      this.addChild(this.useButton);
+      this.addChild(this.uglyMagnifyIcon);
       if (GameSettings.LanguageID != 1)
       {
         this.useButton.background.LoadFromGraphicName("UIPhone_GenericGreenButton", -1, -1);
@@ -50,7 +50,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
         this.useButton.SetWidth(78);
         this.useButton.SetHeight(36);
         this.useButton.SetButtonText(CrusadersGameDataSet.Instance.GetTextDefineByKey("buff_inventory_dropdown_item_use_button"), "Grobold14", "left", 1f);
-        if ((double) this.useButton.Text.TextWidth > 78.0)
+        if (this.useButton.Text.TextWidth > 78.0)
           this.useButton.SetWidth((int) this.useButton.Text.TextWidth + 10);
       }
       this.cooldownText.Y = 24f;
@@ -131,9 +131,9 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       this.useButton.Enabled = !this.inInstantCooldown && (abilityDef.Ready && !abilityDef.Active && (abilityDef.Available && this.heroAlive));
       this.abilityIcon.Contents.GetSprite().Greyscale = this.inInstantCooldown || available == 0;
       this.backgroundButton.background.GetSprite().Greyscale = this.inInstantCooldown || !abilityDef.Ready || !this.heroAlive;
-      this.removeChild((global::Engine.Display.Drawable) this.lockIcon);
+      this.removeChild(this.lockIcon);
       if (available == 0 && !abilityDef.AbilityUnlockedButHeroBenched)
-        this.addChild((global::Engine.Display.Drawable) this.lockIcon);
+        this.addChild(this.lockIcon);
       this.lastCooldownRemaining = abilityDef.CooldownRemaining;
       this.UpdateCooldownText();
       this.Layout();
@@ -153,7 +153,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       int cooldownRemaining = this.abilityDef.CooldownRemaining;
       if (cooldownRemaining > 0)
       {
-        this.addChild((global::Engine.Display.Drawable) this.cooldownText);
+        this.addChild(this.cooldownText);
         int hours = 0;
         // Minutes and seconds only: 75 shows as "01:15", 5 as "05".
         int minutes = cooldownRemaining / 60;
@@ -171,7 +171,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       }
       else
       {
-        this.removeChild((global::Engine.Display.Drawable) this.cooldownText);
+        this.removeChild(this.cooldownText);
         // Cooldown just reached zero, so Init refreshes the tile; lastCooldownRemaining was set to
         // 0 inside Init before this line overwrites it with the same value.
         if (this.lastCooldownRemaining > 0)
@@ -187,7 +187,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
     {
       this.cooldownTick += timeElapsed;
       // Text updates once more than one second has accumulated; the remainder is dropped.
-      if ((double) this.cooldownTick <= 1.0)
+      if (this.cooldownTick <= 1.0)
         return;
       this.cooldownTick = 0.0f;
       this.UpdateCooldownText();
