@@ -146,22 +146,22 @@ namespace CrusadersGame.Dialogs.HeroDialog
 				base.addChild(this.upArrowButton);
 				base.addChild(this.downArrowButton);
 			}
-			int num = 40;
-			int num2 = 20;
+			int verticalMargin = 40;
+			int horizontalMargin = 20;
 			// Inner area is the background less 20 per side horizontally and 40 per side
 			// vertically; at height 365 that is 360 by 285.
-			float num3 = (this.background.Width - (float)(num2 * 2)) * 1f;
-			float num4 = (this.background.Height - (float)(num * 2)) * 1f;
+			float innerWidth = (this.background.Width - (float)(horizontalMargin * 2)) * 1f;
+			float innerHeight = (this.background.Height - (float)(verticalMargin * 2)) * 1f;
 			this.closeWindowOutOfBounds.GetSprite().SetAsBox(GameSettings.ScreenWidth, GameSettings.ScreenHeight, Color.white, Color.white);
 			this.closeWindowOutOfBounds.X = (float)(-(float)this.ScreenX);
 			this.closeWindowOutOfBounds.Y = (float)(-(float)this.ScreenY);
-			this.panelMask.GetSprite().SetAsBox((int)num3, (int)num4, Color.red, Color.red);
-			this.scrollPaneController.SetHeight((int)num4, 0);
+			this.panelMask.GetSprite().SetAsBox((int)innerWidth, (int)innerHeight, Color.red, Color.red);
+			this.scrollPaneController.SetHeight((int)innerHeight, 0);
 			// The pane is 6 taller than the mask, so the last row can scroll fully into view.
-			this.swapHeroScrollPane.Init((int)num4 + 6, 1, false);
+			this.swapHeroScrollPane.Init((int)innerHeight + 6, 1, false);
 			this.swapHeroScrollPane.UpdateItemPositions();
-			this.swapHeroScrollPane.X = (this.background.Width - num3) / 2f;
-			this.swapHeroScrollPane.Y = (this.background.Height - num4) / 2f;
+			this.swapHeroScrollPane.X = (this.background.Width - innerWidth) / 2f;
+			this.swapHeroScrollPane.Y = (this.background.Height - innerHeight) / 2f;
 			this.panelMask.X = this.swapHeroScrollPane.X;
 			this.panelMask.Y = this.swapHeroScrollPane.Y;
 			this.upArrowButton.X = this.background.Width / 2f - 10f;

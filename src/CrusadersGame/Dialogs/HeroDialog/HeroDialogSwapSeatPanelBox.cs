@@ -142,20 +142,20 @@ namespace CrusadersGame.Dialogs.HeroDialog
 			this.seatSwapButton.Y = (this.seatInnerBG.Height - this.seatSwapButton.Height) / 2f;
 			// Centering reserves room for five boxes and four gaps, while only the boxes present
 			// are placed.
-			int num = (int)this.heroEquipmentBoxes[0].EquipBoxWidth;
-			int num2 = 10;
-			int num3 = num * 5 + num2 * 4;
-			int num4 = (int)(this.seatSwapButton.X - (this.heroPortrait.X + (float)this.portraitWidth));
-			int num5 = (num4 - num3) / 2 + (int)(this.heroPortrait.X + (float)this.portraitWidth);
+			int boxWidth = (int)this.heroEquipmentBoxes[0].EquipBoxWidth;
+			int boxGap = 10;
+			int reservedWidth = boxWidth * 5 + boxGap * 4;
+			int spaceWidth = (int)(this.seatSwapButton.X - (this.heroPortrait.X + (float)this.portraitWidth));
+			int rowX = (spaceWidth - reservedWidth) / 2 + (int)(this.heroPortrait.X + (float)this.portraitWidth);
 			for (int i = 0; i < this.heroEquipmentBoxes.Count; i++)
 			{
-				this.heroEquipmentBoxes[i].X = this.heroEquipmentBoxes[i].EquipBoxWidth * (float)i + 10f + (float)num5;
+				this.heroEquipmentBoxes[i].X = this.heroEquipmentBoxes[i].EquipBoxWidth * (float)i + 10f + (float)rowX;
 				this.heroEquipmentBoxes[i].Y = this.nameText.Y + 44f;
 			}
 			// Points boxes follow the last equipment box, so at least one equipment box must exist
 			// before Layout, which Init guarantees.
-			int num6 = (int)(this.heroEquipmentBoxes[this.heroEquipmentBoxes.Count - 1].X + this.heroEquipmentBoxes[this.heroEquipmentBoxes.Count - 1].EquipBoxWidth);
-			this.enchantmentPointsBox.X = (float)(num6 + 10);
+			int lastBoxRight = (int)(this.heroEquipmentBoxes[this.heroEquipmentBoxes.Count - 1].X + this.heroEquipmentBoxes[this.heroEquipmentBoxes.Count - 1].EquipBoxWidth);
+			this.enchantmentPointsBox.X = (float)(lastBoxRight + 10);
 			this.enchantmentPointsBox.Y = this.nameText.Y + 44f;
 			this.experiencePointsBox.X = this.enchantmentPointsBox.X + this.enchantmentPointsBox.Width + 10f;
 			this.experiencePointsBox.Y = this.nameText.Y + 44f;
