@@ -58,8 +58,8 @@ namespace CrusadersGame.Dialogs.HeroDialog
 			this.y = (float)y;
 			// The panel's own screen offset is subtracted so the catcher covers the whole screen
 			// wherever the panel sits.
-			this.closeWindowOutOfBounds.X = (float)(-(float)this.ScreenX);
-			this.closeWindowOutOfBounds.Y = (float)(-(float)this.ScreenY);
+			this.closeWindowOutOfBounds.X = -(float)this.ScreenX;
+			this.closeWindowOutOfBounds.Y = -(float)this.ScreenY;
 			this.swapHeroScrollPane.ScrollToPercent(0f);
 		}
 
@@ -153,8 +153,8 @@ namespace CrusadersGame.Dialogs.HeroDialog
 			float innerWidth = (this.background.Width - (float)(horizontalMargin * 2)) * 1f;
 			float innerHeight = (this.background.Height - (float)(verticalMargin * 2)) * 1f;
 			this.closeWindowOutOfBounds.GetSprite().SetAsBox(GameSettings.ScreenWidth, GameSettings.ScreenHeight, Color.white, Color.white);
-			this.closeWindowOutOfBounds.X = (float)(-(float)this.ScreenX);
-			this.closeWindowOutOfBounds.Y = (float)(-(float)this.ScreenY);
+			this.closeWindowOutOfBounds.X = -(float)this.ScreenX;
+			this.closeWindowOutOfBounds.Y = -(float)this.ScreenY;
 			this.panelMask.GetSprite().SetAsBox((int)innerWidth, (int)innerHeight, Color.red, Color.red);
 			this.scrollPaneController.SetHeight((int)innerHeight, 0);
 			// The pane is 6 taller than the mask, so the last row can scroll fully into view.
