@@ -105,34 +105,34 @@ namespace CrusadersGame.GameUtils
                 // RemainingExpr already starts after the "(". The loop counts nesting to find the
                 // matching ")". For "a|(b^c))^d", depth goes 1→2→1→0, and startIndex ends just
                 // past the last ")" it consumed.
-                string str = visitor.RemainingExpr;
-                int num = 1;
+                string remainingExpr = visitor.RemainingExpr;
+                int depth = 1;
                 int startIndex = 0;
-                while (num > 0)
+                while (depth > 0)
                 {
-                    int num3 = str.IndexOf("(", startIndex);
-                    int num4 = str.IndexOf(")", startIndex);
-                    if (num4 == -1)
+                    int openIndex = remainingExpr.IndexOf("(", startIndex);
+                    int closeIndex = remainingExpr.IndexOf(")", startIndex);
+                    if (closeIndex == -1)
                     {
                         // An unmatched "(" is a parse error rather than treating the rest of the
                         // string as the group.
                         return visitor.Error();
                     }
-                    if ((num3 != -1) && (num3 < num4))
+                    if ((openIndex != -1) && (openIndex < closeIndex))
                     {
-                        num++;
-                        startIndex = num3 + 1;
+                        depth++;
+                        startIndex = openIndex + 1;
                         continue;
                     }
-                    num--;
-                    startIndex = num4 + 1;
+                    depth--;
+                    startIndex = closeIndex + 1;
                 }
                 // The inner text, excluding the closing ")", is parsed by a fresh visitor. Its
                 // errors propagate only through the value it returns, not through the outer
                 // visitor's position.
-                TagVisitor<TResult, TFinal> visitor2 = visitor.GetSubExprVisitor(str.Substring(0, startIndex - 1));
+                TagVisitor<TResult, TFinal> subVisitor = visitor.GetSubExprVisitor(remainingExpr.Substring(0, startIndex - 1));
                 visitor.RemainingExpr = visitor.RemainingExpr.Substring(startIndex).Trim();
-                TResult valueOfExpression = VisitInternal<TResult, TFinal>(visitor2);
+                TResult valueOfExpression = VisitInternal<TResult, TFinal>(subVisitor);
                 return visitor.SubExpression(valueOfExpression);
             }
             if (token == "!")
@@ -172,21 +172,21 @@ namespace CrusadersGame.GameUtils
             }
             int startIndex = -1;
             Match match = breakRegEx.Match(visitor.RemainingExpr);
-            string str2 = null;
+            string token = null;
             if (match.Success)
             {
                 // The first regex match marks the end of the tag name. Because the value is
                 // located again with IndexOf, it is the first occurrence of that same character.
                 startIndex = remainingExpr.IndexOf(match.Value);
-                str2 = (startIndex != -1) ? remainingExpr.Substring(0, startIndex) : remainingExpr;
+                token = (startIndex != -1) ? remainingExpr.Substring(0, startIndex) : remainingExpr;
                 visitor.RemainingExpr = (startIndex != -1) ? remainingExpr.Substring(startIndex).Trim() : string.Empty;
             }
             else
             {
-                str2 = remainingExpr;
+                token = remainingExpr;
                 visitor.RemainingExpr = string.Empty;
             }
-            return str2;
+            return token;
         }
 
         private class DescribeVisitor : TagParser.TagVisitor<string, string>
