@@ -201,11 +201,11 @@ namespace CrusadersGame.Defs
                     // stays -1 and only slots in column -1 could match, which that set cannot
                     // contain.
                     var minCol = -1;
-                    foreach (var s2 in enumerable)
+                    foreach (var slotDef in enumerable)
                     {
-                        if (minCol == -1 || s2.Column < minCol)
+                        if (minCol == -1 || slotDef.Column < minCol)
                         {
-                            minCol = s2.Column;
+                            minCol = slotDef.Column;
                         }
                     }
 
@@ -276,16 +276,16 @@ namespace CrusadersGame.Defs
                     // Distances count adjacency steps, not screen distance. Ties all come back,
                     // e.g. two heroes both three steps away are both returned.
                     var slotDistances = GetSlotDistances(baseSlot);
-                    var enumerable2 = slotDistances.Where(kvp =>
+                    var heroSlotDistances = slotDistances.Where(kvp =>
                     {
                         var slot = formation.GetSlotFromDef(kvp.Key);
                         return slot.HasHero && !slot.GetHero().IsEscort;
                     });
                         // Max throws on an empty sequence, so this case expects at least one
                         // non-escort hero in a slot reachable from baseSlot.
-                        var farthest = enumerable2.Max(kvp => kvp.Value);
+                        var farthest = heroSlotDistances.Max(kvp => kvp.Value);
                     
-                    return enumerable2.Where(kvp => kvp.Value == farthest).Select(kvp => kvp.Key);
+                    return heroSlotDistances.Where(kvp => kvp.Value == farthest).Select(kvp => kvp.Key);
                 }
                 case "crusaders_col":
                     if (source.Length == 2)
@@ -464,8 +464,8 @@ namespace CrusadersGame.Defs
                     {
                         return Enumerable.Empty<FormationSlotDef>();
                     }
-                    var s4 = SafeRead.GetString(moreParams, "target");
-                    var s5 = SafeRead.GetString(moreParams, "tag_target");
+                    var targetKey = SafeRead.GetString(moreParams, "target");
+                    var tagTargetKey = SafeRead.GetString(moreParams, "tag_target");
                     
                     var tag1 = SafeRead.GetString(moreParams, "tag1");
                     var tag2 = SafeRead.GetString(moreParams, "tag2");
@@ -482,7 +482,7 @@ namespace CrusadersGame.Defs
 
                     // Counts are taken over the tag_target set, while the result is drawn from the
                     // separate target set.
-                    foreach (var heroSlotDef in ProcessTargetsFromKey(formation, s5, baseSlot))
+                    foreach (var heroSlotDef in ProcessTargetsFromKey(formation, tagTargetKey, baseSlot))
                     {
                         var slot = formation.Slots[heroSlotDef.SlotID];
                         if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader)
@@ -515,7 +515,7 @@ namespace CrusadersGame.Defs
                     }
 
                     return
-                        ProcessTargetsFromKey(formation, s4, baseSlot).Where(
+                        ProcessTargetsFromKey(formation, targetKey, baseSlot).Where(
                             slotDef =>
                             {
                                 var slot = formation.Slots[slotDef.SlotID];
