@@ -68,32 +68,32 @@ namespace CrusadersGame.Dialogs
 			select fa;
 			// Snapshot with ToList so the collection can change during the loop without breaking
 			// enumeration.
-			foreach (IEffectSourceWithBubble current in Enumerable.ToList<IEffectSourceWithBubble>(this.hero.HeroEffectBubbles))
+			foreach (IEffectSourceWithBubble bubble in Enumerable.ToList<IEffectSourceWithBubble>(this.hero.HeroEffectBubbles))
 			{
-				FormationAbility thisAs = CrusadersObjects.GetThisAs<FormationAbility>((ICrusadersObject)current);
-				if (thisAs != null && thisAs.Def.ShowAsUpgrade)
+				FormationAbility bubbleAbility = CrusadersObjects.GetThisAs<FormationAbility>((ICrusadersObject)bubble);
+				if (bubbleAbility != null && bubbleAbility.Def.ShowAsUpgrade)
 				{
 					continue;
 				}
-				if (current.GetBuffOrDebuffOn(this.hero) == BubbleBuffType.Buff)
+				if (bubble.GetBuffOrDebuffOn(this.hero) == BubbleBuffType.Buff)
 				{
-					this.effectsAppliedToUs.Add(current);
+					this.effectsAppliedToUs.Add(bubble);
 				}
 			}
 			// A second pass over the same bubbles so that every buff is listed before any debuff.
-			foreach (IEffectSourceWithBubble current2 in Enumerable.ToList<IEffectSourceWithBubble>(this.hero.HeroEffectBubbles))
+			foreach (IEffectSourceWithBubble bubble in Enumerable.ToList<IEffectSourceWithBubble>(this.hero.HeroEffectBubbles))
 			{
-				FormationAbility thisAs2 = CrusadersObjects.GetThisAs<FormationAbility>((ICrusadersObject)current2);
-				if (thisAs2 != null && thisAs2.Def.ShowAsUpgrade)
+				FormationAbility bubbleAbility = CrusadersObjects.GetThisAs<FormationAbility>((ICrusadersObject)bubble);
+				if (bubbleAbility != null && bubbleAbility.Def.ShowAsUpgrade)
 				{
 					continue;
 				}
-				if (current2.GetBuffOrDebuffOn(this.hero) == BubbleBuffType.Debuff)
+				if (bubble.GetBuffOrDebuffOn(this.hero) == BubbleBuffType.Debuff)
 				{
-					this.effectsAppliedToUs.Add(current2);
+					this.effectsAppliedToUs.Add(bubble);
 				}
 			}
-			int num = 0;
+			int rowCount = 0;
 			bool sourceHeaderAdded = false;
 			// One scratch description, used only to measure row heights; the rows on screen come
 			// from the pool.
@@ -103,12 +103,12 @@ namespace CrusadersGame.Dialogs
 			{
 				while (enumerator.MoveNext())
 				{
-					FormationAbility current3 = enumerator.Current;
-					if (current3.IsApplied)
+					FormationAbility ability = enumerator.Current;
+					if (ability.IsApplied)
 					{
 						// Abilities with an override owner name are not listed as given by this
 						// hero.
-						if (current3.OverrideOwnerName != null)
+						if (ability.OverrideOwnerName != null)
 						{
 							continue;
 						}
@@ -120,19 +120,19 @@ namespace CrusadersGame.Dialogs
 							this.formationDescriptionScrollPane.AddItem(new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>(null, this.width, (int)formationDescription.BoxHeight, new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.DrawableSource(this.GetSourceHeader), new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.ReturnDrawable(this.ReturnFormationDescriptionItem)));
 							sourceHeaderAdded = true;
 						}
-						num++;
-						formationDescription.Init(current3, FormationDescription.DescriptionType.IsSource, this.controller, this.hero, this.width, null, true);
-						this.formationDescriptionScrollPane.AddItem(new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>(current3, this.width, (int)formationDescription.BoxHeight, new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.DrawableSource(this.GetFormationDescriptionItemAsSource), new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.ReturnDrawable(this.ReturnFormationDescriptionItem)));
+						rowCount++;
+						formationDescription.Init(ability, FormationDescription.DescriptionType.IsSource, this.controller, this.hero, this.width, null, true);
+						this.formationDescriptionScrollPane.AddItem(new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>(ability, this.width, (int)formationDescription.BoxHeight, new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.DrawableSource(this.GetFormationDescriptionItemAsSource), new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.ReturnDrawable(this.ReturnFormationDescriptionItem)));
 					}
 				}
 			}
 			bool targetHeaderAdded = false;
-			foreach (IEffectSourceWithBubble current4 in this.effectsAppliedToUs)
+			foreach (IEffectSourceWithBubble effectSource in this.effectsAppliedToUs)
 			{
 				// Subscribed for every received effect, applied or not, so one that becomes
 				// applied later triggers a rebuild; ClearEffects removes these subscriptions.
-				current4.OnIsAppliedUpdated = (Action<IEffectSourceWithBubble>)Delegate.Combine(current4.OnIsAppliedUpdated, new Action<IEffectSourceWithBubble>(this.UpdateIsApplied));
-				if (current4.IsApplied)
+				effectSource.OnIsAppliedUpdated = (Action<IEffectSourceWithBubble>)Delegate.Combine(effectSource.OnIsAppliedUpdated, new Action<IEffectSourceWithBubble>(this.UpdateIsApplied));
+				if (effectSource.IsApplied)
 				{
 					if (!targetHeaderAdded)
 					{
@@ -140,15 +140,15 @@ namespace CrusadersGame.Dialogs
 						this.formationDescriptionScrollPane.AddItem(new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>(null, this.width, (int)formationDescription.BoxHeight, new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.DrawableSource(this.GetTargetHeader), new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.ReturnDrawable(this.ReturnFormationDescriptionItem)));
 						targetHeaderAdded = true;
 					}
-					num++;
-					formationDescription.Init(current4, FormationDescription.DescriptionType.IsTarget, this.controller, this.hero, this.width, null, true);
-					this.formationDescriptionScrollPane.AddItem(new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>(current4, this.width, (int)formationDescription.BoxHeight, new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.DrawableSource(this.GetFormationDescriptionItemAsTarget), new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.ReturnDrawable(this.ReturnFormationDescriptionItem)));
+					rowCount++;
+					formationDescription.Init(effectSource, FormationDescription.DescriptionType.IsTarget, this.controller, this.hero, this.width, null, true);
+					this.formationDescriptionScrollPane.AddItem(new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>(effectSource, this.width, (int)formationDescription.BoxHeight, new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.DrawableSource(this.GetFormationDescriptionItemAsTarget), new RecycledScrollItem<IEffectSourceWithBubble, FormationDescription>.ReturnDrawable(this.ReturnFormationDescriptionItem)));
 				}
 			}
 			// Removed unconditionally, then re-added only when no row was produced, so the
 			// placeholder never appears twice.
 			this.removeChild(this.noActiveBuffsTexts);
-			if (num == 0)
+			if (rowCount == 0)
 			{
 				this.addChild(this.noActiveBuffsTexts);
 			}

@@ -195,13 +195,13 @@ namespace CrusadersGame.GameChanges {
             // Every list here, together with "global_effects", becomes one candidate set in
             // GlobalEffectSets. Non-list entries are skipped.
             if (data.ContainsKey("random_global_effect_sets") && data["random_global_effect_sets"] is List<object>) {
-                foreach (object obj in (List<object>)data["random_global_effect_sets"]) {
-                    if (obj is List<object>) {
+                foreach (object setEntry in (List<object>)data["random_global_effect_sets"]) {
+                    if (setEntry is List<object>) {
                         List<SlotEffect> newGlobalSet = new List<SlotEffect>();
-                        foreach (object obj2 in (List<object>)obj) {
+                        foreach (object indexEntry in (List<object>)setEntry) {
                             // Items are parsed from their string form, so both numeric and string
                             // numbers are accepted.
-                            int globalEffectIndex = int.Parse(obj2.ToString());
+                            int globalEffectIndex = int.Parse(indexEntry.ToString());
                             newGlobalSet.Add(effectList[globalEffectIndex]);
                         }
                         GlobalEffectSets.Add(newGlobalSet);

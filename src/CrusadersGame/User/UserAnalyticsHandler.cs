@@ -109,64 +109,64 @@ namespace CrusadersGame.User
 
 		private string GetResourcesSummary(int regularJeweledChestsChange, int rubiesChange, int idolsChange, int eventJeweledChestsChange)
 		{
-			string text = string.Empty;
-			string text2 = string.Empty;
+			string summary = string.Empty;
+			string separator = string.Empty;
 			if (regularJeweledChestsChange != 0)
 			{
 				// Only non-zero changes appear, joined by commas with no space, and positive
 				// values get a "+". For example, chests 2 and rubies -1 give "+2 Normal Jeweled
 				// Chests,-1 Ruby". If every change is zero, the summary is empty.
-				text = string.Concat(new object[]
+				summary = string.Concat(new object[]
 				{
-					text,
-					text2,
+					summary,
+					separator,
 					(regularJeweledChestsChange <= 0) ? string.Empty : "+",
 					regularJeweledChestsChange,
 					" Normal Jeweled Chest",
 					(Math.Abs(regularJeweledChestsChange) != 1) ? "s" : string.Empty
 				});
-				text2 = ",";
+				separator = ",";
 			}
 			if (rubiesChange != 0)
 			{
-				text = string.Concat(new object[]
+				summary = string.Concat(new object[]
 				{
-					text,
-					text2,
+					summary,
+					separator,
 					(rubiesChange <= 0) ? string.Empty : "+",
 					rubiesChange,
 					" Rub",
 					(Math.Abs(rubiesChange) != 1) ? "ies" : "y"
 				});
-				text2 = ",";
+				separator = ",";
 			}
 			if (idolsChange != 0)
 			{
-				text = string.Concat(new object[]
+				summary = string.Concat(new object[]
 				{
-					text,
-					text2,
+					summary,
+					separator,
 					(idolsChange <= 0) ? string.Empty : "+",
 					idolsChange,
 					" Idol",
 					(Math.Abs(idolsChange) != 1) ? "s" : string.Empty
 				});
-				text2 = ",";
+				separator = ",";
 			}
 			if (eventJeweledChestsChange != 0)
 			{
-				text = string.Concat(new object[]
+				summary = string.Concat(new object[]
 				{
-					text,
-					text2,
+					summary,
+					separator,
 					(eventJeweledChestsChange <= 0) ? string.Empty : "+",
 					eventJeweledChestsChange,
 					" Event Jeweled Chest",
 					(Math.Abs(eventJeweledChestsChange) != 1) ? "s" : string.Empty
 				});
-				text2 = ",";
+				separator = ",";
 			}
-			return text;
+			return summary;
 		}
 
 		public void SendJeweledChestFound(int chests, string context)
