@@ -138,7 +138,7 @@ namespace CrusadersGame.Dialogs
 
             // Language 1 uses a pre-drawn image for the swap label, and every other language uses
             // localized text.
-            if (GameSettings.LanguageID != 1) 
+            if (GameSettings.LanguageID != (int)Language.English) 
             {
                 swapText = new Drawable();
                 swapText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("swap_hero_display_button"), "Grobold16");

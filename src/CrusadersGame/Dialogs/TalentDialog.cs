@@ -45,7 +45,7 @@ namespace CrusadersGame.Dialogs {
 
         public TalentDialog(Drawable parentClip) : base(parentClip) {
             //TALENT WILL BE A BITMAP TITLE SO ONLY NEED TO SHOW THE GRAPHIC, EXPECT IF LANGUAGE IS NOT ENGLISH
-            if (GameSettings.LanguageID == 1) {
+            if (GameSettings.LanguageID == (int) Language.English) {
                 title = new Drawable("UIPhone_Talents_TalentTitle");
             } else {
                 title = new Drawable();

@@ -27,7 +27,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
         /// The image title is used only when LanguageID is 1; for any other language the
         /// constructor gives it yellow text from the text defines instead.
         /// </summary>
-        protected Drawable title = (Engine.Core.GameSettings.LanguageID == 1) ? new Drawable("UIPhone_CampaignObjectivesTitle") : new Drawable();
+        protected Drawable title = (Engine.Core.GameSettings.LanguageID == (int)Engine.Core.Language.English) ? new Drawable("UIPhone_CampaignObjectivesTitle") : new Drawable();
         protected DrawableButton close = new DrawableButton("UI_CloseButton", String.Empty);
 
         protected ObjectiveDef currentObjective = null;
@@ -56,7 +56,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
         public CampaignSelectDialog(Drawable parentClip)
             : base(parentClip)
         {
-            if (Engine.Core.GameSettings.LanguageID != 1)
+            if (Engine.Core.GameSettings.LanguageID != (int)Engine.Core.Language.English)
             {
                 title.Tint = Color.yellow;
                 title.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("campaign_select_dialog_title"), "Grobold36", "left");

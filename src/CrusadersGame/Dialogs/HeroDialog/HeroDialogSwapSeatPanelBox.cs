@@ -24,7 +24,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
 			this.seatSwapButton.SetHeight(70);
 			// Languages other than ID 1 get rendered localized text and a wider 100 button; ID 1
 			// uses a prebuilt image on the 70 button.
-			if (GameSettings.LanguageID != 1)
+			if (GameSettings.LanguageID != (int)Language.English)
 			{
 				this.swapText = new Drawable();
 				this.swapText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("swap_hero_display_button"), "Grobold16", "left", 1f);

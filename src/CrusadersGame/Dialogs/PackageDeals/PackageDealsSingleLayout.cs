@@ -114,7 +114,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
 
 			// Language 1 uses a prebuilt title graphic. Every other language renders the localized
 			// title text into a 280-wide area.
-			if (GameSettings.LanguageID == 1)
+			if (GameSettings.LanguageID == (int)Language.English)
 			{
 				titleText.LoadFromGraphicID(details.TitleGraphicID);
 			}

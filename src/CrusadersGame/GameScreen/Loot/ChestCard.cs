@@ -108,7 +108,7 @@ namespace CrusadersGame.GameScreen.Loot
             // Outside language 1 the stamp image is replaced by red localized text. The text is
             // centred on the container's origin so that rotation and scaling in
             // AddDuplocateStampChild turn about the middle of the stamp.
-            if (GameSettings.LanguageID != 1) {
+            if (GameSettings.LanguageID != (int)Language.English) {
                 duplicateStamp = new Engine.Display.Drawable();
 
                 Engine.Display.Drawable duplicateStampText = new Engine.Display.Drawable();

@@ -38,7 +38,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       this.backgroundButton.background.LoadFromGraphicName("UIPhone_Abilities_IconContainer", -1, -1);
       // For languages other than ID 1 the use button becomes a green text button 78 wide, widened
       // to the text plus 10 when the label is longer.
-      if (GameSettings.LanguageID != 1)
+      if (GameSettings.LanguageID != (int) Language.English)
       {
         this.useButton.background.LoadFromGraphicName("UIPhone_GenericGreenButton", -1, -1);
         this.useButton.MatchTextSize = false;

@@ -43,7 +43,7 @@ namespace CrusadersGame.GameScreen.UIComponents.AbilityBar
       this.addChild(this.cooldownText);
       this.addChild(this.useButton);
       this.addChild(this.uglyMagnifyIcon);
-      if (GameSettings.LanguageID != 1)
+      if (GameSettings.LanguageID != (int) Language.English)
       {
         this.useButton.background.LoadFromGraphicName("UIPhone_GenericGreenButton", -1, -1);
         this.useButton.MatchTextSize = false;

@@ -51,7 +51,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 			sprintText.LoadFromGraphicName("SprintText", -1, -1);
 			// Language 1 uses a prebuilt graphic drawn at smaller scales; other languages render
 			// localized text with a shadow offset 2px, centred on the holder origin.
-			if (GameSettings.LanguageID == 1)
+			if (GameSettings.LanguageID == (int) Language.English)
 			{
 				areaCompleteText.LoadFromGraphicName("AreaCompleteText", -1, -1);
 				// These override the field defaults of 2.2 and 1.5 used for the text version.
