@@ -15,7 +15,7 @@ using static CrusadersGame.Tests.GameTestHelpers;
 namespace CrusadersGame.Tests
 {
 	/// <summary>
-	/// Issue 9, the last dialogs: formation descriptions and the event FAQ. (The game centre dialog
+	/// The last dialogs: formation descriptions and the event FAQ. (The game centre dialog
 	/// is never asked for by the game: nothing calls GameDialogs.ShowGameCenterRequiredDialog.)
 	/// </summary>
 	[Collection("game")]

@@ -23,7 +23,7 @@ using static CrusadersGame.Tests.GameTestHelpers;
 namespace CrusadersGame.Tests
 {
 	/// <summary>
-	/// Issue 9: missions, campaigns, achievements, history and the other dialogs; portal,
+	/// Missions, campaigns, achievements, history and the other dialogs; portal,
 	/// notifications, permissions.
 	/// </summary>
 	[Collection("game")]
