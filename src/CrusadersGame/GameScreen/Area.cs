@@ -174,17 +174,17 @@ namespace CrusadersGame.GameScreen
 		{
 			get 
 			{
-				int num = 0;
+				int count = 0;
 
 				for (int i = 0; i < activeMonsters.Count; i++)
 				{
 					if (!activeMonsters[i].Transitioning)
 					{
-						num++;
+						count++;
 					}
 				}
 				
-				return num;
+				return count;
 			}
 		}
 		

@@ -1604,14 +1604,14 @@ namespace CrusadersGame.GameScreen
 		
 		private int GetNumAttackingMonsters()
 		{
-			int num = 0;
+			int count = 0;
 			
 			foreach(FormationSlot s in slots)
 			{
-				num += s.NumAttackers;
+				count += s.NumAttackers;
 			}
 			
-			return num;
+			return count;
 		}
 
 		private bool clickedOnce;

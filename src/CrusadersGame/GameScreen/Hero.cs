@@ -1960,15 +1960,15 @@ namespace CrusadersGame.GameScreen {
 
 		public int CountEquipSlotsFull() {
 			List<LootDef> loot = Loot;
-			int num = 0;
+			int count = 0;
 			for (int i = 0; i < loot.Count; i++){
 				LootDef currLootDef = loot[i];
 				// Only loot in the slots from Weapon to Accessory counts as an equip slot.
 				if (currLootDef.SlotID >= (int)LootSlot.Weapon && currLootDef.SlotID <= (int)LootSlot.Accessory){
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 
 		/// <summary>

@@ -58,8 +58,8 @@ namespace CrusadersGame.User
                 var maxCruAllowedOnMissions = MaxNumOfCrusadersAllowedOnMissions;
                 var cruTotalOnMissions = CountTotalCrusadersOnMissions();
                 // Clamped at 0 in case more heroes are out than the current cap allows.
-                var num = Math.Max(0, maxCruAllowedOnMissions - cruTotalOnMissions);
-                return num;
+                var freeSlots = Math.Max(0, maxCruAllowedOnMissions - cruTotalOnMissions);
+                return freeSlots;
             }
         }
 
@@ -176,31 +176,31 @@ namespace CrusadersGame.User
 
         public int CountAvailableRareOrAboveMissions()
         {
-            int num = 0;
+            int count = 0;
             var missions = AvailableMissions;
             for (int i = 0; i < missions.Count; ++i)
             {
                 // Rarity values above 1 count as rare or higher.
                 if (missions[i].Rarity > 1)
                 {
-                    ++num;
+                    ++count;
                 }
             }
-            return num;
+            return count;
         }
 
         public int CountAvailableMissionsOfRarity(int rarity)
         {
-            int num = 0;
+            int count = 0;
             var missions = AvailableMissions;
             for (int i = 0; i < missions.Count; ++i)
             {
                 if (missions[i].Rarity == rarity)
                 {
-                    ++num;
+                    ++count;
                 }
             }
-            return num;
+            return count;
         }
 
         public List<MissionDef> GetMissionsReadyToComplete()
@@ -235,13 +235,13 @@ namespace CrusadersGame.User
 
         public int CountTotalCrusadersOnMissions()
         {
-            int num = 0;
+            int count = 0;
             var activeMis = ActiveMissions;
             for (int i = 0; i < activeMis.Count; ++i)
             {
-                num += activeMis[i].CrusadersOnMission.Count;
+                count += activeMis[i].CrusadersOnMission.Count;
             }
-            return num;
+            return count;
         }
 
         public List<int> GetCrusaderIDsOnMission(int missionID)

@@ -189,7 +189,7 @@ namespace Engine.Dialogs
       }
 
       // Remove any unused blockers
-      int num = 0;
+      int removed = 0;
       activeBlockers = 0;
       for ( int i = 0; i < blockers.Count; i++ )
       {
@@ -207,7 +207,7 @@ namespace Engine.Dialogs
           // Ok now move back one.
           i--;
 
-          num++;
+          removed++;
         }
         else
         {

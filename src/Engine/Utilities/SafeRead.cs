@@ -20,11 +20,11 @@ public class SafeRead
 		public static List<object> ListObject(Dictionary<string, object> dict, string key)
 		{
 			List<object> list = null;
-			bool flag = false;
+			bool isList = false;
 			try
 			{
 				list = (List<object>)dict[key];
-				flag = true;
+				isList = true;
 			}
 			catch
 			{
@@ -33,7 +33,7 @@ public class SafeRead
 			}
 			
 			// Reached only when the value is not a List<object>, so the array form is tried next.
-			if (!flag)
+			if (!isList)
 			{
 				try
 				{
