@@ -261,6 +261,8 @@ namespace CrusadersGame.Tests
 				Assert.True(game.Player.RunUntil(() => acd.CurrentArea != passed && !C.Transistioning, 600));
 			}
 			AreaLevel area = acd.CurrentArea;
+			int spawned = 0;
+			ActiveCampaignEventDispatcher.EventHandler<MonsterDef> countSpawn = (campaign, monster) => spawned++;
 			try
 			{
 				UserOptions.AutoProgress = false;
@@ -268,12 +270,17 @@ namespace CrusadersGame.Tests
 				game.Player.Server.ReplyOnce("addnormalchest", new Dictionary<string, object> { { "success", true }, { "chest_details", new Dictionary<string, object> { { "normal_chests_gained", 0 }, { "rare_chests_gained", 0 } } } });
 				Hire(1, 100);
 				Hire(2, 100);
-				Assert.True(game.Player.RunUntil(() => area.IsComplete && !C.UserData.ChestHandler.WaitingForAddChestCall, 1500));
-				// Play goes on with the boss waves restarted once: the first wave is on screen once.
-				Assert.Equal(area.GetBossWave(1).Count, C.Area.ActiveMonsters.Count());
+				int asked = game.Player.Server.CallLog.Count(c => c == "addnormalchest");
+				Assert.True(game.Player.RunUntil(() => area.IsComplete, 1500));
+				// The final kill has restarted the boss waves; the chest check's answer spawns no more.
+				acd.EventDispatcher.MonsterSpawned += countSpawn;
+				Assert.True(game.Player.RunUntil(() => game.Player.Server.CallLog.Count(c => c == "addnormalchest") > asked, 300));
+				game.Player.RunFrames(2);
+				Assert.Equal(0, spawned);
 			}
 			finally
 			{
+				acd.EventDispatcher.MonsterSpawned -= countSpawn;
 				UserOptions.AutoProgress = true;
 				// Takes back the server's reply if the game never asked for it.
 				game.Player.Server.Handle(new Dictionary<string, string> { { "call", "addnormalchest" } });
