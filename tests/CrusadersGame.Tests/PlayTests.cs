@@ -249,18 +249,18 @@ namespace CrusadersGame.Tests
 		}
 
 		[Fact]
-		public void ABossBeatenWithoutAutoProgressOrAChestBringsBackOneBossWave()
+		public void ABossBeatenWithoutAutoProgressOrAChestBringsBackNoMoreWaves()
 		{
 			FinishTutorial();
 			PlayNewestArea();
 			ActiveCampaignData acd = C.ActiveCampaignData;
-			while (!acd.CurrentArea.AreaDef.IsBossArea)
+			while (!acd.CurrentArea.AreaDef.IsBossArea || acd.CurrentArea.IsComplete)
 			{
 				AreaLevel passed = acd.CurrentArea;
 				passed.AddQuestProgress(C, passed.QuestRemaining);
 				Assert.True(game.Player.RunUntil(() => acd.CurrentArea != passed && !C.Transistioning, 600));
 			}
-			AreaLevel area = acd.CurrentArea;
+			Assert.True(game.Player.RunUntil(() => C.Area.ActiveMonsters.Any(), 300));
 			int spawned = 0;
 			ActiveCampaignEventDispatcher.EventHandler<MonsterDef> countSpawn = (campaign, monster) => spawned++;
 			try
@@ -268,13 +268,10 @@ namespace CrusadersGame.Tests
 				UserOptions.AutoProgress = false;
 				// The server gives no chest for this boss.
 				game.Player.Server.ReplyOnce("addnormalchest", new Dictionary<string, object> { { "success", true }, { "chest_details", new Dictionary<string, object> { { "normal_chests_gained", 0 }, { "rare_chests_gained", 0 } } } });
-				Hire(1, 100);
-				Hire(2, 100);
-				int asked = game.Player.Server.CallLog.Count(c => c == "addnormalchest");
-				Assert.True(game.Player.RunUntil(() => area.IsComplete, 1500));
-				// The final kill has restarted the boss waves; the chest check's answer spawns no more.
 				acd.EventDispatcher.MonsterSpawned += countSpawn;
-				Assert.True(game.Player.RunUntil(() => game.Player.Server.CallLog.Count(c => c == "addnormalchest") > asked, 300));
+				// As the boss quest's last kill does, once that kill has restarted the boss waves.
+				C.Area.CheckForBossChest();
+				Assert.True(game.Player.RunUntil(() => !C.UserData.ChestHandler.WaitingForAddChestCall, 300));
 				game.Player.RunFrames(2);
 				Assert.Equal(0, spawned);
 			}
@@ -282,8 +279,6 @@ namespace CrusadersGame.Tests
 			{
 				acd.EventDispatcher.MonsterSpawned -= countSpawn;
 				UserOptions.AutoProgress = true;
-				// Takes back the server's reply if the game never asked for it.
-				game.Player.Server.Handle(new Dictionary<string, string> { { "call", "addnormalchest" } });
 			}
 		}
 

@@ -434,8 +434,9 @@ namespace CrusadersGame.Tests
 
 			// Gilda, next to him, shows his ability among the formation buffs she gets.
 			List<FormationSlot> slots = game.Controller.Formation.Slots;
+			// Placed straight into a free slot: a hero hired while a monster is near stays benched.
 			if (bramble.SlotID < 0)
-				game.Controller.Formation.PlaceInAvailableSlot(bramble);
+				slots.First(sl => !sl.HasHero).Init(bramble);
 			if (!slots[bramble.SlotID].SlotDef.Adjacent.Contains(gilda.SlotID))
 			{
 				if (gilda.SlotID >= 0)
