@@ -132,13 +132,7 @@ namespace CrusadersGame.Dialogs.OpenChest
                     {
                         this.chests[i] = this.GetChest();
                     }
-                    chests[i].Init(this.type, null, string.Empty);
-                    chests[i].InitReceiver(receiver);                    
-                    // Chests are inserted just above the background, so they draw under the
-                    // foreground and count text.
-                    this.addChildAt(this.chests[i], this.getChildIndex(this.background) + 1);
-                    this.chests[i].X = this.chestX;
-                    this.chests[i].Y = this.GetYForIndex(i);
+                    this.PlaceChest(i);
                 }
                 else if (this.chests[i] != null)
                 {
@@ -147,6 +141,17 @@ namespace CrusadersGame.Dialogs.OpenChest
                     this.chests[i] = null;
                 }
             }
+        }
+
+        private void PlaceChest(int i)
+        {
+            chests[i].Init(this.type, null, string.Empty);
+            chests[i].InitReceiver(this.receiver);
+            // Chests are inserted just above the background, so they draw under the
+            // foreground and count text.
+            this.addChildAt(this.chests[i], this.getChildIndex(this.background) + 1);
+            this.chests[i].X = this.chestX;
+            this.chests[i].Y = this.GetYForIndex(i);
         }
 
         private DragChest GetChest()
@@ -185,11 +190,7 @@ namespace CrusadersGame.Dialogs.OpenChest
             if (this.chests[slot] == null)
             {
                 this.chests[slot] = this.GetChest();
-                this.chests[slot].Init(this.type, null, string.Empty);
-                this.chests[slot].InitReceiver(this.receiver);
-                this.addChildAt(this.chests[slot], this.getChildIndex(this.background) + 1);
-                this.chests[slot].X = this.chestX;
-                this.chests[slot].Y = this.GetYForIndex(slot);
+                this.PlaceChest(slot);
             }
             this.chests[slot].Visible = true;
         }
