@@ -911,19 +911,17 @@ namespace CrusadersGame.User
 		private int skippedSaves = 0;
 		private System.Action<bool> forceSaveCallback;
 
+		/// <summary>
+		/// No save is sent before the game has started, after a failed save or while saving is prevented.
+		/// </summary>
+		private bool SaveBlocked
+		{
+			get { return GameRef == null || !GameRef.GameStarted || saveFailed || preventSave; }
+		}
+
 		public void MakeSaveCall(string saveJSONString, System.Action<Dictionary<string, object>> callback)
 		{
-			if (GameRef == null || !GameRef.GameStarted)
-			{
-				return;
-			}
-
-			if (saveFailed)
-			{
-				return;
-			}
-
-			if (preventSave)
+			if (SaveBlocked)
 			{
 				return;
 			}
@@ -1002,7 +1000,7 @@ namespace CrusadersGame.User
 					return;
 				}
 
-				if (GameRef == null || !GameRef.GameStarted || saveFailed || preventSave)
+				if (SaveBlocked)
 				{
 					if (callback != null)
 					{
