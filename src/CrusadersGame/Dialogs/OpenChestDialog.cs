@@ -357,6 +357,20 @@ namespace CrusadersGame.Dialogs {
 			item.OnDismiss = dismissCallback;
         }
 
+        /// <summary>
+        /// Takes a dismissed item off the display and hands it back to its pool.
+        /// </summary>
+        private void ReleaseItem(ChestItem item)
+        {
+            if (item.Parent != null)
+            {
+                item.Parent.removeChild(item);
+            }
+
+            if (item.ReturnToPool != null)
+                item.ReturnToPool();
+        }
+
         public void ClearItems()
         {
             foreach (ChestItem item in activeChestItems)
@@ -690,13 +704,7 @@ namespace CrusadersGame.Dialogs {
             }
 
 
-            if (item.Parent != null)
-            {
-                item.Parent.removeChild(item);
-            }
-
-            if (item.ReturnToPool != null)
-                item.ReturnToPool();
+            ReleaseItem(item);
 
             //If done showing cards, remove them
             if (activeChestItems.Count <= 0)
@@ -968,12 +976,7 @@ namespace CrusadersGame.Dialogs {
         private void MaterialCardDone(ChestItem item)
         {
             activeChestItems.Remove(item);
-            if (item.Parent != null)
-            {
-                item.Parent.removeChild(item);
-            }
-            if (item.ReturnToPool != null)
-                item.ReturnToPool();
+            ReleaseItem(item);
             materialCardsWaiter.WaitDone();
         }
 
