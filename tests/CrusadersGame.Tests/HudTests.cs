@@ -533,6 +533,8 @@ namespace CrusadersGame.Tests
 			selector.MultiplierSelected(25);
 			Assert.Equal("x25", selector.Button.Text.GetText());
 			Assert.Equal(4, picked.Count);
+			// The bar's own selector is centred in the gap left of its tabs, which sit at the right here.
+			Assert.Equal(UI.BottomBar.X + UI.BottomBar.BottomBarTabs.X / 2, UI.BottomBar.GetLevelMultiplierPosition().x, 0);
 		}
 
 		[Fact]

@@ -415,9 +415,9 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
 		private void PositionLevelMultiplierSelector()
 		{
-			// Centres the selector in the gap left of the tabs. Example: width 1000, tabs ending
-			// at 1000, selector 200 wide gives X = (1000 - 1000 - 200) / 2 = -100.
-			levelMultiplierSelector.X = (requestedWidth - (tabs.X + tabs.Width) - levelMultiplierSelector.Width) / 2.0f;
+			// Centres the selector in the gap left of the tabs. Example: tabs starting at 600,
+			// selector 200 wide gives X = (600 - 200) / 2 = 200.
+			levelMultiplierSelector.X = (tabs.X - levelMultiplierSelector.Width) / 2.0f;
 			levelMultiplierSelector.Y = tabs.Y;
 		}
 
