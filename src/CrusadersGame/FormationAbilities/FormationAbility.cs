@@ -186,7 +186,8 @@ namespace CrusadersGame.FormationAbilities
 
         /// <summary>
         /// This tears down the effects, listeners, active handlers, handler state and random-effect
-        /// tracking, leaving nothing subscribed.
+        /// tracking. The bonus collection subscriptions made in the constructor stay, because a
+        /// stopped ability can be added to a hero again (FormationSlot.HeroAddedToSlot).
         /// </summary>
         public void StopAbility()
         {
