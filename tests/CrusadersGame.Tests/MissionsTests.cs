@@ -725,6 +725,17 @@ namespace CrusadersGame.Tests
 				game.Player.RunFrames(30);
 			}
 			Assert.True(Wait(() => SafeRead.Int(game.Player.Server.User, "last_news_seen") == 1 && SafeRead.Int(game.Player.Server.User, "last_changelog_seen") == 1));
+
+			// The guidebook's message box labels its button with the text it is given.
+			var box = (GuidebookMessageBox)GameDialogs.Instance.ShowGuidebookMessageBox("Loot", "Chests hold gear.", "Close");
+			game.Player.RunFrames(30);
+			DrawableButton okButton = Get<DrawableButton>(box, "okButton");
+			Assert.Equal("Close", okButton.Text.GetText());
+			Assert.Contains("text=\"Close\"", game.Player.Dump());
+			okButton.OnClick();
+			game.Player.RunFrames(30);
+			Assert.False(box.Active);
+			NoErrors(errors);
 		}
 
 		[Fact]

@@ -9,7 +9,7 @@ namespace CrusadersGame.Dialogs
 {
     /// <summary>
     /// Help message box with a breathing wizard portrait; it reports through OnDialogClosed whether
-    /// Continue or close was chosen.
+    /// its button or close was chosen.
     /// </summary>
     public class GuidebookMessageBox : Dialog
     {
@@ -144,6 +144,8 @@ namespace CrusadersGame.Dialogs
 			    
 			parentClip.addChild( this );
             this.title.SetText( title, "Grobold19", "left" );
+            okButton.SetButtonText( okText, "Grobold14" );
+            okButton.SetWidth((int)okButton.Width + 20);
             Layout();
 
             ShowDialog();
