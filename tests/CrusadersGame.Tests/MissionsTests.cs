@@ -758,6 +758,41 @@ namespace CrusadersGame.Tests
 			} } });
 			new PlayHistoryListItem().Init(redeemed);
 		}
+
+		[Fact]
+		public void PlayHistoryFlickOnTheListScrollsAsFarAsOneOnAnEntry()
+		{
+			int errors = UnityEngine.Internal.HostLoop.ExceptionCount;
+			// A page longer than the list, so many entries are shown and the list can scroll.
+			var entries = new List<object>();
+			for (int i = 0; i < 30; i++)
+			{
+				entries.Add(new Dictionary<string, object> { { "type", 6 }, { "history_date", "2026-01-01 10:00:00" }, { "info", new Dictionary<string, object>
+				{
+					{ "code", "CODE" + i }, { "redeem_results", new Dictionary<string, object> { { "success", true } } },
+				} } });
+			}
+			game.Player.Server.ReplyOnce("getPlayHistory", new Dictionary<string, object> { { "success", true }, { "entries", entries } });
+			Dialog dialog = GameDialogs.Instance.ShowPlayHistoryDialog(User);
+			game.Player.RunFrames(60);
+			var list = Get<PlayHistoryList>(dialog, "playhistoryList");
+			var pane = Get<ScrollPaneVHRecycling<PlayHistoryDef, PlayHistoryListItem>>(list, "playHistoryPane");
+			Assert.True(pane.GetScrollHeight() > 0);
+
+			// The same flick, as a release fires it, on an entry and on the list's mask behind them.
+			var flick = new UnityEngine.Vector2(0, 200);
+			pane.Items[0].GetDrawable().background.Events.FireMouseFlick(flick);
+			game.Player.RunFrames(60);
+			float byEntry = pane.CurrentScrollAmount;
+			Assert.True(byEntry > 0);
+			pane.SetScrollPercent(0);
+			game.Player.RunFrames(2);
+			Get<Drawable>(list, "mask").Events.FireMouseFlick(flick);
+			game.Player.RunFrames(60);
+			Assert.Equal(byEntry, pane.CurrentScrollAmount);
+			NoErrors(errors);
+			dialog.Hide();
+		}
 	}
 
 	/// <summary>

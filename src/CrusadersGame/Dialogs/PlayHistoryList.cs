@@ -36,6 +36,8 @@ namespace CrusadersGame.Dialogs
 			addChild(mask);
 			// The mask goes to index 0 so it is drawn behind the pane and scroll bar.
 			setChildIndex(mask, 0);
+			mask.Events.MouseFlick += scrollBar.Flicked;
+			mask.Events.MouseDown += scrollBar.BeginTouchScroll;
 			addChild(playHistoryPane);
 			addChild(scrollBar);
 		}
@@ -102,8 +104,6 @@ namespace CrusadersGame.Dialogs
 				//First pull.
 				phi.background.Events.MouseFlick += scrollBar.Flicked;
 				phi.background.Events.MouseDown += scrollBar.BeginTouchScroll;
-				mask.Events.MouseFlick += scrollBar.Flicked;
-				mask.Events.MouseDown += scrollBar.BeginTouchScroll;
 			}
 			// The tint flips on every fetch, so alternate rows get alternate shades.
 			doTint = !doTint;
