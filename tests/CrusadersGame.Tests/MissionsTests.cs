@@ -321,6 +321,25 @@ namespace CrusadersGame.Tests
 			User.StatHandler.UpdateStatByStatKey("MonsterKills", 100);
 			Assert.True(User.AchievementHandler.IsAchievementUnlocked(hunter.ID));
 			Assert.Contains(hunter, dialog.RecentlyUnlockedAchievements);
+
+			// Both kill achievements, next to each other in their stat's list, earned at once are
+			// both listed first, and stay so when a later unlock sorts the list again.
+			AchievementDef first = CrusadersGameDataSet.Instance.AchievementDefines.Values.First(a => a.AchievementStatName == "MonsterKills" && a.RequiredAchievementValue == 1);
+			var sorted = (List<List<AchievementDef>>)typeof(AchievementsPanel).GetField("sortedAchievements", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			Click(dialog, "closeButton");
+			game.Player.RunFrames(30);
+			User.AchievementHandler.UnlockedAchievements.Remove(first.ID);
+			User.AchievementHandler.UnlockedAchievements.Remove(hunter.ID);
+			User.StatHandler.UpdateStatByStatKey("MonsterKills", 100);
+			dialog = (AchievementsDialog)GameDialogs.Instance.ShowAchievementsDialog(C);
+			game.Player.RunFrames(40);
+			Assert.Equal(new[] { first, hunter }, sorted[0]);
+			User.AchievementHandler.UnlockedAchievements.Remove(hunter.ID);
+			User.StatHandler.UpdateStatByStatKey("MonsterKills", 100);
+			game.Player.RunFrames(40);
+			Assert.Equal(new[] { first, hunter }, sorted[0]);
+			Click(dialog, "closeButton");
+			game.Player.RunFrames(30);
 			NoErrors(errors);
 		}
 	

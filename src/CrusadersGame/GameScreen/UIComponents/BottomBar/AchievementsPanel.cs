@@ -200,12 +200,13 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                 {
                     for (int i = 0; i < list.Count; i++)
                     {
-                        if (recentlyUnlockedAchievements.Contains(list[i]))
+                        if (list != sortedAchievements[indexByStat["recentlyUnlocked"]] && recentlyUnlockedAchievements.Contains(list[i]))
                         {
                             sortedAchievements[indexByStat["recentlyUnlocked"]].Add(list[i]);
-                            // RemoveAt shifts the following entries down while i still advances,
-                            // so the entry after a removed one is not checked on this pass.
+                            // RemoveAt shifts the following entries down, so i steps back to check
+                            // the entry now at i; the bucket's own list is left as it is.
                             list.RemoveAt(i);
+                            i--;
                         }
                     }
                 }
