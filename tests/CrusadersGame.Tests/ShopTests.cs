@@ -419,6 +419,10 @@ namespace CrusadersGame.Tests
 			Assert.Equal(new[] { 1, 2, 3 }, upgrades.Select(b => b.UpgradeDef.ID));
 			List<GameScreen.UIComponents.BottomBar.HeroEquipmentBox> gear = FindAll<GameScreen.UIComponents.BottomBar.HeroEquipmentBox>(info).Where(b => b.Parent != null).ToList();
 			Assert.Equal(new int?[] { 1, null, null }, gear.Select(b => b.Loot == null ? (int?)null : b.Loot.ID));
+			// The enchantment and experience points each sit on their background.
+			List<Drawable> points = FindAll<Drawable>(info).Where(b => b is GameScreen.UIComponents.BottomBar.HeroEnchantmentPointsBoxLarge || b is GameScreen.UIComponents.BottomBar.HeroExperiencePointsBoxLarge).ToList();
+			Assert.Equal(2, points.Count);
+			Assert.All(points, b => Assert.Equal("UIPhone_Character_EnchantBackground", b.getChildAt(0).GraphicName));
 
 			// Buying the formation ability through its box and the details' buy button.
 			HeroUpgradeBoxLarge guard = upgrades.Single(b => b.UpgradeDef.ID == 3);

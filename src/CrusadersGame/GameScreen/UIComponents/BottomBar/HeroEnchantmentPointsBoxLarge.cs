@@ -12,6 +12,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 	{
 		public HeroEnchantmentPointsBoxLarge()
 		{
+			this.addChildAt(this.background, 0);
 			// Removes the base class tooltip handlers so hovering shows nothing and only a click
 			// reacts.
 			this.enchantmentPointsGraphic.Events.MouseEnter -= new DrawableEventDispatcher.EventHandler(this.ShowToolTip);

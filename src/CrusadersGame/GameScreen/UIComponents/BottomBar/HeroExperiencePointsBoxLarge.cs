@@ -9,6 +9,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
         public HeroExperiencePointsBoxLarge()
         {
+            addChildAt(background, 0);
             // The base class wires hover tooltips on the icon; removing them here means this box
             // shows no tooltip and clicking is the only way to surface the description.
             experiencePointsGraphic.Events.MouseEnter -= ShowToolTip;
