@@ -196,13 +196,14 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                     return;
                 }
 
+                List<AchievementDef> recentlyUnlockedList = sortedAchievements[indexByStat["recentlyUnlocked"]];
                 foreach(List<AchievementDef> list in sortedAchievements)
                 {
                     for (int i = 0; i < list.Count; i++)
                     {
-                        if (list != sortedAchievements[indexByStat["recentlyUnlocked"]] && recentlyUnlockedAchievements.Contains(list[i]))
+                        if (list != recentlyUnlockedList && recentlyUnlockedAchievements.Contains(list[i]))
                         {
-                            sortedAchievements[indexByStat["recentlyUnlocked"]].Add(list[i]);
+                            recentlyUnlockedList.Add(list[i]);
                             // RemoveAt shifts the following entries down, so i steps back to check
                             // the entry now at i; the bucket's own list is left as it is.
                             list.RemoveAt(i);
